@@ -1,0 +1,58 @@
+using Aldator.Streaming.DigitalTwin.Core;
+using System;
+using System.Threading.Tasks.Dataflow;
+using System.Threading.Tasks;
+
+namespace AldaTor.Streaming.DigitalTwin.Mock
+{
+    /// <summary>
+    /// Bounded, unordered background queue that runs the sender on up to 16 messages at a time. The
+    /// sender's SendingResult is discarded.
+    /// </summary>
+    internal class ActionBlockWorker
+    {
+        private const int NumberOfRetriesThresholdForErrorReporting = 1000000;
+        private ActionBlock<MockMessageWrapper> _workerBlock;
+        private ExecutionDataflowBlockOptions _executionOptions;
+        private Func<MockMessageWrapper, SendingResult> _senderFunc;
+        private int _numberRetries = 0;
+
+        public ActionBlockWorker(Func<MockMessageWrapper, SendingResult> sender)
+        {
+            _senderFunc = sender;
+            _executionOptions = new ExecutionDataflowBlockOptions();
+            _executionOptions.MaxDegreeOfParallelism = 16;
+            _executionOptions.EnsureOrdered = false;
+            // At most 10000 messages wait. When the block is full, Post returns false, which the
+            // loop below keeps retrying.
+            _executionOptions.BoundedCapacity = 10000;
+            _workerBlock = new ActionBlock<MockMessageWrapper>(data => { _senderFunc(data); }, _executionOptions);
+        }
+
+        public void Post(MockMessageWrapper data)
+        {
+            // Busy-waits until the block accepts the item. After 1000000 refusals, the block is
+            // replaced by a new one with the same options.
+            while (!_workerBlock.Post(data))
+            {
+                _numberRetries++;
+
+                if (_numberRetries > NumberOfRetriesThresholdForErrorReporting)
+                {
+                    Task.WhenAny(_workerBlock.Completion);
+                    _workerBlock = new ActionBlock<MockMessageWrapper>(d => { _senderFunc(d); }, _executionOptions);
+                    _numberRetries = 0;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Complete stops further posts. The wait returns once all queued messages have run.
+        /// </summary>
+        public void Wait()
+        {
+            _workerBlock.Complete();
+            _workerBlock.Completion.Wait();
+        }
+    }
+}
