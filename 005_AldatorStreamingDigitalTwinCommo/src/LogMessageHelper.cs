@@ -54,14 +54,17 @@ namespace Aldator.Streaming.DigitalTwin.Common
             wrtr.Write((byte)logMessage.Severity);
             wrtr.Write(MessageCode);
 
-            // A null or empty text writes no text bytes.
-            if (!string.IsNullOrEmpty(logMessage.Text))
-            {
-                // Encoding is UTF-8 without a BOM, and invalid characters throw instead of being
-                // replaced.
-                UTF8Encoding enc = new UTF8Encoding(false, true);
-                wrtr.Write(enc.GetBytes(logMessage.Text));
-            }
+            // The timestamp follows as whole seconds after the epoch, then the text length.
+            wrtr.Write((uint)(logMessage.Timestamp.ToUniversalTime() - Epoch).TotalSeconds);
+
+            // A null or empty text writes a zero length and no text bytes.
+            // Encoding is UTF-8 without a BOM, and invalid characters throw instead of being
+            // replaced.
+            UTF8Encoding enc = new UTF8Encoding(false, true);
+            byte[] text = string.IsNullOrEmpty(logMessage.Text) ? new byte[0] : enc.GetBytes(logMessage.Text);
+            wrtr.Write((uint)text.Length);
+            wrtr.Write(text);
+            wrtr.Flush();
         }
         
         /// <summary>

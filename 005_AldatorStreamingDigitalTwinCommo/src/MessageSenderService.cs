@@ -47,7 +47,7 @@ namespace Aldator.Streaming.DigitalTwin.Common
         /// <returns>The result of the messages being sent.</returns>
         public SendingResult Send(string digitalTwinModel, string digitalTwinId, IEnumerable<byte[]> messages)
         {
-            SendingResult result = SendingResult.OK;
+            SendingResult result = SendingResult.Success;
             try
             {
                 // One sender is cached per model name. A model is created by CreateMessageSender

@@ -487,48 +487,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         private Type GetRequestedType(string assemblyName, string pathToWorkingFolder, string requestedTypeName)
         {
-            Assembly requestedAssembly = null;
-            Type requestedType = null;
-
-            // Rooted paths are loaded directly and any read error propagates; relative paths try
-            // the executing assembly's folder first, then the working folder, and read errors are
-            // ignored.
-            if (Path.IsPathRooted(assemblyName))
-            {
-                // Loading from bytes gives a new assembly instance each time, even if the same
-                // file was loaded before.
-                requestedAssembly = AppDomain.CurrentDomain.Load(File.ReadAllBytes(assemblyName));
-            }
-            else
-            {
-                try
-                {
-                    requestedAssembly = AppDomain.CurrentDomain.Load(File.ReadAllBytes(Path.Combine(Aldator.Streaming.DigitalTwin.Common.Toolbox.GetExecutingAssemblyDirectory(), assemblyName)));
-                }
-                catch
-                {
-                }
-
-                if (requestedAssembly == null)
-                {
-                    try
-                    {
-                        requestedAssembly = AppDomain.CurrentDomain.Load(File.ReadAllBytes(Path.Combine(pathToWorkingFolder, assemblyName)));
-                    }
-                    catch
-                    {
-                    }
-                }
-            }
-
-            if (requestedAssembly != null)
-            {
-                // The type name is matched ignoring case and a missing type throws; if no assembly
-                // could be read, null is returned.
-                requestedType = requestedAssembly.GetType(requestedTypeName, throwOnError: true, ignoreCase: true);
-            }
-
-            return requestedType;
+            return Toolbox.GetRequestedType(assemblyName, pathToWorkingFolder, requestedTypeName);
         }
 
     }
@@ -666,7 +625,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         /// <param name="messages">Serialized messages</param>
         public SendingResult MessageHandler(EventInfoParameter param, byte[] messages)
         {
-            var ret = SendingResult.NoError;
+            var ret = SendingResult.Success;
             try
             {
                 string jsonMsgs = Encoding.UTF8.GetString(messages);
@@ -688,7 +647,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                 ProcessingResult PrResult = ProcessingResult.NoUpdate;
 
                 // Processor exceptions are reported through the processing context and turned into
-                // InternalError, so they never reach the outer handlers.
+                // Error, so they never reach the outer handlers.
                 try
                 {
                     PrResult = (_msgProc as MessageProcessor).ProcessMessages(pc, dtObject.DigitalTwinInstance, msgListFactory);
@@ -698,7 +657,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                     var builder = new StringBuilder();
                     ex.WriteTo(builder);
                     pc.LogMessage(LogSeverity.Error, "Error detected while processing messages by the digital twin instance '" + param?.Id + "' (model '" + _digitalTwinNamespace + "'): " + builder.ToString());
-                    return SendingResult.InternalError;
+                    return SendingResult.Error;
                 }
 
                 // Only a DoUpdate result writes the instance back; with NoUpdate the cache keeps

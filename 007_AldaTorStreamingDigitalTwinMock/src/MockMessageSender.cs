@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 
 using Aldator.Streaming.DigitalTwin.Common;
-using Aldator.Streaming.DigitalTwin.Common.Toolbox;
+using static Aldator.Streaming.DigitalTwin.Common.Toolbox;
 using Aldator.Streaming.DigitalTwin.Core;
 
 namespace AldaTor.Streaming.DigitalTwin.Mock
@@ -47,7 +47,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         public SendingResult Send(string digitalTwinId, string messageInfo, IEnumerable<byte[]> messages)
         {
-            SendingResult returnValue = SendingResult.Delivered;
+            SendingResult returnValue = SendingResult.Success;
 
             MockInvocationGrid mockGrid;
             MockEnvironmentBuilder.MockGridCollection.TryGetValue(_targetNamespace, out mockGrid);
@@ -76,7 +76,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                         // the same instance.
                         mockGrid.DataSourceTargetedMessages.AddOrUpdate(digitalTwinId, msgQueue, (k, v) => { return msgQueue; });
                     }
-                    returnValue = SendingResult.Delivered;
+                    returnValue = SendingResult.Success;
                 }
                 else
                 {
@@ -88,7 +88,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
             }
             else
             {
-                new Exception("Could not send message(s) to digital twin instance '" + digitalTwinId + "': failed to retrieve the corresponding MockInvocationGrid instance.");
+                throw new Exception("Could not send message(s) to digital twin instance '" + digitalTwinId + "': failed to retrieve the corresponding MockInvocationGrid instance.");
             }
 
             return returnValue;

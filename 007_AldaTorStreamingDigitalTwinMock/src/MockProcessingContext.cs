@@ -71,7 +71,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         public override SendingResult SendToDataSource(IEnumerable<byte[]> messages)
         {
-            SendingResult returnValue = SendingResult.Delivered;
+            SendingResult returnValue = SendingResult.Success;
 
             // Only device-bound batches must be JSON objects. One bad message rejects the whole
             // batch before anything is queued.
@@ -80,21 +80,21 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                 // validate that the user provided messages to sent (to data source) are encoded in JSON
                 if (!ValidateMsgs(messages.ToList()))
                 {
-                    return SendingResult.TotalFailure;
+                    return SendingResult.Error;
                 }
             }
 
             // uint.MaxValue marks a twin without a data source. The batch is dropped with a
-            // warning and the result is still Delivered.
+            // warning and the result is still Success.
             if (_dataSourceNamespaceAppId != uint.MaxValue)
             {
                 // ToList enumerates the caller's sequence now, so the worker gets a fixed list.
-                // Delivered here only means the batch was queued.
+                // Success here only means the batch was queued.
                 _mockMO?.WorkerActionBlock.Post(new MockMessageWrapper(_dataSourceNamespaceAppId, _digitalTwinModel, _digitalTwinModel, _dataSourceId, messages.ToList()));
             }
             else
             {
-                LogMessage(LogSeverity.Warning, "Could not send message(s) to data source (device) since it is not defined for digital twin '" + _dataSourceId + "'.");
+                LogMessage(LogSeverity.Warn, "Could not send message(s) to data source (device) since it is not defined for digital twin '" + _dataSourceId + "'.");
             }
 
             return returnValue;
@@ -107,7 +107,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, IEnumerable<byte[]> messages)
         {
-            SendingResult returnValue = SendingResult.Delivered;
+            SendingResult returnValue = SendingResult.Success;
 
             // messages are user specified so they are already encoded into appropriate byte array
 
@@ -188,7 +188,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         public static SendingResult SendMsgTo(MockMessageWrapper messageWrapper)
         {
             MockMessageSender mockMessageSender = null;
-            SendingResult retValue = SendingResult.Delivered;
+            SendingResult retValue = SendingResult.Success;
 
             if (messageWrapper.TargetInvocationGridId != 0)
             {
@@ -208,16 +208,16 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         }
 
         /// <summary>
-        /// With a registered provider, the alert is sent on a background task and Delivered is
+        /// With a registered provider, the alert is sent on a background task and Success is
         /// returned at once; a failed send is only logged as a warning. With no provider, the alert
-        /// is kept per provider name and TotalFailure is returned.
+        /// is kept per provider name and Error is returned.
         /// </summary>
         public override SendingResult SendAlert(string providerName, AlertMessage alertMessage)
         {
             if (alertMessage == null)
             {
                 _logger.LogError("Invalid alert message. It cannot be null.");
-                return SendingResult.TotalFailure;
+                return SendingResult.Error;
             }
 
             AlertProviderDefinition alertProviderDefinition = LookupAlertProvider(providerName);
@@ -229,10 +229,10 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
                     if (!AlertingManager.IsSuccessStatusCode(alertingResult))
                     {
-                        LogMessage(LogSeverity.Warning, $"The alert was not sent successfully. The alert provider {providerName} returned the status: {alertingResult}");
+                        LogMessage(LogSeverity.Warn, $"The alert was not sent successfully. The alert provider {providerName} returned the status: {alertingResult}");
                     }
                 }));
-                return SendingResult.Delivered;
+                return SendingResult.Success;
             }
 
             // Creates the provider's queue the first time an alert is kept for that name.
@@ -244,7 +244,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
             MockEnvironmentBuilder.AlertMessagesPerProvider[providerName].Enqueue(alertMessage);
 
             LogMessage(LogSeverity.Error, "No alerting provider named " + providerName + " could be found.");
-            return SendingResult.TotalFailure;
+            return SendingResult.Error;
         }
 
         private AlertProviderDefinition LookupAlertProvider(string providerName)
