@@ -11,10 +11,11 @@ namespace Aldator.Streaming.DigitalTwin.Common
     public static class SerializationHelper
     {
         /// <summary>
-        /// The folder where model definition files and ML model files are kept.
+        /// The folder where model definition files and ML model files are kept: the folder that
+        /// the ML experiments export their models to.
         /// </summary>
-        public static string DefaultRepositoryForDefinitionFiles { get; set; } =
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Aldator", "DefinitionFiles");
+        public static string DefaultRepositoryForDefinitionFiles { get; } =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"AldaTor_Software\RuleBasedModels");
 
         /// <summary>
         /// Writes a grid value as UTF-8 JSON text: a string is written as it is, anything else as its JSON.

@@ -130,7 +130,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
         }
 
         /// <summary>
-        /// Reads a comma-split CSV after its header row; every row must have exactly
+        /// Reads a comma-split CSV, with or without a header row; every row must have exactly
         /// numberOfColumns fields or the whole load throws.
         /// </summary>
         private static List<BinaryClassificationData> GetDataPoints(string path, uint numberOfColumns, List<ColumnMapping> columnMappings)
@@ -139,22 +139,27 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
 
             using (var reader = new StreamReader(path))
             {
-                var line = reader.ReadLine(); //skip header
+                // The first line is a header, and skipped, only when its label field is not a
+                // boolean: the wizard also trains on files without headers.
+                var line = reader.ReadLine();
+                ColumnMapping labelMapping = columnMappings.FirstOrDefault(
+                    m => string.Compare(m.ColumnName, nameof(Label), true) == 0);
+                if (line != null && (labelMapping == null ||
+                    !bool.TryParse(line.Split(',').ElementAtOrDefault(labelMapping.ColumnPositionInFile), out _)))
+                {
+                    line = reader.ReadLine();
+                }
+
                 while (line != null)
                 {
-                    // Reading happens before the null check, so the header is never parsed and the
-                    // final null ends the loop.
+                    var tokens = line.Split(',');
+
+                    if (tokens.Length != numberOfColumns)
+                        throw new Exception("Invalid data: '" + line + "'");
+
+                    var model = GetDataModelFromTokens(tokens, columnMappings);
+                    dataPoints.Add(model);
                     line = reader.ReadLine();
-                    if (line != null)
-                    {
-                        var tokens = line.Split(',');
-
-                        if (tokens.Length != numberOfColumns)
-                            throw new Exception("Invalid data: '" + line + "'");
-
-                        var model = GetDataModelFromTokens(tokens, columnMappings);
-                        dataPoints.Add(model);
-                    }
                 }
             }
 

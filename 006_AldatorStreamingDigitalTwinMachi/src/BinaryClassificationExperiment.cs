@@ -51,6 +51,8 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
         public static void Save(MLContext mlContext, BinaryClassificationPredictionModel model, string modelName)
         {
             var serializedModelPath = Path.Combine(BinaryClassificationExperiment.PathToSavedModels, modelName);
+            // The folder does not exist before the first model is saved on a machine.
+            Directory.CreateDirectory(BinaryClassificationExperiment.PathToSavedModels);
             // The input schema is passed as null, so the saved file has no schema stored with the
             // model.
             mlContext.Model.Save(model.Transformer, null, serializedModelPath);

@@ -83,9 +83,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 1:
                     if (_predictionEngine == null)
                     {
-                        // reuseRowObject lets the engine reuse its internal row object between
-                        // calls, which is part of why it is kept rather than rebuilt.
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData, BinaryClassificationPrediction>(Transformer);
                     }
 
                     // Here the record is passed as the base type with no cast, unlike the other
@@ -94,7 +92,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 2:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData2, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData2, BinaryClassificationPrediction>(Transformer);
                     }
 
                     // If the record is not really BinaryClassificationData2, "as" gives null even
@@ -105,7 +103,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 3:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData3, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData3, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine3 = _predictionEngine as PredictionEngine<BinaryClassificationData3, BinaryClassificationPrediction>;
@@ -114,7 +112,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 4:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData4, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData4, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine4 = _predictionEngine as PredictionEngine<BinaryClassificationData4, BinaryClassificationPrediction>;
@@ -123,7 +121,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 5:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData5, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData5, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine5 = _predictionEngine as PredictionEngine<BinaryClassificationData5, BinaryClassificationPrediction>;
@@ -132,7 +130,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 6:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData6, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData6, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine6 = _predictionEngine as PredictionEngine<BinaryClassificationData6, BinaryClassificationPrediction>;
@@ -141,7 +139,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 7:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData7, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData7, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine7 = _predictionEngine as PredictionEngine<BinaryClassificationData7, BinaryClassificationPrediction>;
@@ -150,7 +148,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 8:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData8, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData8, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine8 = _predictionEngine as PredictionEngine<BinaryClassificationData8, BinaryClassificationPrediction>;
@@ -159,7 +157,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 9:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData9, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData9, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine9 = _predictionEngine as PredictionEngine<BinaryClassificationData9, BinaryClassificationPrediction>;
@@ -168,7 +166,7 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 case 10:
                     if (_predictionEngine == null)
                     {
-                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData10, BinaryClassificationPrediction>(Transformer, reuseRowObject: true);
+                        _predictionEngine = _mlContext.Model.CreatePredictionEngine<BinaryClassificationData10, BinaryClassificationPrediction>(Transformer);
                     }
 
                     var predictionEngine10 = _predictionEngine as PredictionEngine<BinaryClassificationData10, BinaryClassificationPrediction>;
