@@ -283,17 +283,17 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         /// <summary>
         /// Names are case-insensitive because they are lowered: "Tick" and "tick" collide. The
-        /// limit and the names apply to all timers in the model observer's ModelTimers, not per
-        /// twin instance.
+        /// limit and the names apply per twin instance: the observer's ModelTimers keys are the
+        /// instance id, a NUL character and the lowered name.
         /// </summary>
         public override TimerActionResult StartTimer(string timerName, TimeSpan interval, TimerType type, TimerHandler timerCallback)
         {
-            if (_mockMO.ModelTimers.Count >= Constants.MAX_NUMBER_OF_TIMERS)
+            if (_mockMO.ModelTimers.Keys.Count(k => k.StartsWith(_dataSourceId + "\0", StringComparison.Ordinal)) >= Constants.MAX_NUMBER_OF_TIMERS)
             {
                 return TimerActionResult.MaxNumberOfTimersReached;
             }
 
-            string loweredCaseTimerName = timerName.ToLower();
+            string loweredCaseTimerName = _dataSourceId + "\0" + timerName.ToLower();
             if (_mockMO.ModelTimers.ContainsKey(loweredCaseTimerName))
             {
                 return TimerActionResult.NameAlreadyExists;
@@ -333,7 +333,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         public override TimerActionResult StopTimer(string timerName)
         {
             TimerActionResult retValue = TimerActionResult.TimerNotFound;
-            string loweredCaseTimerName = timerName.ToLower();
+            string loweredCaseTimerName = _dataSourceId + "\0" + timerName.ToLower();
             var twinInstanceId = this._dataSourceId;
 
             // Delete the timer if exists
