@@ -102,9 +102,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         /// Returns type of the persistence provider
         /// </summary>
         /// <value>
-        /// PersistenceProviderType.Aldator_DigitalTwins defined in ADT persistence provider
+        /// PersistenceProviderType.AzureDT
         /// </value>
-        public PersistenceProviderType ProviderType => PersistenceProviderType.Aldator_DigitalTwins;
+        public PersistenceProviderType ProviderType => PersistenceProviderType.AzureDT;
 
         #endregion
 
@@ -1154,7 +1154,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             else if (pType.IsArray)
             {
                 var prop = SerializationHandler.SerializeArrayType((propertyValue as System.Collections.ICollection)!, pType);
-                updateTwinData.AppendReplace(propertyName, prop as IDictionary<string, T>);
+                updateTwinData.AppendReplace(propertyName, prop);
             }
             else
             {

@@ -72,4 +72,15 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         ModelJson,
         ModelZip,
     }
+
+    /// <summary>
+    /// How a twin's state is laid out, which decides how it is mapped to the service's record.
+    /// </summary>
+    public enum DigitalTwinModelType
+    {
+        /// <summary>A twin class whose public properties are its state.</summary>
+        RuleBasedHelperModel,
+        /// <summary>A rules-engine twin (RuleBasedTwinModel).</summary>
+        RuleBasedTwinModel,
+    }
 }

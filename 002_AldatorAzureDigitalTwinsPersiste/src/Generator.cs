@@ -224,7 +224,6 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
 
                 RulesBasedModelPropertyInfo[] rbModelPropertyInfo = null;
                 RulesBasedModelPropertyInfo[] rbModelTelemetryInfo = null;
-                Assembly userModelAssembly = null;
 
                 DigitalTwinConfiguration digitalTwinConfig = null;
                 // An appsettings input already set modelType and eventType above and leaves
@@ -243,7 +242,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     (RulesBasedModelPropertyInfo[] ModelProperties, RulesBasedModelPropertyInfo[] TelemetryProperties) rbModelProperties = BuildRulesBasedModelPropertInfo(pathToRtdtModelInputRuleDefModelFile);
                     rbModelPropertyInfo = rbModelProperties.ModelProperties;
                     rbModelTelemetryInfo = rbModelProperties.TelemetryProperties;
-                    requestedModelType = userModelAssembly.GetType(modelType, true, true);
+                    // A rules-engine model's twins are RuleBasedTwinModel instances; no user
+                    // assembly is involved.
+                    requestedModelType = typeof(RuleBasedTwinModel);
                 }
                 else
                 {
@@ -414,7 +415,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 // modelPropType null, and the property is dropped.
                 switch(prop.Type)
                 {
-                    case ModelPropertyType.Double:
+                    case ModelPropertyType.Number:
                         modelPropType = typeof(double);
                         break;
                     case ModelPropertyType.Boolean:
@@ -423,7 +424,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     case ModelPropertyType.String:
                         modelPropType = typeof(String);
                         break;
-                    case ModelPropertyType.DateTime:
+                    case ModelPropertyType.DateTimeString:
                         modelPropType = typeof(DateTime);
                         break;
                 }
@@ -457,7 +458,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 Type modelPropType = null;
                 switch (prop.Type)
                 {
-                    case ModelPropertyType.Double:
+                    case ModelPropertyType.Number:
                         modelPropType = typeof(double);
                         break;
                     case ModelPropertyType.Boolean:
@@ -466,7 +467,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     case ModelPropertyType.String:
                         modelPropType = typeof(String);
                         break;
-                    case ModelPropertyType.DateTime:
+                    case ModelPropertyType.DateTimeString:
                         modelPropType = typeof(DateTime);
                         break;
                 }

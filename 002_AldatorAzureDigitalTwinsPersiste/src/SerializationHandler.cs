@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -433,9 +434,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             else if (type.Name == "LinkedList`1")
             {
                 ogResultType = typeof(LinkedList<>);
-                // AddFirst puts each later item in front, so a LinkedList comes back in reverse of
-                // the stored order.
-                addMethodInfo = type.GetMethod("AddFirst", new Type[] { elementType });
+                addMethodInfo = type.GetMethod("AddLast", new Type[] { elementType });
             }
             else if (type.Name == "Queue`1")
             {
@@ -455,8 +454,8 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             else if (type.Name == "Stack`1")
             {
                 ogResultType = typeof(Stack<>);
-                // Pushing in stored order rebuilds the stack with its top reversed, because a
-                // stack enumerates from its top when it is written.
+                // A stack is written from its top, so the stored items are pushed last to first
+                // (see below) to rebuild the same top.
                 addMethodInfo = type.GetMethod("Push", new Type[] { elementType });
             }
             else if (type.Name == "ConcurrentStack`1")
@@ -480,7 +479,12 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             resultCollection = (IEnumerable)Activator.CreateInstance(ogResultType.MakeGenericType(targs));
 
             ICollection dicValues = resultObject.GetType().GetProperty("Values").GetValue(resultObject, null) as ICollection;
-            foreach (object item in dicValues)
+            IEnumerable<object> values = dicValues.Cast<object>();
+            if (type.Name == "Stack`1" || type.Name == "ConcurrentStack`1")
+            {
+                values = values.Reverse();
+            }
+            foreach (object item in values)
             {
                 object castedItem = Convert.ChangeType(item, elementType);
                 addMethodInfo.Invoke(resultCollection, new object[] { castedItem });
@@ -555,9 +559,10 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 {
                     rtdt.EventLists[sc.Key] = new List<RulesEngineEvent>(); // reset the list
 
-                    // The cast works only if the stored value is a Dictionary<string,
-                    // RulesEngineEvent>; any other shape gives null, and Count then throws.
-                    var eventlistAdx = dto.PropertyValues[eventlistNameAdx] as Dictionary<string, RulesEngineEvent>;
+                    // The value is the dictionary itself, or its JSON text when it was read back
+                    // from the service (LoadAsync keeps every value as text).
+                    var eventlistAdx = dto.PropertyValues[eventlistNameAdx] as Dictionary<string, RulesEngineEvent>
+                        ?? JsonSerializer.Deserialize<Dictionary<string, RulesEngineEvent>>(dto.PropertyValues[eventlistNameAdx].ToString());
                     for (int i = 0; i < eventlistAdx.Count; i++)
                     {
                         // Keys must run from "0" up to Count minus one with no gaps, or the
@@ -577,7 +582,8 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
 
                 if (dto.PropertyValues.ContainsKey(datapointsNameAdx))
                 {
-                    var dataPointsAdx = dto.PropertyValues[datapointsNameAdx] as Dictionary<string, AnomalyDetectionDataPoint>;
+                    var dataPointsAdx = dto.PropertyValues[datapointsNameAdx] as Dictionary<string, AnomalyDetectionDataPoint>
+                        ?? JsonSerializer.Deserialize<Dictionary<string, AnomalyDetectionDataPoint>>(dto.PropertyValues[datapointsNameAdx].ToString());
 
                     // A new list sized by the definition replaces any earlier points before the
                     // stored ones are added.
@@ -616,7 +622,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     case ModelPropertyType.Boolean:
                         propValue = Convert.ToBoolean(sc.Value.Value);
                         break;
-                    case ModelPropertyType.DateTime:
+                    case ModelPropertyType.DateTimeString:
                         // Convert.ToDateTime uses the current culture, unlike the XML parsing used
                         // when reading back.
                         propValue = Convert.ToDateTime(sc.Value.Value);

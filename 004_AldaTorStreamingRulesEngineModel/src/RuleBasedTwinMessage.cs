@@ -51,7 +51,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
             if(initMessage)
             {
-                this.Properties.Add(_initializationMessage, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.Message));
+                this.Properties.Add(_initializationMessage, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.NotDefined));
                 this.Properties[_initializationMessage].Value = true.ToString();
             }
         }
@@ -111,7 +111,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 {
                     // Deserialized properties come back as Unknown type with their value as a
                     // string.
-                    this.Properties.Add(enumerator.Name, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.Unknown));
+                    this.Properties.Add(enumerator.Name, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.NotDefined));
                     this.Properties[enumerator.Name].Value = enumerator.Value.ToString();
                 }
             }

@@ -48,12 +48,12 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
         /// </summary>
         public RuleBasedTwinMessageProcessor()
         {
-            if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.AldaTorGrid)
+            if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.AldatorClientInvocationGrid)
             {
                 var connection = GridConnection.Connect(RulesEngineEnvironmentStatics.ConnectionStringToCache);
                 var response = new CacheBuilder<string, RulesEngineModel>(Constants.RulesEngineModelDefinitionsNamespace, connection).SetSerialization(JsonCustomSerializer.Serialize, JsonCustomSerializer.Deserialize<RulesEngineModel>).SetKeyEncoder(new LegacyStringKeyEncoder()).Build().Read(RulesEngineEnvironmentStatics.ModelName);
 
-                if (response.Result == ServerResult.Ok)
+                if (response.Result == ServerResult.Retrieved)
                 {
                     var modelDefinition = response.Value;
                     RulesEngineEnvironmentStatics.RulesEngineModelDefinition = modelDefinition;
@@ -65,12 +65,12 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                     throw new Exception($"Unexpected result reading rules engine model definition '{RulesEngineEnvironmentStatics.ModelName}' from AldaTor service: {response.Result}");
                 }
             }
-            else if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.IntelligentGraph)
+            else if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.NamedCacheInvocationGrid)
             {
                 var connection = GridConnection.Connect(RulesEngineEnvironmentStatics.ConnectionStringToCache);
                 // This cache is used to read the model definition from the IG instance
                 CacheResponse<string, object> response = new CacheBuilder<string, object>(Constants.RulesEngineModelDefinitionsNamespace, connection).SetSerialization(SerializationHelper.AldaTorClientSerializer, Toolbox.NamedCacheJsonDeserializer).SetKeyEncoder(new LegacyStringKeyEncoder()).Build().Read(RulesEngineEnvironmentStatics.ModelName);
-                if (response.Result == ServerResult.Ok)
+                if (response.Result == ServerResult.Retrieved)
                 {
                     // The IntelligentGraph cache hands back JSON text rather than a typed model.
                     // If the stored value is not a string, json is null and the deserialization
@@ -82,7 +82,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                     InitializeAnomalyDetection(newModel);
                 }
             }
-            else if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.LocalHostState)
+            else if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.DevEnvironment)
             {
                 // We don't need to do anything here, as the rule based twin message processor has already
                 // loaded the model and set the RulesEngineModelDefinition to the value of the model.
@@ -113,7 +113,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             var currentTime = (DateTimeOffset)context.GetCurrentTime();
 
             // Always remember to return a processing result value indicating success or error or failure
-            ProcessingResult returnValue = ProcessingResult.Success;
+            ProcessingResult returnValue = ProcessingResult.DoUpdate;
 
             // Initializes this rule processor class with the definition of the model
             InitProcessorIfNecessary(digitalTwin, context);
@@ -178,7 +178,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             {
                 // newMessages is enumerated a second time here. The total includes initialization
                 // messages, and those are never counted as skipped.
-                context.LogMessage(LogSeverity.Warning, $"The processor received {newMessages.Count()} message(s). {skippedMessageCount} of those were invalid and could not be processed.");
+                context.LogMessage(LogSeverity.Warn, $"The processor received {newMessages.Count()} message(s). {skippedMessageCount} of those were invalid and could not be processed.");
             }
 
             return returnValue;
@@ -195,7 +195,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 foreach (var detectionSetting in modelDefinition.DataCollectionAnomalyDetectionDefinitions)
                 {
                     BinaryClassificationPredictionModel model;
-                    if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.AldaTorGrid || RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.IntelligentGraph)
+                    if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.AldatorClientInvocationGrid || RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.NamedCacheInvocationGrid)
                     {
                         var connection = GridConnection.Connect(RulesEngineEnvironmentStatics.ConnectionStringToCache);
                         // This cache is used to read the machine learning models
@@ -207,7 +207,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
                         // A model missing from the cache is skipped without any log, so that data
                         // collection simply gets no model here.
-                        if (response.Result == ServerResult.Ok)
+                        if (response.Result == ServerResult.Retrieved)
                         {
                             model = new BinaryClassificationPredictionModel(new MemoryStream((byte[])response.Value));
                             model.ColumnMappings = detectionSetting.ColumnMappings;
@@ -223,7 +223,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                             RuleBasedTwinMessageProcessor.DataCollectionAnomalyDetectionModels[detectionSetting.DataCollectionName] = model;
                         }
                     }
-                    else if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.LocalHostState)
+                    else if (RulesEngineEnvironmentStatics.HostEnvironment == RulesEngineHostEnvironment.DevEnvironment)
                     {
                         model = new BinaryClassificationPredictionModel(Path.Combine(SerializationHelper.DefaultRepositoryForDefinitionFiles, detectionSetting.FileName));
                         model.ColumnMappings = detectionSetting.ColumnMappings;
@@ -370,7 +370,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             // other than Error are not checked.
             if (result == SendingResult.Error)
             {
-                context.LogMessage(LogSeverity.Warning, $"An automated anomaly detection alert for instance '{digitalTwin.Id}' of the '{digitalTwin.Model}' model failed to be sent. Please make sure the configuration of the alert provider is correct and that the severity is properly set.");
+                context.LogMessage(LogSeverity.Warn, $"An automated anomaly detection alert for instance '{digitalTwin.Id}' of the '{digitalTwin.Model}' model failed to be sent. Please make sure the configuration of the alert provider is correct and that the severity is properly set.");
             }
         }
 
@@ -384,14 +384,14 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             var function = new FunctionManager().GetFunction("ADD_EVENT");
             if (function != null)
             {
-                Expression arg1 = new Expression() { SimpleOperand = new DslOperand() { LiteralValue = eventListName, Type = DslSupportedType.String }, ResolutionType = ResolutionType.Calculated, ExpressionType = ExpressionType.Simple };
-                Expression arg2 = new Expression() { ResolutionType = ResolutionType.Calculated, SimpleOperand = new DslOperand() { LiteralValue = context.GetCurrentTime().ToString(), Type = DslSupportedType.String }, ExpressionType = ExpressionType.Simple };
+                Expression arg1 = new Expression() { SimpleOperand = new DslOperand() { LiteralValue = eventListName, Type = DslSupportedType.StringLiteral }, ResolutionType = ResolutionType.String, ExpressionType = ExpressionType.Literal };
+                Expression arg2 = new Expression() { ResolutionType = ResolutionType.String, SimpleOperand = new DslOperand() { LiteralValue = context.GetCurrentTime().ToString(), Type = DslSupportedType.StringLiteral }, ExpressionType = ExpressionType.Literal };
 
-                var expression = new Expression() { ExpressionType = ExpressionType.Function, ResolutionType = ResolutionType.DirectMethodCallOrEvalModel, Function = function, FunctionParameters = new List<Expression>() { arg1, arg2 } };
-                var resolution = expression.ResolveExpression(ResolutionDepth.Var, new ContextDescriptor() { InstanceDetails = digitalTwin, ProcessingContext = context });
+                var expression = new Expression() { ExpressionType = ExpressionType.Function, ResolutionType = ResolutionType.Action, Function = function, FunctionParameters = new List<Expression>() { arg1, arg2 } };
+                var resolution = expression.ResolveExpression(ResolutionDepth.ToValue, new ContextDescriptor() { InstanceDetails = digitalTwin, ProcessingContext = context });
                 if (!resolution.ResolutionCompletedSuccessfully)
                 {
-                    context.LogMessage(LogSeverity.Warning, $"An automated anomaly detection event could not be added to the event list: {string.Join(";", resolution.ErrorMessages)}");
+                    context.LogMessage(LogSeverity.Warn, $"An automated anomaly detection event could not be added to the event list: {string.Join(";", resolution.ErrorMessages)}");
                 }
             }
         }
@@ -446,7 +446,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                             case ModelPropertyType.String:
                                 propertyInMessage.Value.Value = message.Properties[propertyInMessage.Key].Value;
                                 break;
-                            case ModelPropertyType.Float:
+                            case ModelPropertyType.Number:
                                 if (!Double.TryParse(propertyValueFromMessage, out double temp))
                                 {
                                     throw new Exception($"Could not parse the value for {propertyInMessage.Key}. Expected a {propertyInMessage.Value.Type} value and received '{propertyValueFromMessage}'");
@@ -458,7 +458,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                                     throw new Exception($"Could not parse the value for {propertyInMessage.Key}. Expected a {propertyInMessage.Value.Type} value and received '{propertyValueFromMessage}'");
                                 }
                                 break;
-                            case ModelPropertyType.DateTime:
+                            case ModelPropertyType.DateTimeString:
                                 if (!DateTimeOffset.TryParse(propertyValueFromMessage, out DateTimeOffset temp3))
                                 {
                                     throw new Exception($"Could not parse the value for {propertyInMessage.Key}. Expected a {propertyInMessage.Value.Type} value and received '{propertyValueFromMessage}'");
@@ -480,7 +480,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             }
             catch (Exception e)
             {
-                context.LogMessage(LogSeverity.Informational, "Failed to parse a property from a message: " + e.Message);
+                context.LogMessage(LogSeverity.Info, "Failed to parse a property from a message: " + e.Message);
                 return null;
             }
         }
@@ -631,7 +631,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 var timer = digitalTwin.ModelDefinition.Timers.FirstOrDefault(t => t.Name == timerName);
                 if (timer != null)
                 {
-                    this._timerTracker.Rules = timer.Rules.Select(r => ParserStatics.Parse(r, digitalTwin.ModelDefinition, RuleType.Timer)).ToList();
+                    this._timerTracker.Rules = timer.Rules.Select(r => ParserStatics.Parse(r, digitalTwin.ModelDefinition, RuleType.TimerRule)).ToList();
                 }
                 this._timerTracker.CurrentIndex = 0;
             }
@@ -671,7 +671,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 {
                     try
                     {
-                        returnValue.Add(ParserStatics.Parse(rule, modelDefinition, RuleType.Message));
+                        returnValue.Add(ParserStatics.Parse(rule, modelDefinition, RuleType.MessageRule));
                         parsedRulesCount++;
                     }
                     catch (ParsingException e)

@@ -60,8 +60,8 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 				if (model.AnomalyDetectors.ContainsKey(propertyName) &&
 					model.AnomalyDetectionDataPoints.ContainsKey(propertyName))
 				{
-					// The throttling frequency is read but not passed to the detector.
-					var didTrendChangeThrottle = kvp.Value.TrendThrottlingFrequency;
+					// The throttling frequency (seconds) is passed on to the detector.
+					model.AnomalyDetectors[propertyName].TrendThrottlingInSeconds = (int)kvp.Value.TrendThrottlingFrequency;
 
 					model.AnomalyDetectors[propertyName].DetectTrendChange(model);
 				}
@@ -151,7 +151,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                                 new AnomalyDetails()
                                 {
                                     PropertyName = dataCollection.Name,
-                                    Type = AnomalyType.HistoricalDataCollectionAnomaly,
+                                    Type = AnomalyType.DataCollection,
                                     Timestamp = currentTime,
                                     Value = 0,
                                     Details = $"For data collection {dataCollection.Name}, possible anomaly detected on {currentTime.ToString("G")}: {featureVectorStr}"
@@ -191,7 +191,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 {
                     foreach ( var kvp in instancePropertiesToCapture)
                     {
-                        if ( kvp.Value.Type == ModelPropertyType.Float &&
+                        if ( kvp.Value.Type == ModelPropertyType.Number &&
                              model.PropertyAnomalyDetectionDefinitions.ContainsKey( kvp.Key))
                         {
                             var definition = model.PropertyAnomalyDetectionDefinitions[kvp.Key];
@@ -225,7 +225,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 {
                     foreach (var kvp in incomingMessageProperties) // for each property in the definition
                     {
-                        if (kvp.Type == ModelPropertyType.Float) // for spike detection now, only support floats
+                        if (kvp.Type == ModelPropertyType.Number) // for spike detection now, only support floats
                         {
                             var propertyName = $"Incoming.{kvp.Name}";
                             var incomingPropertyAnomalyDefinition =
@@ -278,11 +278,11 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             this RuleBasedTwinModel model,
             AnomalyDetails anomaly)
         {
-            if ( anomaly.Type == AnomalyType.ChangeInTrend )
+            if ( anomaly.Type == AnomalyType.ChangePoint )
             {
                 model.CurrentChangePoints.Add(anomaly);
             }
-            else if ( anomaly.Type == AnomalyType.HistoricalDataCollectionAnomaly)
+            else if ( anomaly.Type == AnomalyType.DataCollection)
             {
                 var dataCollectionName = anomaly.PropertyName;
                 if (model.DataCollectionAnomalyDetectionDefinitions.ContainsKey(dataCollectionName))

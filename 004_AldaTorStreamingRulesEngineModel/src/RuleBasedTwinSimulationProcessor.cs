@@ -32,7 +32,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 {
                     foreach (var rule in model.ModelDefinition.SimulationRules)
                     {
-                        var parsedRule = rule.Parse(model.ModelDefinition, Common.DataModel.RuleType.SimulationRule);
+                        var parsedRule = ParserStatics.Parse(rule, model.ModelDefinition, Common.DataModel.RuleType.SimulationRule);
 
                         var ruleResult = RuleExecution.ExecuteRule(parsedRule, digitalTwin, context);
 
@@ -87,7 +87,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 _ruleTracker.Rules = model.ModelDefinition.SimulationRules.Select( 
                     (r) =>
                     {
-                        return r.Parse(model.ModelDefinition, Common.DataModel.RuleType.SimulationRule);
+                        return ParserStatics.Parse(r, model.ModelDefinition, Common.DataModel.RuleType.SimulationRule);
                     }).ToList();
 
                 _ruleTracker.CurrentIndex = 0;

@@ -9,7 +9,6 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
     using Aldator.Streaming.RulesEngine.Common;
     using Aldator.Streaming.RulesEngine.Common.DataModel;
     using Aldator.Streaming.RulesEngine.ModelParser.Parser;
-    using Aldator.Streaming.RulesEngine.ModelParser.Resolution;
 
     using Newtonsoft.Json;
 
@@ -68,7 +67,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
         /// <param name="context">Processing context associated to the message.</param>
         /// <param name="incomingMessage">The incoming message that is responsible for triggering the rule execution.</param>
         /// <returns>The status of the rule execution.</returns>
-        public static RuleExecutionResult ExecuteRule(ParsedRule rule, RuleBasedTwinModel digitalTwin, ProcessingContext context, RuleBasedTwinMessage incomingMessage)
+        public static RuleExecutionResult ExecuteRule(ParsedRule rule, RuleBasedTwinModel digitalTwin, ProcessingContext context, RuleBasedTwinMessage incomingMessage = null)
         {
             RuleExecutionResult retVal = new RuleExecutionResult { RuleName = rule.Name, Status = RuleExecutionStatus.RuleExecutionCompletedSuccessfully };
             // Overrides are cleared at the start of every rule execution, so none carry over from
@@ -89,7 +88,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 // propagating.
                 try
                 {
-                    conditionResolution = rule.Condition.ResolveExpression(ResolutionDepth.AllTablesMessageChildren, new ContextDescriptor { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = inputPayload });
+                    conditionResolution = rule.Condition.ResolveExpression(ResolutionDepth.ToValue, new ContextDescriptor { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = inputPayload });
                 }
                 catch (Exception e)
                 {
@@ -131,13 +130,13 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             {
                 foreach (var action in rule.Actions)
                 {
-                    // Actions whose kind is None are HOLD or RELEASE markers. They are only
-                    // resolved here to validate their embedded message properties, and are never
-                    // passed to ExecuteDslAction.
-                    if (action.Action == DslAction.None)
+                    // Actions whose kind is Undefined are assignments or functions that act by
+                    // themselves (e.g. ADD_EVENT). They are resolved here, which performs them, and
+                    // are never passed to ExecuteDslAction.
+                    if (action.Action == DslAction.Undefined)
                     {
-                        // this is a HOLD or RELEASE action
-                        if ((action.ExpressionType == ExpressionType.TerminalMethod && action.OperatorType == OperatorType.Hold) ||
+                        // this is an assignment or a function resolving to an action
+                        if ((action.ExpressionType == ExpressionType.Action && action.OperatorType == OperatorType.AssignmentOperator) ||
                             (action.ExpressionType == ExpressionType.Function && action.ResolutionType == ResolutionType.Action))
                         {
                             // this resolution makes sure that the embedded MESSAGE_PROPERTY's are validated correctly.
@@ -146,7 +145,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                             // and ends the rule as ActionFailed.
                             try
                             {
-                                resolution = action.ResolveExpression(ResolutionDepth.AllTablesMessageChildren, new ContextDescriptor { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = inputPayload });
+                                resolution = action.ResolveExpression(ResolutionDepth.ToValue, new ContextDescriptor { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = inputPayload });
                             }
                             catch (Exception e)
                             {
@@ -164,12 +163,12 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                                     retVal.Messages.AddRange(resolution.ErrorMessages);
                                 }
 
-                                context.LogMessage(DigitalTwin.Core.LogSeverity.ERROR, string.Join(" ", retVal.Messages));
+                                context.LogMessage(DigitalTwin.Core.LogSeverity.Error, string.Join(" ", retVal.Messages));
                                 return retVal;
                             }
                         }
 
-                        // A None action that is neither a HOLD terminal method nor an action-typed
+                        // An Undefined action that is neither an assignment nor an action-typed
                         // function is skipped with no check at all.
                         continue;
                     }
@@ -181,7 +180,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         // and ends up as ActionFailed through the catch below.
                         if (action.ExpressionType == ExpressionType.Function)
                         {
-                            Resolution resolution = action.ResolveExpression(ResolutionDepth.AllTablesMessageChildren, new ContextDescriptor { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = inputPayload });
+                            Resolution resolution = action.ResolveExpression(ResolutionDepth.ToValue, new ContextDescriptor { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = inputPayload });
                             if (resolution.ResolutionCompletedSuccessfully)
                             {
                                 actionExecution = ExecuteDslAction(context, digitalTwin, rule.Name, action.Action, resolution.ActionResolution);
@@ -205,7 +204,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         retVal.Messages.Add(string.Format("In rule '{0}', action {1} failed.", rule.Name, action.Action));
                         retVal.Messages.Add(e.Message);
 
-                        context.LogMessage(DigitalTwin.Core.LogSeverity.ERROR, string.Join(" ", retVal.Messages));
+                        context.LogMessage(DigitalTwin.Core.LogSeverity.Error, string.Join(" ", retVal.Messages));
                         return retVal;
                     }
 
@@ -217,7 +216,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         retVal.Messages.Add(string.Format("In rule '{0}', action {1} failed.", rule.Name, action.Action));
                         retVal.Messages.AddRange(actionExecution.Messages);
 
-                        context.LogMessage(DigitalTwin.Core.LogSeverity.ERROR, string.Join(" ", retVal.Messages));
+                        context.LogMessage(DigitalTwin.Core.LogSeverity.Error, string.Join(" ", retVal.Messages));
                         return retVal;
                     }
                 }
@@ -240,8 +239,8 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             RuleExecutionResult retVal = new RuleExecutionResult() { RuleName = currentRuleName, Status = RuleExecutionStatus.RuleExecutionCompletedSuccessfully };
             switch (action)
             {
-                // None is normally filtered out by ExecuteRule; this branch covers direct calls.
-                case DslAction.None:
+                // Undefined is normally filtered out by ExecuteRule; this branch covers direct calls.
+                case DslAction.Undefined:
                     {
                         retVal.Status = RuleExecutionStatus.ActionFailed;
                         retVal.Messages.Add("The type of action was not defined.");
@@ -326,7 +325,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         ModelPropertyCollection simpleValues = actionResolution as ModelPropertyCollection;
 
                         // default to INFORMATION severity level, if one was not provided
-                        DigitalTwin.Core.LogSeverity severity = DigitalTwin.Core.LogSeverity.INFORMATION;
+                        DigitalTwin.Core.LogSeverity severity = DigitalTwin.Core.LogSeverity.Info;
                         // A severity that is missing or not an integer leaves INFORMATION in
                         // place. Enum.ToObject does not check the range, so an integer with no
                         // matching member is kept as that raw value.
@@ -385,7 +384,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         break;
                     }
 
-                case DslAction.EnableTimer:
+                case DslAction.StartTimer:
                     {
                         if (actionResolution is string getTimerName)
                         {
@@ -404,7 +403,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         break;
                     }
 
-                case DslAction.DisableTimer:
+                case DslAction.StopTimer:
                     {
                         if (actionResolution is string getTimerName)
                         {
@@ -487,7 +486,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                     {
                         // Timer rules are parsed again from the model definition each time the
                         // timer fires.
-                        ParsedRule dtRule = ParserStatics.Parse(rule, dtDefinition, RuleType.Timer);
+                        ParsedRule dtRule = ParserStatics.Parse(rule, dtDefinition, RuleType.TimerRule);
                         // A timer has no incoming message, so a null message is passed, and the
                         // condition sees a payload whose Properties is null.
                         RuleExecutionResult ruleExecutionResult = ExecuteRule(dtRule, digitalTwin, context, null);
@@ -499,17 +498,17 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                             ruleExecutionResult.Status == RuleExecutionStatus.ConditionNotEvaluated)
                         {
                             ruleExecutionResult.Messages.Insert(0, "Execution of rule " + dtRule.Name + " failed while running timer " + targetTimer.Name + ".");
-                            return ProcessingResult.Failure;
+                            return ProcessingResult.NoUpdate;
                         }
                     }
 
-                    return ProcessingResult.Success;
+                    return ProcessingResult.DoUpdate;
                 }
             }
 
             // This is reached when the instance is not a RuleBasedTwinModel, or when no timer with
             // this name exists in its definition.
-            return ProcessingResult.Failure;
+            return ProcessingResult.NoUpdate;
         }
     }
 }

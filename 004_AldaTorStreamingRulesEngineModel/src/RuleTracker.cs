@@ -1,6 +1,6 @@
 using Aldator.Streaming.RulesEngine.ModelParser;
 using System.Collections.Generic;
-using static Aldator.Streaming.RulesEngine.ModelParser.Parser;
+using Aldator.Streaming.RulesEngine.ModelParser.Parser;
 
 namespace AldaTor.Streaming.RulesEngine.ModelRuntime
 {

@@ -16,10 +16,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         private const int _numberOfDTVariables = 1;
 
         [Name("LOG_MESSAGE")]
-        [ReturnType(ResolutionType.ActionDescriptor)]
-        [Parameter(name: "severity", ResolutionType.Int, "The severity of the log message.")]
+        [ReturnType(ResolutionType.Action)]
+        [Parameter(name: "severity", ResolutionType.Number, "The severity of the log message.")]
         [Parameter(name: "message", ResolutionType.String, "The message text to log.")]
-        [Category(FunctionCategory.Actions)]
+        [Category(FunctionCategory.Miscellaneous)]
         [Action(DslAction.LogMessage)]
         [Example(code: "LOG_MESSAGE(2, \"The temperature is getting too hot\")", description: "A message is logged to the system with severity 'Warning'")]
         [Example(code: "Severity 0", description: "(Verbose) Used for logging of lengthy messages")]
@@ -50,18 +50,18 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             return new ModelPropertyCollection()
             {
                 Properties = {
-                    { BuiltInPropertyNames.Severity, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.Integer, severity) },
+                    { BuiltInPropertyNames.Severity, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.Number, severity) },
                     { BuiltInPropertyNames.Message, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.String, message) }
                 }
             };
         }
 
         [Name("LOG_MESSAGE_WITH_DATA")]
-        [ReturnType(ResolutionType.ActionDescriptor)]
-        [Parameter(name: "severity", ResolutionType.Int, "The severity of the log message.")]
+        [ReturnType(ResolutionType.Action)]
+        [Parameter(name: "severity", ResolutionType.Number, "The severity of the log message.")]
         [Parameter(name: "message", ResolutionType.String, "The message text to log.")]
         [Parameter(name: "dataCollection", ResolutionType.String, "The name of the data collection to send.")]
-        [Category(FunctionCategory.Actions)]
+        [Category(FunctionCategory.Miscellaneous)]
         [Action(DslAction.LogMessage)]
         [RequiresInstanceDetails]
         [Example(code: "LOG_MESSAGE_WITH_DATA(3, \"The temperature is getting too hot\", \"TempCollection\")", description: "A message is logged to the system with severity Error, and includes all properties defined in \"TempCollection\"")]
@@ -127,7 +127,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // Severity and Message are added first; a tracked property with either built-in name
             // makes Add throw on the duplicate key.
             var outputCollection = new ModelPropertyCollection();
-            outputCollection.Properties.Add(BuiltInPropertyNames.Severity, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.Integer, severity));
+            outputCollection.Properties.Add(BuiltInPropertyNames.Severity, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.Number, severity));
             outputCollection.Properties.Add(BuiltInPropertyNames.Message, ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.String, message));
 
             // Unlike the send actions, an empty PropertiesToTrack is allowed here and just logs
@@ -141,9 +141,9 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         }
 
         [Name("SEND_TO_DATASOURCE")]
-        [ReturnType(ResolutionType.ActionDescriptor)]
+        [ReturnType(ResolutionType.Action)]
         [Parameter(name: "dataCollection", ResolutionType.String, "The name of the data collection to send.")]
-        [Category(FunctionCategory.Actions)]
+        [Category(FunctionCategory.Miscellaneous)]
         [Action(DslAction.SendToSource)]
         [RequiresInstanceDetails]
         [Description("Send a message to the data source associated with the digital twin instance.")]
@@ -204,11 +204,11 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         }
 
         [Name("SEND_TO_TWIN")]
-        [ReturnType(ResolutionType.ActionDescriptor)]
+        [ReturnType(ResolutionType.Action)]
         [Parameter(name: "modelName", ResolutionType.String, "The name of the model you want to send a message to.")]
         [Parameter(name: "instanceId", ResolutionType.String, "The instance Id of the specific instance you want to send a message to.")]
         [Parameter(name: "dataCollection", ResolutionType.String, "The name of the data collection to send.")]
-        [Category(FunctionCategory.Actions)]
+        [Category(FunctionCategory.Miscellaneous)]
         [Action(DslAction.SendToTwin)]
         [RequiresInstanceDetails]
         [Description("Send a message to another digital twin instance.")]

@@ -125,13 +125,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
 		/// <summary>
 		/// Constructor
 		/// </summary>
-		/// <param name="sample">A sample rule</param>
-		/// <param name="expectedResult">The expected result</param>
-		public ExampleAttribute(string sample, string expectedResult)
+		/// <param name="code">A sample rule</param>
+		/// <param name="description">The expected result</param>
+		public ExampleAttribute(string code, string description)
 		{
 			// Item1 is the sample rule and Item2 its expected result; the RST export reads them in
 			// that order.
-			Value = new Tuple<string, string>(sample, expectedResult);
+			Value = new Tuple<string, string>(code, description);
 		}
 
 		/// <summary>
@@ -237,7 +237,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
 		/// <param name="token">The partial DSL token</param>
 		public RulesEngineFunction GetFunctionFromPartialName(DslToken token)
 		{
-			if (token.TokenType == TokenType.FUNCTION_NAME)
+			if (token.TokenType == TokenType.Function)
 			{
 				// A complete function-name token carries one trailing character, which is dropped
 				// before lookup, so "SQRT" plus one character looks up "SQRT".
@@ -380,7 +380,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
 				// Categories appear in this fixed order. A category missing from this array is
 				// left out of the reference page even if it has functions.
 				foreach (FunctionCategory category in
-					new FunctionCategory[] { FunctionCategory.Math, FunctionCategory.Action, FunctionCategory.Misc, FunctionCategory.Date, FunctionCategory.Simulation, FunctionCategory.String, FunctionCategory.time, FunctionCategory.Trigo })
+					new FunctionCategory[] { FunctionCategory.Math, FunctionCategory.Strings, FunctionCategory.Events, FunctionCategory.Alerts, FunctionCategory.Persistence, FunctionCategory.Timers, FunctionCategory.Simulation, FunctionCategory.Miscellaneous })
 				{
 					var categoryTitle = category.ToString() + " functions";
 					resultBuilder.AppendLine(categoryTitle);
@@ -438,11 +438,11 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
 				bool requiresInstanceDetails = false;
 				string name = string.Empty;
 				var examples = new List<Tuple<string, string>>();
-				var returnType = ResolutionType.None;
+				var returnType = ResolutionType.Undefined;
 				var parameters = new List<FunctionParameter>();
 				string description = string.Empty;
 				var remarks = new List<string>();
-				var category = FunctionCategory.Misc;
+				var category = FunctionCategory.Miscellaneous;
 				var action = DslAction.Undefined;
 
 				// Single-valued attributes overwrite earlier ones, while Example, Parameter and

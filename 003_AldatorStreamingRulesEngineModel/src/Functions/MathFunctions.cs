@@ -239,7 +239,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
 		/// </summary>
 		/// <param name="parameters">Parameter n contains the number</param>
 		[Name("EVEN")]
-		[ReturnType(ResolutionType.Bool)]
+		[ReturnType(ResolutionType.Boolean)]
 		[Description("Returns true if the provided number is an even number (divisible by 2).")]
 		[Parameter("number", ResolutionType.Number, "Number to be checked.")]
 		[Category(FunctionCategory.Math)]
@@ -264,7 +264,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
 		/// </summary>
 		/// <param name="parameters">Parameter n contains the number</param>
 		[Name("ODD")]
-		[ReturnType(ResolutionType.Bool)]
+		[ReturnType(ResolutionType.Boolean)]
 		[Description("Returns true if the provided number is an odd number (not divisible by 2).")]
 		[Parameter("number", ResolutionType.Number, "Number to be checked.")]
 		[Category(FunctionCategory.Math)]

@@ -20,8 +20,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         private const int _numberOfDTVariables = 1;
 
         [Name("GET_CURRENT_TIME")]
-        [ReturnType(ResolutionType.Date)]
-        [Category(FunctionCategory.MISC)]
+        [ReturnType(ResolutionType.DateTimeString)]
+        [Category(FunctionCategory.Miscellaneous)]
         [RequiresInstanceDetails]
         [Description("Get a string representation of the current time (UTC). If used in simulation mode, returns the current simulation time.")]
         [Remarks("If used in simulation mode, this function returns the current simulation time.")]
@@ -45,8 +45,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         [ReturnType(ResolutionType.Boolean)]
         [Parameter("dataCollection", ResolutionType.String, "The name of the data collection for which to override a property.")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to override.")]
-        [Parameter("temporaryValue", ResolutionType.Any, "The temporary value to use as an override in the data collection.")]
-        [Category(FunctionCategory.MISC)]
+        [Parameter("temporaryValue", ResolutionType.Boolean, "The temporary value to use as an override in the data collection.")]
+        [Category(FunctionCategory.Miscellaneous)]
         [RequiresInstanceDetails]
         [Description("Override the value of an instance property. The override only lasts for the duration of the execution of the current rule.")]
         public static object OverrideBool(params object[] parameters)
@@ -61,7 +61,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         [Parameter("dataCollection", ResolutionType.String, "The name of the data collection for which to override a property.")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to override.")]
         [Parameter("temporaryValue", ResolutionType.Number, "The temporary value to use as an override in the data collection.")]
-        [Category(FunctionCategory.MISC)]
+        [Category(FunctionCategory.Miscellaneous)]
         [RequiresInstanceDetails]
         [Description("Override the value of an instance property. The override only lasts for the duration of the execution of the current rule.")]
         public static object OverrideNumber(params object[] parameters)
@@ -74,7 +74,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         [Parameter("dataCollection", ResolutionType.String, "The name of the data collection for which to override a property.")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to override.")]
         [Parameter("temporaryValue", ResolutionType.String, "The temporary value to use as an override in the data collection.")]
-        [Category(FunctionCategory.MISC)]
+        [Category(FunctionCategory.Miscellaneous)]
         [RequiresInstanceDetails]
         [Description("Override the value of an instance property. The override only lasts for the duration of the execution of the current rule.")]
         public static object OverrideString(params object[] parameters)
@@ -86,13 +86,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         [ReturnType(ResolutionType.Boolean)]
         [Parameter("dataCollection", ResolutionType.String, "The name of the data collection for which to override a property.")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to override.")]
-        [Parameter("temporaryValue", ResolutionType.Date, "The temporary value to use as an override in the data collection.")]
-        [Category(FunctionCategory.MISC)]
+        [Parameter("temporaryValue", ResolutionType.DateTimeString, "The temporary value to use as an override in the data collection.")]
+        [Category(FunctionCategory.Miscellaneous)]
         [RequiresInstanceDetails]
         [Description("Override the value of an instance property. The override only lasts for the duration of the execution of the current rule.")]
         public static object OverrideDate(params object[] parameters)
         {
-            return OverrideValue(ModelPropertyType.Date, parameters);
+            return OverrideValue(ModelPropertyType.DateTimeString, parameters);
         }
 
         /// <summary>

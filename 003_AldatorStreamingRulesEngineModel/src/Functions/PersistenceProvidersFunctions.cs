@@ -27,9 +27,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_NUMBER_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.Number)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a model other than the current model. This function is intended for properties outside of this current model. If you intend on updating a property of your current model, use GET_NUMBER_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -49,7 +50,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // below.
                 return (double)GetProperty(typeof(double), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return 0;
@@ -62,9 +63,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_BOOL_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.Boolean)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a model other than the current model. This function is intended for properties outside of this current model. If you intend on updating a property of your current model, use GET_BOOL_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -81,7 +83,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // test-environment exception is swallowed.
                 return (bool)GetProperty(typeof(bool), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return true;
@@ -94,9 +96,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_STRING_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.String)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a model other than the current model. This function is intended for properties outside of this current model. If you intend on updating a property of your current model, use GET_STRING_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -111,7 +114,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             {
                 return (string)GetProperty(typeof(string), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return string.Empty;
@@ -124,9 +127,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_DATE_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.DateTime)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.DateTimeString)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a model other than the current one. This function is intended for properties outside of this current model. If you intend on updating a property of your current model, use GET_DATE_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -155,7 +159,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // goes to the rule engine instead of returning a default.
                 throw new Exception("The property is expected to be a date but does not have a valid date format.");
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return DateTimeOffset.MinValue;
@@ -168,9 +172,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_NUMBER_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a given model. This function is intended for updates of properties outside of this current model. If you intend on updating a property of your current model, use UPDATE_DATE_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -190,7 +195,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // method may then reject it.
                 return UpdateProperty(typeof(double), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -203,9 +208,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_BOOL_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a given model.  This function is intended for updates of properties outside of this current model. If you intend on updating a property of your current model, use UPDATE_BOOL_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -224,7 +230,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // a bool. Text like "1" is passed on as given.
                 return UpdateProperty(typeof(bool), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -237,9 +243,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_STRING_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a given model.  This function is intended for updates of properties outside of this current model. If you intend on updating a property of your current model, use UPDATE_STRING_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
@@ -258,7 +265,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // used.
                 return UpdateProperty(typeof(string), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -271,13 +278,14 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_DATE_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance of a given model. This function is intended for updates of properties outside of this current model. If you intend on updating a property of your current model, use UPDATE_DATE_RTDT_PROPERTY instead.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("modelId", ResolutionType.String, "The full ID of the model")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The fully qualified name of the property (see remarks)")]
-        [Parameter("newValue", ResolutionType.DateTime, "The new value to assign to the property")]
+        [Parameter("newValue", ResolutionType.DateTimeString, "The new value to assign to the property")]
         [RequiresInstanceDetails]
         [Example("UPDATE_DATE_PROPERTY(\"AzureDT\", \"dtmi:mycompany:mymodel;1\", \"instance3\", \"/namespace/Property1\", \"2021-03-04\")", "No return value")]
         [Remarks("This function only updates actual values when executed in a real deployment. In the test environment, it is effectively a no-op instruction.")]
@@ -290,7 +298,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             {
                 return UpdateProperty(typeof(DateTimeOffset), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -307,10 +315,12 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_NUMBER_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.Number)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
+        [Parameter("propertyName", ResolutionType.String, "The name of the property to retrieve")]
         [RequiresInstanceDetails]
         [Example("GET_NUMBER_RTDT_PROPERTY(\"AzureDT\", \"instance3\", \"Property1\")", "12")]
         [Remarks("This function only retrieves actual values when executed in a real deployment. In the test environment, it always returns 0.")]
@@ -324,7 +334,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // unboxing cast to succeed.
                 return (double)GetRTDTProperty(typeof(double), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return 0;
@@ -337,10 +347,12 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_BOOL_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.Boolean)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
+        [Parameter("propertyName", ResolutionType.String, "The name of the property to retrieve")]
         [RequiresInstanceDetails]
         [Example("GET_BOOL_RTDT_PROPERTY(\"AzureDT\", \"instance3\", \"Property1\")", "True")]
         [Remarks("This function only retrieves actual values when executed in a real deployment. In the test environment, it always returns true.")]
@@ -353,7 +365,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // provider errors propagate.
                 return (bool)GetRTDTProperty(typeof(bool), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return true;
@@ -366,10 +378,12 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_STRING_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.String)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
+        [Parameter("propertyName", ResolutionType.String, "The name of the property to retrieve")]
         [RequiresInstanceDetails]
         [Example("GET_STRING_RTDT_PROPERTY(\"AzureDT\", \"instance3\", \"Property1\")", "\"This is some text\"")]
         [Remarks("This function only retrieves actual values when executed in a real deployment. In the test environment, it always returns an empty string.")]
@@ -381,7 +395,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // Only the test-environment exception is mapped to the placeholder value.
                 return (string)GetRTDTProperty(typeof(string), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return string.Empty;
@@ -394,10 +408,12 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required information about the target instance.</param>
         /// <returns>The property value.</returns>
         [Name("GET_DATE_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.DateTime)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.DateTimeString)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are retrieving a property for")]
+        [Parameter("propertyName", ResolutionType.String, "The name of the property to retrieve")]
         [RequiresInstanceDetails]
         [Example("GET_DATE_RTDT_PROPERTY(\"AzureDT\", \"instance3\", \"Property1\")", "\"2021-03-04\"")]
         [Remarks("This function only retrieves actual values when executed in a real deployment. In the test environment, it always returns 1/1/0001 12:00:00 AM +00:00.")]
@@ -419,7 +435,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // This is raised when the returned text is not a parseable date.
                 throw new Exception("The property is expected to be a date but does not have a valid date format.");
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value
                 return DateTimeOffset.MinValue;
@@ -432,9 +448,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_NUMBER_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to update")]
         [Parameter("newValue", ResolutionType.Number, "The new value to assign to the property")]
@@ -450,7 +467,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // Unparseable numeric text is forwarded as the original object, not converted.
                 return UpdateRTDTProperty(typeof(double), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -463,9 +480,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_BOOL_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to update")]
         [Parameter("newValue", ResolutionType.Boolean, "The new value to assign to the property")]
@@ -481,7 +499,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // completes.
                 return UpdateRTDTProperty(typeof(bool), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -494,9 +512,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_STRING_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to update")]
         [Parameter("newValue", ResolutionType.String, "The new value to assign to the property")]
@@ -511,7 +530,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // A test context makes this a no-op returning null.
                 return UpdateRTDTProperty(typeof(string), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -524,12 +543,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, the required information about the target instance, and the new value to which the property should be updated.</param>
         /// <returns>Always null.</returns>
         [Name("UPDATE_DATE_RTDT_PROPERTY")]
-        [Category(FunctionCategory.DigitalTwins)]
-        [ReturnType(ResolutionType.Void)]
+        [Category(FunctionCategory.Persistence)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Retrieve the value of a given property (by name) for a given instance.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [Parameter("instanceId", ResolutionType.String, "The ID of the instance you are updating a property for")]
         [Parameter("propertyName", ResolutionType.String, "The name of the property to update")]
-        [Parameter("newValue", ResolutionType.DateTime, "The new value to assign to the property")]
+        [Parameter("newValue", ResolutionType.DateTimeString, "The new value to assign to the property")]
         [RequiresInstanceDetails]
         [Example("UPDATE_DATE_RTDT_PROPERTY(\"AzureDT\", \"instance3\", \"Property1\", \"2021-03-04\")", "No return value")]
         [Remarks("This function only updates actual values when executed in a real deployment. In the test environment, it is effectively a no-op instruction.")]
@@ -542,7 +562,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // raw value is sent as is.
                 return UpdateRTDTProperty(typeof(DateTimeOffset), parameters);
             }
-            catch (MockEnvironmentException)
+            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -556,9 +576,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters that specify the context, and the required provider type.</param>
         /// <returns>Whether the specified provider is available.</returns>
         [Name("IS_PERSISTENCE_CONFIGURED")]
-        [Category(FunctionCategory.DigitalTwins)]
+        [Category(FunctionCategory.Persistence)]
         [ReturnType(ResolutionType.Boolean)]
         [Description("Determines whether a given persistence provider is configured.")]
+        [Parameter("providerType", ResolutionType.String, "The persistence provider type: \"AzureDT\" (Azure Digital Twins)")]
         [RequiresInstanceDetails]
         [Example("IS_PERSISTENCE_CONFIGURED(\"AzureDT\")", "True")]
         public static object IsPersistenceConfigured(params object[] parameters)
@@ -645,7 +666,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // configured provider, and their placeholders are produced by the public wrappers.
             if (processingContext is MockProcessingContext)
             {
-                throw new MockEnvironmentException();
+                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
@@ -736,7 +757,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // entirely.
             if (processingContext is MockProcessingContext)
             {
-                throw new MockEnvironmentException();
+                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
@@ -842,7 +863,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // Test contexts bail out before any provider lookup.
             if (processingContext is MockProcessingContext)
             {
-                throw new MockEnvironmentException();
+                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
@@ -925,7 +946,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             if (processingContext is MockProcessingContext)
             {
                 // Test contexts skip the update, and the wrapper returns null.
-                throw new MockEnvironmentException();
+                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);

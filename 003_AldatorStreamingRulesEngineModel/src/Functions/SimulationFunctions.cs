@@ -28,7 +28,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>The time increment in milliseconds, or 0 if no simulation controller is available.</returns>
         [Name("GET_TIME_INCREMENT")]
-        [ReturnType(ResolutionType.Int)]
+        [ReturnType(ResolutionType.Number)]
         [Description("Return the time increment in milliseconds for the simulation.")]
         [Category(FunctionCategory.Simulation)]
         [RequiresInstanceDetails]
@@ -70,10 +70,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, false.</returns>
         [Name("DELAY")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Delays the wake-up for the current instance for the specified number of milliseconds. Note that the delay is rounded to the nearest time increment.")]
         [Category(FunctionCategory.Simulation)]
-        [Parameter("Duration", ResolutionType.Int, "duration of the delay")]
+        [Parameter("Duration", ResolutionType.Number, "duration of the delay")]
         [RequiresInstanceDetails]
         [Example("DELAY(2000)", "Delays the wake-up for the current instance for 2000 milliseconds.")]
         [Remarks("This method is only available in simulation rules.")]
@@ -100,7 +100,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             ISimulationController controller = ctx.SimulationController;
             // Returns false both when no controller is present and when the controller does not
             // report Sent. A rule therefore cannot tell these two cases apart.
-            if (controller != null && controller.Delay(TimeSpan.FromMilliseconds(intervalToWait)) == SendingResult.Sent)
+            if (controller != null && controller.Delay(TimeSpan.FromMilliseconds(intervalToWait)) == SendingResult.Success)
             {
                 return true;
             }
@@ -114,7 +114,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, false.</returns>
         [Name("DELAY_INDEFINITELY")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Marks this instance as done with simulation tasks.")]
         [Category(FunctionCategory.Simulation)]
         [RequiresInstanceDetails]
@@ -137,7 +137,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             ISimulationController controller = context.ProcessingContext.SimulationController;
             // TimeSpan.MaxValue is the longest delay a TimeSpan can hold, and it is used here to
             // mean the instance is not woken again.
-            if (controller != null && controller.Delay(TimeSpan.MaxValue) == SendingResult.Sent)
+            if (controller != null && controller.Delay(TimeSpan.MaxValue) == SendingResult.Success)
             {
                 return true;
             }
@@ -151,13 +151,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>The message holding the target model and the tracked properties of the data collection.</returns>
         [Name("EMIT_TELEMETRY")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Action)]
         [Description("Sends a telemetry message to the corresponding real-time instance of a digital twin. The message contains all properties defined in the data collection, encoded in JSON format as required by real-time digital twins.")]
         [Category(FunctionCategory.Simulation)]
         [Parameter("modelName", ResolutionType.String, "The name of model to send the message to.")]
         [Parameter("dataCollectionName", ResolutionType.String, "Name of data collection containing data to send to the instance.")]
         [RequiresInstanceDetails]
-        [Action(DslAction.Telemetry)]
+        [Action(DslAction.EmitTelemetry)]
         [Example("EMIT_TELEMETRY(\"RTDTModel\", \"MyCollection\")", "Sends a message to the corresponding real-time instance of a digital twin.")]
         [Remarks("This method is only available in simulation rules.")]
         [Remarks("While testing in the Development tool, this method logs a message.")]
@@ -235,7 +235,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, an exception is thrown.</returns>
         [Name("CREATE_INSTANCE")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Create a new digital twin instance. The values contained in the provided data collection will be used to initialize the new instance.")]
         [Category(FunctionCategory.Simulation)]
         [Parameter("modelName", ResolutionType.String, "Name of the model to create an instance for.")]
@@ -257,7 +257,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, an exception is thrown.</returns>
         [Name("CREATE_OR_LOAD_INSTANCE")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Attempts to load an instance from a persistence store. If no persistence provider is configured, a new instance will be created and the values in the provided data collection will be used to initialize the new instance.")]
         [Category(FunctionCategory.Simulation)]
         [Parameter("modelName", ResolutionType.String, "Name of the model to create an instance for.")]
@@ -280,7 +280,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, an exception is thrown.</returns>
         [Name("LOAD_INSTANCE")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Load an instance from a persistence store. If no persistence provider is configured, or if no instance with the given ID is present in the persistence store, no instance is created.")]
         [Category(FunctionCategory.Simulation)]
         [Parameter("modelName", ResolutionType.String, "Name of the model to create an instance for.")]
@@ -330,7 +330,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // falls through to the exception at the end.
             if (type == CreationType.CreateFromPersistenceStore)
             {
-                if (ctx.SimulationController.CreateTwinFromPersistenceStore(modelName, twinId) == SendingResult.Sent)
+                if (ctx.SimulationController.CreateTwinFromPersistenceStore(modelName, twinId) == SendingResult.Success)
                 {
                     return true;
                 }
@@ -378,7 +378,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                     // warning. The assignment below still adds it to the twin.
                     if (!twin.InstanceProperties.ContainsKey(property))
                     {
-                        context.ProcessingContext.LogMessage(LogSeverity.Warning, "Unknown property " + property + " for model " + modelName + ".");
+                        context.ProcessingContext.LogMessage(LogSeverity.Warn, "Unknown property " + property + " for model " + modelName + ".");
                     }
 
                     // Unlike EMIT_TELEMETRY, creation also passes the incoming message properties
@@ -401,7 +401,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                     result = ctx.SimulationController.CreateTwinFromPersistenceStore(modelName, twinId, twin);
                 }
 
-                if (result == SendingResult.Sent)
+                if (result == SendingResult.Success)
                 {
                     return true;
                 }
@@ -418,7 +418,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, false.</returns>
         [Name("DELETE_INSTANCE")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Delete an existing digital twin instance.")]
         [Category(FunctionCategory.Simulation)]
         [Parameter("modelName", ResolutionType.String, "Name of the model to delete an instance from.")]
@@ -455,7 +455,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             }
 
             // Any result other than Sent is reported as false rather than thrown.
-            if (ctx.SimulationController.DeleteTwin(modelName, twinId) == SendingResult.Sent)
+            if (ctx.SimulationController.DeleteTwin(modelName, twinId) == SendingResult.Success)
             {
                 return true;
             }
@@ -469,7 +469,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         /// <param name="parameters">The parameters</param>
         /// <returns>A boolean true if the call was successful; otherwise, false.</returns>
         [Name("DELETE_THIS_INSTANCE")]
-        [ReturnType(ResolutionType.Bool)]
+        [ReturnType(ResolutionType.Boolean)]
         [Description("Delete the digital twin instance.")]
         [Category(FunctionCategory.Simulation)]
         [RequiresInstanceDetails]
@@ -492,7 +492,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             ProcessingContext ctx = context.ProcessingContext;
             // The controller resolves which twin to delete from the current execution, so no model
             // name or ID is taken.
-            if (ctx.SimulationController.DeleteThisTwin() == SendingResult.Sent)
+            if (ctx.SimulationController.DeleteThisTwin() == SendingResult.Success)
             {
                 return true;
             }

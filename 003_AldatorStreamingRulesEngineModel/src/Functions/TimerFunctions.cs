@@ -14,9 +14,9 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         private const int _numberOfDTVariables = 1;
 
         [Name("START_TIMER")]
-        [ReturnType(ResolutionType.Void)]
+        [ReturnType(ResolutionType.Action)]
         [Parameter("timerName", ResolutionType.String, "The name of the timer to start.")]
-        [Category(FunctionCategory.Action)]
+        [Category(FunctionCategory.Timers)]
         [Action(DslAction.StartTimer)]
         [Example("START_TIMER(\"MyTimer\")", "If a timer named 'MyTimer' exists, it starts its execution now (and every interval if recurring).")]
         [Description("Starts a timer defined in the model. If the timer is defined to be recurring at a given interval, the rules defined in the timer will execute at every interval. If it is set as a One-Time timer, it will be executed once after the provided interval.")]
@@ -38,9 +38,9 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         }
 
         [Name("STOP_TIMER")]
-        [ReturnType(ResolutionType.Void)]
+        [ReturnType(ResolutionType.Action)]
         [Parameter("timerName", ResolutionType.String, "The name of the timer to stop.")]
-        [Category(FunctionCategory.Action)]
+        [Category(FunctionCategory.Timers)]
         [Action(DslAction.StopTimer)]
         [Example("STOP_TIMER(\"MyTimer\")", "If a timer named 'MyTimer' exists, it stops its execution now. If the timer had not been started, nothing happens.")]
         [Description("Stops a timer defined in the model. It will be stopped immediately.")]

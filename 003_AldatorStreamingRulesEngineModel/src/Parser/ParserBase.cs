@@ -129,7 +129,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
 
             var operand = new DslOperand();
 
-            if (token.TokenType == TokenType.Property)
+            if (token.TokenType == TokenType.PropertyNameOrAction)
             {
                 // The model property is looked up by the token's value, and that lookup is
                 // case-sensitive.
@@ -148,16 +148,16 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 // Simulation rules are rejected here as well, though the message names only Timer
                 // rules. This exception carries no Position, RuleName or TokenValue, so those keep
                 // their defaults (0 and null).
-                if (ruleType == RuleType.Simulation || ruleType == RuleType.Timer)
+                if (ruleType == RuleType.SimulationRule || ruleType == RuleType.TimerRule)
                 {
                     throw new ParsingException($"{token.Value}: Message properties are not valid for Timer rules.");
                 }
 
                 var (dslType, modelType) = this.GetTypeOfMessageProperty(token);
-                // Undefined here means the message type was valid but the property name was not
+                // NotDefined here means the message type was valid but the property name was not
                 // found for it. Unsupported model types have already thrown inside
                 // GetTypeOfMessageProperty.
-                if (dslType != DslSupportedType.Undefined)
+                if (dslType != DslSupportedType.NotDefined)
                 {
                     operand.PropertyName = token.Value;
                     operand.Type = dslType;
@@ -167,15 +167,15 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                     throw new ParsingException("Use a valid Message property name.") { Position = token.Position, RuleName = CurrentRuleName, TokenValue = token.Value };
                 }
             }
-            else if (token.TokenType != TokenType.Boolean && string.IsNullOrEmpty(token.Value))
+            else if (token.TokenType != TokenType.BooleanValueTrue && token.TokenType != TokenType.BooleanValueFalse && string.IsNullOrEmpty(token.Value))
             {
                 throw new ParsingException("Missing operand. Use an instance or message property.") { Position = token.Position, RuleName = CurrentRuleName, TokenValue = string.Empty };
             }
             else
             {
                 // Any remaining token is kept as its raw text, and its literal type comes from the
-                // token type. Token types other than Boolean, Text, MultiLineText and Numeric
-                // throw "Unexpected type".
+                // token type. Token types other than booleans, strings and numbers throw
+                // "Unexpected type".
                 operand.LiteralValue = token.Value;
                 operand.Type = this.GetDslSupportedType(token);
             }
@@ -190,8 +190,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         /// <returns>The dsl supported type.</returns>
         internal (DslSupportedType dslType, ModelPropertyType modelType) GetTypeOfMessageProperty(DslToken token)
         {
-            var dslType = DslSupportedType.Undefined;
-            var modelType = ModelPropertyType.Undefined;
+            var dslType = DslSupportedType.NotDefined;
+            var modelType = ModelPropertyType.NotDefined;
             // The name must contain exactly one dot. "Incoming.Temp" splits into 2 parts and
             // passes, while "Temp" (1 part) and "Incoming.A.B" (3 parts) are rejected.
             var propertyTokens = token.Value.Split('.');
@@ -220,7 +220,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 throw new ParsingException("Use a valid Message property name. It should match one of the message properties") { Position = token.Position, RuleName = CurrentRuleName, TokenValue = token.Value };
             }
 
-            // An unknown property under a valid prefix returns (Undefined, Undefined) instead of
+            // An unknown property under a valid prefix returns (NotDefined, NotDefined) instead of
             // throwing, so the caller decides which error to raise.
             return (dslType, modelType);
         }
@@ -233,18 +233,18 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         /// <returns>The dsl supported type.</returns>
         internal DslSupportedType GetDslSupportedType(ModelPropertyType modelPropertyType, int position)
         {
-            // Only Bool, Numeric, Text and DateTime are supported, and any other model type
-            // (Undefined included) fails parsing at the position where it is used.
+            // Only Boolean, Number, String and DateTimeString are supported, and any other model
+            // type (NotDefined included) fails parsing at the position where it is used.
             switch (modelPropertyType)
             {
-                case ModelPropertyType.Bool:
-                    return DslSupportedType.Bool;
-                case ModelPropertyType.Numeric:
-                    return DslSupportedType.Numeric;
-                case ModelPropertyType.Text:
-                    return DslSupportedType.Text;
-                case ModelPropertyType.DateTime:
-                    return DslSupportedType.DateTime;
+                case ModelPropertyType.Boolean:
+                    return DslSupportedType.BooleanProperty;
+                case ModelPropertyType.Number:
+                    return DslSupportedType.NumberProperty;
+                case ModelPropertyType.String:
+                    return DslSupportedType.StringProperty;
+                case ModelPropertyType.DateTimeString:
+                    return DslSupportedType.DateProperty;
                 default:
                     throw new ParsingException("Unsupported property type") { Position = position, RuleName = CurrentRuleName, TokenValue = modelPropertyType.ToString() };
             }
@@ -262,13 +262,14 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             var subTokenType = token.TokenType;
             switch (subTokenType)
             {
-                case TokenType.Boolean:
-                    return DslSupportedType.BoolLiteral;
-                case TokenType.Text:
-                case TokenType.MultiLineText:
-                    return DslSupportedType.TextLiteral;
-                case TokenType.Numeric:
-                    return DslSupportedType.NumericLiteral;
+                case TokenType.BooleanValueTrue:
+                case TokenType.BooleanValueFalse:
+                    return DslSupportedType.BooleanLiteral;
+                case TokenType.StringValue:
+                    return DslSupportedType.StringLiteral;
+                case TokenType.NumberValue:
+                case TokenType.IntegerValue:
+                    return DslSupportedType.NumberLiteral;
                 default:
                     throw new ParsingException("Unexpected type") { Position = token.Position, RuleName = CurrentRuleName, TokenValue = subTokenType.ToString() };
             }

@@ -47,7 +47,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
 
         public override ParsedRule Parse(string ruleName, List<DslToken> tokens)
         {
-            return ParseRule(ruleName, tokens, RuleType.Default);
+            return ParseRule(ruleName, tokens, RuleType.MessageRule);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             List<DslToken> filteredTokens = null;
             for (int i = 0; i < tokens.Count; i++)
             {
-                if (tokens[i].TokenType == TokenType.Done)
+                if (tokens[i].TokenType == TokenType.SequenceTerminator)
                 {
                     // Only the tokens before the first DONE are kept, and everything after it is
                     // ignored. GetRange returns a new list, so later removals do not touch the
@@ -88,7 +88,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 }
             }
             // Remove final EOL
-            if (filteredTokens[filteredTokens.Count - 1].TokenType == TokenType.EOL)
+            if (filteredTokens[filteredTokens.Count - 1].TokenType == TokenType.SequenceTerminator)
             {
                 // When no DONE token was found, filteredTokens is the caller's own list, so this
                 // removal also takes the final EOL out of the list that was passed in.
@@ -190,7 +190,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             while (start < parsingBlocks.Count)
             {
                 // let's find the next delimiter or the end
-                int indexOfNextDelimiter = FindIndexOfFirstOperator(OperatorType.LogicalOperation, partialParsedTokens, start);
+                int indexOfNextDelimiter = FindIndexOfFirstOperator(OperatorType.LogicalOperator, partialParsedTokens, start);
                 // When no delimiter is found from start onward, every remaining block belongs to
                 // the last action.
                 if (indexOfNextDelimiter == -1)
@@ -261,11 +261,11 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                     }
                 }
                 // A single token that is not an action keyword is taken as a plain literal or
-                // property operand. The expression then keeps the Action value DslAction.None.
-                if (ParserBase.GetActionType(parsingBlocks[0].DslToken) == DslAction.None)
+                // property operand. The expression then keeps the Action value DslAction.Undefined.
+                if (ParserBase.GetActionType(parsingBlocks[0].DslToken) == DslAction.Undefined)
                 {
-                    newAction.Action = DslAction.None;
-                    // This is the simple, no-op branch, why the ExpressionType for the action is DslAction.None
+                    newAction.Action = DslAction.Undefined;
+                    // This is the simple, no-op branch, why the ExpressionType for the action is DslAction.Undefined
                     DslOperand simpleOperand = GetSimpleOperand(parsingBlocks[0].DslToken, ruleType);
                     if (simpleOperand != null)
                     {
@@ -293,14 +293,14 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             }
 
             // check for assignment
-            int indexOfAssigmentOperator = FindIndexOfFirstOperator(OperatorType.AssignmentOperation, parsingBlocks, 0);
+            int indexOfAssigmentOperator = FindIndexOfFirstOperator(OperatorType.AssignmentOperator, parsingBlocks, 0);
             if (indexOfAssigmentOperator != -1)
             {
                 newAction.ResolutionType = ResolutionType.Action;
                 newAction.ExpressionType = ExpressionType.Action;
-                newAction.AssignmentOperator = DslComparisonOperator.Assign;
+                newAction.AssignmentOperator = DslComparisonOperator.Assigns;
                 newAction.LeftExpression = BuildSimpleExpression(context, parsingBlocks.GetRange(0, indexOfAssigmentOperator), ruleType);
-                newAction.OperatorType = OperatorType.AssignmentOperation;
+                newAction.OperatorType = OperatorType.AssignmentOperator;
                 newAction.RightExpression = BuildSimpleExpression(context, parsingBlocks.GetRange(indexOfAssigmentOperator + 1, parsingBlocks.Count - indexOfAssigmentOperator - 1), ruleType);
                 // The assignment is rejected here, at parse time, when the left and right result
                 // types cannot be combined with the assign operator.
@@ -314,7 +314,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 }
                 return newAction;
             }
-            else if (FindIndexOfFirstOperator(OperatorType.ArithmeticOperation, parsingBlocks, 0) != -1)
+            else if (FindIndexOfFirstOperator(OperatorType.ArithmeticOperator, parsingBlocks, 0) != -1)
             {
                 // Build a simple or a compound arithmetic expresion 
                 return BuildArithmeticExpression(context, parsingBlocks, newAction, ruleType);
@@ -369,7 +369,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // Since Arithmetic operations are explicitly left/right operation, we can group everything that's left into it's grouped expression
 
             // Look for '*' and '/', form new expression out of them by taking after/before them.
-            for (int i = partialParsedTokens.Count - 1; i >= 0; i--)
+            // Scanning left to right groups chains to the left: 8 / 4 / 2 is (8 / 4) / 2.
+            for (int i = 0; i < partialParsedTokens.Count; i++)
             {
                 if (partialParsedTokens[i].DslToken != null)
                 {
@@ -384,12 +385,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                             newArithmeticSubExpression = BuildArithmeticExpression(context, partialParsedTokens.GetRange(i - 1, 3), newArithmeticSubExpression, ruleType);
                             newArithmeticSubExpression.Position = partialParsedTokens[i - 1].Position;
                             // After the three blocks are replaced by one, index i-1 holds the new
-                            // block. It has no DslToken, so the next iteration skips it.
+                            // block, which becomes the left operand of an operator that follows.
                             partialParsedTokens.RemoveRange(i - 1, 3);
                             partialParsedTokens.Insert(i - 1, new ParsingBlock()
                             {
                                 Expression = newArithmeticSubExpression
                             });
+                            i--;
 
                         }
                         else
@@ -425,7 +427,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // find and build function expressions
             for (int i = partialParsedTokens.Count - 1; i >= 0; i--)
             {
-                if (partialParsedTokens[i].DslToken != null && partialParsedTokens[i].DslToken.TokenType == TokenType.StartFunction)
+                if (partialParsedTokens[i].DslToken != null && partialParsedTokens[i].DslToken.TokenType == TokenType.Function)
                 {
                     // We have a function. 
                     int indexOfEndFunctionParenthesis = GetIndexOfMatchingParenthesis(partialParsedTokens, i);
@@ -439,7 +441,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                         // The DslToken object is shared with the caller's token list, so this
                         // retyping is visible through that list too. The block itself is removed
                         // on the next line.
-                        partialParsedTokens[indexOfEndFunctionParenthesis].DslToken.TokenType = TokenType.EndFunction;
+                        partialParsedTokens[indexOfEndFunctionParenthesis].DslToken.TokenType = TokenType.FunctionParameterClosingParenthesis;
                         // The count is end - i + 1, so the StartFunction, the parameters and the
                         // closing parenthesis are all replaced by one expression block.
                         partialParsedTokens.RemoveRange(i, indexOfEndFunctionParenthesis - i + 1);
@@ -450,7 +452,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                         });
                     }
                 }
-                else if (partialParsedTokens[i].DslToken != null && partialParsedTokens[i].DslToken.TokenType == TokenType.OpenParenthesis)
+                else if (partialParsedTokens[i].DslToken != null && partialParsedTokens[i].DslToken.TokenType == TokenType.LeftParenthesis)
                 {
                     // We have a parenthesis
                     int indexOfCloseParenthesis = GetIndexOfMatchingParenthesis(partialParsedTokens, i);
@@ -481,7 +483,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         /// </summary>
         private Expression BuildFunctionExpression(ExpressionContext context, List<ParsingBlock> parsingBlocks, RuleType ruleType)
         {
-            if (parsingBlocks.Count == 0 || parsingBlocks[0].DslToken?.TokenType != TokenType.StartFunction || String.IsNullOrEmpty(parsingBlocks[0].DslToken.Value))
+            if (parsingBlocks.Count == 0 || parsingBlocks[0].DslToken?.TokenType != TokenType.Function || String.IsNullOrEmpty(parsingBlocks[0].DslToken.Value))
             {
                 throw new ParsingException("Expected a function name.");
             }
@@ -514,9 +516,9 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 {
                     // Parameters are split on ListPartSeparator tokens. The last block always
                     // closes the final parameter, even though it is not a separator.
-                    if ((parsingBlocks[i].DslToken != null && parsingBlocks[i].DslToken.TokenType == TokenType.ListPartSeparator) || (i == parsingBlocks.Count - 1))
+                    if ((parsingBlocks[i].DslToken != null && parsingBlocks[i].DslToken.TokenType == TokenType.Comma) || (i == parsingBlocks.Count - 1))
                     {
-                        if (parsingBlocks[i].DslToken?.TokenType == TokenType.ListPartSeparator && i == parsingBlocks.Count - 1) // If we have foo(bar,)
+                        if (parsingBlocks[i].DslToken?.TokenType == TokenType.Comma && i == parsingBlocks.Count - 1) // If we have foo(bar,)
                         {
                             throw new ParsingException(fm.GetFunctionUsage(functionName))
                             {
@@ -551,7 +553,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                     // Simulation-only functions are rejected in timer and default rules. This
                     // check runs inside the try block, so it is rethrown below with the function's
                     // position.
-                    if (function.Category == FunctionCategory.SimulationFunction && ruleType != RuleType.SimulationRule)
+                    if (function.Category == FunctionCategory.Simulation && ruleType != RuleType.SimulationRule)
                     {
                         throw new ParsingException($"Function '{function.Name}' can only be used in the context of a simulation rule.");
                     }
@@ -585,21 +587,21 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             };
 
             // see if we have a boolean
-            int indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.LogicalOperation, blocks, 0);
+            int indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.LogicalOperator, blocks, 0);
             if (indexOfLogicOperator != -1)
             {
                 return BuildLogicalExpression(context, blocks, ref rootExpression, indexOfLogicOperator, ruleType);
             }
 
             // Check for comparison
-            indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.ComparisonOperation, blocks, 0);
+            indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.ComparisonOperator, blocks, 0);
             if (indexOfLogicOperator != -1)
             {
                 return BuildComparisonExpression(context, blocks, ref rootExpression, indexOfLogicOperator, ruleType);
             }
 
             // Check for arithmetic operations
-            indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.ArithmeticOperation, blocks, 0);
+            indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.ArithmeticOperator, blocks, 0);
             if (indexOfLogicOperator != -1)
             {
                 return BuildArithmeticExpression(context, blocks, rootExpression, ruleType);
@@ -673,7 +675,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             expression.ExpressionType = ExpressionType.Action;
             expression.Action = ParserBase.GetActionType(singleToken);
             expression.ResolutionType = ResolutionType.Action;
-            expression.OperatorType = OperatorType.Noop;
+            expression.OperatorType = OperatorType.Undefined;
             return expression;
         }
 
@@ -719,14 +721,14 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 expression.ExpressionType = ExpressionType.Property;
             }
             expression.ResolutionType = GetResolutionType(expression.SimpleOperand.Type);
-            expression.OperatorType = OperatorType.Noop;
+            expression.OperatorType = OperatorType.Undefined;
             return expression;
         }
 
         private Expression BuildArithmeticExpression(ExpressionContext context, List<ParsingBlock> blocks, Expression expression, RuleType ruleType)
         {
             List<ParsingBlock> parsingBlocks = blocks;
-            expression.ExpressionType = ExpressionType.ArithmeticOperation;
+            expression.ExpressionType = ExpressionType.Arithmetic;
             if (blocks.Count == 0)
             {
                 throw new ParsingException("The arithmetic expression is empty.");
@@ -763,10 +765,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // Subtraction is stored as addition of a negated operand, so "a - b" becomes a + (-b).
             // For "a - b + c", the right part is built as (-b) + c, which still evaluates to a - b
             // + c.
-            if (arithmeticOperator == DslArithmeticOperator.Substraction)
+            if (arithmeticOperator == DslArithmeticOperator.Subtract)
             {
                 // Represent negative numbers by turning the statement aritmeticOperator A into A arithmeticOperatorPlus -A
-                arithmeticOperator = DslArithmeticOperator.Addition;
+                arithmeticOperator = DslArithmeticOperator.Add;
                 parsingBlocks[2].NegativeModifier = true;
             }
             expression.ArithmeticOperator = arithmeticOperator;
@@ -780,8 +782,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
 
         private Expression BuildComparisonExpression(ExpressionContext context, List<ParsingBlock> blocks, ref Expression expression, int indexOfOperator, RuleType ruleType)
         {
-            expression.ExpressionType = ExpressionType.BooleanOperation;
-            expression.OperatorType = OperatorType.ComparisonOperation;
+            expression.ExpressionType = ExpressionType.Comparison;
+            expression.OperatorType = OperatorType.ComparisonOperator;
             expression.ComparisonOperator = ParseComparisonOperator(blocks[indexOfOperator]);
             // The split is at the comparison operator that was passed in, which is the first one
             // found. Each side is built separately and may itself contain arithmetic.
@@ -803,13 +805,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
 
         private Expression BuildLogicalExpression(ExpressionContext context, List<ParsingBlock> blocks, ref Expression expression, int indexOfOperator, RuleType ruleType)
         {
-            expression.ExpressionType = ExpressionType.LogicalOperation;
+            expression.ExpressionType = ExpressionType.Logical;
             expression.ResolutionType = ResolutionType.Boolean;
             // The left side is everything before the first AND/OR, and the right side is
             // everything after it, including any further logical operators.
             expression.LeftExpression = BuildSimpleExpression(context, blocks.GetRange(0, indexOfOperator), ruleType);
             expression.RightExpression = BuildSimpleExpression(context, blocks.GetRange(indexOfOperator + 1, blocks.Count - indexOfOperator - 1), ruleType);
-            expression.OperatorType = OperatorType.LogicalOperation;
+            expression.OperatorType = OperatorType.LogicalOperator;
             expression.LogicalOperator = ParseLogicalOperator(blocks[indexOfOperator]);
             if (!expression.HasCompatibleTypesAndOperators())
             {
@@ -844,18 +846,18 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             {
                 switch (parsingBlock.DslToken.TokenType)
                 {
-                    case TokenType.Equal:
-                        return DslComparisonOperator.Equal;
+                    case TokenType.Equals:
+                        return DslComparisonOperator.Equals;
                     case TokenType.LowerThan:
                         return DslComparisonOperator.LowerThan;
-                    case TokenType.LowerThanOrEqual:
-                        return DslComparisonOperator.LowerThanOrEqual;
+                    case TokenType.LowerOrEqualTo:
+                        return DslComparisonOperator.LowerOrEqualTo;
                     case TokenType.GreaterThan:
                         return DslComparisonOperator.GreaterThan;
-                    case TokenType.GreaterThanOrEqual:
-                        return DslComparisonOperator.GreaterThanOrEqual;
-                    case TokenType.NotEqual:
-                        return DslComparisonOperator.NotEqual;
+                    case TokenType.GreaterOrEqualTo:
+                        return DslComparisonOperator.GreaterOrEqualTo;
+                    case TokenType.NotEquals:
+                        return DslComparisonOperator.NotEquals;
                     default:
                         break;
                 }
@@ -870,13 +872,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 switch (parsingBlock.DslToken.TokenType)
                 {
                     case TokenType.Addition:
-                        return DslArithmeticOperator.Addition;
-                    case TokenType.Substraction:
-                        return DslArithmeticOperator.Substraction;
+                        return DslArithmeticOperator.Add;
+                    case TokenType.Subtraction:
+                        return DslArithmeticOperator.Subtract;
                     case TokenType.Multiplication:
-                        return DslArithmeticOperator.Multiplication;
+                        return DslArithmeticOperator.Multiply;
                     case TokenType.Division:
-                        return DslArithmeticOperator.Division;
+                        return DslArithmeticOperator.Divide;
                     default:
                         break;
                 }
@@ -889,21 +891,19 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         /// </summary>
         private ResolutionType GetResolutionType(DslSupportedType type)
         {
-            // DateTime values resolve as strings, AnyProperty resolves as boolean, and actions
-            // resolve to Void.
+            // Date properties resolve as strings.
             switch (type)
             {
-                case DslSupportedType.Double:
-                case DslSupportedType.Int:
+                case DslSupportedType.NumberProperty:
+                case DslSupportedType.NumberLiteral:
                     return ResolutionType.Number;
-                case DslSupportedType.String:
-                case DslSupportedType.DateTime:
+                case DslSupportedType.StringProperty:
+                case DslSupportedType.StringLiteral:
+                case DslSupportedType.DateProperty:
                     return ResolutionType.String;
-                case DslSupportedType.Boolean:
-                case DslSupportedType.AnyProperty:
+                case DslSupportedType.BooleanProperty:
+                case DslSupportedType.BooleanLiteral:
                     return ResolutionType.Boolean;
-                case DslSupportedType.Action:
-                    return ResolutionType.Void;
                 default:
                     break;
             }
@@ -938,7 +938,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // The stack walk runs only when a parenthesis or function start exists. A list with
             // none of them is reported as matched.
             if (parsingBlocks.Any(pb => pb.DslToken != null &&
-                                           (pb.DslToken.TokenType == TokenType.OpenParenthesis || pb.DslToken.TokenType == TokenType.CloseParenthesis || pb.DslToken.TokenType == TokenType.StartFunction)
+                                           (pb.DslToken.TokenType == TokenType.LeftParenthesis || pb.DslToken.TokenType == TokenType.RightParenthesis || pb.DslToken.TokenType == TokenType.Function)
                                   ))
             {
                 for (int i = 0; i < parsingBlocks.Count; i++)
@@ -947,13 +947,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                     {
                         // A StartFunction counts as an opener, and it is closed by an ordinary
                         // CloseParenthesis just like '('.
-                        if (parsingBlocks[i].DslToken.TokenType == TokenType.OpenParenthesis || parsingBlocks[i].DslToken.TokenType == TokenType.StartFunction)
+                        if (parsingBlocks[i].DslToken.TokenType == TokenType.LeftParenthesis || parsingBlocks[i].DslToken.TokenType == TokenType.Function)
                         {
                             parenthesesStack.Push(parsingBlocks[i].DslToken);
                         }
-                        else if (parsingBlocks[i].DslToken.TokenType == TokenType.CloseParenthesis)
+                        else if (parsingBlocks[i].DslToken.TokenType == TokenType.RightParenthesis)
                         {
-                            if (parenthesesStack.Count > 0 && (parenthesesStack.Peek().TokenType == TokenType.OpenParenthesis || parenthesesStack.Peek().TokenType == TokenType.StartFunction))
+                            if (parenthesesStack.Count > 0 && (parenthesesStack.Peek().TokenType == TokenType.LeftParenthesis || parenthesesStack.Peek().TokenType == TokenType.Function))
                             {
                                 parenthesesStack.Pop();
                             }
@@ -974,8 +974,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         }
 
         /// <summary>
-        /// Method that, given a starting token of type TokenType.OpenParenthesis OR TokenType.StartFunction
-        /// finds the index of the corresponding TokenType.CloseParenthesis TokenType.EndFunction
+        /// Method that, given a starting token of type TokenType.LeftParenthesis OR TokenType.Function
+        /// finds the index of the corresponding TokenType.RightParenthesis TokenType.FunctionParameterClosingParenthesis
         /// assuming it's matched.
         /// </summary>
         internal int GetIndexOfMatchingParenthesis(List<ParsingBlock> parsingBlocks, int indexStart)
@@ -985,7 +985,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 return -1;
             }
             Stack<DslToken> parentesisStack = new Stack<DslToken>();
-            if ((parsingBlocks[indexStart].DslToken == null) || (parsingBlocks[indexStart].DslToken.TokenType != TokenType.OpenParenthesis && parsingBlocks[indexStart].DslToken.TokenType != TokenType.StartFunction))
+            if ((parsingBlocks[indexStart].DslToken == null) || (parsingBlocks[indexStart].DslToken.TokenType != TokenType.LeftParenthesis && parsingBlocks[indexStart].DslToken.TokenType != TokenType.Function))
             {
                 // The caller must pass the index of a '(' or StartFunction block. Any other block
                 // is a usage error, not a rule syntax error.
@@ -998,11 +998,11 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             {
                 if (parsingBlocks[i].DslToken != null)
                 {
-                    if (parsingBlocks[i].DslToken.TokenType == TokenType.OpenParenthesis || parsingBlocks[i].DslToken.TokenType == TokenType.StartFunction)
+                    if (parsingBlocks[i].DslToken.TokenType == TokenType.LeftParenthesis || parsingBlocks[i].DslToken.TokenType == TokenType.Function)
                     {
                         parentesisStack.Push(parsingBlocks[i].DslToken);
                     }
-                    else if (parsingBlocks[i].DslToken.TokenType == TokenType.CloseParenthesis)
+                    else if (parsingBlocks[i].DslToken.TokenType == TokenType.RightParenthesis)
                     {
                         if (parentesisStack.Count == 0)
                         {

@@ -25,7 +25,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         /// <param name="modelDefinition">The data model definition.</param>
         /// <param name="ruleType">The type of rule being parsed. </param>
         /// <returns>The Parsed rule.</returns>
-        public static ParsedRule Parse(ModelRule rule, RulesEngineModel modelDefinition, RuleType ruleType)
+        public static ParsedRule Parse(ModelRule rule, RulesEngineModel modelDefinition, RuleType ruleType = RuleType.MessageRule)
         {
             // The parser is built for each call, so parsers are never shared across calls.
             return ParseRule(rule, modelDefinition, ruleType);
@@ -84,13 +84,13 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // returned.
             switch (ruleType)
             {
-                case RuleType.Execution:
+                case RuleType.MessageRule:
                     returnValue = parser.Parse(rule.Name, tokens);
                     break;
-                case RuleType.Timer:
+                case RuleType.TimerRule:
                     returnValue = parser.ParseTimerRule(rule.Name, tokens);
                     break;
-                case RuleType.Simulation:
+                case RuleType.SimulationRule:
                     returnValue = parser.ParseSimulationRule(rule.Name, tokens);
                     break;
             }

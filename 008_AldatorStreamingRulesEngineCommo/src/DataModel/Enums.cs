@@ -181,26 +181,6 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
     public delegate object FunctionDefinition(params object[] parameters);
 
     /// <summary>
-    /// Attaches one help text to an enum field. It is allowed only on fields and at most once per
-    /// field.
-    /// </summary>
-    [System.AttributeUsage(System.AttributeTargets.Field, Inherited = false, AllowMultiple = false)]
-    sealed class CategoryDescription : Attribute
-    {
-        readonly string description;
-
-        public CategoryDescription(string description)
-        {
-            this.description = description;
-        }
-
-        public string Description
-        {
-            get { return description; }
-        }
-    }
-
-    /// <summary>
     /// Each category carries its help text through CategoryDescription.
     /// </summary>
     public enum FunctionCategory

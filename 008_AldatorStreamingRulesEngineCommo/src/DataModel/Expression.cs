@@ -93,7 +93,7 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
             {
                 // At Property depth the operand itself is handed back, not its value. Assignment
                 // targets need this, because they must be written to rather than read.
-                case ResolutionDepth.Property:
+                case ResolutionDepth.ToProperty:
                     resolution.PropertyResolution = SimpleOperand;
                     resolution.Type = ResolutionType.Property;
                     resolution.ResolutionCompletedSuccessfully = true;

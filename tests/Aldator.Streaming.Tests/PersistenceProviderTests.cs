@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Aldator.AzureDigitalTwins.PersistenceProvider;
+using Aldator.Streaming.DigitalTwin.Common;
+using Aldator.Streaming.DigitalTwin.Core;
+using Aldator.Streaming.RulesEngine.Common;
+using Aldator.Streaming.RulesEngine.Common.DataModel;
+using Aldator.Streaming.RulesEngine.ModelParser.Parser;
+using Aldator.Streaming.RulesEngine.ModelRuntime;
+using Azure;
+using Azure.DigitalTwins.Core;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Aldator.Streaming.Tests
+{
+    /// <summary>
+    /// The Azure Digital Twins persistence provider (002): DTDL generation, the mapping of twins to the
+    /// service's record, and the persistence rule functions (003) that reach the provider. The service
+    /// itself is replaced by a client that records the patches sent and serves the twins handed to it.
+    /// </summary>
+    public class PersistenceProviderTests
+    {
+        private const string AdtModelId = "dtmi:com:example:pump;1";
+
+        #region Helpers
+
+        /// <summary>A twin whose public properties are its state (the non-rules path).</summary>
+        public class QueueTwin : DigitalTwinBase
+        {
+            /// <summary>Readings, newest last.</summary>
+            public LinkedList<int> Recent { get; set; } = new LinkedList<int>();
+
+            /// <summary>Work items, the next one on top.</summary>
+            public Stack<string> Pending { get; set; } = new Stack<string>();
+
+            /// <summary>Limits in order.</summary>
+            public List<double> Limits { get; set; } = new List<double>();
+        }
+
+        /// <summary>Stands in for the service: records the patches and serves the twins it holds.</summary>
+        private sealed class RecordingDigitalTwinsClient : DigitalTwinsClient
+        {
+            public List<(string TwinId, string Patch)> Patches { get; } = new List<(string TwinId, string Patch)>();
+
+            public Dictionary<string, BasicDigitalTwin> Twins { get; } = new Dictionary<string, BasicDigitalTwin>();
+
+            public override Response UpdateDigitalTwin(string digitalTwinId, JsonPatchDocument jsonPatchDocument, ETag? ifMatch = null, CancellationToken cancellationToken = default)
+            {
+                Patches.Add((digitalTwinId, jsonPatchDocument.ToString()));
+                return null;
+            }
+
+            public override Task<Response<T>> GetDigitalTwinAsync<T>(string digitalTwinId, CancellationToken cancellationToken = default)
+            {
+                if (!Twins.TryGetValue(digitalTwinId, out BasicDigitalTwin twin))
+                {
+                    throw new RequestFailedException(404, $"Twin {digitalTwinId} not found");
+                }
+                return Task.FromResult(Response.FromValue((T)(object)twin, null));
+            }
+        }
+
+        /// <summary>A processing context that holds a persistence provider and records the log.</summary>
+        private sealed class ProviderContext : ProcessingContext
+        {
+            private readonly IPersistenceProvider _provider;
+
+            public ProviderContext(IPersistenceProvider provider)
+            {
+                _provider = provider;
+            }
+
+            public List<string> Log { get; } = new List<string>();
+
+            public override string DataSourceId => "pump-1";
+
+            public override string DigitalTwinModel => "Pump";
+
+            public override IPersistenceProvider PersistenceProvider => _provider;
+
+            public override ISimulationController SimulationController => null;
+
+            public override DateTimeOffset GetCurrentTime() => DateTimeOffset.UtcNow;
+
+            public override void LogMessage(LogSeverity severity, string message) => Log.Add($"{severity}: {message}");
+
+            public override SendingResult SendAlert(string providerName, AlertMessage alertMessage) => throw new NotSupportedException();
+
+            public override SendingResult SendToDataSource(byte[] message) => throw new NotSupportedException();
+
+            public override SendingResult SendToDataSource(IEnumerable<byte[]> messages) => throw new NotSupportedException();
+
+            public override SendingResult SendToDataSource(object message) => throw new NotSupportedException();
+
+            public override SendingResult SendToDataSource(IEnumerable<object> messages) => throw new NotSupportedException();
+
+            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, byte[] message) => throw new NotSupportedException();
+
+            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, IEnumerable<byte[]> messages) => throw new NotSupportedException();
+
+            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, object message) => throw new NotSupportedException();
+
+            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, IEnumerable<object> messages) => throw new NotSupportedException();
+
+            public override TimerActionResult StartTimer(string timerName, TimeSpan interval, TimerType type, TimerHandler timerCallback) => throw new NotSupportedException();
+
+            public override TimerActionResult StopTimer(string timerName) => throw new NotSupportedException();
+        }
+
+        /// <summary>A provider whose service calls go to the given client.</summary>
+        private static ClientLibrary NewProvider(RecordingDigitalTwinsClient client)
+        {
+            ClientLibrary provider = new ClientLibrary(AdtModelId);
+            typeof(ClientLibrary).GetField("_dtClient", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(provider, client);
+            return provider;
+        }
+
+        /// <summary>The rules model of a pump: three properties, an event list, a property under anomaly detection and one telemetry value.</summary>
+        private static RulesEngineModel PumpModel()
+        {
+            RulesEngineModel model = new RulesEngineModel() { ModelName = "Pump", LanguageVersion = "2" };
+            model.InstanceProperties.Add(new ModelProperty() { Name = "temperature", Type = ModelPropertyType.Number });
+            model.InstanceProperties.Add(new ModelProperty() { Name = "running", Type = ModelPropertyType.Boolean });
+            model.InstanceProperties.Add(new ModelProperty() { Name = "label", Type = ModelPropertyType.String });
+            model.EventListDefinitions.Add(new EventListDefinition() { Name = "alarms" });
+            model.PropertyAnomalyDetectionDefinitions.Add(new PropertyAnomalyDetectionDefinition() { PropertyName = "temperature", Size = 10 });
+            model.MessageProperties.Incoming.Add(new ModelProperty() { Name = "flow", Type = ModelPropertyType.Number });
+            return model;
+        }
+
+        /// <summary>A pump twin with the model's definitions and default values.</summary>
+        private static RuleBasedTwinModel NewPumpTwin()
+        {
+            RuleBasedTwinModel twin = new RuleBasedTwinModel() { Id = "pump-1", Model = "Pump" };
+            foreach (ModelProperty property in PumpModel().InstanceProperties)
+            {
+                twin.InstanceProperties[property.Name] = ModelPropertyObject.CreateNewPropertyObject(property.Type);
+            }
+            twin.EventListDefinitions["alarms"] = new EventListDefinition() { Name = "alarms" };
+            twin.PropertyAnomalyDetectionDefinitions["temperature"] = new PropertyAnomalyDetectionDefinition() { PropertyName = "temperature", Size = 10 };
+            return twin;
+        }
+
+        /// <summary>The record as LoadAsync reads it back from the service: every value as its JSON text.</summary>
+        private static AzureDigitalTwinDTO AsReadFromService(AzureDigitalTwinDTO dto)
+        {
+            AzureDigitalTwinDTO loaded = new AzureDigitalTwinDTO(dto);
+            foreach (string key in dto.PropertyValues.Keys)
+            {
+                loaded.PropertyValues[key] = System.Text.Json.JsonSerializer.SerializeToElement(dto.PropertyValues[key]).ToString();
+            }
+            return loaded;
+        }
+
+        private static string NewTempDirectory()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "adt-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        #endregion
+
+        [Fact]
+        public void ProduceADTModel_OfRulesModelPackage_WritesTwinAndComponentInterfaces()
+        {
+            string directory = NewTempDirectory();
+            string package = Path.Combine(directory, "pump");
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "model.json"), JsonConvert.SerializeObject(new DigitalTwinConfiguration() { ModelType = "Pump", MessageType = "PumpMessage" }));
+            File.WriteAllText(Path.Combine(package, "modelDefinition.json"), JsonConvert.SerializeObject(PumpModel()));
+            string zip = Path.Combine(directory, "pump.zip");
+            ZipFile.CreateFromDirectory(package, zip);
+            string output = Path.Combine(directory, "pump-dtdl.json");
+
+            (int code, string message, string details) = Generator.ProduceADTModel(null, zip, AdtModelId, "Pump", output, true, false);
+
+            Assert.True(code == 0, details);
+            JArray interfaces = JArray.Parse(File.ReadAllText(output));
+            JObject twin = (JObject)interfaces[0];
+            JObject component = (JObject)interfaces[1];
+            Assert.Equal(AdtModelId, (string)twin["@id"]);
+            Assert.Equal("Interface", (string)twin["@type"]);
+            Assert.Null(twin["schemas"]);
+            Assert.Equal("Component aldator_rtdt dtmi:com:example:pump:rtdt;1", string.Join("|", twin["contents"].Select(c => $"{c["@type"]} {c["name"]} {c["schema"]}")));
+            Assert.Equal("dtmi:com:example:pump:rtdt;1", (string)component["@id"]);
+            string eventListSchema = "dtmi:com:example:pump:eventlist__alarms:list_1;1";
+            Assert.Equal(new[]
+            {
+                "Property temperature double",
+                "Property running boolean",
+                "Property label string",
+                $"Property eventList__alarms {eventListSchema}",
+                "Property datapoints__temperature dtmi:com:example:pump:datapoints__temperature:list_1;1",
+                "Telemetry flow double",
+            }, component["contents"].Select(c => $"{c["@type"]} {c["name"]} {c["schema"]}"));
+            JToken eventMap = component["schemas"].Single(s => (string)s["@id"] == eventListSchema);
+            Assert.Equal("Map", (string)eventMap["@type"]);
+            JToken eventObject = component["schemas"].Single(s => (string)s["@id"] == (string)eventMap["mapValue"]["schema"]);
+            Assert.Equal(new[] { "EventTimeStamp", "Properties" }, eventObject["fields"].Select(f => (string)f["name"]));
+            using (ZipArchive archive = ZipFile.OpenRead(zip))
+            using (StreamReader reader = new StreamReader(archive.GetEntry("model.json").Open()))
+            {
+                DigitalTwinConfiguration configuration = JsonConvert.DeserializeObject<DigitalTwinConfiguration>(reader.ReadToEnd());
+                Assert.Equal(AdtModelId, configuration.AzureDigitalTwinModelName);
+                Assert.True(configuration.EnablePersistence);
+            }
+            Directory.Delete(directory, true);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RuleBasedTwin_ThroughPersistenceRecord_ComesBackUnchanged(bool readFromService)
+        {
+            RuleBasedTwinModel original = NewPumpTwin();
+            original.InstanceProperties["temperature"].Value = "21.5";
+            original.InstanceProperties["running"].Value = "True";
+            original.InstanceProperties["label"].Value = "pump A";
+            RulesEngineEvent alarm = new RulesEngineEvent(new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc));
+            alarm.Properties["level"] = new ModelPropertyObject() { Type = ModelPropertyType.Number, Value = "3" };
+            original.EventLists["alarms"] = new List<RulesEngineEvent>() { alarm, new RulesEngineEvent(new DateTime(2024, 5, 1, 9, 0, 0, DateTimeKind.Utc)) };
+            original.AnomalyDetectionDataPoints["temperature"] = new ManagedList<AnomalyDetectionDataPoint>(10);
+            for (int i = 0; i < 3; i++)
+            {
+                original.AnomalyDetectionDataPoints["temperature"].AddItem(new AnomalyDetectionDataPoint(new DateTime(2024, 5, 1, 8, i, 0, DateTimeKind.Utc), 20 + i));
+            }
+            IPersistenceSerializer serializer = new ClientLibrary(AdtModelId);
+
+            AzureDigitalTwinDTO dto = serializer.SerializeToPersistenceDTO<AzureDigitalTwinDTO>(original, AdtModelId, "pump-1", null);
+            RuleBasedTwinModel copy = NewPumpTwin();
+            serializer.UpdateRTDTFromPersistenceDTO(copy, readFromService ? AsReadFromService(dto) : dto, null);
+
+            Assert.Equal(original.InstanceProperties, copy.InstanceProperties);
+            Assert.Equal(
+                original.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))),
+                copy.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))));
+            Assert.Equal(
+                original.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)),
+                copy.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)));
+            Assert.Equal(10, copy.AnomalyDetectionDataPoints["temperature"].MaxSize);
+        }
+
+        [Fact]
+        public void TwinCollections_ReadBackFromService_KeepTheirOrder()
+        {
+            QueueTwin original = new QueueTwin();
+            original.Recent.AddLast(1);
+            original.Recent.AddLast(2);
+            original.Recent.AddLast(3);
+            original.Pending.Push("first");
+            original.Pending.Push("second");
+            original.Limits.AddRange(new[] { 1.5, 2.5 });
+            IPersistenceSerializer serializer = new ClientLibrary(AdtModelId);
+            PropertyInfo[] properties = typeof(QueueTwin).GetProperties().Where(p => p.DeclaringType == typeof(QueueTwin)).ToArray();
+
+            AzureDigitalTwinDTO dto = serializer.SerializeToPersistenceDTO<AzureDigitalTwinDTO>(original, AdtModelId, "queue-1", properties);
+            QueueTwin copy = new QueueTwin();
+            serializer.UpdateRTDTFromPersistenceDTO(copy, AsReadFromService(dto), properties);
+
+            Assert.Equal(new[] { 1, 2, 3 }, copy.Recent);
+            Assert.Equal(new[] { "second", "first" }, copy.Pending);
+            Assert.Equal(new[] { 1.5, 2.5 }, copy.Limits);
+        }
+
+        [Fact]
+        public void UpdateProperty_WithArrayValue_SendsTheElements()
+        {
+            RecordingDigitalTwinsClient client = new RecordingDigitalTwinsClient();
+            ClientLibrary provider = NewProvider(client);
+
+            provider.UpdateProperty(AdtModelId, "pump-1", "/aldator_rtdt/limits", new[] { 1.5, 2.5 });
+
+            (string twinId, string patch) = Assert.Single(client.Patches);
+            Assert.Equal("pump-1", twinId);
+            JToken operation = JArray.Parse(patch).Single();
+            Assert.Equal("/aldator_rtdt/limits", (string)operation["path"]);
+            Assert.Equal(JObject.Parse("{\"0\":1.5,\"1\":2.5}"), operation["value"]);
+        }
+
+        [Fact]
+        public void PersistenceFunctions_InParsedRule_ReachTheContextsProvider()
+        {
+            RecordingDigitalTwinsClient client = new RecordingDigitalTwinsClient();
+            client.Twins["pump-7"] = System.Text.Json.JsonSerializer.Deserialize<BasicDigitalTwin>(
+                "{\"$dtId\":\"pump-7\",\"$metadata\":{\"$model\":\"dtmi:com:example:pump;1\"},\"aldator_rtdt\":{\"$metadata\":{},\"temperature\":21.5}}");
+            ProviderContext context = new ProviderContext(NewProvider(client));
+            RulesEngineModel model = PumpModel();
+            ModelRule rule = new ModelRule()
+            {
+                Name = "sync",
+                Text = "IF IS_PERSISTENCE_CONFIGURED(\"AzureDT\") THEN temperature = GET_NUMBER_RTDT_PROPERTY(\"AzureDT\", \"pump-7\", \"temperature\") " +
+                       "AND UPDATE_NUMBER_RTDT_PROPERTY(\"AzureDT\", \"pump-7\", \"setpoint\", 30)",
+            };
+            RuleBasedTwinModel twin = NewPumpTwin();
+
+            RuleExecutionResult result = RuleExecution.ExecuteRule(ParserStatics.Parse(rule, model), twin, context);
+
+            Assert.True(result.Status == RuleExecutionStatus.RuleExecutionCompletedSuccessfully, string.Join(" ", result.Messages.Concat(context.Log)));
+            Assert.Equal(21.5, double.Parse(twin.InstanceProperties["temperature"].Value));
+            (string twinId, string patch) = Assert.Single(client.Patches);
+            Assert.Equal("pump-7", twinId);
+            JToken operation = JArray.Parse(patch).Single();
+            Assert.Equal("/aldator_rtdt/setpoint", (string)operation["path"]);
+            Assert.Equal(30.0, (double)operation["value"]);
+        }
+
+        [Theory]
+        [InlineData(false, "AzureDT")]
+        [InlineData(true, "Sql")]
+        public void IsPersistenceConfigured_WithoutTheNamedProvider_IsFalse(bool withProvider, string providerType)
+        {
+            ProviderContext context = new ProviderContext(withProvider ? new ClientLibrary(AdtModelId) : null);
+            ModelRule rule = new ModelRule() { Name = "check", Text = $"IF IS_PERSISTENCE_CONFIGURED(\"{providerType}\") THEN label = \"configured\"" };
+            RuleBasedTwinModel twin = NewPumpTwin();
+
+            RuleExecutionResult result = RuleExecution.ExecuteRule(ParserStatics.Parse(rule, PumpModel()), twin, context);
+
+            Assert.Equal(RuleExecutionStatus.ConditionNotMet, result.Status);
+            Assert.Equal(string.Empty, twin.InstanceProperties["label"].Value);
+        }
+    }
+}
