@@ -69,7 +69,7 @@ namespace Aldator.Streaming.Tests
         }
 
         /// <summary>A processing context that holds a persistence provider and records the log.</summary>
-        private sealed class ProviderContext : ProcessingContext
+        internal sealed class ProviderContext : ProcessingContext
         {
             private readonly IPersistenceProvider _provider;
 
@@ -124,7 +124,7 @@ namespace Aldator.Streaming.Tests
         }
 
         /// <summary>The rules model of a pump: three properties, an event list, a property under anomaly detection and one telemetry value.</summary>
-        private static RulesEngineModel PumpModel()
+        internal static RulesEngineModel PumpModel()
         {
             RulesEngineModel model = new RulesEngineModel() { ModelName = "Pump", LanguageVersion = "2" };
             model.InstanceProperties.Add(new ModelProperty() { Name = "temperature", Type = ModelPropertyType.Number });
@@ -137,7 +137,7 @@ namespace Aldator.Streaming.Tests
         }
 
         /// <summary>A pump twin with the model's definitions and default values.</summary>
-        private static RuleBasedTwinModel NewPumpTwin()
+        internal static RuleBasedTwinModel NewPumpTwin()
         {
             RuleBasedTwinModel twin = new RuleBasedTwinModel() { Id = "pump-1", Model = "Pump" };
             foreach (ModelProperty property in PumpModel().InstanceProperties)
