@@ -70,7 +70,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // SimulationManager clock.
             if(_devTestEnvironment.Mode == DevTestMode.Test)
             {
-                if (_devTestEnvironment.SingleModelSimulationManager.SimulationStatus != SimulationStatus.Inactive)
+                if (_devTestEnvironment.SingleModelSimulationManager.SimulationStatus != SimulationStatus.NotStarted)
                 {
                     return _devTestEnvironment.SingleModelSimulationManager.CurrentSimulationTime;
                 }                

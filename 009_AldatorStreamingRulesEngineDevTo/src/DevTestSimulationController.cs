@@ -44,7 +44,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             if (newInstance is RuleBasedTwinModel ti)
             {
                 _devTestEnvironment.AddOrUpdateInstance(ti, _modelName);
-                return SendingResult.OperationCompletedSuccessfully;
+                return SendingResult.Success;
             }
             return SendingResult.ErrorMessageInvalid;
         }
@@ -72,7 +72,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 _devTestEnvironment.SimulationManager.SetNextTimeStep(_modelName, _twinId, simulatedTimeOfLastMessage.Add(delay));
             }
 
-            return SendingResult.OperationCompletedSuccessfully;
+            return SendingResult.Success;
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // DeleteInstance takes the twin ID first and the model name second, the reverse of
             // this method's parameters.
             _devTestEnvironment.DeleteInstance(twinId, modelName);
-            return SendingResult.OperationCompletedSuccessfully;
+            return SendingResult.Success;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         public SendingResult DeleteThisTwin()
         {
             _devTestEnvironment.DeleteInstance(_twinId, _modelName);
-            return SendingResult.OperationCompletedSuccessfully;
+            return SendingResult.Success;
         }
 
         /// <summary>
@@ -115,8 +115,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         public SendingResult EmitTelemetry(string modelName, byte[] message)
         {
             // In the tool this overload only writes a log entry, and no twin processes the bytes.
-            _processingContext.LogMessage(LogSeverity.Information, $"A telemetry message was sent to the twin {_twinId} of model {modelName}");
-            return SendingResult.OperationCompletedSuccessfully;
+            _processingContext.LogMessage(LogSeverity.Info, $"A telemetry message was sent to the twin {_twinId} of model {modelName}");
+            return SendingResult.Success;
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 throw new Exception($"The provided target model {modelName} is not open. Please make sure to open the model definition.");
             }
-            return SendingResult.OperationCompletedSuccessfully;
+            return SendingResult.Success;
         }
 
 

@@ -33,7 +33,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 {
                     return (false, "The rule must have a valid name.");
                 }
-                Parser.ParsedRule rule = ParserStatics.Parse(new ModelRule() { Name = ruleName, Text = ruleText }, model);
+                ParsedRule rule = ParserStatics.Parse(new ModelRule() { Name = ruleName, Text = ruleText }, model);
                 if (rule == null)
                 {
                     return (false, "Something went wrong");
@@ -63,7 +63,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             try
             {
                 ModelRule modelRule = new ModelRule() { Name = ruleName, Text = ruleText, Type = ruleType};
-                Parser.ParsedRule rule = ParserStatics.Parse(modelRule, model, ruleType);
+                ParsedRule rule = ParserStatics.Parse(modelRule, model, ruleType);
                 if (rule == null)
                 {
                     return (false, "Something went wrong");
@@ -97,7 +97,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     }
 
                 }
-                catch (Parser.ParsingException parsingException)
+                catch (ParsingException parsingException)
                 {
                     // Position comes from the parser so the error can point into the rule text;
                     // other exception types are not caught and escape the loop.

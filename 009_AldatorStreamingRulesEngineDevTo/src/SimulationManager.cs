@@ -309,15 +309,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             string strTime = timeSpan.ToString(@"hh\:mm\:ss\:fff");
             // The format string shows only hours and lower units, so whole days are added as a
-            // suffix. TotalDays is fractional, so exactly one day is the only case matched by the
-            // equality.
-            if(timeSpan.TotalDays == 1)
+            // suffix.
+            if(timeSpan.Days == 1)
             {
                 strTime += " (+1 day)";
             }
-            else if(timeSpan.TotalDays > 1)
+            else if(timeSpan.Days > 1)
             {
-                strTime += String.Format(" (+ {0} days)", timeSpan.TotalDays);
+                strTime += String.Format(" (+ {0} days)", timeSpan.Days);
             }
 
             return strTime;
@@ -337,13 +336,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     var timeSpan = TimeSpan.FromMilliseconds(NextToRun.ElementAt(0).Key - startTimeInMilliseconds);
 
                     string strTime = timeSpan.ToString(@"hh\:mm\:ss\:fff");
-                    if (timeSpan.TotalDays == 1)
+                    if (timeSpan.Days == 1)
                     {
                         strTime += " (+1 day)";
                     }
-                    else if (timeSpan.TotalDays > 1)
+                    else if (timeSpan.Days > 1)
                     {
-                        strTime += String.Format(" (+ {0} days)", timeSpan.TotalDays);
+                        strTime += String.Format(" (+ {0} days)", timeSpan.Days);
                     }
 
                     return strTime;

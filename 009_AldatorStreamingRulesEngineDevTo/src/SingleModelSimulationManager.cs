@@ -133,13 +133,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             var timeSpan = TimeSpan.FromMilliseconds(CurrentSimulationTime.ToUnixTimeMilliseconds() - startTimeInMilliseconds);
 
             string strTime = timeSpan.ToString(@"hh\:mm\:ss\:fff");
-            if (timeSpan.TotalDays == 1)
+            if (timeSpan.Days == 1)
             {
                 strTime += " (+1 day)";
             }
-            else if (timeSpan.TotalDays > 1)
+            else if (timeSpan.Days > 1)
             {
-                strTime += String.Format(" (+ {0} days)", timeSpan.TotalDays);
+                strTime += String.Format(" (+ {0} days)", timeSpan.Days);
             }
 
             return strTime;
@@ -157,13 +157,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     var timeSpan = TimeSpan.FromMilliseconds(NextToRun.ElementAt(0).Key - startTimeInMilliseconds);
 
                     string strTime = timeSpan.ToString(@"hh\:mm\:ss\:fff");
-                    if (timeSpan.TotalDays == 1)
+                    if (timeSpan.Days == 1)
                     {
                         strTime += " (+1 day)";
                     }
-                    else if (timeSpan.TotalDays > 1)
+                    else if (timeSpan.Days > 1)
                     {
-                        strTime += String.Format(" (+ {0} days)", timeSpan.TotalDays);
+                        strTime += String.Format(" (+ {0} days)", timeSpan.Days);
                     }
 
                     return strTime;
@@ -174,13 +174,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // is still StartTime.
             TimeSpan nextTimeSpan = NextTimeStep.Subtract(StartTime);
             string strTime2 = nextTimeSpan.ToString(@"hh\:mm\:ss\:fff");
-            if (nextTimeSpan.TotalDays == 1)
+            if (nextTimeSpan.Days == 1)
             {
                 strTime2 += " (+1 day)";
             }
-            else if (nextTimeSpan.TotalDays > 1)
+            else if (nextTimeSpan.Days > 1)
             {
-                strTime2 += String.Format(" (+ {0} days)", nextTimeSpan.TotalDays);
+                strTime2 += String.Format(" (+ {0} days)", nextTimeSpan.Days);
             }
 
             return strTime2;

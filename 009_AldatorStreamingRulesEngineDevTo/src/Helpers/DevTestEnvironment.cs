@@ -57,7 +57,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
         #region Constructor
         public DevTestEnvironment()
         {
-            RulesEngineEnvironmentStatics.HostEnvironment = RulesEngineHostEnvironment.DevelopmentEnvironment;
+            RulesEngineEnvironmentStatics.HostEnvironment = RulesEngineHostEnvironment.DevEnvironment;
             SimulationManager = new SimulationManager(this);
             SingleModelSimulationManager = new SingleModelSimulationManager(this);
             // Set the default delay times for simulation - one second in real life for each
@@ -297,7 +297,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
             return _otherMessages;
         }
 
-        internal IEnumerable<LogMessage> GetLogMessages()
+        /// <summary>
+        /// The log written by the rules of every instance, oldest first.
+        /// </summary>
+        public IEnumerable<LogMessage> GetLogMessages()
         {
             return _logMessages;
         }
@@ -319,7 +322,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                     return false;
                 }
             }
-            LogMessage(LogSeverity.Detail, "The alert was not sent successfully. No alert provider definition with the name " + alertProviderName + " is defined.");
+            LogMessage(LogSeverity.Verbose, "The alert was not sent successfully. No alert provider definition with the name " + alertProviderName + " is defined.");
             return false;
         }
         /// <summary>

@@ -164,7 +164,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                     string trendDetectionCell = "N/A";
                     // Spike and trend detection apply only to Double properties, so every other
                     // type shows "N/A" instead of "Not configured".
-                    if (property.Type == ModelPropertyType.Double)
+                    if (property.Type == ModelPropertyType.Number)
                     {
                         spikeDetecionCell = model.PropertyAnomalyDetectionDefinitions.Any(d => d.PropertyName == property.Name && d.SpikeDetectionEnabled) ? "Enabled" : "Not configured";
                         trendDetectionCell = model.PropertyAnomalyDetectionDefinitions.Any(d => d.PropertyName == property.Name && d.TrendDetectionEnabled) ? "Enabled" : "Not configured";

@@ -187,15 +187,3 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
         }
     }
 }
-
-namespace Aldator.Streaming.RulesEngine.DevTool.Windows
-{
-    public enum MetricAggregator
-    {
-        Average,
-        Min,
-        Max,
-        Sum,
-        Count
-    }
-}
