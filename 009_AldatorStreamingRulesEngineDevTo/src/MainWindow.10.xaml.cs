@@ -55,7 +55,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             }
 
             // Populate the grid from the rules definition - mark all rules as planned for execution
-            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.Simulation, null, true);
+            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.SimulationRule, null, true);
         }
 
 
@@ -82,14 +82,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // running while the worker thread runs it.
             instanceInfo.RuleExecutionResults[ruleName] = new RuleExecutionResult
             {
-                Status = RuleExecutionStatus.Executing
+                Status = RuleExecutionStatus.WaitingForResult
             };
 
             SwitchViewToModelTreeContext(CurrentDataContext);
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                LogStatus($"Running rule {ruleName}...", persistStatus: true);
+                LogStatus($"Running rule {ruleName}...", overwrite: true);
                 Mouse.OverrideCursor = Cursors.Wait;
             });
 
@@ -153,7 +153,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             // Only rules that did not complete put their messages in the status bar, and the bar
             // is cleared first so warnings from an earlier rule do not pile up.
-            if (ruleResult.Status != RuleExecutionStatus.Completed)
+            if (ruleResult.Status != RuleExecutionStatus.RuleExecutionCompletedSuccessfully)
             {
                 foreach (var message in ruleResult.Messages)
                 {
@@ -192,14 +192,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             string ruleName = timer.Rules[instanceInfo.DebugRuleIndex].Name;
             instanceInfo.RuleExecutionResults[ruleName] = new RuleExecutionResult
             {
-                Status = RuleExecutionStatus.Executing
+                Status = RuleExecutionStatus.WaitingForResult
             };
 
             SwitchViewToModelTreeContext(CurrentDataContext);
 
             Application.Current.Dispatcher.Invoke(() =>
             {
-                LogStatus($"Running rule {ruleName}...", persistStatus: true);
+                LogStatus($"Running rule {ruleName}...", overwrite: true);
                 Mouse.OverrideCursor = Cursors.Wait;
             });
 
@@ -233,7 +233,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             ClearStatusBar();
 
-            if (ruleResult.Status != RuleExecutionStatus.Completed)
+            if (ruleResult.Status != RuleExecutionStatus.RuleExecutionCompletedSuccessfully)
             {
                 foreach (var message in ruleResult.Messages)
                 {
@@ -306,7 +306,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             StopDebugMode();
             ResetExecutionResults(CurrentDataContext.Id, _devTestEnvironment.CurrentModel.SimulationRules.Select(r => r.Name).ToList());
-            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.Simulation, null, true);
+            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.SimulationRule, null, true);
         }
 
         private void ResetSimulationButton_Click(object sender, RoutedEventArgs e)
@@ -319,7 +319,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             SimulationExitDebugButton.IsEnabled = false;
             SimulationRunNextRuleButton.IsEnabled = false;
             ResetExecutionResults(CurrentDataContext.Id, _devTestEnvironment.CurrentModel.SimulationRules.Select(r => r.Name).ToList());
-            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.Simulation, null, true);
+            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.SimulationRule, null, true);
             SimulationCurrentTimeTB.Content = _devTestEnvironment.SingleModelSimulationManager.GetCurrentTimeAsString();
             SimulationNextTimeTB.Content = _devTestEnvironment.SingleModelSimulationManager.GetNextTimeAsString();
         }

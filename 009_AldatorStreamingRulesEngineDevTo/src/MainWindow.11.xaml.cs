@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System;
 using Aldator.Streaming.RulesEngine.DevTool.Helpers;
 using Aldator.Streaming.RulesEngine.DevTool.Windows;
-using AldaTor.Streaming.RulesEngine.DevTool.Helpers;
 using System.Security.Policy;
 
 namespace Aldator.Streaming.RulesEngine.DevTool

@@ -45,9 +45,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             for (int i = 0; i < timer.Rules.Count; i++)
             {
                 ModelRule currentRule = timer.Rules[i];
-                // Marked as Running before the await, so the views refreshed just below show which
-                // rule is in progress.
-                instanceInfo.RuleExecutionResults[currentRule.Name] = new RuleExecutionResult { Status = RuleExecutionStatus.Running };
+                // Marked as WaitingForResult before the await, so the views refreshed just below
+                // show which rule is in progress.
+                instanceInfo.RuleExecutionResults[currentRule.Name] = new RuleExecutionResult { Status = RuleExecutionStatus.WaitingForResult };
                 SwitchViewToModelTreeContext(CurrentDataContext);
 
                 Application.Current.Dispatcher.Invoke(() =>

@@ -55,11 +55,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     // blank, not as a naming error.
                     throw new ParsingException("A rule must have a valid name.");
                 }
-                if (ruleInfo.ruleType == RuleType.CheckPropertiesAndForward)
+                if (ruleInfo.ruleType == RuleType.MessageRule)
                 {
-                    _ = ParserStatics.Parse(rule, _devTestEnvironment.CurrentModel, RuleType.CheckPropertiesAndForward);
+                    _ = ParserStatics.Parse(rule, _devTestEnvironment.CurrentModel, RuleType.MessageRule);
                 }
-                else if (ruleInfo.ruleType == RuleType.CheckTimerAndInvoke)
+                else if (ruleInfo.ruleType == RuleType.TimerRule)
                 {
                     // The owning timer must exist in the current model before the rule text is
                     // parsed. If it does not, the user sees a missing timer error instead of a
@@ -69,7 +69,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     {
                         throw new ParsingException($"Unable to find timer named '{ruleInfo.listName}'");
                     }
-                    _ = ParserStatics.Parse(rule, _devTestEnvironment.CurrentModel, RuleType.CheckTimerAndInvoke);
+                    _ = ParserStatics.Parse(rule, _devTestEnvironment.CurrentModel, RuleType.TimerRule);
                 }
                 else
                 {
@@ -303,14 +303,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 var status = instanceInfo.RuleExecutionResults[ruleName].Status;
                 switch (status)
                 {
-                    case RuleExecutionStatus.NotTriggered:
+                    case RuleExecutionStatus.ConditionNotMet:
                         resultTextBlock = new TextBlock
                         {
                             Text = "Condition not met"
                         };
                         resultTextBlock.ToolTip = resultTextBlock.Text;
                         break;
-                    case RuleExecutionStatus.ExecutionFailed:
+                    case RuleExecutionStatus.ConditionNotEvaluated:
                         resultTextBlock = new TextBlock
                         {
                             Text = "Evaluation failed",
@@ -324,7 +324,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                             ToolTip = string.Join(" ", instanceInfo.RuleExecutionResults[ruleName].Messages)
                         };
                         break;
-                    case RuleExecutionStatus.Success:
+                    case RuleExecutionStatus.RuleExecutionCompletedSuccessfully:
                         resultTextBlock = new TextBlock
                         {
                             Text = "Success"
@@ -338,7 +338,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         };
                         resultTextBlock.ToolTip = resultTextBlock.Text;
                         break;
-                    case RuleExecutionStatus.NotRun:
+                    case RuleExecutionStatus.NotYetRun:
                         resultTextBlock = new TextBlock
                         {
                             Text = "Not yet run",
@@ -349,16 +349,16 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 }
                 // Colour by status: green for success, orange when the condition was not met,
                 // black while waiting or not run, and bold red for the two failure states.
-                if (status == RuleExecutionStatus.Success)
+                if (status == RuleExecutionStatus.RuleExecutionCompletedSuccessfully)
                 {
                     resultTextBlock.Foreground = Brushes.Green;
                 }
-                else if (status == RuleExecutionStatus.NotTriggered)
+                else if (status == RuleExecutionStatus.ConditionNotMet)
                 {
                     resultTextBlock.Foreground = Brushes.Orange;
                 }
                 else if (status == RuleExecutionStatus.WaitingForResult ||
-                         status == RuleExecutionStatus.NotRun)
+                         status == RuleExecutionStatus.NotYetRun)
                 {
                     resultTextBlock.Foreground = Brushes.Black;
                 }
@@ -396,11 +396,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             grid.Children.Clear();
             grid.RowDefinitions.Clear();
             List<ModelRule> rules = null;
-            if (ruleType == RuleType.CheckPropertiesAndForward)
+            if (ruleType == RuleType.MessageRule)
             {
                 rules = _devTestEnvironment.CurrentModel.MessageRules;
             }
-            else if (ruleType == RuleType.CheckTimerAndInvoke)
+            else if (ruleType == RuleType.TimerRule)
             {
                 // Timer rules need a timer name. Without one, or when no timer matches it, nothing
                 // is listed.
@@ -604,19 +604,19 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         _devTestEnvironment.CurrentModel.PropertyAnomalyDetectionDefinitions.Any(d => d.PropertyName == prop.Name && d.TrendDetectionEnabled) ? "Enabled": "Not configured" 
                     };
 
-                    UIHelpers.PopulateGridRowForObjectArray(grid, data, null, rowIdx, rowIdx);
+                    UIHelpers.PopulateGridRowForObjectArray(grid, data, null, rowIdx, rowIdx, false, false);
                 }
                 else if (dataType == DataType.MessageProperty)
                 {
                     // Only incoming message properties exist here, so the message type column is
                     // always "Incoming".
                     object[] data = new object[] { "Incoming", prop.Name, prop.Type };
-                    UIHelpers.PopulateGridRowForObjectArray(grid, data, null, rowIdx, rowIdx);
+                    UIHelpers.PopulateGridRowForObjectArray(grid, data, null, rowIdx, rowIdx, false, false);
                 }
                 else
                 {
                     object[] data = new object[] { prop.Name, prop.Type };
-                    UIHelpers.PopulateGridRowForObjectArray(grid, data, null, rowIdx, rowIdx);
+                    UIHelpers.PopulateGridRowForObjectArray(grid, data, null, rowIdx, rowIdx, false, false);
                 }
                 rowIdx++;
             }
@@ -642,12 +642,12 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             const string simulationPrefix = "__simulation__";
             string baseRuleName = null;
             string prefix = null;    // prefix keeps the list name that the timer is being executed against
-            RuleType ruleType = RuleType.CheckPropertiesAndForward;
+            RuleType ruleType = RuleType.MessageRule;
             // Only the prefix test ignores case. The list and rule names keep the casing of the
             // original id.
             if (contextId.ToLower().StartsWith(timerPrefix)) // a timer rule. The next text is the owning list name
             {
-                ruleType = RuleType.CheckTimerAndInvoke;
+                ruleType = RuleType.TimerRule;
                 // The first "///" ends the list name. For example, "__timer__Tick///R1" gives list
                 // "Tick" and rule "R1".
                 var separatorIdx = contextId.IndexOf(separator);
@@ -670,7 +670,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             }
             else
             {
-                ruleType = RuleType.CheckPropertiesAndForward;
+                ruleType = RuleType.MessageRule;
                 prefix = string.Empty;
                 baseRuleName = contextId;
             }

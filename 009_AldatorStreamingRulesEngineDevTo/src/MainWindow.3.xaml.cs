@@ -37,13 +37,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             string ruleName = string.Empty;
             string timerName = string.Empty;
 
-            RuleType ruleType = RuleType.ModelRule;
+            RuleType ruleType = RuleType.MessageRule;
 
             (timerName, ruleName, ruleType) = GetCurrentRuleName(context.Id);
 
             // The "add new" tree item comes back as the rule name, which is how the add form is
             // told apart from an existing rule.
-            if (ruleName == AddNewItemToTree)
+            if (ruleName == TreeDataContext.AddNewElementToTreeItem)
             {
                 RuleViewTitle.Content = "Add New Rule";
                 AddOrUpdateRuleButton.Content = "Add to model";
@@ -60,7 +60,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                 ModelRule modelRule = null;
 
-                if (ruleType == RuleType.ModelRule)
+                if (ruleType == RuleType.MessageRule)
                 {
                     // Rule names are matched case-insensitively, so "Alarm" and "alarm" resolve to
                     // the same rule; the first match wins if duplicates exist.
@@ -103,7 +103,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         
         private void HandleAlertProviderView(TreeDataContext context)
         {
-            if (context.Id == AddNewItemToTree)
+            if (context.Id == TreeDataContext.AddNewElementToTreeItem)
             {
                 PopulateAlertProviderComboBox(AlertProviderComboBox);
                 // A new provider always starts as "Splunk"; the selection only applies if that
@@ -185,7 +185,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             _currentSelectedProperties = new List<string>();
             PopulateEventListDataCollectionComboBox();
 
-            if (context.Id == AddNewItemToTree)
+            if (context.Id == TreeDataContext.AddNewElementToTreeItem)
             {
                 // Create default definition.
                 definition = new EventListDefinition();
@@ -336,7 +336,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
         private void HandleSimulationView(TreeDataContext context)
         {
-            if (context.Id != AddNewItemToTree)
+            if (context.Id != TreeDataContext.AddNewElementToTreeItem)
             {                
                 // Metadata without a "ModelName" entry yields an empty model name, which the
                 // create branch below rejects.
@@ -367,9 +367,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                 if (d.ShowDialog(out Dictionary<string, ModelPropertyObject> propertyValues) == true)
                 {
-                    if (propertyValues.ContainsKey(ModelDataConstants.Id))
+                    if (propertyValues.ContainsKey(BuiltInPropertyNames.InstanceId))
                     {
-                        string instanceId = propertyValues[ModelDataConstants.Id].Value as string;
+                        string instanceId = propertyValues[BuiltInPropertyNames.InstanceId].Value as string;
 
                         if (_devTestEnvironment.SimulationInstances.ContainsKey(modelName))
                         {
@@ -388,12 +388,12 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         RuleBasedTwinModel instance = new RuleBasedTwinModel()
                         {
                             Model = model.ModelName,
-                            Id = propertyValues[ModelDataConstants.Id].Value as string
+                            Id = propertyValues[BuiltInPropertyNames.InstanceId].Value as string
                         };
 
                         // Init runs after the initializer, so any values it sets override Model
                         // and Id from the initializer.
-                        instance.Init(propertyValues[ModelDataConstants.Id].Value as string, modelName);
+                        instance.Init(propertyValues[BuiltInPropertyNames.InstanceId].Value as string, modelName);
 
                         // Only keys that Init already placed in InstanceProperties are copied;
                         // extra dialog values are dropped.
@@ -434,15 +434,15 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
         private void HandleTestView(TreeDataContext context)
         {
-            if (context.Id == AddNewItemToTree)
+            if (context.Id == TreeDataContext.AddNewElementToTreeItem)
             {
                 CreateInstance d = new CreateInstance(_devTestEnvironment.CurrentModel, CurrentDataContext);
 
                 if (d.ShowDialog(out Dictionary<string, ModelPropertyObject> propertyValues) == true)
                 {
-                    if (propertyValues.ContainsKey(ModelDataConstants.Id))
+                    if (propertyValues.ContainsKey(BuiltInPropertyNames.InstanceId))
                     {
-                        string instanceId = propertyValues[ModelDataConstants.Id].Value as string;
+                        string instanceId = propertyValues[BuiltInPropertyNames.InstanceId].Value as string;
 
                         // Test instances are keyed by the current model's name, unlike simulation
                         // instances which use the model from the tree metadata.
@@ -461,10 +461,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         RuleBasedTwinModel instance = new RuleBasedTwinModel()
                         {
                             Model = _devTestEnvironment.CurrentModel.ModelName,
-                            Id = propertyValues[ModelDataConstants.Id].Value as string
+                            Id = propertyValues[BuiltInPropertyNames.InstanceId].Value as string
                         };
 
-                        instance.Init(propertyValues[ModelDataConstants.Id].Value as string, _devTestEnvironment.CurrentModel.ModelName);
+                        instance.Init(propertyValues[BuiltInPropertyNames.InstanceId].Value as string, _devTestEnvironment.CurrentModel.ModelName);
 
                         foreach (KeyValuePair<string, ModelPropertyObject> p in propertyValues)
                         {
@@ -516,8 +516,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 }
 
                 UIHelpers.PopulateGridWithMessageProperties(MessageTableGrid, _devTestEnvironment.CurrentModel.ModelName,
-                    properties, additionalColumns, CurrentDataContext, _debugMode, true);
-                PopulateGridWithRules(DebugRuleExecutionGrid, RuleType.ModelRule, null, true);
+                    properties, additionalColumns, CurrentDataContext, _debugMode, true, false);
+                PopulateGridWithRules(DebugRuleExecutionGrid, RuleType.MessageRule, null, true);
                 // Timer rule grid follows whichever timer is selected in the combo box; null when
                 // none is selected.
                 PopulateGridWithRules(TimerDebugRuleExecutionGrid, RuleType.TimerRule, TimerComboBox.SelectedItem as string, true);
@@ -534,7 +534,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 NoRulesLabel.Visibility = Visibility.Collapsed;
                 RuleSummaryGrid.Visibility = Visibility.Visible;
-                PopulateGridWithRules(RuleSummaryGrid, RuleType.ModelRule, null, false);
+                PopulateGridWithRules(RuleSummaryGrid, RuleType.MessageRule, null, false);
             }
             else
             {
@@ -560,7 +560,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
         private void HandleTimerView(TreeDataContext context)
         {
-            if (context.Id == AddNewItemToTree)
+            if (context.Id == TreeDataContext.AddNewElementToTreeItem)
             {
                 TimerRuleLabel.Visibility = Visibility.Collapsed;
                 TimerRuleText.Visibility = Visibility.Collapsed;
@@ -638,7 +638,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 object[] metadata = new object[] { t.Name, t.TimerType, t.IntervalInSeconds, t.AutoStart };
                 // Rows are passed zero-based; the header offset is left to the helper.
-                UIHelpers.PopulateGridRowForObjectArray(timerSummaryGrid, metadata, null, rowCount, rowCount, false);
+                UIHelpers.PopulateGridRowForObjectArray(timerSummaryGrid, metadata, null, rowCount, rowCount, false, false);
 
                 rowCount++;
             }
@@ -654,7 +654,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 IncomingMessagePropertySummaryGrid.Visibility = Visibility.Visible;
                 PopulateGridWithSummaryProperties(IncomingMessagePropertySummaryGrid, DataType.IncomingProperty);
                 // The rule grid's visibility is not toggled here; only its contents are refreshed.
-                PopulateGridWithRules(IncomingMessageRuleSummaryGrid, RuleType.ModelRule, null, false);
+                PopulateGridWithRules(IncomingMessageRuleSummaryGrid, RuleType.MessageRule, null, false);
             }
             else
             {

@@ -730,7 +730,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             }
         }
 
-        private void SaveModelToFile(string pathToFile)
+        /// <summary>
+        /// Writes the current model to the file (the save dialog picks one when the path is
+        /// empty). bindPath false writes a copy without making later saves go to that file.
+        /// </summary>
+        private void SaveModelToFile(string pathToFile, bool bindPath = true)
         {
             // An empty path is treated like null so that the save dialog opens.
             var path = string.IsNullOrEmpty(pathToFile) ? null : pathToFile;
@@ -779,7 +783,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                     // The indexer adds the entry or overwrites it, so Save As rebinds later saves
                     // to the new path.
-                    _mapModelJsonFile[_devTestEnvironment.CurrentModel.ModelName] = path;
+                    if (bindPath)
+                    {
+                        _mapModelJsonFile[_devTestEnvironment.CurrentModel.ModelName] = path;
+                    }
 
                 }
 

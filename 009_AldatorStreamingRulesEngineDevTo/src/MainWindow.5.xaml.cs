@@ -12,7 +12,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Linq.Expressions;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
-using Aldator.Streaming.RulesEngine.DevTool.Models;
 using Newtonsoft.Json;
 using Aldator.Streaming.RulesEngine.DevTool.Helpers;
 using Color = System.Windows.Media.Color;
@@ -307,50 +306,54 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 switch (token.TokenType)
                 {
-                    case TokenType.KeyWords:
-                    case TokenType.BuiltInFunction:
-                    case TokenType.PropertyInClass:
-                    case TokenType.DateTimeConstant:
-                    case TokenType.TimeSpanConstant:
-                    case TokenType.MathematicalFunction:
+                    case TokenType.If:
+                    case TokenType.Then:
+                    case TokenType.Do:
+                    case TokenType.Function:
+                    case TokenType.PropertyNameOrAction:
+                    case TokenType.MessageProperty:
                         newRun.Foreground = Brushes.DeepPink;
                         break;
 
 
-                    // assignment operators
-                    case TokenType.AssignmentOperator:
-                    case TokenType.AssignmentPlusOperator:
-                    case TokenType.AssignmentMinusOperator:
-                    case TokenType.AssignmentMultiplyOperator:
-                    case TokenType.AssignmentDivideOperator:
-                    case TokenType.PowerOperator:
+                    // arithmetic operators
+                    case TokenType.Addition:
+                    case TokenType.Subtraction:
+                    case TokenType.Multiplication:
+                    case TokenType.Division:
                         newRun.Foreground = Brushes.Blue;
                         break;
 
-                    // logical operators
-                    case TokenType.NotOperator:
-                    case TokenType.OrOperator:
-                    case TokenType.EqualOperator:
-                    case TokenType.NotEqualOperator:
+                    // logical and comparison operators
+                    case TokenType.And:
+                    case TokenType.Or:
+                    case TokenType.Equals:
+                    case TokenType.NotEquals:
+                    case TokenType.GreaterThan:
+                    case TokenType.LowerThan:
+                    case TokenType.GreaterOrEqualTo:
+                    case TokenType.LowerOrEqualTo:
                         newRun.Foreground = Brushes.Blue;
                         break;
 
-                    case TokenType.IntegerConstant:
-                    case TokenType.FloatConstant:
+                    case TokenType.IntegerValue:
+                    case TokenType.NumberValue:
+                    case TokenType.BooleanValueTrue:
+                    case TokenType.BooleanValueFalse:
                         newRun.Foreground = Brushes.Green;
                         break;
 
-                    case TokenType.StringConstant:
+                    case TokenType.StringValue:
                         newRun.Foreground = Brushes.Maroon;
                         break;
 
-                    case TokenType.PeriodOperator:   // for object property
-                    case TokenType.OpenParenthesisOperator:
-                    case TokenType.CloseParenthesisOperator:
-                    case TokenType.CommaOperator:
+                    case TokenType.LeftParenthesis:
+                    case TokenType.RightParenthesis:
+                    case TokenType.FunctionParameterClosingParenthesis:
+                    case TokenType.Comma:
                         newRun.Foreground = Brushes.Blue;
                         break;
-                    case TokenType.Comment:
+                    case TokenType.CommentSection:
                         newRun.Foreground = Brushes.Red;
                         break;
  

@@ -8,12 +8,9 @@ using System.Linq;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
 using Aldator.Streaming.DigitalTwin.Common;
-using DataType = Aldator.Streaming.RulesEngine.DevTool.Helpers.DataType;
 using Microsoft.Extensions.Logging;
 using Aldator.Streaming.RulesEngine.DevTool.Helpers;
 using System.Windows.Documents;
-using AldaTor.Streaming.DigitalTwin.MachineLearning.Interfaces;
-using AldaTor.Streaming.DigitalTwin.MachineLearning.Common;
 using NLog.Extensions.Logging;
 
 namespace Aldator.Streaming.RulesEngine.DevTool
@@ -299,7 +296,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         bValidType = bool.TryParse(newProperty.InitialValue.ToString(), out bOutVar);
                         break;
 
-                    case ModelPropertyType.DateTime:
+                    case ModelPropertyType.DateTimeString:
                         DateTimeOffset dtOutVar;
                         bValidType = DateTimeOffset.TryParse(newProperty.InitialValue.ToString(), out dtOutVar);
                         break;
@@ -351,7 +348,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         // Check first to see if the property is enabled for anomaly detection and delete those dataCollection and event list
                         var existingEventListNames = this._devTestEnvironment.CurrentModel.PropertyAnomalyDetectionDefinitions
                             .Where(d => d.PropertyName == originalProperty.Name)
-                            .Select(d => d.SpikeEventListName);
+                            .SelectMany(d => new[] { d.SpikeEventListName, d.TrendEventListName });
                         DeleteDataCollectionsForAnomalyDetection(existingEventListNames);
 
                         // We need to remove the anomaly detection definition for the property if it exists
@@ -395,25 +392,28 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         {
             string dataCollectionName = "Datapoints-" + newDefinition.PropertyName;
 
-            // This part is for adding event lists of spike detection.
-            string spikeEventListName = newDefinition.SpikeEventListName;
+            // This part is for adding the event lists of spike and trend detection, both bound to
+            // the property's data collection.
+            var eventListNames = new[] { newDefinition.SpikeEventListName, newDefinition.TrendEventListName }.Where(n => n != null).ToList();
 
-            if (spikeEventListName != null)
+            if (eventListNames.Count > 0)
             {
-                var spikeListDefinition = new EventListDefinition()
-                {
-                    DataCollectionName = dataCollectionName,
-                    Name = spikeEventListName,
-                    RetentionPolicy = new EventRetentionPolicy()
-                    {
-                        ExpirationInDays = 100,
-                        MaxCount = 100
-                    }
-                };
-
                 this._devTestEnvironment.CurrentModel.EventListDefinitions.RemoveAll(d => d.DataCollectionName == dataCollectionName);
-                this._devTestEnvironment.CurrentModel.EventListDefinitions.Add(spikeListDefinition);
-                
+                foreach (string eventListName in eventListNames)
+                {
+                    var eventListDefinition = new EventListDefinition()
+                    {
+                        DataCollectionName = dataCollectionName,
+                        Name = eventListName,
+                        RetentionPolicy = new EventRetentionPolicy()
+                        {
+                            ExpirationInDays = 100,
+                            MaxCount = 100
+                        }
+                    };
+                    this._devTestEnvironment.CurrentModel.EventListDefinitions.Add(eventListDefinition);
+                }
+
                 var dataCollectionPropertiesTracked = new List<string>() { newDefinition.PropertyName };
                 var dataCollection = new DataCollection()
                 {
@@ -483,7 +483,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                     displayMessages.Add(new MessageToDisplay()
                     {
-                        MessageType = ModelRuntime.MessageType.LogMessage,
+                        MessageType = MessageType.LogMessage,
                         Properties = propertyCollection.Properties,
                         TimeStamp = logMessage.Timestamp.ToLocalTime()
                     });
@@ -582,7 +582,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             // With no stored messages but some log messages, the grid still gets populated. Its
             // visibility is set only in the branch above, so it is not made visible here.
-            if ((logMessages != null && logMessages.Count() > 0) && (CurrentDataContext.Type == RulesEngine.DevTool.Helpers.DataType.Instance))
+            if ((logMessages != null && logMessages.Count() > 0) && (CurrentDataContext.Type == DataType.Instance))
             {
                 foreach (var logMessage in logMessages)
                 {
@@ -595,7 +595,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                     displayMessages.Add(new MessageToDisplay()
                     {
-                        MessageType = ModelRuntime.MessageType.LogMessage,
+                        MessageType = MessageType.LogMessage,
                         Properties = propertyCollection.Properties,
                         TimeStamp = logMessage.Timestamp
                     });

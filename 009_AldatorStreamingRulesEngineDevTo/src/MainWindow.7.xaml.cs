@@ -8,15 +8,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Aldator.Streaming.DigitalTwin.Common;
-using Aldator.Streaming.DigitalTwin.Common.ModelManagement;
 using Aldator.Streaming.DigitalTwin.Core;
 using Aldator.Streaming.RulesEngine.Common;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
-using Aldator.Streaming.RulesEngine.DevTool.Validation;
 using Aldator.Streaming.RulesEngine.DevTool.Windows;
 using Aldator.Streaming.RulesEngine.ModelParser.Parser;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
-using GarbeTor.PropertyHandling;
 
 namespace Aldator.Streaming.RulesEngine.DevTool
 {
@@ -39,11 +36,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             List<ModelRule> rules = _devTestEnvironment.CurrentModel.MessageRules;
             // Rules live in one of three lists; the lookup below must search the same list the
             // rule was found in, or FirstOrDefault returns null and nothing is removed.
-            if (ruleInfo.RuleType == RuleType.Timer)
+            if (ruleInfo.ruleType == RuleType.TimerRule)
             {
                 // Timers are matched by name, so two timers sharing a name would always resolve to
                 // the first one.
-                var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == ruleInfo.ContainerName);
+                var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == ruleInfo.listName);
                 // If no timer matches, rules stays pointed at the message rules and the search
                 // below runs there instead.
                 if (timer != null)
@@ -51,14 +48,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     rules = timer.Rules;
                 }
             }
-            else if(ruleInfo.RuleType == RuleType.SimulationCompleted)
+            else if(ruleInfo.ruleType == RuleType.SimulationRule)
             {
                 rules = _devTestEnvironment.CurrentModel.SimulationRules;
             }
 
             // Rules are matched by name only; with duplicate names in the same list the first
             // match is removed.
-            var rule = rules.FirstOrDefault(r => r.Name == ruleInfo.RuleName);
+            var rule = rules.FirstOrDefault(r => r.Name == ruleInfo.ruleName);
             if (rule == null)
             {
                 // Reaching here means the tree selection named a rule that is no longer in its
@@ -83,11 +80,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             // The selection is restored to the container the rule came from, whether or not the
             // removal happened, so the view never points at a missing rule.
-            if (ruleInfo.RuleType == RuleType.Timer)
+            if (ruleInfo.ruleType == RuleType.TimerRule)
             {
-                SelectItemInTreeView(ModelTreeView, ruleInfo.ContainerName); // Timer name
+                SelectItemInTreeView(ModelTreeView, ruleInfo.listName); // Timer name
             }
-            else if (ruleInfo.RuleType == RuleType.SimulationCompleted)
+            else if (ruleInfo.ruleType == RuleType.SimulationRule)
             {
                 SelectRootForType(ModelTreeView, DataType.SimulationRootNode);
             }
@@ -183,7 +180,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             for (var i = 0; i < model.MessageRules.Count; i++)
             {
                 // Need to show progress on an updated instance state
-                instanceInfo.RuleExecutionResults[model.MessageRules[i].Name] = new RuleExecutionResult { Status = RuleExecutionStatus.NotExecuted };
+                instanceInfo.RuleExecutionResults[model.MessageRules[i].Name] = new RuleExecutionResult { Status = RuleExecutionStatus.NotYetRun };
                 // The view is refreshed before execution so the rule shows as not executed while
                 // it runs.
                 SwitchViewToModelTreeContext(CurrentDataContext);
@@ -244,7 +241,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             // The pending rule is marked not executed so the grid shows which rule is about to
             // run.
-            instanceInfo.RuleExecutionResults[ruleName] = new RuleExecutionResult { Status = RuleExecutionStatus.NotExecuted };
+            instanceInfo.RuleExecutionResults[ruleName] = new RuleExecutionResult { Status = RuleExecutionStatus.NotYetRun };
             SwitchViewToModelTreeContext(CurrentDataContext);
 
             Application.Current.Dispatcher.Invoke(() =>
@@ -298,7 +295,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             ClearStatusBar();
             // Warnings are shown only for non-successful results; a successful rule leaves the
             // status bar empty.
-            if (executionResult.Item3.Status != RuleExecutionStatus.Success)
+            if (executionResult.Item3.Status != RuleExecutionStatus.RuleExecutionCompletedSuccessfully)
             {
                 foreach (var warning in executionResult.Item3.Messages)
                 {
@@ -409,7 +406,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 if (digitalTwin != null)
                 {
                     // Run all rules associated with timer at once
-                    RunTimerRules(timerName, digitalTwin);
+                    ExecuteTimerRules(timerName, digitalTwin);
                     HandleTestView(CurrentDataContext);
                 }
             }
@@ -417,71 +414,6 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 MessageBox.Show(ex.Message, "Error");
             }
-        }
-
-        /// <summary>
-        /// Run all rules associated with a timer nickname.
-        /// </summary>
-        /// <param name="timerName">Timer name.</param>
-        /// <param name="digitalTwin">Digital twin instance for timer event.</param>
-        async private void RunTimerRules(string timerName, RuleBasedTwinModel digitalTwin)
-        {
-            var instanceInfo = _devTestEnvironment.GetInstanceInfo(digitalTwin.Id, _devTestEnvironment.CurrentModel.ModelName);
-            // DebugRuleIndex is reset before the timer lookup, so it is set to 0 even if the timer
-            // is not found.
-            instanceInfo.DebugRuleIndex = 0;
-
-            var debuggingContext = instanceInfo.ProcessingContext;
-
-            // Timers are matched by name; an unknown name returns without running anything.
-            var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == timerName);
-            if (timer == null)
-            {
-                return;
-            }
-
-            // Only this timer's rules are reset, so message rule results are left as they were.
-            ResetExecutionResults(digitalTwin.Id, timer.Rules.Select(r => r.Name).ToList());
-            for (var i = 0; i < timer.Rules.Count; i++)
-            {
-                instanceInfo.RuleExecutionResults[timer.Rules[i].Name] = new RuleExecutionResult { Status = RuleExecutionStatus.NotExecuted };
-
-                // Need to show progress on an updated instance state
-                SwitchViewToModelTreeContext(CurrentDataContext);
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    LogStatus($"Running rule '{timer.Rules[i].Name}'...");
-                    Mouse.OverrideCursor = Cursors.Wait;
-                });
-
-                var processor = _devTestEnvironment.MessageProcessors[_devTestEnvironment.CurrentModel.ModelName];
-                // Timer rules run against the last timer message the environment produced; the
-                // expiration info carries its id and a new random id per rule.
-                var originalMessage = _devTestEnvironment.LastTimerMessage;
-                var timerInfo = new TimerExpirationInfo(originalMessage.MessageId, digitalTwin.Id, Guid.NewGuid().ToString(), timerName);
-                (bool executionComplete, int nextRuleIndex, RuleExecutionResult executionResult) = await Task.Run(() =>
-                {
-                    // Use the last message produced for a timer for this
-                    return processor.ExecuteNextTimerRule(debuggingContext, digitalTwin, _devTestEnvironment.LastTimerMessage, timer, timerInfo);
-                });
-
-                instanceInfo.RuleExecutionResults[timer.Rules[i].Name] = executionResult;
-                // The index follows the loop counter, not the nextRuleIndex returned by the
-                // processor.
-                instanceInfo.DebugRuleIndex = i + 1;
-
-                // Fetch data once during the step so UI is up to date with what the rule did
-                PopulateGridWithInstanceProperties(PropertyTableGrid, CurrentDataContext, _devTestEnvironment.CurrentModel.ModelName);
-                SwitchViewToModelTreeContext(CurrentDataContext);
-                PopulateGridWithSendToSourceMessages();
-
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    Mouse.OverrideCursor = null;
-                });
-            }
-
-            instanceInfo.UpdatePropertyInfo();
         }
 
         /// <summary>
@@ -562,7 +494,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // Results are reset for the selected instance so the grid shows a clean list after
             // leaving debug mode.
             ResetExecutionResults(CurrentDataContext.Id, _devTestEnvironment.CurrentModel.MessageRules.Select(r => r.Name).ToList());
-            PopulateGridWithRules(this.DebugRuleExecutionGrid, RuleType.Message);
+            PopulateGridWithRules(this.DebugRuleExecutionGrid, RuleType.MessageRule);
         }
 
         /// <summary>
@@ -576,7 +508,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             if(timer != null)
             {
                 ResetExecutionResults(CurrentDataContext.Id, timer.Rules.Select(r => r.Name).ToList());
-                PopulateGridWithRules(this.TimerDebugRuleExecutionGrid, RuleType.Timer, timer.Name);
+                PopulateGridWithRules(this.TimerDebugRuleExecutionGrid, RuleType.TimerRule, timer.Name);
             }
         }
 
@@ -650,8 +582,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                  this._currentSelectedProperties.Add(item.Header.ToString());
 
-                this.PopulateAvailablePropertiesToTrack();
-                this.PopulateSelectedPropertiesToTrack();
+                this.PopulateAvailablePropertiesToTrack(item.DataContext as DataCollection);
+                this.PopulateSelectedPropertiesToTrack(item.DataContext as DataCollection);
             }
         }
 
@@ -664,8 +596,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 this._currentSelectedProperties.Remove(item.Header.ToString());
 
-                this.PopulateAvailablePropertiesToTrack();
-                this.PopulateSelectedPropertiesToTrack();
+                this.PopulateAvailablePropertiesToTrack(item.DataContext as DataCollection);
+                this.PopulateSelectedPropertiesToTrack(item.DataContext as DataCollection);
             }
         }
 

@@ -71,9 +71,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             }
 
             // All three grids are rebuilt, not only the one for the active mode.
-            PopulateGridWithRules(DebugRuleExecutionGrid, RuleType.OnPropertyValue, null, true);
-            PopulateGridWithRules(TimerDebugRuleExecutionGrid, RuleType.OnTimer, TimerComboBox.SelectedItem as string, true);
-            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.Simulation, null, true);
+            PopulateGridWithRules(DebugRuleExecutionGrid, RuleType.MessageRule, null, true);
+            PopulateGridWithRules(TimerDebugRuleExecutionGrid, RuleType.TimerRule, TimerComboBox.SelectedItem as string, true);
+            PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.SimulationRule, null, true);
         }
 
         private void StopDebugMode()
@@ -110,9 +110,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 StartTimerButton.IsEnabled = true;
                 StartTimerDebugMessageButton.IsEnabled = true;
 
-                PopulateGridWithRules(DebugRuleExecutionGrid, RuleType.OnPropertyValue, null, true);
-                PopulateGridWithRules(TimerDebugRuleExecutionGrid, RuleType.OnTimer, TimerComboBox.SelectedItem as string, true);
-                PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.Simulation, null, true);
+                PopulateGridWithRules(DebugRuleExecutionGrid, RuleType.MessageRule, null, true);
+                PopulateGridWithRules(TimerDebugRuleExecutionGrid, RuleType.TimerRule, TimerComboBox.SelectedItem as string, true);
+                PopulateGridWithRules(SimulationDebugRuleExecutionGrid, RuleType.SimulationRule, null, true);
             }
         }
 
@@ -164,7 +164,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 ModelPropertyType.Number,
                 ModelPropertyType.String,
                 ModelPropertyType.Boolean,
-                ModelPropertyType.DateTime
+                ModelPropertyType.DateTimeString
             };
 
             PropertyTypeCombo.ItemsSource = items;
@@ -324,7 +324,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             if (CurrentDataContext?.Type == DataType.Rule && CurrentDataContext.Id != "__AddNewItemToTree__")
             {
                 var result = GetCurrentRuleName(CurrentDataContext.Id);
-                if (result.ruleType == RuleType.OnPropertyValue && !String.IsNullOrEmpty(result.ruleName))
+                if (result.ruleType == RuleType.MessageRule && !String.IsNullOrEmpty(result.ruleName))
                 {
                     MoveDownRuleButton.IsEnabled = true;
                     MoveUpRuleButton.IsEnabled = true;
@@ -341,13 +341,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         }
                     }
                 }
-                else if(result.ruleType == RuleType.OnTimer && !String.IsNullOrEmpty(result.timerName) && !String.IsNullOrEmpty(result.ruleName))
+                else if(result.ruleType == RuleType.TimerRule && !String.IsNullOrEmpty(result.listName) && !String.IsNullOrEmpty(result.ruleName))
                 {
                     MoveDownRuleButton.IsEnabled = true;
                     MoveUpRuleButton.IsEnabled = true;
 
                     // Find the timer
-                    var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == result.timerName);
+                    var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == result.listName);
                     if (timer != null)
                     {
                         // Locate the rule position in the current set of rules
@@ -364,7 +364,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                 // This is a separate if, not an else-if, so a property-value or timer rule that is
                 // not found in its list also reaches this check before falling through to "N/A".
-                if (result.ruleType == RuleType.Simulation && !String.IsNullOrEmpty(result.ruleName))
+                if (result.ruleType == RuleType.SimulationRule && !String.IsNullOrEmpty(result.ruleName))
                 {
                     MoveDownRuleButton.IsEnabled = true;
                     MoveUpRuleButton.IsEnabled = true;
@@ -397,22 +397,22 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             List<ModelRule> rules = null;
 
             // Get the ordered list of rules for the appropriate rule type
-            if (result.ruleType == RuleType.OnPropertyValue && !String.IsNullOrEmpty(result.ruleName))
+            if (result.ruleType == RuleType.MessageRule && !String.IsNullOrEmpty(result.ruleName))
             {
                 // On property value rules only
                 rules = _devTestEnvironment.CurrentModel.MessageRules;
             }
-            else if(result.ruleType == RuleType.OnTimer && !String.IsNullOrEmpty(result.timerName) && !String.IsNullOrEmpty(result.ruleName))
+            else if(result.ruleType == RuleType.TimerRule && !String.IsNullOrEmpty(result.listName) && !String.IsNullOrEmpty(result.ruleName))
             {
                 // On timer rules only
-                var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == result.timerName);
+                var timer = _devTestEnvironment.CurrentModel.Timers.FirstOrDefault(t => t.Name == result.listName);
                 if (timer == null)
                 {
                     return;
                 }
                 rules = timer.Rules;
             }
-            else if(result.ruleType == RuleType.Simulation)
+            else if(result.ruleType == RuleType.SimulationRule)
             {
                 // Simulation rules only
                 rules = _devTestEnvironment.CurrentModel.SimulationRules;
@@ -553,7 +553,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                 var intervalInSeconds = timer.IntervalInSeconds;
 
-                if (timer.TimerType == TimerType.OneShot)
+                if (timer.TimerType == TimerType.OneTime)
                 {
                     // The singular wording is used only for exactly 1 second; e.g. 30 gives "every
                     // 30 seconds until stopped".

@@ -180,9 +180,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 MessageBox.Show("The property name must be provided to configure anomaly detection", "Missing property name");
                 return;
             }
-            // Definitions are keyed by the full name. Properties outside the digital twin context
+            // Definitions are keyed by the full name. Properties other than instance properties
             // get the "Incoming." prefix, for example "Temp" becomes "Incoming.Temp".
-            string fullPropertyName = (CurrentDataContext.Type == DataType.DigitalTwin) ? propertyName : "Incoming." + propertyName;
+            string fullPropertyName = (CurrentDataContext.Type == DataType.InstanceProperty) ? propertyName : "Incoming." + propertyName;
 
             AnomalyDetectionWindow changeStatusDlg = new AnomalyDetectionWindow(_currentAnomalyDetectionCollectionDefinition, fullPropertyName, _devTestEnvironment.CurrentModel);
             
@@ -227,7 +227,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 System.IO.Directory.CreateDirectory(tempFilesDir);
 
                 string modelFile = System.IO.Path.Combine(tempFilesDir, "ModelDefinition-" + _devTestEnvironment.CurrentModel.ModelName + ".json");
-                SaveModelToFile(modelFile);
+                // A copy for the package: later saves keep going to the model's own file.
+                SaveModelToFile(modelFile, false);
 
                 if (_devTestEnvironment.CurrentModel.DataCollectionAnomalyDetectionDefinitions != null && _devTestEnvironment.CurrentModel.DataCollectionAnomalyDetectionDefinitions.Count > 0)
                 {
@@ -534,7 +535,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             RunAllRulesSimulationButton.IsEnabled = true;
             RunNextRuleSimulationButton.IsEnabled = true;
 
-            // Every simulation rule goes back to NotStarted for the new time step.
+            // Every simulation rule goes back to NotYetRun for the new time step.
             ResetExecutionResults(CurrentDataContext.Id, _devTestEnvironment.CurrentModel.SimulationRules.Select(r => r.Name).ToList());
         }
 
@@ -546,7 +547,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 instanceInfo.RuleExecutionResults = new Dictionary<string, RuleExecutionResult>();
                 foreach (var name in ruleNames)
                 {
-                    instanceInfo.RuleExecutionResults[name] = new RuleExecutionResult { RuleName = name, Messages = new List<string>(), Status = RuleExecutionStatus.NotStarted };
+                    instanceInfo.RuleExecutionResults[name] = new RuleExecutionResult { RuleName = name, Messages = new List<string>(), Status = RuleExecutionStatus.NotYetRun };
                 }
 
                 // An index of -1 means no rule has been stepped through yet.
@@ -571,7 +572,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 var currentRule = _devTestEnvironment.CurrentModel.SimulationRules[i];
 
                 // Reset debug info for this rule in case if it has been stepped through on a previous run
-                instanceInfo.RuleExecutionResults[currentRule.Name] = new RuleExecutionResult { Status = RuleExecutionStatus.InProgress };
+                instanceInfo.RuleExecutionResults[currentRule.Name] = new RuleExecutionResult { Status = RuleExecutionStatus.WaitingForResult };
 
                 SwitchViewToModelTreeContext(CurrentDataContext);
                 Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -584,8 +585,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 {
                     try
                     {
-                        return ExecutionHelper.ExecuteRules(_devTestEnvironment.CurrentModel, _devTestEnvironment.ProtobufItemFactory, debuggingContext,
-                            new List<string> { currentRule.Name }, executeAllRules: true);
+                        // The same step as RunNextRuleSimulationButton_Click: the first rule starts
+                        // a new pass over the simulation rules, each later call runs the next one.
+                        return _simulationProcessor.ExecuteNextRule((DigitalTwinBase)instance, debuggingContext, i == 0);
                     }
                     catch (Exception ex)
                     {
@@ -594,12 +596,6 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         // not the original exception itself.
                         throw new VisibleException("An error occurred during a simulated rule execution for instance " + 
                             _devTestEnvironment.CurrentModel.ModelName + ", rule: "+ currentRule.Name + ": " + ex.Message, ex.InnerException);
-                    }
-                    finally
-                    {
-                        // Execution errors are cleared in finally, so a failed rule does not carry
-                        // its errors into the next rule's run on the same context.
-                        debuggingContext.ResetExecutionErrors();
                     }
                 });
             
@@ -621,8 +617,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 {
                     // Make sure we track property changes for debugging
                     instanceInfo.UpdatePropertyInfo();
-                    // The result from ExecuteRules replaces the InProgress placeholder set at the
-                    // top of the loop.
+                    // The result from ExecuteNextRule replaces the WaitingForResult placeholder set
+                    // at the top of the loop.
                     instanceInfo.RuleExecutionResults[currentRule.Name] = ruleIndexInfo;
                     // DebugRuleIndex points at the rule after the one just run. After the last
                     // rule it equals SimulationRules.Count.
@@ -634,9 +630,6 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                 SwitchViewToModelTreeContext(CurrentDataContext);
                 PopulateGridWithSendToSourceMessages();
-
-                // Make sure the UI is fully refreshed by placing it on the UI thread event loop
-                Application.Current.Dispatcher.Invoke(() => PopulateGridWithExceptions());
             }
 
             // instanceInfo is null only when a rule removed the instance. In that case there is

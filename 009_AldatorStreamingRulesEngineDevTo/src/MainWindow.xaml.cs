@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using Aldator.Streaming.DigitalTwin.Core.SimulationRules;
 using Microsoft.Extensions.Logging.Abstractions;
 using NLog.Extensions.Logging;
 using Aldator.Streaming.DigitalTwin.Common;

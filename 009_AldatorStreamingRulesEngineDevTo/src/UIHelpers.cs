@@ -191,7 +191,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                                 {
                                     switch (property.Type)
                                     {
-                                        case ModelPropertyType.NumericValue:
+                                        case ModelPropertyType.Number:
                                             // TryParse uses the current culture, so the stored
                                             // text is only known to parse under that culture.
                                             if (!double.TryParse(text, out _))
@@ -207,7 +207,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                                             }
                                             properties[property.Name].Value = text;
                                             break;
-                                        case ModelPropertyType.Date:
+                                        case ModelPropertyType.DateTimeString:
                                             if (!DateTimeOffset.TryParse(text, out _))
                                             {
                                                 throw new ParsingException("The value for the date object is not a valid date");

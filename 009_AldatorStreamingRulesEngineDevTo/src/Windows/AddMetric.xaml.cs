@@ -57,7 +57,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                     foreach (ModelProperty p in theModel.InstanceProperties)
                     {
                         // Only display numerics...
-                        if (p.Type == ModelPropertyType.Numeric)
+                        if (p.Type == ModelPropertyType.Number)
                         {
                             PropertyCB.Items.Add(p.Name);
                         }

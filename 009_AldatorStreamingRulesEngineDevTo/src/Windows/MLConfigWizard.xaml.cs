@@ -128,7 +128,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             _map_algoName_algoEnum.Add(FastTreeCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.FastTree);
             _map_algoName_algoEnum.Add(LbfgsLogisticRegressionCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.LbfgsLogisticRegression);
             _map_algoName_algoEnum.Add(LightGbmCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.LightGbm);
-            _map_algoName_algoEnum.Add(LinearSvmCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.LinearSupportVectorMachines);
+            _map_algoName_algoEnum.Add(LinearSvmCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.LinearSvm);
             _map_algoName_algoEnum.Add(SdcaLogisticRegressionCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.SdcaLogisticRegression);
             _map_algoName_algoEnum.Add(SgdCalibratedCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.SgdCalibrated);
             _map_algoName_algoEnum.Add(SymbolicSgdLogisticRegressionCheckbox.DataContext.ToString(), BinaryClassificationAlgorithm.SymbolicSgdLogisticRegression);
@@ -834,13 +834,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                     // -- Create row mapping, and parse preview rows
                     int i = 0;
                     var orderedHeaders = _dataPreviewTable.GetOrderedHeaders();
-                    // The i <= 10 condition lets up to 11 data rows be read for the preview. Each
-                    // valid row is added to the preview table twice, once before the type checks
-                    // and once after them.
+                    // The i <= 10 condition lets up to 11 data rows be read for the preview. A row
+                    // is added to the preview table once it has passed the type checks.
                     while ((lastRow = streamReader.ReadLine()) != null && i <= 10)
                     {
                         string[] rowArray = lastRow.Split(',');
-                        _dataPreviewTable.AddRow(rowArray);
 
                         // --- Verify types against expected model
                         for (int j = 0; j < orderedHeaders.Count; j++)

@@ -25,7 +25,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
 
             // A "Model" row is always placed first, holding the model name; a model property also
             // called "Model" is skipped below so the row is never duplicated.
-            properties.Add(new ModelProperty { Name = "Model", Type = ModelPropertyType.ModelName });
+            properties.Add(new ModelProperty { Name = "Model", Type = ModelPropertyType.String });
 
             foreach (ModelProperty p in model.InstanceProperties)
             {

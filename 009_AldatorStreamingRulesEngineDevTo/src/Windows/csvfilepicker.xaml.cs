@@ -147,7 +147,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             browse.Click += BrowseButton_Click;
             browse.Margin = new Thickness(0, 0, 0, 0);
 
-            Style buttonStyle = App.Current.FindResource("AldatorButtonStyle") as Style;
+            Style buttonStyle = Application.Current.FindResource("AldatorButtonStyle") as Style;
             browse.Style = buttonStyle;
 
             Grid.SetColumn(browse, 3);

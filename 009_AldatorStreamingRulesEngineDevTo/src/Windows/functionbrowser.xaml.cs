@@ -222,11 +222,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             // Categories appear in this fixed order regardless of enum order; a category with no
             // functions still gets an empty header.
             AddFunctionsByCategory("Math", FunctionCategory.Math);
-            AddFunctionsByCategory("Strings", FunctionCategory.String);
-            AddFunctionsByCategory("Events", FunctionCategory.Event);
-            AddFunctionsByCategory("Alerts and messages", FunctionCategory.Alert);
+            AddFunctionsByCategory("Strings", FunctionCategory.Strings);
+            AddFunctionsByCategory("Events", FunctionCategory.Events);
+            AddFunctionsByCategory("Alerts and messages", FunctionCategory.Alerts);
             AddFunctionsByCategory("Persistence", FunctionCategory.Persistence);
-            AddFunctionsByCategory("Timers", FunctionCategory.Timer);
+            AddFunctionsByCategory("Timers", FunctionCategory.Timers);
             AddFunctionsByCategory("Simulation", FunctionCategory.Simulation);
             AddFunctionsByCategory("Miscellaneous", FunctionCategory.Miscellaneous);
 

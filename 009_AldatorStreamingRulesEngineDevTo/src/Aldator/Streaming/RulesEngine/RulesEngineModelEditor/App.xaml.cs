@@ -3,10 +3,10 @@ using System.Windows;
 namespace Aldator.Streaming.RulesEngine.RulesEngineModelEditor
 {
     /// <summary>
-    /// Application subclass with no members; all behaviour comes from the WPF Application base
-    /// class.
+    /// Application subclass with no members of its own: App.xaml starts MainWindow and holds the
+    /// shared AldatorButtonStyle.
     /// </summary>
-    public class App : Application
+    public partial class App : Application
     {
     }
 }
