@@ -113,7 +113,7 @@ namespace Aldator.Streaming.Tests
             ClientLibrary library = await ProviderWithSavedTwin(twin);
 
             library.UpdateRTDTProperty(twin.Id, "temperature", 42.5);
-            var context = new PersistenceProviderTests.ProviderContext(library);
+            var context = new RulesProcessingContext() { Provider = library };
             ModelRule rule = new ModelRule()
             {
                 Name = "sync",

@@ -68,53 +68,6 @@ namespace Aldator.Streaming.Tests
             }
         }
 
-        /// <summary>A processing context that holds a persistence provider and records the log.</summary>
-        internal sealed class ProviderContext : ProcessingContext
-        {
-            private readonly IPersistenceProvider _provider;
-
-            public ProviderContext(IPersistenceProvider provider)
-            {
-                _provider = provider;
-            }
-
-            public List<string> Log { get; } = new List<string>();
-
-            public override string DataSourceId => "pump-1";
-
-            public override string DigitalTwinModel => "Pump";
-
-            public override IPersistenceProvider PersistenceProvider => _provider;
-
-            public override ISimulationController SimulationController => null;
-
-            public override DateTimeOffset GetCurrentTime() => DateTimeOffset.UtcNow;
-
-            public override void LogMessage(LogSeverity severity, string message) => Log.Add($"{severity}: {message}");
-
-            public override SendingResult SendAlert(string providerName, AlertMessage alertMessage) => throw new NotSupportedException();
-
-            public override SendingResult SendToDataSource(byte[] message) => throw new NotSupportedException();
-
-            public override SendingResult SendToDataSource(IEnumerable<byte[]> messages) => throw new NotSupportedException();
-
-            public override SendingResult SendToDataSource(object message) => throw new NotSupportedException();
-
-            public override SendingResult SendToDataSource(IEnumerable<object> messages) => throw new NotSupportedException();
-
-            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, byte[] message) => throw new NotSupportedException();
-
-            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, IEnumerable<byte[]> messages) => throw new NotSupportedException();
-
-            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, object message) => throw new NotSupportedException();
-
-            public override SendingResult SendToTwin(string targetTwinModel, string targetTwinId, IEnumerable<object> messages) => throw new NotSupportedException();
-
-            public override TimerActionResult StartTimer(string timerName, TimeSpan interval, TimerType type, TimerHandler timerCallback) => throw new NotSupportedException();
-
-            public override TimerActionResult StopTimer(string timerName) => throw new NotSupportedException();
-        }
-
         /// <summary>A provider whose service calls go to the given client.</summary>
         private static ClientLibrary NewProvider(RecordingDigitalTwinsClient client)
         {
@@ -292,7 +245,7 @@ namespace Aldator.Streaming.Tests
             RecordingDigitalTwinsClient client = new RecordingDigitalTwinsClient();
             client.Twins["pump-7"] = System.Text.Json.JsonSerializer.Deserialize<BasicDigitalTwin>(
                 "{\"$dtId\":\"pump-7\",\"$metadata\":{\"$model\":\"dtmi:com:example:pump;1\"},\"aldator_rtdt\":{\"$metadata\":{},\"temperature\":21.5}}");
-            ProviderContext context = new ProviderContext(NewProvider(client));
+            RulesProcessingContext context = new RulesProcessingContext() { Provider = NewProvider(client) };
             RulesEngineModel model = PumpModel();
             ModelRule rule = new ModelRule()
             {
@@ -304,7 +257,7 @@ namespace Aldator.Streaming.Tests
 
             RuleExecutionResult result = RuleExecution.ExecuteRule(ParserStatics.Parse(rule, model), twin, context);
 
-            Assert.True(result.Status == RuleExecutionStatus.RuleExecutionCompletedSuccessfully, string.Join(" ", result.Messages.Concat(context.Log)));
+            Assert.True(result.Status == RuleExecutionStatus.RuleExecutionCompletedSuccessfully, string.Join(" ", result.Messages.Concat(context.Logs)));
             Assert.Equal(21.5, double.Parse(twin.InstanceProperties["temperature"].Value));
             (string twinId, string patch) = Assert.Single(client.Patches);
             Assert.Equal("pump-7", twinId);
@@ -318,7 +271,7 @@ namespace Aldator.Streaming.Tests
         [InlineData(true, "Sql")]
         public void IsPersistenceConfigured_WithoutTheNamedProvider_IsFalse(bool withProvider, string providerType)
         {
-            ProviderContext context = new ProviderContext(withProvider ? new ClientLibrary(AdtModelId) : null);
+            RulesProcessingContext context = new RulesProcessingContext() { Provider = withProvider ? new ClientLibrary(AdtModelId) : null };
             ModelRule rule = new ModelRule() { Name = "check", Text = $"IF IS_PERSISTENCE_CONFIGURED(\"{providerType}\") THEN label = \"configured\"" };
             RuleBasedTwinModel twin = NewPumpTwin();
 

@@ -6,7 +6,8 @@ using Aldator.Streaming.RulesEngine.Common.DataModel;
 namespace Aldator.Streaming.Tests
 {
     /// <summary>
-    /// A processing context that records what the rules send, log and start, with a settable clock.
+    /// A processing context that records what the rules send, log and start, with a settable clock
+    /// and persistence provider.
     /// </summary>
     internal sealed class RulesProcessingContext : ProcessingContext
     {
@@ -15,10 +16,11 @@ namespace Aldator.Streaming.Tests
         public List<(string Provider, AlertMessage Alert)> Alerts { get; } = new List<(string, AlertMessage)>();
         public List<(string Model, string Id, object Message)> TwinMessages { get; } = new List<(string, string, object)>();
         public Dictionary<string, (TimeSpan Interval, TimerHandler Handler)> Timers { get; } = new Dictionary<string, (TimeSpan, TimerHandler)>();
+        public IPersistenceProvider Provider { get; set; }
 
         public override string DataSourceId => "t1";
         public override string DigitalTwinModel => "Thermostat";
-        public override IPersistenceProvider PersistenceProvider => null;
+        public override IPersistenceProvider PersistenceProvider => Provider;
         public override ISimulationController SimulationController => null;
         public override DateTimeOffset GetCurrentTime() => Now;
         public override void LogMessage(LogSeverity severity, string message) => Logs.Add($"{severity}: {message}");
