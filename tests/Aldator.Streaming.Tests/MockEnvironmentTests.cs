@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Aldator.Streaming.DigitalTwin.Common;
@@ -124,38 +121,6 @@ namespace Aldator.Streaming.Tests
             return true;
         }
 
-        /// <summary>Accepts one HTTP request on the listener, answers 200 and returns the request body.</summary>
-        private static async Task<string> ReceiveOnePostAsync(TcpListener listener)
-        {
-            using (TcpClient client = await listener.AcceptTcpClientAsync())
-            using (NetworkStream stream = client.GetStream())
-            {
-                MemoryStream received = new MemoryStream();
-                byte[] buffer = new byte[4096];
-                int headerEnd = -1;
-                int contentLength = 0;
-                while (headerEnd < 0 || received.Length < headerEnd + contentLength)
-                {
-                    int read = await stream.ReadAsync(buffer, 0, buffer.Length);
-                    if (read == 0)
-                    {
-                        break;
-                    }
-                    received.Write(buffer, 0, read);
-                    string text = Encoding.UTF8.GetString(received.ToArray());
-                    if (headerEnd < 0 && (headerEnd = text.IndexOf("\r\n\r\n", StringComparison.Ordinal)) >= 0)
-                    {
-                        headerEnd += 4;
-                        string lengthLine = text.Substring(0, headerEnd).Split("\r\n").First(l => l.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase));
-                        contentLength = int.Parse(lengthLine.Substring("Content-Length:".Length).Trim());
-                    }
-                }
-                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                await stream.WriteAsync(answer, 0, answer.Length);
-                return Encoding.UTF8.GetString(received.ToArray(), headerEnd, contentLength);
-            }
-        }
-
         #endregion
 
         [Fact]
@@ -217,29 +182,21 @@ namespace Aldator.Streaming.Tests
         public async Task AlertThroughRegisteredProvider_IsPostedToItsUrl()
         {
             const string model = "MockTests_Alert";
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            try
+            using (AlertListener listener = new AlertListener())
             {
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                AlertProviderDefinition provider = new AlertProviderDefinition() { AlertProviderType = "Slack", Name = "MockTests_Slack", Url = $"http://127.0.0.1:{port}/hook" };
+                AlertProviderDefinition provider = new AlertProviderDefinition() { AlertProviderType = "Slack", Name = "MockTests_Slack", Url = listener.Url };
                 MockEnvironment env = await BuildAsync(model, provider);
-                Task<string> post = ReceiveOnePostAsync(listener);
 
                 Send(model, "pump-1", new CounterMessage() { Command = "add", Value = 90 });
                 Send(model, "pump-1", new CounterMessage() { Command = "alert", Provider = "MockTests_Slack" });
 
                 Assert.Equal(nameof(SendingResult.Success), Instance(env, model, "pump-1").LastResult);
-                Assert.Same(post, await Task.WhenAny(post, Task.Delay(TimeSpan.FromSeconds(10))));
-                string text = (string)JObject.Parse(await post)["text"];
+                Assert.True(WaitFor(() => listener.Received.Count > 0));
+                string text = (string)JObject.Parse(listener.Received.First())["text"];
                 Assert.Contains("Pump hot", text);
                 Assert.Contains("Total is 90", text);
                 Assert.Contains("CRITICAL", text);
                 await env.ShutdownAsync();
-            }
-            finally
-            {
-                listener.Stop();
             }
         }
 

@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using Aldator.Streaming.DigitalTwin.Common;
 using Aldator.Streaming.DigitalTwin.Core;
 using Aldator.Streaming.RulesEngine.Common;
@@ -91,6 +94,53 @@ namespace Aldator.Streaming.Tests
             var twin = new RuleBasedTwinModel();
             twin.Init(id, model.ModelName);
             return twin;
+        }
+    }
+
+    /// <summary>
+    /// An alert provider endpoint on 127.0.0.1 that keeps the body of every post.
+    /// </summary>
+    internal sealed class AlertListener : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly ConcurrentQueue<string> _received = new ConcurrentQueue<string>();
+
+        public AlertListener()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/alerts/";
+            probe.Stop();
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    try
+                    {
+                        var context = await _listener.GetContextAsync();
+                        using (var reader = new StreamReader(context.Request.InputStream))
+                        {
+                            _received.Enqueue(reader.ReadToEnd());
+                        }
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                }
+            });
+        }
+
+        public string Url { get; }
+
+        public IReadOnlyCollection<string> Received => _received.ToArray();
+
+        public void Dispose()
+        {
+            _listener.Close();
         }
     }
 }
