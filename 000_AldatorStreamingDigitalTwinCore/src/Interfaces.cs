@@ -44,11 +44,6 @@ namespace Aldator.Streaming.DigitalTwin.Core
         /// Sends serialized messages to a twin instance.
         /// </summary>
         SendingResult Send(string digitalTwinId, string messageInfo, IEnumerable<byte[]> messages);
-
-        /// <summary>
-        /// Sends one serialized message to a twin instance.
-        /// </summary>
-        SendingResult Send(string digitalTwinId, string messageInfo, byte[] message);
     }
 
     /// <summary>
@@ -76,9 +71,6 @@ namespace Aldator.Streaming.DigitalTwin.Core
 
         /// <summary>Deletes the calling twin instance.</summary>
         SendingResult DeleteThisTwin();
-
-        /// <summary>Emits a serialized telemetry message to a model.</summary>
-        SendingResult EmitTelemetry(string modelName, byte[] message);
 
         /// <summary>Emits a telemetry message to a model.</summary>
         SendingResult EmitTelemetry(string modelName, object message);

@@ -17,13 +17,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         /// <param name="errorCode">The HTTP status code of the error counted.</param>
         public ErrorLogThrottlingStats(int errorCode)
         {
-            ErrorCode = errorCode;
         }
-
-        /// <summary>
-        /// The HTTP status code of the error counted.
-        /// </summary>
-        public int ErrorCode { get; }
 
         /// <summary>
         /// The least time between two log entries.

@@ -324,9 +324,9 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         // ModelPropertyCollection.
                         ModelPropertyCollection simpleValues = actionResolution as ModelPropertyCollection;
 
-                        // default to INFORMATION severity level, if one was not provided
+                        // default to Info severity level, if one was not provided
                         DigitalTwin.Core.LogSeverity severity = DigitalTwin.Core.LogSeverity.Info;
-                        // A severity that is missing or not an integer leaves INFORMATION in
+                        // A severity that is missing or not an integer leaves Info in
                         // place. Enum.ToObject does not check the range, so an integer with no
                         // matching member is kept as that raw value.
                         if (simpleValues.Properties.ContainsKey(BuiltInPropertyNames.Severity) &&

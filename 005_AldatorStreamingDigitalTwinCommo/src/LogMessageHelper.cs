@@ -64,7 +64,6 @@ namespace Aldator.Streaming.DigitalTwin.Common
             byte[] text = string.IsNullOrEmpty(logMessage.Text) ? new byte[0] : enc.GetBytes(logMessage.Text);
             wrtr.Write((uint)text.Length);
             wrtr.Write(text);
-            wrtr.Flush();
         }
         
         /// <summary>

@@ -146,26 +146,13 @@ namespace Aldator.Streaming.DigitalTwin.Common
         }
 
         /// <summary>
-        /// Returns the whole content of a stream as bytes.
+        /// Returns the whole content of a memory stream as bytes.
         /// </summary>
-        /// <param name="s">The stream.</param>
+        /// <param name="s">The stream, a MemoryStream.</param>
         /// <returns>The bytes.</returns>
         public static byte[] StreamToBytes(Stream s)
         {
-            if (s is MemoryStream memoryStream)
-            {
-                return memoryStream.ToArray();
-            }
-
-            using (MemoryStream copy = new MemoryStream())
-            {
-                if (s.CanSeek)
-                {
-                    s.Position = 0;
-                }
-                s.CopyTo(copy);
-                return copy.ToArray();
-            }
+            return ((MemoryStream)s).ToArray();
         }
     }
 }

@@ -280,9 +280,6 @@ namespace Aldator.Streaming.Stubs.AdtStandIn
                     case "GET":
                         return twin != null ? (200, twin.DeepClone(), ETagHeader(twin)) : TwinNotFound(twinId);
 
-                    case "DELETE":
-                        return _twins.TryRemove(twinId, out _) ? (204, null, null) : TwinNotFound(twinId);
-
                     case "PATCH":
                         if (twin == null)
                         {
@@ -308,7 +305,7 @@ namespace Aldator.Streaming.Stubs.AdtStandIn
         }
 
         /// <summary>
-        /// Applies one JSON patch operation (add, replace or remove) at a JSON pointer path.
+        /// Applies one JSON patch operation (add or replace) at a JSON pointer path.
         /// </summary>
         /// <returns>null on success, else the reason it failed.</returns>
         private static string ApplyPatchOperation(JsonObject document, string op, string path, JsonNode value)
@@ -338,9 +335,6 @@ namespace Aldator.Streaming.Stubs.AdtStandIn
                 case "replace" when parent.ContainsKey(last):
                     parent[last] = value?.DeepClone();
                     return null;
-                case "remove" when parent.ContainsKey(last):
-                    parent.Remove(last);
-                    return null;
                 default:
                     return $"The operation '{op}' can't be applied at '{path}'.";
             }
@@ -349,19 +343,19 @@ namespace Aldator.Streaming.Stubs.AdtStandIn
         private (int, JsonNode, Dictionary<string, string>) HandleQuery(HttpRequest request)
         {
             string query = JsonNode.Parse(request.BodyText)?["query"]?.GetValue<string>() ?? string.Empty;
-            Match match = Regex.Match(query, @"^\s*SELECT\s+(?<select>\*|\$dtId)\s+FROM\s+DIGITALTWINS(\s+WHERE\s+IS_OF_MODEL\('(?<model>[^']*)'\))?\s*$", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(query, @"^\s*SELECT\s+\$dtId\s+FROM\s+DIGITALTWINS\s+WHERE\s+IS_OF_MODEL\('(?<model>[^']*)'\)\s*$", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 return Error(400, "QueryInvalid", $"The query '{query}' is not supported.");
             }
 
-            string modelId = match.Groups["model"].Success ? match.Groups["model"].Value : null;
+            string modelId = match.Groups["model"].Value;
             JsonArray value = new JsonArray();
             lock (_twinLock)
             {
-                foreach (JsonObject twin in _twins.Values.Where(t => modelId == null || t["$metadata"]?["$model"]?.GetValue<string>() == modelId))
+                foreach (JsonObject twin in _twins.Values.Where(t => t["$metadata"]?["$model"]?.GetValue<string>() == modelId))
                 {
-                    value.Add(match.Groups["select"].Value == "*" ? twin.DeepClone() : new JsonObject { ["$dtId"] = twin["$dtId"]?.DeepClone() });
+                    value.Add(new JsonObject { ["$dtId"] = twin["$dtId"]?.DeepClone() });
                 }
             }
             return (200, new JsonObject { ["value"] = value, ["continuationToken"] = null }, new Dictionary<string, string> { ["query-charge"] = "1" });

@@ -25,13 +25,8 @@ namespace Aldator.Client
         /// <param name="connection">The grid connection.</param>
         public CacheBuilder(string cacheName, GridConnection connection)
         {
-            if (string.IsNullOrEmpty(cacheName))
-            {
-                throw new ArgumentException("A cache name is required.", nameof(cacheName));
-            }
-
             _cacheName = cacheName;
-            _connection = connection ?? throw new ArgumentNullException(nameof(connection));
+            _connection = connection;
         }
 
         /// <summary>
@@ -42,8 +37,8 @@ namespace Aldator.Client
         /// <returns>This builder.</returns>
         public CacheBuilder<TKey, TValue> SetSerialization(Action<TValue, Stream> serializer, Func<Stream, TValue> deserializer)
         {
-            _serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
-            _deserializer = deserializer ?? throw new ArgumentNullException(nameof(deserializer));
+            _serializer = serializer;
+            _deserializer = deserializer;
             return this;
         }
 
@@ -54,7 +49,7 @@ namespace Aldator.Client
         /// <returns>This builder.</returns>
         public CacheBuilder<TKey, TValue> SetKeyEncoder(LegacyStringKeyEncoder keyEncoder)
         {
-            _keyEncoder = keyEncoder ?? throw new ArgumentNullException(nameof(keyEncoder));
+            _keyEncoder = keyEncoder;
             return this;
         }
 
@@ -62,21 +57,10 @@ namespace Aldator.Client
         /// Builds the cache. Without a serialization set, only byte array values can be kept (stored as they are).
         /// </summary>
         /// <returns>The cache.</returns>
-        /// <exception cref="InvalidOperationException">No key encoder is set, or no serialization is set for a value type other than byte array.</exception>
         public Cache<TKey, TValue> Build()
         {
-            if (_keyEncoder == null)
-            {
-                throw new InvalidOperationException("A key encoder must be set before the cache is built.");
-            }
-
             if (_serializer == null)
             {
-                if (typeof(TValue) != typeof(byte[]))
-                {
-                    throw new InvalidOperationException($"No serialization is set for values of type {typeof(TValue)}.");
-                }
-
                 _serializer = (value, stream) => stream.Write((byte[])(object)value);
                 _deserializer = stream =>
                 {

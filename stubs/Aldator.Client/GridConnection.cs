@@ -27,16 +27,10 @@ namespace Aldator.Client
         /// <summary>
         /// Connects to the grid named by <paramref name="connectionString"/>.
         /// </summary>
-        /// <param name="connectionString">The grid's connection string; it may not be empty.</param>
+        /// <param name="connectionString">The grid's connection string.</param>
         /// <returns>The connection.</returns>
-        /// <exception cref="ArgumentException">The connection string is null or blank.</exception>
         public static GridConnection Connect(string connectionString)
         {
-            if (string.IsNullOrWhiteSpace(connectionString))
-            {
-                throw new ArgumentException("A grid connection string is required.", nameof(connectionString));
-            }
-
             return new GridConnection(connectionString);
         }
 

@@ -7,16 +7,6 @@ namespace Microsoft.ML.Transforms.TimeSeries
     public enum AnomalySide
     {
         /// <summary>
-        /// Only values unusually high for the preceding points.
-        /// </summary>
-        Positive,
-
-        /// <summary>
-        /// Only values unusually low for the preceding points.
-        /// </summary>
-        Negative,
-
-        /// <summary>
         /// Values unusually high or unusually low for the preceding points.
         /// </summary>
         TwoSided

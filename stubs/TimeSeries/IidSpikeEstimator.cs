@@ -13,35 +13,13 @@ namespace Microsoft.ML.Transforms.TimeSeries
         private readonly string _inputColumnName;
         private readonly double _confidence;
         private readonly int _pvalueHistoryLength;
-        private readonly AnomalySide _side;
 
-        internal IidSpikeEstimator(string outputColumnName, string inputColumnName, double confidence, int pvalueHistoryLength, AnomalySide side)
+        internal IidSpikeEstimator(string outputColumnName, string inputColumnName, double confidence, int pvalueHistoryLength)
         {
-            if (string.IsNullOrEmpty(outputColumnName))
-            {
-                throw new ArgumentException("An output column name is required.", nameof(outputColumnName));
-            }
-
-            if (string.IsNullOrEmpty(inputColumnName))
-            {
-                throw new ArgumentException("An input column name is required.", nameof(inputColumnName));
-            }
-
-            if (!(confidence > 0 && confidence < 100))
-            {
-                throw new ArgumentOutOfRangeException(nameof(confidence), confidence, "The confidence must lie between 0 and 100, exclusive.");
-            }
-
-            if (pvalueHistoryLength <= 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(pvalueHistoryLength), pvalueHistoryLength, "The p-value history length must be positive.");
-            }
-
             _outputColumnName = outputColumnName;
             _inputColumnName = inputColumnName;
             _confidence = confidence;
             _pvalueHistoryLength = pvalueHistoryLength;
-            _side = side;
         }
 
         /// <summary>
@@ -52,7 +30,7 @@ namespace Microsoft.ML.Transforms.TimeSeries
         public ITransformer Fit(IDataView input)
         {
             IidSpikeTransformer.CheckInput(input.Schema, _inputColumnName);
-            return new IidSpikeTransformer(_outputColumnName, _inputColumnName, _confidence, _pvalueHistoryLength, _side);
+            return new IidSpikeTransformer(_outputColumnName, _inputColumnName, _confidence, _pvalueHistoryLength);
         }
 
         /// <summary>

@@ -22,15 +22,13 @@ namespace Microsoft.ML.Transforms.TimeSeries
         private readonly string _inputColumnName;
         private readonly double _alertThreshold;
         private readonly int _pvalueHistoryLength;
-        private readonly AnomalySide _side;
 
-        internal IidSpikeTransformer(string outputColumnName, string inputColumnName, double confidence, int pvalueHistoryLength, AnomalySide side)
+        internal IidSpikeTransformer(string outputColumnName, string inputColumnName, double confidence, int pvalueHistoryLength)
         {
             _outputColumnName = outputColumnName;
             _inputColumnName = inputColumnName;
             _alertThreshold = 1 - confidence / 100;
             _pvalueHistoryLength = pvalueHistoryLength;
-            _side = side;
         }
 
         /// <summary>
@@ -121,15 +119,8 @@ namespace Microsoft.ML.Transforms.TimeSeries
                 ? history.Average(h => NormalCdf((value - h) / bandwidth))
                 : history.Average(h => value > h ? 1.0 : value == h ? 0.5 : 0.0);
 
-            switch (_side)
-            {
-                case AnomalySide.Positive:
-                    return 1 - below;
-                case AnomalySide.Negative:
-                    return below;
-                default:
-                    return Math.Min(1, 2 * Math.Min(below, 1 - below));
-            }
+            // Two-sided: unusually high or unusually low.
+            return Math.Min(1, 2 * Math.Min(below, 1 - below));
         }
 
         /// <summary>

@@ -16,11 +16,11 @@ namespace Microsoft.ML.Transforms.TimeSeries
         /// <param name="inputColumnName">The input column, a single-precision float.</param>
         /// <param name="confidence">The confidence in percent (between 0 and 100, exclusive); a point is flagged when its p-value is below 1 - confidence / 100.</param>
         /// <param name="pvalueHistoryLength">How many preceding points the p-value of a point is computed from.</param>
-        /// <param name="side">Which departures count as spikes.</param>
+        /// <param name="side">Which departures count as spikes (two-sided, the only side).</param>
         /// <returns>The estimator.</returns>
         public static IidSpikeEstimator DetectIidSpike(this TransformsCatalog catalog, string outputColumnName, string inputColumnName, double confidence, int pvalueHistoryLength, AnomalySide side)
         {
-            return new IidSpikeEstimator(outputColumnName, inputColumnName, confidence, pvalueHistoryLength, side);
+            return new IidSpikeEstimator(outputColumnName, inputColumnName, confidence, pvalueHistoryLength);
         }
     }
 }

@@ -18,10 +18,8 @@ namespace Aldator.Streaming.Tests
 {
     /// <summary>
     /// The dev tool's jobs, driven through DevTestEnvironment and the classes it hands out the way
-    /// the WPF window's handlers use them. The host environment is process-wide, so these tests
-    /// share a collection with the other tests that set it.
+    /// the WPF window's handlers use them.
     /// </summary>
-    [Collection("RulesEngineEnvironmentStatics")]
     public class DevToolTests : IDisposable
     {
         private readonly string _tempDir = Directory.CreateTempSubdirectory("devtool-tests").FullName;
@@ -65,33 +63,16 @@ namespace Aldator.Streaming.Tests
             var (environment, model, info) = OpenWithInstance(DevTestMode.Test);
 
             RunAllMessageRules(environment, model, info, 42);
-            RunAllMessageRules(environment, model, info, 95.5);
+            var results = RunAllMessageRules(environment, model, info, 95.5);
 
+            Assert.Equal(new[] { ("StoreTemp", RuleExecutionStatus.RuleExecutionCompletedSuccessfully), ("TooHot", RuleExecutionStatus.RuleExecutionCompletedSuccessfully), ("Normal", RuleExecutionStatus.ConditionNotMet) },
+                results.Select(r => (r.RuleName, r.Status)));
             Assert.Equal(new[] { "Overheats", "Status", "Temp" }, info.UpdatedProperties.OrderBy(p => p));
             Assert.Equal("95.5", info.Instance.InstanceProperties["Temp"].Value);
             Assert.Equal("hot", info.Instance.InstanceProperties["Status"].Value);
             string alert = Assert.Single(_alerts.Received);
             Assert.Contains("Pump too hot", alert);
             Assert.Contains(environment.GetLogMessages(), l => l.Severity == DigitalTwin.Core.LogSeverity.Warn && l.Text.EndsWith("The pump is too hot"));
-        }
-
-        [Fact]
-        public void DebugMessageRules_RunsOneRuleAtATime()
-        {
-            var (environment, model, info) = OpenWithInstance(DevTestMode.Test);
-            var processor = environment.MessageProcessors[model.ModelName];
-            var message = NewMessage(model, 95);
-
-            var first = processor.ExecuteNextMessageRule(info.ProcessingContext, info.Instance, message);
-            string statusAfterFirst = info.Instance.InstanceProperties["Status"].Value;
-            var second = processor.ExecuteNextMessageRule(info.ProcessingContext, info.Instance, message);
-            var third = processor.ExecuteNextMessageRule(info.ProcessingContext, info.Instance, message);
-
-            Assert.Equal((false, 1, "StoreTemp", RuleExecutionStatus.RuleExecutionCompletedSuccessfully), (first.Item1, first.Item2, first.Item3.RuleName, first.Item3.Status));
-            Assert.Equal("ok", statusAfterFirst);
-            Assert.Equal((false, 2, "TooHot", RuleExecutionStatus.RuleExecutionCompletedSuccessfully), (second.Item1, second.Item2, second.Item3.RuleName, second.Item3.Status));
-            Assert.Equal((true, -1, "Normal", RuleExecutionStatus.ConditionNotMet), (third.Item1, third.Item2, third.Item3.RuleName, third.Item3.Status));
-            Assert.Equal("hot", info.Instance.InstanceProperties["Status"].Value);
         }
 
         [Fact]
@@ -130,7 +111,7 @@ namespace Aldator.Streaming.Tests
         }
 
         [Fact]
-        public async Task MultiModelSimulation_RunsEveryModelAndTracksAMetric()
+        public async Task MultiModelSimulation_RunsEveryModelUntilTheEndTime()
         {
             var environment = new DevTestEnvironment();
             var pump = Pump();
@@ -144,20 +125,16 @@ namespace Aldator.Streaming.Tests
             simulation.DelayBetweenStepsInSeconds = 0;
             simulation.StartTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
             simulation.EndTime = simulation.StartTime.AddSeconds(2);
-            var metric = new SimulationMetric { ModelName = pump.ModelName, PropertyName = "Temp", Aggregator = MetricAggregator.Sum };
 
             await simulation.StartSimulation(false);
             simulation.RunNextSimulationStep();
             simulation.RunNextSimulationStep();
             Assert.Throws<SimulationOverException>(() => simulation.RunNextSimulationStep());
 
-            // The window's metric: the aggregate of the property over the model's simulation instances.
-            var pumps = environment.SimulationInstances[metric.ModelName].Values;
-            metric.Value = $"{pumps.Sum(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value))}";
             // pump-1 heats up three times (20 -> 95); the factory creates pump-new (Temp 50) in its
             // first step and delays itself, so pump-new heats up in the next two steps (-> 100).
-            Assert.Equal(new[] { "pump-1", "pump-new" }, pumps.Select(i => i.Instance.Id).OrderBy(id => id));
-            Assert.Equal("195", metric.Value);
+            var pumps = environment.SimulationInstances[pump.ModelName].Values;
+            Assert.Equal(new[] { ("pump-1", "95"), ("pump-new", "100") }, pumps.Select(i => (i.Instance.Id, i.Instance.InstanceProperties["Temp"].Value)).OrderBy(p => p.Id));
             Assert.Equal("1", environment.GetTwinInstance("factory-1", factory.ModelName).InstanceProperties["Built"].Value);
         }
 

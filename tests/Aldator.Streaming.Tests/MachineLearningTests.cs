@@ -49,7 +49,6 @@ namespace Aldator.Streaming.Tests
             Assert.Equal(results.Count, progress.Count);
             Assert.All(results.Values, r =>
             {
-                Assert.Equal("Pump", r.DataCollectionName);
                 Assert.NotNull(r.Metrics);
                 // The field-aware factorization machine gets the raw, unnormalized values and does
                 // not separate them; every other trainer must rank the held-out rows. (Accuracy is

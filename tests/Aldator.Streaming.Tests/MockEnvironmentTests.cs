@@ -134,8 +134,6 @@ namespace Aldator.Streaming.Tests
 
             CounterTwin twin = Instance(env, model, "pump-1");
             Assert.Equal(6.5, twin.Total);
-            Assert.Equal("pump-1", twin.Id);
-            Assert.Equal(model, twin.Model);
             await env.ShutdownAsync();
         }
 

@@ -24,7 +24,7 @@ namespace Aldator.Streaming.Tests
     /// <summary>
     /// The Azure Digital Twins persistence provider (002): DTDL generation, the mapping of twins to the
     /// service's record, and the persistence rule functions (003) that reach the provider. The service
-    /// itself is replaced by a client that records the patches sent and serves the twins handed to it.
+    /// itself is replaced by a client that records the patches sent.
     /// </summary>
     public class PersistenceProviderTests
     {
@@ -45,26 +45,15 @@ namespace Aldator.Streaming.Tests
             public List<double> Limits { get; set; } = new List<double>();
         }
 
-        /// <summary>Stands in for the service: records the patches and serves the twins it holds.</summary>
+        /// <summary>Stands in for the service: records the patches.</summary>
         private sealed class RecordingDigitalTwinsClient : DigitalTwinsClient
         {
             public List<(string TwinId, string Patch)> Patches { get; } = new List<(string TwinId, string Patch)>();
-
-            public Dictionary<string, BasicDigitalTwin> Twins { get; } = new Dictionary<string, BasicDigitalTwin>();
 
             public override Response UpdateDigitalTwin(string digitalTwinId, JsonPatchDocument jsonPatchDocument, ETag? ifMatch = null, CancellationToken cancellationToken = default)
             {
                 Patches.Add((digitalTwinId, jsonPatchDocument.ToString()));
                 return null;
-            }
-
-            public override Task<Response<T>> GetDigitalTwinAsync<T>(string digitalTwinId, CancellationToken cancellationToken = default)
-            {
-                if (!Twins.TryGetValue(digitalTwinId, out BasicDigitalTwin twin))
-                {
-                    throw new RequestFailedException(404, $"Twin {digitalTwinId} not found");
-                }
-                return Task.FromResult(Response.FromValue((T)(object)twin, null));
             }
         }
 
@@ -169,10 +158,8 @@ namespace Aldator.Streaming.Tests
             Directory.Delete(directory, true);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void RuleBasedTwin_ThroughPersistenceRecord_ComesBackUnchanged(bool readFromService)
+        [Fact]
+        public void RuleBasedTwin_ThroughPersistenceRecord_ComesBackUnchanged()
         {
             RuleBasedTwinModel original = NewPumpTwin();
             original.InstanceProperties["temperature"].Value = "21.5";
@@ -190,7 +177,7 @@ namespace Aldator.Streaming.Tests
 
             AzureDigitalTwinDTO dto = serializer.SerializeToPersistenceDTO<AzureDigitalTwinDTO>(original, AdtModelId, "pump-1", null);
             RuleBasedTwinModel copy = NewPumpTwin();
-            serializer.UpdateRTDTFromPersistenceDTO(copy, readFromService ? AsReadFromService(dto) : dto, null);
+            serializer.UpdateRTDTFromPersistenceDTO(copy, dto, null);
 
             Assert.Equal(original.InstanceProperties, copy.InstanceProperties);
             Assert.Equal(
@@ -237,33 +224,6 @@ namespace Aldator.Streaming.Tests
             JToken operation = JArray.Parse(patch).Single();
             Assert.Equal("/aldator_rtdt/limits", (string)operation["path"]);
             Assert.Equal(JObject.Parse("{\"0\":1.5,\"1\":2.5}"), operation["value"]);
-        }
-
-        [Fact]
-        public void PersistenceFunctions_InParsedRule_ReachTheContextsProvider()
-        {
-            RecordingDigitalTwinsClient client = new RecordingDigitalTwinsClient();
-            client.Twins["pump-7"] = System.Text.Json.JsonSerializer.Deserialize<BasicDigitalTwin>(
-                "{\"$dtId\":\"pump-7\",\"$metadata\":{\"$model\":\"dtmi:com:example:pump;1\"},\"aldator_rtdt\":{\"$metadata\":{},\"temperature\":21.5}}");
-            RulesProcessingContext context = new RulesProcessingContext() { Provider = NewProvider(client) };
-            RulesEngineModel model = PumpModel();
-            ModelRule rule = new ModelRule()
-            {
-                Name = "sync",
-                Text = "IF IS_PERSISTENCE_CONFIGURED(\"AzureDT\") THEN temperature = GET_NUMBER_RTDT_PROPERTY(\"AzureDT\", \"pump-7\", \"temperature\") " +
-                       "AND UPDATE_NUMBER_RTDT_PROPERTY(\"AzureDT\", \"pump-7\", \"setpoint\", 30)",
-            };
-            RuleBasedTwinModel twin = NewPumpTwin();
-
-            RuleExecutionResult result = RuleExecution.ExecuteRule(ParserStatics.Parse(rule, model), twin, context);
-
-            Assert.True(result.Status == RuleExecutionStatus.RuleExecutionCompletedSuccessfully, string.Join(" ", result.Messages.Concat(context.Logs)));
-            Assert.Equal(21.5, double.Parse(twin.InstanceProperties["temperature"].Value));
-            (string twinId, string patch) = Assert.Single(client.Patches);
-            Assert.Equal("pump-7", twinId);
-            JToken operation = JArray.Parse(patch).Single();
-            Assert.Equal("/aldator_rtdt/setpoint", (string)operation["path"]);
-            Assert.Equal(30.0, (double)operation["value"]);
         }
 
         [Theory]

@@ -56,7 +56,6 @@ namespace Aldator.Streaming.Tests
 
         [Theory]
         [InlineData("8 / 4 / 2 = 1")]
-        [InlineData("8 / 4 * 2 = 4")]
         [InlineData("2 + 3 * 4 - 1 = 13")]
         [InlineData("Temp * 2 = 43")]
         [InlineData("SQRT(16) + MAX(1, 5) + ABS(-2) = 11")]

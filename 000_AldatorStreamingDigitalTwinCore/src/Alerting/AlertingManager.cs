@@ -59,11 +59,6 @@ namespace Aldator.Streaming.DigitalTwin.Alerting
         /// <returns>The HTTP status of the provider's answer, or ServiceUnavailable when it could not be reached.</returns>
         public static HttpStatusCode SendAlert(AlertProviderDefinition provider, AlertMessage alertMessage)
         {
-            if (provider == null || alertMessage == null || string.IsNullOrEmpty(provider.Url))
-            {
-                return HttpStatusCode.BadRequest;
-            }
-
             object payload;
             switch (provider.AlertProviderType)
             {

@@ -50,7 +50,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // below.
                 return (double)GetProperty(typeof(double), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return 0;
@@ -83,7 +83,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // test-environment exception is swallowed.
                 return (bool)GetProperty(typeof(bool), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return true;
@@ -114,7 +114,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             {
                 return (string)GetProperty(typeof(string), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return string.Empty;
@@ -159,7 +159,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // goes to the rule engine instead of returning a default.
                 throw new Exception("The property is expected to be a date but does not have a valid date format.");
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return DateTimeOffset.MinValue;
@@ -195,7 +195,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // method may then reject it.
                 return UpdateProperty(typeof(double), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -230,7 +230,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // a bool. Text like "1" is passed on as given.
                 return UpdateProperty(typeof(bool), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -265,7 +265,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // used.
                 return UpdateProperty(typeof(string), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -298,7 +298,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             {
                 return UpdateProperty(typeof(DateTimeOffset), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -334,7 +334,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // unboxing cast to succeed.
                 return (double)GetRTDTProperty(typeof(double), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return 0;
@@ -365,7 +365,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // provider errors propagate.
                 return (bool)GetRTDTProperty(typeof(bool), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return true;
@@ -395,7 +395,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // Only the test-environment exception is mapped to the placeholder value.
                 return (string)GetRTDTProperty(typeof(string), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return string.Empty;
@@ -435,7 +435,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // This is raised when the returned text is not a parseable date.
                 throw new Exception("The property is expected to be a date but does not have a valid date format.");
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value
                 return DateTimeOffset.MinValue;
@@ -467,7 +467,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // Unparseable numeric text is forwarded as the original object, not converted.
                 return UpdateRTDTProperty(typeof(double), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -499,7 +499,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // completes.
                 return UpdateRTDTProperty(typeof(bool), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -530,7 +530,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // A test context makes this a no-op returning null.
                 return UpdateRTDTProperty(typeof(string), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -562,7 +562,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // raw value is sent as is.
                 return UpdateRTDTProperty(typeof(DateTimeOffset), parameters);
             }
-            catch (AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException)
+            catch (MockEnvironmentException)
             {
                 // Return dummy value. In a mock environment, we do want to effectively bypass this call
                 return null;
@@ -666,7 +666,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // configured provider, and their placeholders are produced by the public wrappers.
             if (processingContext is MockProcessingContext)
             {
-                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
+                throw new MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
@@ -757,7 +757,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // entirely.
             if (processingContext is MockProcessingContext)
             {
-                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
+                throw new MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
@@ -863,7 +863,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // Test contexts bail out before any provider lookup.
             if (processingContext is MockProcessingContext)
             {
-                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
+                throw new MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
@@ -946,7 +946,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             if (processingContext is MockProcessingContext)
             {
                 // Test contexts skip the update, and the wrapper returns null.
-                throw new AldaTor.Streaming.DigitalTwin.Mock.MockEnvironmentException();
+                throw new MockEnvironmentException();
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);

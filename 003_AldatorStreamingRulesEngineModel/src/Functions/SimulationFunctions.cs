@@ -99,7 +99,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             int intervalToWait = Convert.ToInt32(parameters[1]);
             ISimulationController controller = ctx.SimulationController;
             // Returns false both when no controller is present and when the controller does not
-            // report Sent. A rule therefore cannot tell these two cases apart.
+            // report Success. A rule therefore cannot tell these two cases apart.
             if (controller != null && controller.Delay(TimeSpan.FromMilliseconds(intervalToWait)) == SendingResult.Success)
             {
                 return true;
@@ -326,7 +326,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 throw new ArgumentException("The instance ID cannot be empty.");
             }
 
-            // Only this mode returns before any twin object is built. A result other than Sent
+            // Only this mode returns before any twin object is built. A result other than Success
             // falls through to the exception at the end.
             if (type == CreationType.CreateFromPersistenceStore)
             {
@@ -407,7 +407,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 }
             }
 
-            // Reached whenever the controller answers anything but Sent, in any creation mode.
+            // Reached whenever the controller answers anything but Success, in any creation mode.
             // Creation failures therefore raise an exception, while delete and delay report false.
             throw new Exception("The new instance could not be created.");
         }
@@ -454,7 +454,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 throw new ArgumentException("The instance ID cannot be empty.");
             }
 
-            // Any result other than Sent is reported as false rather than thrown.
+            // Any result other than Success is reported as false rather than thrown.
             if (ctx.SimulationController.DeleteTwin(modelName, twinId) == SendingResult.Success)
             {
                 return true;

@@ -181,25 +181,45 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
     public delegate object FunctionDefinition(params object[] parameters);
 
     /// <summary>
+    /// Attaches one help text to an enum field. It is allowed only on fields and at most once per
+    /// field.
+    /// </summary>
+    [System.AttributeUsage(System.AttributeTargets.Field, Inherited = false, AllowMultiple = false)]
+    sealed class CategoryDescription : Attribute
+    {
+        readonly string description;
+
+        public CategoryDescription(string description)
+        {
+            this.description = description;
+        }
+
+        public string Description
+        {
+            get { return description; }
+        }
+    }
+
+    /// <summary>
     /// Each category carries its help text through CategoryDescription.
     /// </summary>
     public enum FunctionCategory
     {
-        [CategoryDescription("The tool offers the following functions to help with mathematical operations.")]
+        [CategoryDescriptionAttribute("The tool offers the following functions to help with mathematical operations.")]
         Math,
-        [CategoryDescription("Functions to help with string manipulations (e.g. retrieve the length, replace characters, match with regular expressions, etc.).")]
+        [CategoryDescriptionAttribute("Functions to help with string manipulations (e.g. retrieve the length, replace characters, match with regular expressions, etc.).")]
         Strings,
-        [CategoryDescription("Event collections are managed through a few functions grouped in this category. This includes adding to a collection, but also retrieving averages, max, min values, etc.")]
+        [CategoryDescriptionAttribute("Event collections are managed through a few functions grouped in this category. This includes adding to a collection, but also retrieving averages, max, min values, etc.")]
         Events,
-        [CategoryDescription("Alerts are messages sent by digital twins to monitoring services such as Splunk On-Call, Slack or PagerDuty to alert of an event requiring attention.")]
+        [CategoryDescriptionAttribute("Alerts are messages sent by digital twins to monitoring services such as Splunk On-Call, Slack or PagerDuty to alert of an event requiring attention.")]
         Alerts,
-        [CategoryDescription("Persistence providers such as Azure Digital Twins allow Real-Time Digital Twins to be preserved in some form of external storage. Functions in this category allow you to access and edit properties stored in such persisted storage.")]
+        [CategoryDescriptionAttribute("Persistence providers such as Azure Digital Twins allow Real-Time Digital Twins to be preserved in some form of external storage. Functions in this category allow you to access and edit properties stored in such persisted storage.")]
         Persistence,
-        [CategoryDescription("Message rules are executed when a new message arrives. Timers are sets of rules that are instead executed at an interval, independently from messages.")]
+        [CategoryDescriptionAttribute("Message rules are executed when a new message arrives. Timers are sets of rules that are instead executed at an interval, independently from messages.")]
         Timers,
-        [CategoryDescription("All functions can be used in simulation, but some functions are specific to simulation and are only available in simulation rules.")]
+        [CategoryDescriptionAttribute("All functions can be used in simulation, but some functions are specific to simulation and are only available in simulation rules.")]
         Simulation,
-        [CategoryDescription("Miscellaneous or general purpose functions.")]
+        [CategoryDescriptionAttribute("Miscellaneous or general purpose functions.")]
         Miscellaneous
     }
 }

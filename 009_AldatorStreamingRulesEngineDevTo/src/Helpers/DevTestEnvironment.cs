@@ -297,10 +297,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
             return _otherMessages;
         }
 
-        /// <summary>
-        /// The log written by the rules of every instance, oldest first.
-        /// </summary>
-        public IEnumerable<LogMessage> GetLogMessages()
+        internal IEnumerable<LogMessage> GetLogMessages()
         {
             return _logMessages;
         }
