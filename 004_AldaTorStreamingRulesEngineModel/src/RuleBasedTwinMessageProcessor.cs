@@ -161,7 +161,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 {
                     foreach (var rule in _rules)
                     {
-                        this.ExecuteRule(rule, digitalTwin, context, newMessage);
+                        this.ExecuteRule(rule, digitalTwin, context, parsedMessage);
                     }
                 }
                 else
@@ -284,7 +284,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                             // Add an event for the spike to an event list if needed
                             if (!string.IsNullOrEmpty(anomalyDetectionSettings.SpikeEventListName))
                             {
-                                AddAnomalyEventToCollection(context, digitalTwin, anomalyDetectionSettings.SpikeEventListName);
+                                AddAnomalyEventToCollection(context, digitalTwin, anomalyDetectionSettings.SpikeEventListName, message);
                             }
                         }
                         else if (anomaly.Type == AnomalyType.ChangePoint)
@@ -297,7 +297,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                             // Add an event for the trend change to an event list if needed
                             if (!string.IsNullOrEmpty(anomalyDetectionSettings.TrendEventListName))
                             {
-                                AddAnomalyEventToCollection(context, digitalTwin, anomalyDetectionSettings.TrendEventListName);
+                                AddAnomalyEventToCollection(context, digitalTwin, anomalyDetectionSettings.TrendEventListName, message);
                             }
                         }
                     }
@@ -327,7 +327,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         // Add an event to an event list if needed
                         if (!string.IsNullOrEmpty(anomalyDetectionSettings.EventListName))
                         {
-                            AddAnomalyEventToCollection(context, digitalTwin, anomalyDetectionSettings.EventListName);
+                            AddAnomalyEventToCollection(context, digitalTwin, anomalyDetectionSettings.EventListName, message);
                         }
                     }
                 }
@@ -375,7 +375,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
         }
 
 
-        private static void AddAnomalyEventToCollection(ProcessingContext context, RuleBasedTwinModel digitalTwin, string eventListName)
+        private static void AddAnomalyEventToCollection(ProcessingContext context, RuleBasedTwinModel digitalTwin, string eventListName, RuleBasedTwinMessage message)
         {
             // ADD_EVENT is run through the rule expression engine, so the automatic events take
             // the same path as an ADD_EVENT action in a rule. The arguments are the event list
@@ -388,7 +388,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 Expression arg2 = new Expression() { ResolutionType = ResolutionType.String, SimpleOperand = new DslOperand() { LiteralValue = context.GetCurrentTime().ToString(), Type = DslSupportedType.StringLiteral }, ExpressionType = ExpressionType.Literal };
 
                 var expression = new Expression() { ExpressionType = ExpressionType.Function, ResolutionType = ResolutionType.Action, Function = function, FunctionParameters = new List<Expression>() { arg1, arg2 } };
-                var resolution = expression.ResolveExpression(ResolutionDepth.ToValue, new ContextDescriptor() { InstanceDetails = digitalTwin, ProcessingContext = context });
+                var resolution = expression.ResolveExpression(ResolutionDepth.ToValue, new ContextDescriptor() { InstanceDetails = digitalTwin, ProcessingContext = context, IncomingProperties = new ModelPropertyCollection { Properties = message.Properties } });
                 if (!resolution.ResolutionCompletedSuccessfully)
                 {
                     context.LogMessage(LogSeverity.Warn, $"An automated anomaly detection event could not be added to the event list: {string.Join(";", resolution.ErrorMessages)}");

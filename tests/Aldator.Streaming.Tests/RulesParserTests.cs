@@ -84,6 +84,20 @@ namespace Aldator.Streaming.Tests
             Assert.Equal("True", twin.InstanceProperties["Hot"].Value);
         }
 
+        [Theory]
+        [InlineData("Count = 10 - 4 - 3", "Count", "3")]
+        [InlineData("LastSeen = GET_CURRENT_TIME()", "LastSeen", "2024-01-01 12:00:00Z")]
+        public void ActionsAssignTheValueOfTheirExpressions(string action, string property, string expected)
+        {
+            var model = RulesTestModels.Thermostat();
+            model.InstanceProperties.Add(new ModelProperty { Name = "LastSeen", Type = ModelPropertyType.DateTimeString });
+            var twin = RulesTestModels.Instance(model);
+            var rule = ParserStatics.Parse(new ModelRule { Name = "Set", Text = "DO " + action }, model);
+
+            Assert.Equal(RuleExecutionStatus.RuleExecutionCompletedSuccessfully, RuleExecution.ExecuteRule(rule, twin, new RulesProcessingContext()).Status);
+            Assert.Equal(expected, twin.InstanceProperties[property].Value);
+        }
+
         [Fact]
         public void FunctionRegistryFindsListsAndExportsFunctions()
         {

@@ -5,6 +5,7 @@ using Aldator.Streaming.DigitalTwin.Core;
 using Aldator.Streaming.RulesEngine.Common;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
+using AldaTor.Streaming.DigitalTwin.Mock;
 using Xunit;
 
 namespace Aldator.Streaming.Tests
@@ -64,6 +65,29 @@ namespace Aldator.Streaming.Tests
                 Assert.Equal("True", twin.InstanceProperties["Hot"].Value);
                 RulesEngineEnvironmentStatics.ModelName = "NotInTheGrid";
                 Assert.Throws<Exception>(() => new RuleBasedTwinMessageProcessor());
+            }
+            finally
+            {
+                RulesEngineEnvironmentStatics.HostEnvironment = previousHost;
+            }
+        }
+
+        [Fact]
+        public async Task JsonMessagesInTheMockAreTypedByTheModel()
+        {
+            var model = RulesTestModels.Thermostat("DO ADD_EVENT(\"Temps\", GET_CURRENT_TIME()) AND Temp = LAST_AVERAGE(\"Temps\", \"Incoming.Temp\", \"PT1H\")");
+            model.DataCollectionDefinitions[0].PropertiesToTrack[0] = "Incoming.Temp";
+            RulesEngineEnvironmentStatics.RulesEngineModelDefinition = model;
+            var previousHost = RulesEngineEnvironmentStatics.HostEnvironment;
+            RulesEngineEnvironmentStatics.HostEnvironment = RulesEngineHostEnvironment.DevEnvironment;
+            try
+            {
+                var env = await new MockEnvironmentBuilder().AddDigitalTwin<RuleBasedTwinModel, RuleBasedTwinMessageProcessor, RuleBasedTwinMessage>(model.ModelName).BuildAsync();
+
+                MockEndpoint.Send(model.ModelName, "t1", "{\"Temp\": 90}");
+
+                Assert.Equal("90", ((RuleBasedTwinModel)env.GetInstances(model.ModelName)["t1"]).InstanceProperties["Temp"].Value);
+                await env.ShutdownAsync();
             }
             finally
             {
@@ -139,6 +163,25 @@ namespace Aldator.Streaming.Tests
             var trends = context.Alerts.Where(a => a.Alert.Severity == "info").Select(a => a.Alert.Message).ToList();
             Assert.Equal(trendAlerts, trends.Count);
             Assert.All(trends, m => Assert.EndsWith("The values appear to be going Up.", m));
+        }
+
+        [Fact]
+        public void SpikeEventsKeepTheIncomingValue()
+        {
+            var model = RulesTestModels.Thermostat();
+            model.DataCollectionDefinitions[0].PropertiesToTrack[0] = "Incoming.Temp";
+            model.PropertyAnomalyDetectionDefinitions.Add(new PropertyAnomalyDetectionDefinition { PropertyName = "Incoming.Temp", Size = 50, SpikeDetectionEnabled = true, SpikeEventListName = "Temps" });
+            var processor = new RuleBasedTwinMessageProcessor(model);
+            var twin = RulesTestModels.Instance(model);
+            var context = new RulesProcessingContext();
+
+            foreach (var value in Enumerable.Range(0, 61).Select(i => i < 60 ? 100 + i % 3 * 0.1 : 200))
+            {
+                context.Now = context.Now.AddSeconds(1);
+                processor.ProcessMessages(context, twin, new[] { Reading(value) });
+            }
+
+            Assert.Equal("200", Assert.Single(twin.EventLists["Temps"]).Properties["Incoming.Temp"].Value);
         }
     }
 }

@@ -274,6 +274,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                         {
                             newAction.ExpressionType = ExpressionType.Literal;
                             newAction.ResolutionType = GetResolutionType(simpleOperand.Type);
+                            newAction.NegativeModifier = parsingBlocks[0].NegativeModifier;
                         }
                         else if (simpleOperand.IsProperty())
                         {
@@ -891,7 +892,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         /// </summary>
         private ResolutionType GetResolutionType(DslSupportedType type)
         {
-            // Date properties resolve as strings.
+            // Date properties resolve as date-time strings, as the date functions do.
             switch (type)
             {
                 case DslSupportedType.NumberProperty:
@@ -899,8 +900,9 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                     return ResolutionType.Number;
                 case DslSupportedType.StringProperty:
                 case DslSupportedType.StringLiteral:
-                case DslSupportedType.DateProperty:
                     return ResolutionType.String;
+                case DslSupportedType.DateProperty:
+                    return ResolutionType.DateTimeString;
                 case DslSupportedType.BooleanProperty:
                 case DslSupportedType.BooleanLiteral:
                     return ResolutionType.Boolean;
