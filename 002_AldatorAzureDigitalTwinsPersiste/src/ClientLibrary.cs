@@ -1146,19 +1146,17 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             if (pType.IsGenericType)
             {
                 var prop = SerializationHandler.SerializeGenericParametersType((object)propertyValue, pType);
-                // Generic values are written with "add", which also creates the member if it is
-                // missing. Arrays and plain values use "replace", which needs the member to exist
-                // already.
+                // Values are written with "add", which also creates the member if it is missing.
                 updateTwinData.AppendAdd(propertyName, prop);
             }
             else if (pType.IsArray)
             {
                 var prop = SerializationHandler.SerializeArrayType((propertyValue as System.Collections.ICollection)!, pType);
-                updateTwinData.AppendReplace(propertyName, prop);
+                updateTwinData.AppendAdd(propertyName, prop);
             }
             else
             {
-                updateTwinData.AppendReplace(propertyName, propertyValue);
+                updateTwinData.AppendAdd(propertyName, propertyValue);
             }
 
             return updateTwinData;
@@ -1355,7 +1353,12 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             object? propertyValue = null;
             object? propertyObjValue = null;
 
-            string adtPropName = string.Empty; //The name of the property as it is stored in the aldator_rtdt component
+            string adtPropName = string.Empty; //The name of the property as it is stored in its component
+
+            // A path of two or more segments names the component first ("/meter/reading" is read
+            // from "meter"); a bare name is read from the aldator_rtdt component.
+            string[] pathSegments = propertyName.TrimStart('/').Split('/');
+            string componentName = pathSegments.Length > 1 ? pathSegments[0] : AldaTorRtdtComponentName;
 
             //Extract the name of the property from propertyName and remove the dash (forward slash "/") leading path delimiter
             if (propertyName.LastIndexOf("/") < 0)
@@ -1374,10 +1377,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
 
             //Read the property from the twin instance
             // Azure Digital Twins serializes JObject types to JsonElement, when reading an entire model into BasicDigitalTwin
-            if (twinInstance.Value.Contents.Keys.Contains(AldaTorRtdtComponentName)) // ADT instance contains a "aldator_rtdt" component
+            if (twinInstance.Value.Contents.Keys.Contains(componentName)) // ADT instance contains the named component
             {
-                // Process twins that are based on RTRT (inner twin approach with aldator_rtdt component holding user defined properties)
-                JsonElement sProp = (JsonElement)twinInstance.Value.Contents[AldaTorRtdtComponentName];
+                JsonElement sProp = (JsonElement)twinInstance.Value.Contents[componentName];
 
                 var ValueAsComponentData = JsonSerializer.Deserialize<BasicDigitalTwinComponent>(sProp.GetRawText());
                 if (ValueAsComponentData.Contents.Keys.Contains(adtPropName)) //Does the component contains a property we looking for ("/lastEventTime" from "/aldator_rtdt/lastEventTime")
@@ -1386,7 +1388,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 }
                 else
                 {
-                    _logger.LogWarning("The twin instance " + instanceId + " does not contain the property name '/aldator_rtdt/" + propertyName + "'");
+                    _logger.LogWarning("The twin instance " + instanceId + " does not contain the property name '/" + componentName + "/" + adtPropName + "'");
                     // A missing property gives default(T) rather than an exception, so callers
                     // cannot tell it apart from a stored default value.
                     return default(T);
@@ -1395,7 +1397,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             else
             {
                 _logger.LogError("Azure Digital Twin instance {instanceId} does not contain component {rtdtComponent}",
-                    instanceId, AldaTorRtdtComponentName);
+                    instanceId, componentName);
                 return default(T);
             }
 

@@ -600,7 +600,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     propType = (pi as RulesBasedModelPropertyInfo).PropertyType;
                     
                 }
-                if (isPublic)
+                // A name already in contents (an incoming property named as an instance
+                // property) is not added again, so the interface holds each name once.
+                if (isPublic && !contents.Exists(c => c.Name == propName))
                 {
                     // iteration is passed by ref, so nested types also advance the shared counter.
                     typeInfo = BuildTypeSchema(schemas, complexSchemaBaseName, propName, propType, inlineScheme, version, ref iteration);

@@ -623,6 +623,11 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         propValue = Convert.ToBoolean(sc.Value.Value);
                         break;
                     case ModelPropertyType.DateTimeString:
+                        // An unset date is the empty text and is left out of the record.
+                        if (string.IsNullOrEmpty(sc.Value.Value))
+                        {
+                            continue;
+                        }
                         // Convert.ToDateTime uses the current culture, unlike the XML parsing used
                         // when reading back.
                         propValue = Convert.ToDateTime(sc.Value.Value);

@@ -37,7 +37,7 @@ namespace Aldator.Streaming.Tests
             client.CreateModels(new[]
             {
                 "{\"@id\":\"dtmi:com:example:pump:rtdt;1\",\"@type\":\"Interface\",\"@context\":\"dtmi:dtdl:context;2\",\"contents\":[{\"@type\":\"Property\",\"name\":\"temperature\",\"schema\":\"double\"}]}",
-                "{\"@id\":\"" + ModelId + "\",\"@type\":\"Interface\",\"@context\":\"dtmi:dtdl:context;2\",\"contents\":[{\"@type\":\"Component\",\"name\":\"aldator_rtdt\",\"schema\":\"dtmi:com:example:pump:rtdt;1\"}]}"
+                "{\"@id\":\"" + ModelId + "\",\"@type\":\"Interface\",\"@context\":\"dtmi:dtdl:context;2\",\"contents\":[{\"@type\":\"Component\",\"name\":\"aldator_rtdt\",\"schema\":\"dtmi:com:example:pump:rtdt;1\"},{\"@type\":\"Component\",\"name\":\"meter\",\"schema\":\"dtmi:com:example:pump:rtdt;1\"}]}"
             });
         }
 
@@ -125,6 +125,32 @@ namespace Aldator.Streaming.Tests
             Assert.True(result.Status == RuleExecutionStatus.RuleExecutionCompletedSuccessfully, string.Join(" ", result.Messages));
             Assert.Equal(42.5, double.Parse(twin.InstanceProperties["temperature"].Value));
             Assert.Equal("synced", library.GetRTDTProperty<string>(twin.Id, "label"));
+        }
+
+        [Fact]
+        public async Task GetProperty_WithComponentPath_ReadsThatComponent()
+        {
+            RuleBasedTwinModel twin = PersistenceProviderTests.NewPumpTwin();
+            twin.Id = "pump-" + Guid.NewGuid().ToString("N");
+            ClientLibrary library = await ProviderWithSavedTwin(twin);
+            AzureDigitalTwinDTO meter = new AzureDigitalTwinDTO() { TwinId = twin.Id, ModelId = AdtStandInFixture.ModelId, ComponentName = "meter" };
+            meter.PropertyValues["temperature"] = 7.5;
+            await ((IPersistenceStorage)library).SaveAsync(meter);
+
+            Assert.Equal(7.5, library.GetProperty<double>(AdtStandInFixture.ModelId, twin.Id, "/meter/temperature"));
+        }
+
+        [Fact]
+        public async Task UpdateRTDTProperty_TheTwinLacks_IsAdded()
+        {
+            RuleBasedTwinModel twin = PersistenceProviderTests.NewPumpTwin();
+            twin.Id = "pump-" + Guid.NewGuid().ToString("N");
+            twin.InstanceProperties.Remove("temperature");
+            ClientLibrary library = await ProviderWithSavedTwin(twin);
+
+            library.UpdateRTDTProperty(twin.Id, "temperature", 42.5);
+
+            Assert.Equal(42.5, library.GetRTDTProperty<double>(twin.Id, "temperature"));
         }
 
         [Fact]

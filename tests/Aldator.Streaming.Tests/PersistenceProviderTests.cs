@@ -11,6 +11,7 @@ using Aldator.Streaming.DigitalTwin.Common;
 using Aldator.Streaming.DigitalTwin.Core;
 using Aldator.Streaming.RulesEngine.Common;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
+using Aldator.Streaming.RulesEngine.ModelParser.Functions;
 using Aldator.Streaming.RulesEngine.ModelParser.Parser;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
 using Azure;
@@ -169,6 +170,28 @@ namespace Aldator.Streaming.Tests
             Directory.Delete(directory, true);
         }
 
+        [Fact]
+        public void ProduceAldaTorRTDTModel_WithIncomingPropertyNamedAsInstanceProperty_HoldsEachNameOnce()
+        {
+            RulesBasedModelPropertyInfo[] temp = { new RulesBasedModelPropertyInfo() { Name = "Temp", PropertyType = typeof(double) } };
+
+            JObject component = JObject.Parse(Generator.ProduceAldaTorRTDTModel(AdtModelId, "Pump", null, null, temp, temp, false));
+
+            List<string> names = component["contents"].Select(c => (string)c["name"]).ToList();
+            Assert.Equal(names.Distinct(), names);
+        }
+
+        [Fact]
+        public void RuleBasedTwin_WithUnsetDate_IsSavedWithoutIt()
+        {
+            RuleBasedTwinModel twin = NewPumpTwin();
+            twin.InstanceProperties["serviced"] = ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.DateTimeString);
+
+            AzureDigitalTwinDTO dto = ((IPersistenceSerializer)new ClientLibrary(AdtModelId)).SerializeToPersistenceDTO<AzureDigitalTwinDTO>(twin, AdtModelId, "pump-1", null);
+
+            Assert.Equal(new[] { "temperature", "running", "label" }, dto.PropertyValues.Keys);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -264,6 +287,28 @@ namespace Aldator.Streaming.Tests
             JToken operation = JArray.Parse(patch).Single();
             Assert.Equal("/aldator_rtdt/setpoint", (string)operation["path"]);
             Assert.Equal(30.0, (double)operation["value"]);
+        }
+
+        [Fact]
+        public void GetDateProperties_OutsideUtc_KeepTheInstant()
+        {
+            RecordingDigitalTwinsClient client = new RecordingDigitalTwinsClient();
+            client.Twins["pump-7"] = System.Text.Json.JsonSerializer.Deserialize<BasicDigitalTwin>(
+                "{\"$dtId\":\"pump-7\",\"$metadata\":{\"$model\":\"dtmi:com:example:pump;1\"},\"aldator_rtdt\":{\"$metadata\":{},\"serviced\":\"2024-05-01T08:09:10Z\"}}");
+            ContextDescriptor descriptor = new ContextDescriptor() { ProcessingContext = new RulesProcessingContext() { Provider = NewProvider(client) } };
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal("2024-05-01 08:09:10Z", PersistenceProvidersFunctions.GetDateProperty(descriptor, "AzureDT", AdtModelId, "pump-7", "/aldator_rtdt/serviced"));
+                Assert.Equal("2024-05-01 08:09:10Z", PersistenceProvidersFunctions.GetRTDTDateProperty(descriptor, "AzureDT", "pump-7", "serviced"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Theory]

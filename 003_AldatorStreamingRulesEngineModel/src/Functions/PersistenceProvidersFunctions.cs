@@ -699,7 +699,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // A DateTime result is reparsed into a DateTimeOffset. If parsing fails, the raw
                 // value is returned unchanged.
                 if ((returnType == typeof(DateTimeOffset)) &&
-                    (DateTimeOffset.TryParse(retVal.ToString(), out DateTimeOffset dtoffset)))
+                    (DateTimeOffset.TryParse(retVal.ToString(), null, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset dtoffset)))
                 {
                     // Do the conversion back to DateTimeOffset
                     return dtoffset;
@@ -892,7 +892,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // The DateTime is rebuilt as a DateTimeOffset. Unparseable text falls through to
                 // the raw value.
                 if ((returnType == typeof(DateTimeOffset)) &&
-                    (DateTimeOffset.TryParse(retVal.ToString(), out DateTimeOffset dtoffset)))
+                    (DateTimeOffset.TryParse(retVal.ToString(), null, System.Globalization.DateTimeStyles.AssumeUniversal, out DateTimeOffset dtoffset)))
                 {
                     // Do the conversion back to DateTimeOffset
                     return dtoffset;
