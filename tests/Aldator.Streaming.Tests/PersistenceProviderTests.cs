@@ -11,6 +11,7 @@ using Aldator.Streaming.DigitalTwin.Common;
 using Aldator.Streaming.DigitalTwin.Core;
 using Aldator.Streaming.RulesEngine.Common;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
+using Aldator.Streaming.RulesEngine.ModelParser.Functions;
 using Aldator.Streaming.RulesEngine.ModelParser.Parser;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
 using Azure;
@@ -24,8 +25,11 @@ namespace Aldator.Streaming.Tests
     /// <summary>
     /// The Azure Digital Twins persistence provider (002): DTDL generation, the mapping of twins to the
     /// service's record, and the persistence rule functions (003) that reach the provider. The service
-    /// itself is replaced by a client that records the patches sent.
+    /// itself is replaced by a client that records the patches sent and serves the twins handed to it.
     /// </summary>
+    /// <remarks>Not run beside other tests: one test sets the process's time zone.</remarks>
+    [CollectionDefinition(nameof(PersistenceProviderTests), DisableParallelization = true)]
+    [Collection(nameof(PersistenceProviderTests))]
     public class PersistenceProviderTests
     {
         private const string AdtModelId = "dtmi:com:example:pump;1";
@@ -45,15 +49,26 @@ namespace Aldator.Streaming.Tests
             public List<double> Limits { get; set; } = new List<double>();
         }
 
-        /// <summary>Stands in for the service: records the patches.</summary>
+        /// <summary>Stands in for the service: records the patches and serves the twins it holds.</summary>
         private sealed class RecordingDigitalTwinsClient : DigitalTwinsClient
         {
             public List<(string TwinId, string Patch)> Patches { get; } = new List<(string TwinId, string Patch)>();
+
+            public Dictionary<string, BasicDigitalTwin> Twins { get; } = new Dictionary<string, BasicDigitalTwin>();
 
             public override Response UpdateDigitalTwin(string digitalTwinId, JsonPatchDocument jsonPatchDocument, ETag? ifMatch = null, CancellationToken cancellationToken = default)
             {
                 Patches.Add((digitalTwinId, jsonPatchDocument.ToString()));
                 return null;
+            }
+
+            public override Task<Response<T>> GetDigitalTwinAsync<T>(string digitalTwinId, CancellationToken cancellationToken = default)
+            {
+                if (!Twins.TryGetValue(digitalTwinId, out BasicDigitalTwin twin))
+                {
+                    throw new RequestFailedException(404, $"Twin {digitalTwinId} not found");
+                }
+                return Task.FromResult(Response.FromValue((T)(object)twin, null));
             }
         }
 
@@ -159,6 +174,28 @@ namespace Aldator.Streaming.Tests
         }
 
         [Fact]
+        public void ProduceAldaTorRTDTModel_WithIncomingPropertyNamedAsInstanceProperty_HoldsEachNameOnce()
+        {
+            RulesBasedModelPropertyInfo[] temp = { new RulesBasedModelPropertyInfo() { Name = "Temp", PropertyType = typeof(double) } };
+
+            JObject component = JObject.Parse(Generator.ProduceAldaTorRTDTModel(AdtModelId, "Pump", null, null, temp, temp, false));
+
+            List<string> names = component["contents"].Select(c => (string)c["name"]).ToList();
+            Assert.Equal(names.Distinct(), names);
+        }
+
+        [Fact]
+        public void RuleBasedTwin_WithUnsetDate_IsSavedWithoutIt()
+        {
+            RuleBasedTwinModel twin = NewPumpTwin();
+            twin.InstanceProperties["serviced"] = ModelPropertyObject.CreateNewPropertyObject(ModelPropertyType.DateTimeString);
+
+            AzureDigitalTwinDTO dto = ((IPersistenceSerializer)new ClientLibrary(AdtModelId)).SerializeToPersistenceDTO<AzureDigitalTwinDTO>(twin, AdtModelId, "pump-1", null);
+
+            Assert.Equal(new[] { "temperature", "running", "label" }, dto.PropertyValues.Keys);
+        }
+
+        [Fact]
         public void RuleBasedTwin_ThroughPersistenceRecord_ComesBackUnchanged()
         {
             RuleBasedTwinModel original = NewPumpTwin();
@@ -224,6 +261,28 @@ namespace Aldator.Streaming.Tests
             JToken operation = JArray.Parse(patch).Single();
             Assert.Equal("/aldator_rtdt/limits", (string)operation["path"]);
             Assert.Equal(JObject.Parse("{\"0\":1.5,\"1\":2.5}"), operation["value"]);
+        }
+
+        [Fact]
+        public void GetDateProperties_OutsideUtc_KeepTheInstant()
+        {
+            RecordingDigitalTwinsClient client = new RecordingDigitalTwinsClient();
+            client.Twins["pump-7"] = System.Text.Json.JsonSerializer.Deserialize<BasicDigitalTwin>(
+                "{\"$dtId\":\"pump-7\",\"$metadata\":{\"$model\":\"dtmi:com:example:pump;1\"},\"aldator_rtdt\":{\"$metadata\":{},\"serviced\":\"2024-05-01T08:09:10Z\"}}");
+            ContextDescriptor descriptor = new ContextDescriptor() { ProcessingContext = new RulesProcessingContext() { Provider = NewProvider(client) } };
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal("2024-05-01 08:09:10Z", PersistenceProvidersFunctions.GetDateProperty(descriptor, "AzureDT", AdtModelId, "pump-7", "/aldator_rtdt/serviced"));
+                Assert.Equal("2024-05-01 08:09:10Z", PersistenceProvidersFunctions.GetRTDTDateProperty(descriptor, "AzureDT", "pump-7", "serviced"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Theory]
