@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Aldator.Streaming.DigitalTwin.Core;
 using Aldator.Streaming.RulesEngine.DevTool.Helpers;
+using Aldator.Streaming.RulesEngine.ModelParser.Functions;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
 using System;
 using System.Collections.Generic;
@@ -52,7 +53,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         {
             get
             {
-                throw new NotImplementedException();
+                // The persistence functions turn this into their test placeholders.
+                throw new MockEnvironmentException();
             }
         }
         public override ISimulationController SimulationController

@@ -103,8 +103,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         /// <returns></returns>
         public TimeSpan GetSimulationTimeIncrement()
         {
-            // The step is fixed by the manager. A setting of 1000 ms returns one second.
-            return TimeSpan.FromMilliseconds(_devTestEnvironment.SimulationManager.TimeStepDurationInMilliseconds);
+            // The step is fixed by the manager of the mode, as in DevTestProcessingContext.GetCurrentTime:
+            // the single-model simulation in Test mode, else the multi-model one.
+            return TimeSpan.FromMilliseconds(_devTestEnvironment.Mode == DevTestMode.Test
+                ? _devTestEnvironment.SingleModelSimulationManager.TimeStepDurationInMilliseconds
+                : _devTestEnvironment.SimulationManager.TimeStepDurationInMilliseconds);
         }
 
         /// <summary>

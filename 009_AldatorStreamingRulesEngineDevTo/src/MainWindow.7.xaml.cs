@@ -175,8 +175,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // run do not show stale statuses.
             ResetExecutionResults(instanceInfo.Instance.Id, model.MessageRules.Select(r => r.Name).ToList());
             
-            // Each pass runs one rule; the processor keeps its own next-rule position, so this
-            // loop assumes it advances exactly one rule per call in list order.
+            // Each pass runs one rule; the processor keeps its own next-rule position and stays on
+            // a rule that failed or was not evaluated, so the loop stops there.
             for (var i = 0; i < model.MessageRules.Count; i++)
             {
                 // Need to show progress on an updated instance state
@@ -217,6 +217,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 {
                     Mouse.OverrideCursor = null;
                 });
+
+                if (executionResult.Status == RuleExecutionStatus.ActionFailed || executionResult.Status == RuleExecutionStatus.ConditionNotEvaluated)
+                {
+                    // The next message starts again at the first rule.
+                    processor.ResetDebugStatus();
+                    break;
+                }
             }
 
             // Property info is refreshed only after all rules have run; the grid updates inside

@@ -640,6 +640,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 _devTestEnvironment.SingleModelSimulationManager.ProcessSelectedInstance(instanceName);
             }
 
+            // All rules have run: as after the last "Run next rule", only the move to the next
+            // time step stays enabled.
+            GoToNextStepSimulationButton.IsEnabled = true;
+            RunAllRulesSimulationButton.IsEnabled = false;
+            RunNextRuleSimulationButton.IsEnabled = false;
+            SimulationRunNextRuleButton.IsEnabled = false;
+            SimulationExitDebugButton.IsEnabled = false;
+
             // Update display
             SimulationCurrentTimeTB.Content = _devTestEnvironment.SingleModelSimulationManager.GetCurrentTimeAsString();
             SimulationNextTimeTB.Content = _devTestEnvironment.SingleModelSimulationManager.GetNextTimeAsString();

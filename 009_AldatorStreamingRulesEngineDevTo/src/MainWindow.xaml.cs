@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -316,6 +317,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     _devTestEnvironment.Mode = DevTestMode.Simulation;
                     break;
             }
+            // Alerts raised in the Test and Simulation tabs go to the current model's providers.
+            _devTestEnvironment.AlertProviders = _devTestEnvironment.CurrentModel.AlertProviders.ToDictionary(p => p.Name);
 
             // Ensure the simulation is halted if switching to another tab
             if (_devTestEnvironment.Mode != DevTestMode.Simulation && _devTestEnvironment.SimulationManager.SimulationStatus == SimulationStatus.ContinuousModeRunning)

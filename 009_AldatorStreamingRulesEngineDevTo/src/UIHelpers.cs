@@ -224,13 +224,15 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                                 catch (FormatException)
                                 {
                                     MessageBox.Show($"There was an issue with one of the properties: {property.Name} is expected to be {property.Type}. Please update the provided value and try again.", "Error");
-
+                                    properties.Remove(property.Name);
                                 }
                                 catch (Exception e)
                                 {
                                     // A validation error is shown in a message box and not
-                                    // rethrown. The loop goes on with the remaining text boxes.
+                                    // rethrown; the property is left out and the loop goes on
+                                    // with the remaining text boxes.
                                     MessageBox.Show("There was an issue : " + e.Message, "Error");
+                                    properties.Remove(property.Name);
                                 }
                             }
                         }

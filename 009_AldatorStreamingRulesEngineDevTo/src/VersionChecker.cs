@@ -12,9 +12,19 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         const string urlToVersionFile = "https://updates.example/docs/RulesEngineDevTool/version.txt";
 
         /// <summary>
-        /// Returns false when the downloaded text is not a parsable version; a failed download
-        /// throws instead of returning false.
+        /// Returns false when the download fails or the downloaded text is not a parsable version.
         /// </summary>
-        public static bool GetLatestVersion(out Version latestVersion) => Version.TryParse(new WebClient().DownloadString(urlToVersionFile), out latestVersion);
+        public static bool GetLatestVersion(out Version latestVersion)
+        {
+            try
+            {
+                return Version.TryParse(new WebClient().DownloadString(urlToVersionFile), out latestVersion);
+            }
+            catch (WebException)
+            {
+                latestVersion = null;
+                return false;
+            }
+        }
     }
 }

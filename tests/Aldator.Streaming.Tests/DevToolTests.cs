@@ -76,6 +76,19 @@ namespace Aldator.Streaming.Tests
         }
 
         [Fact]
+        public void PersistenceFunctions_InATestRun_GiveTheirPlaceholders()
+        {
+            var model = Pump();
+            model.MessageRules.Add(new ModelRule { Name = "Persisted", Text = "DO Overheats = GET_NUMBER_PROPERTY(\"AzureDT\", \"dtmi:com:example:pump;1\", \"pump-7\", \"/meter/reading\")" });
+            var (environment, _, info) = OpenWithInstance(DevTestMode.Test, model);
+
+            var results = RunAllMessageRules(environment, model, info, 95);
+
+            Assert.Equal(RuleExecutionStatus.RuleExecutionCompletedSuccessfully, results.Last().Status);
+            Assert.Equal("0", info.Instance.InstanceProperties["Overheats"].Value);
+        }
+
+        [Fact]
         public void TriggerTimer_RunsTheTimersRules()
         {
             var (environment, model, info) = OpenWithInstance(DevTestMode.Test);
@@ -92,12 +105,14 @@ namespace Aldator.Streaming.Tests
         }
 
         [Fact]
-        public void SingleModelSimulation_StepsTheTestInstancesButLeavesTheSelectedOneToTheUser()
+        public void SingleModelSimulation_StepsTheTestInstancesByItsOwnTimeStepButLeavesTheSelectedOneToTheUser()
         {
-            var (environment, model, info) = OpenWithInstance(DevTestMode.Test);
+            var model = Pump();
+            model.SimulationRules.Add(new ModelRule { Name = "Step", Text = "DO Overheats = GET_TIME_INCREMENT()" });
+            var (environment, _, info) = OpenWithInstance(DevTestMode.Test, model);
             environment.AddOrUpdateInstance(NewTwin(model, "twin-b"));
             var simulation = environment.SingleModelSimulationManager;
-            simulation.TimeStepDurationInMilliseconds = 1000;
+            simulation.TimeStepDurationInMilliseconds = 5000;
             simulation.StartTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
             var nothingSelected = new TreeDataContext();
             var twinBSelected = new TreeDataContext { Type = DataType.Instance, Id = "twin-b", Metadata = { ["ModelName"] = model.ModelName } };
@@ -105,8 +120,9 @@ namespace Aldator.Streaming.Tests
             Assert.True(simulation.StartSimulation(nothingSelected));
             simulation.RunNextSimulationStep(twinBSelected);
 
-            Assert.Equal(simulation.StartTime.AddSeconds(1), simulation.CurrentSimulationTime);
+            Assert.Equal(simulation.StartTime.AddSeconds(5), simulation.CurrentSimulationTime);
             Assert.Equal("70", info.Instance.InstanceProperties["Temp"].Value);
+            Assert.Equal("5000", info.Instance.InstanceProperties["Overheats"].Value);
             Assert.Equal("45", environment.GetTwinInstance("twin-b", model.ModelName).InstanceProperties["Temp"].Value);
         }
 

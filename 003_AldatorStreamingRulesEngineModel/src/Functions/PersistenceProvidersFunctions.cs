@@ -40,8 +40,9 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
         [Remarks("This function is intended for properties outside of this current model. When specifying the name of the property to retrieve, you will need the fully qualified name, using the component name. For instance, if the property you need to act on is in an Azure DT model whose component is named 'myComponent', then the property name will be '/myComponent/propertyName'")]
         public static object GetNumberProperty(params object[] parameters)
         {
-            // MockEnvironmentException is raised only by the private helpers, when the context is
-            // a MockProcessingContext. It turns a test-environment call into a fixed placeholder.
+            // MockEnvironmentException is raised by the private helpers when the context is a
+            // MockProcessingContext, and by the dev tool's context for its provider. It turns a
+            // test-environment call into a fixed placeholder.
             // Any other exception, including argument-count errors, still reaches the rule engine.
             try
             {
