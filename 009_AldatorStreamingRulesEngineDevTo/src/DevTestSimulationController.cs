@@ -103,8 +103,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         /// <returns></returns>
         public TimeSpan GetSimulationTimeIncrement()
         {
-            // The step is fixed by the manager of the mode, as in DevTestProcessingContext.GetCurrentTime:
-            // the single-model simulation in Test mode, else the multi-model one.
+            // The step is fixed by the manager. A setting of 1000 ms returns one second.
+            // The manager is chosen by mode, as in DevTestProcessingContext.GetCurrentTime: the
+            // single-model simulation in Test mode, else the multi-model one.
             return TimeSpan.FromMilliseconds(_devTestEnvironment.Mode == DevTestMode.Test
                 ? _devTestEnvironment.SingleModelSimulationManager.TimeStepDurationInMilliseconds
                 : _devTestEnvironment.SimulationManager.TimeStepDurationInMilliseconds);

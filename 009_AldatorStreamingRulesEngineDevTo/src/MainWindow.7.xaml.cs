@@ -175,8 +175,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // run do not show stale statuses.
             ResetExecutionResults(instanceInfo.Instance.Id, model.MessageRules.Select(r => r.Name).ToList());
             
-            // Each pass runs one rule; the processor keeps its own next-rule position and stays on
-            // a rule that failed or was not evaluated, so the loop stops there.
+            // Each pass runs one rule; the processor keeps its own next-rule position, so this
+            // loop stops at a rule that failed or was not evaluated, where the processor stays.
             for (var i = 0; i < model.MessageRules.Count; i++)
             {
                 // Need to show progress on an updated instance state

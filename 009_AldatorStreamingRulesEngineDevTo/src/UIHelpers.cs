@@ -229,8 +229,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                                 catch (Exception e)
                                 {
                                     // A validation error is shown in a message box and not
-                                    // rethrown; the property is left out and the loop goes on
-                                    // with the remaining text boxes.
+                                    // rethrown. The loop goes on with the remaining text boxes.
+                                    // The property is left out.
                                     MessageBox.Show("There was an issue : " + e.Message, "Error");
                                     properties.Remove(property.Name);
                                 }
