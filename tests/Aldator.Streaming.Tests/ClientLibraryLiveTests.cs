@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using Aldator.AzureDigitalTwins.PersistenceProvider;
 using Aldator.Client;
@@ -89,16 +87,8 @@ namespace Aldator.Streaming.Tests
         [Fact]
         public async Task Initialize_FromGridMetadata_SavesAndLoadsTwinState()
         {
-            RuleBasedTwinModel twin = PersistenceProviderTests.NewPumpTwin();
+            RuleBasedTwinModel twin = PersistenceProviderTests.NewPumpTwinWithHistory();
             twin.Id = "pump-" + Guid.NewGuid().ToString("N");
-            twin.InstanceProperties["temperature"].Value = "21.5";
-            twin.InstanceProperties["running"].Value = "True";
-            twin.InstanceProperties["label"].Value = "pump A";
-            RulesEngineEvent alarm = new RulesEngineEvent(new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc));
-            alarm.Properties["level"] = new ModelPropertyObject() { Type = ModelPropertyType.Number, Value = "3" };
-            twin.EventLists["alarms"] = new List<RulesEngineEvent>() { alarm, new RulesEngineEvent(new DateTime(2024, 5, 1, 9, 0, 0, DateTimeKind.Utc)) };
-            twin.AnomalyDetectionDataPoints["temperature"] = new ManagedList<AnomalyDetectionDataPoint>(10);
-            twin.AnomalyDetectionDataPoints["temperature"].AddItem(new AnomalyDetectionDataPoint(new DateTime(2024, 5, 1, 8, 1, 0, DateTimeKind.Utc), 21));
 
             ClientLibrary library = await ProviderWithSavedTwin(twin);
             AzureDigitalTwinDTO loaded = await ((IPersistenceStorage)library).LoadAsync<AzureDigitalTwinDTO, AzureDigitalTwinDTO>(
@@ -107,13 +97,7 @@ namespace Aldator.Streaming.Tests
             ((IPersistenceSerializer)library).UpdateRTDTFromPersistenceDTO(copy, loaded, null);
 
             Assert.True(((IPersistenceProvider)library).IsActive);
-            Assert.Equal(twin.InstanceProperties, copy.InstanceProperties);
-            Assert.Equal(
-                twin.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))),
-                copy.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))));
-            Assert.Equal(
-                twin.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)),
-                copy.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)));
+            PersistenceProviderTests.AssertSameState(twin, copy);
             Assert.Contains(twin.Id, library.GetInstanceIds(AdtStandInFixture.ModelId));
         }
 

@@ -106,6 +106,36 @@ namespace Aldator.Streaming.Tests
             return twin;
         }
 
+        /// <summary>A pump twin with set properties, two alarm events (one with a property) and three temperature data points.</summary>
+        internal static RuleBasedTwinModel NewPumpTwinWithHistory()
+        {
+            RuleBasedTwinModel twin = NewPumpTwin();
+            twin.InstanceProperties["temperature"].Value = "21.5";
+            twin.InstanceProperties["running"].Value = "True";
+            twin.InstanceProperties["label"].Value = "pump A";
+            RulesEngineEvent alarm = new RulesEngineEvent(new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc));
+            alarm.Properties["level"] = new ModelPropertyObject() { Type = ModelPropertyType.Number, Value = "3" };
+            twin.EventLists["alarms"] = new List<RulesEngineEvent>() { alarm, new RulesEngineEvent(new DateTime(2024, 5, 1, 9, 0, 0, DateTimeKind.Utc)) };
+            twin.AnomalyDetectionDataPoints["temperature"] = new ManagedList<AnomalyDetectionDataPoint>(10);
+            for (int i = 0; i < 3; i++)
+            {
+                twin.AnomalyDetectionDataPoints["temperature"].AddItem(new AnomalyDetectionDataPoint(new DateTime(2024, 5, 1, 8, i, 0, DateTimeKind.Utc), 20 + i));
+            }
+            return twin;
+        }
+
+        /// <summary>Asserts that the copy holds the original's properties, alarm events and temperature data points.</summary>
+        internal static void AssertSameState(RuleBasedTwinModel original, RuleBasedTwinModel copy)
+        {
+            Assert.Equal(original.InstanceProperties, copy.InstanceProperties);
+            Assert.Equal(
+                original.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))),
+                copy.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))));
+            Assert.Equal(
+                original.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)),
+                copy.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)));
+        }
+
         /// <summary>The record as LoadAsync reads it back from the service: every value as its JSON text.</summary>
         private static AzureDigitalTwinDTO AsReadFromService(AzureDigitalTwinDTO dto)
         {
@@ -198,31 +228,14 @@ namespace Aldator.Streaming.Tests
         [Fact]
         public void RuleBasedTwin_ThroughPersistenceRecord_ComesBackUnchanged()
         {
-            RuleBasedTwinModel original = NewPumpTwin();
-            original.InstanceProperties["temperature"].Value = "21.5";
-            original.InstanceProperties["running"].Value = "True";
-            original.InstanceProperties["label"].Value = "pump A";
-            RulesEngineEvent alarm = new RulesEngineEvent(new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc));
-            alarm.Properties["level"] = new ModelPropertyObject() { Type = ModelPropertyType.Number, Value = "3" };
-            original.EventLists["alarms"] = new List<RulesEngineEvent>() { alarm, new RulesEngineEvent(new DateTime(2024, 5, 1, 9, 0, 0, DateTimeKind.Utc)) };
-            original.AnomalyDetectionDataPoints["temperature"] = new ManagedList<AnomalyDetectionDataPoint>(10);
-            for (int i = 0; i < 3; i++)
-            {
-                original.AnomalyDetectionDataPoints["temperature"].AddItem(new AnomalyDetectionDataPoint(new DateTime(2024, 5, 1, 8, i, 0, DateTimeKind.Utc), 20 + i));
-            }
+            RuleBasedTwinModel original = NewPumpTwinWithHistory();
             IPersistenceSerializer serializer = new ClientLibrary(AdtModelId);
 
             AzureDigitalTwinDTO dto = serializer.SerializeToPersistenceDTO<AzureDigitalTwinDTO>(original, AdtModelId, "pump-1", null);
             RuleBasedTwinModel copy = NewPumpTwin();
             serializer.UpdateRTDTFromPersistenceDTO(copy, dto, null);
 
-            Assert.Equal(original.InstanceProperties, copy.InstanceProperties);
-            Assert.Equal(
-                original.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))),
-                copy.EventLists["alarms"].Select(e => (e.EventTimeStamp, string.Join(",", e.Properties.Select(p => $"{p.Key}={p.Value.Type}:{p.Value.Value}")))));
-            Assert.Equal(
-                original.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)),
-                copy.AnomalyDetectionDataPoints["temperature"].Items.Select(p => (p.TimeStamp, p.Data)));
+            AssertSameState(original, copy);
             Assert.Equal(10, copy.AnomalyDetectionDataPoints["temperature"].MaxSize);
         }
 
