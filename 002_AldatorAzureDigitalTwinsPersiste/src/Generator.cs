@@ -127,10 +127,10 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         // Only top-level files are examined, so configuration files in subfolders
                         // of the package are never picked up.
                         IEnumerable<FileInfo> fileInfos1 = modelWorkDir.EnumerateFiles().Where(f => f.Extension == ".json");
-                        // A single JSON file is taken as the configuration whatever its name. In
-                        // that case no modelDefinition file is looked for, because the loop below
-                        // is skipped.
-                        if (fileInfos1.Count() == 1)
+                        // A single JSON file other than appsettings.json is taken as the
+                        // configuration whatever its name. In that case no modelDefinition file
+                        // is looked for, because the loop below is skipped.
+                        if (fileInfos1.Count() == 1 && fileInfos1.First().Name != "appsettings.json")
                         {
                             pathToRtdtModelInputJsonFile = fileInfos1.FirstOrDefault().FullName;
                         } 
@@ -820,6 +820,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                                 {
                                     Id = typeInfo.complexSchemaID
                                 };
+                                schemas.Add(objSchema);
                                 var objFields = new List<ObjectField>();
                                 // Methods, events and nested types are returned here as well. The
                                 // loop below keeps only fields and non-indexed properties.
@@ -855,7 +856,6 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                                 objSchema.Fields = objFields;
                                 typeInfo.schemaType = Schema.Object;
                                 typeInfo.schema = inlineScheme ? (object)objSchema : typeInfo.complexSchemaID;
-                                schemas.Add(objSchema);
                             }
                         }
                     }
