@@ -67,6 +67,7 @@ namespace Aldator.Streaming.Tests
         [InlineData("GET_DURATION_FROM_SEC(62) = \"PT1M2S\"")]
         [InlineData("LAST_COUNT_EVENTS(\"Temps\", \"PT1H\") = 2 AND LAST_AVERAGE(\"Temps\", \"Temp\", \"PT1H\") = 21.5")]
         [InlineData("LAST_MAX(\"Temps\", \"Temp\", \"PT1H\") = RANGE_MIN(\"Temps\", \"Temp\", \"2024-01-01\", GET_CURRENT_TIME())")]
+        [InlineData("LAST_COUNT_EVENTS(\"NoEvents\", \"PT1H\") = 0 AND RANGE_AVERAGE(\"NoEvents\", \"Temp\", \"2024-01-01\", GET_CURRENT_TIME()) = 0")]
         [InlineData("GET_CURRENT_TIME() = \"2024-01-01 12:00:00Z\"")]
         public void EvaluatesExpressionsAcrossTheFunctionFamilies(string condition)
         {

@@ -504,11 +504,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             // Count never reads a property, so index 2 may hold a date or duration in that case.
             var propertyName = aggregator == AggregatorType.Count ? string.Empty : parameters[2].ToString();
 
-            // A list only exists once ADD_EVENT has run for that name. Before then this throws
-            // rather than returning 0.
+            // A list only exists once ADD_EVENT has run for that name. Before then this returns 0.
             if (!eventLists.ContainsKey(collectionName))
             {
-                throw new Exception("Cannot do an average on this property as it's not captured by the collection.");
+                return 0;
             }
 
             if (!eventDefs.ContainsKey(collectionName))
