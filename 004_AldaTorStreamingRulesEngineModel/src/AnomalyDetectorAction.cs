@@ -46,17 +46,17 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
                 var predictionCount = predictions.Count();
 
-                // Throws whenever the list holds more points than DataPointsCount, since one
+                // Throws if the prediction count differs from the input row count, since one
                 // prediction comes back per input row.
-                if(predictionCount != ad.DataPointsCount)
+                if(predictionCount != datapoints.Count)
                 {
                     throw new Exception(
-                        $"Something went wrong: we obtained {predictionCount} predictions and have {ad.DataPointsCount} data points."
+                        $"Something went wrong: we obtained {predictionCount} predictions and have {datapoints.Count} data points."
                     );
                 }
 
                 // Prediction[0] is the alert flag; a value of 1 marks the newest point as a spike.
-                var lastTuple = predictions.ElementAt(ad.DataPointsCount - 1);
+                var lastTuple = predictions.ElementAt(predictionCount - 1);
 
                 if(lastTuple.Prediction[0] == 1)
                 {
