@@ -532,12 +532,15 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 InitProcessorIfNecessary(digitalTwin, context);
                 if (this._currentRuleIndex == -1) { this._currentRuleIndex = 0; }
 
-                var rule = _rules[this._currentRuleIndex];
-                returnValue = ExecuteRule(rule, digitalTwin, context, newMessage);
-                // We do not increment the current rule index if the action failed or the condition was not evaluated, so as to report back the state in the next cycle.
-                if (returnValue.Status != RuleExecutionStatus.ActionFailed && returnValue.Status != RuleExecutionStatus.ConditionNotEvaluated)
+                if (this._currentRuleIndex < _rules.Count)
                 {
-                    this._currentRuleIndex++;
+                    var rule = _rules[this._currentRuleIndex];
+                    returnValue = ExecuteRule(rule, digitalTwin, context, newMessage);
+                    // We do not increment the current rule index if the action failed or the condition was not evaluated, so as to report back the state in the next cycle.
+                    if (returnValue.Status != RuleExecutionStatus.ActionFailed && returnValue.Status != RuleExecutionStatus.ConditionNotEvaluated)
+                    {
+                        this._currentRuleIndex++;
+                    }
                 }
 
             }
@@ -548,8 +551,8 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
             // This check runs on both branches, but after a rewind the index is -1, which is never
             // at or past the count. So data points are captured only on the call that moves past
-            // the last rule. With zero rules, the first call takes the rewind branch and reports
-            // not done, and the second call reports done and captures.
+            // the last rule. With zero rules, the first call runs no rule, reports done and
+            // captures.
             var done = this._currentRuleIndex >= _rules.Count;
             if (done)
             {
@@ -573,13 +576,14 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             if (this._modelDefinition == null)
             {
                 // The definition is looked up by the twin's model name. Rule parsing errors thrown
-                // from InitRulesFromModel leave _modelDefinition set and _rules empty, so later
-                // calls skip initialization and run no rules.
-                this._modelDefinition = RuleBasedTwinModel.GetRulesEngineModelDefinition(digitalTwin.Model);
-                if (this._modelDefinition != null)
+                // from InitRulesFromModel leave _modelDefinition unset, so later calls try
+                // initialization again.
+                var modelDefinition = RuleBasedTwinModel.GetRulesEngineModelDefinition(digitalTwin.Model);
+                if (modelDefinition != null)
                 {
-                    this._messageDefinition = this._modelDefinition.MessageProperties;
-                    _rules = this.InitRulesFromModel(this._modelDefinition, context);
+                    this._messageDefinition = modelDefinition.MessageProperties;
+                    _rules = this.InitRulesFromModel(modelDefinition, context);
+                    this._modelDefinition = modelDefinition;
                 }
                 else
                 {

@@ -44,6 +44,23 @@ namespace Aldator.Streaming.Tests
         }
 
         [Fact]
+        public void InvalidRuleIsReportedOnEveryMessage_AndAModelWithoutMessageRulesStepsToTheEnd()
+        {
+            var model = RulesTestModels.Thermostat("IF Incoming.Temp > 80 THEN Hot = true", "WHEN Incoming.Temp > 1 THEN Hot = true");
+            var processor = new RuleBasedTwinMessageProcessor(model);
+            var twin = RulesTestModels.Instance(model);
+            var context = new RulesProcessingContext();
+
+            Assert.Throws<Exception>(() => processor.ProcessMessages(context, twin, new[] { Reading(90) }));
+            Assert.Throws<Exception>(() => processor.ProcessMessages(context, twin, new[] { Reading(90) }));
+
+            var empty = RulesTestModels.Thermostat();
+            var (done, _, result) = new RuleBasedTwinMessageProcessor(empty).ExecuteNextMessageRule(context, RulesTestModels.Instance(empty), Reading(90));
+            Assert.True(done);
+            Assert.Null(result);
+        }
+
+        [Fact]
         public void ProcessorWithoutModelReadsItFromTheGrid()
         {
             var model = RulesTestModels.Thermostat("IF Incoming.Temp > 80 THEN Hot = true");
