@@ -94,11 +94,12 @@ namespace Aldator.Streaming.DigitalTwin.Common
                 StringBuilder stdError = new StringBuilder();
                 cmdActor.Start();
                 MemoryStream stdOutStream = new MemoryStream();
-                // Standard output is read to its end before standard error is read. Each read
+                // Standard output and standard error are read at the same time. Each read
                 // completes only when the tool closes that stream.
-                await ReadStream(cmdActor.StandardOutput.BaseStream, stdOutStream);
+                Task stdOutTask = ReadStream(cmdActor.StandardOutput.BaseStream, stdOutStream);
                 MemoryStream errStream = new MemoryStream();
-                await ReadStream(cmdActor.StandardError.BaseStream, errStream);
+                Task errTask = ReadStream(cmdActor.StandardError.BaseStream, errStream);
+                await Task.WhenAll(stdOutTask, errTask);
                 // Waits at most 30 seconds, in milliseconds, after both streams have been drained.
                 cmdActor.WaitForExit(30000);
 
