@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -190,9 +191,9 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                     ColumnMapping mapping = columnMappings.FirstOrDefault(m => m.InternalIndex == prop);
                     if (mapping != null)
                     {
-                        // Parsed with the current culture, so a comma decimal separator in some
-                        // locales changes how values read.
-                        var propValue = Convert.ToSingle(tokens[mapping.ColumnPositionInFile]);
+                        // Parsed with the invariant culture, so values read the same in every
+                        // locale.
+                        var propValue = Convert.ToSingle(tokens[mapping.ColumnPositionInFile], CultureInfo.InvariantCulture);
                         propertyMap.Add(prop, propValue);
                     }
                 }
