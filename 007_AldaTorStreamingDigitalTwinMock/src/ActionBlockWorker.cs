@@ -35,15 +35,27 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
             // replaced by a new one with the same options.
             while (!_workerBlock.Post(data))
             {
+                // A sender that threw faults the block: a new block takes later messages, and
+                // the error is passed on to this caller.
+                if (_workerBlock.Completion.IsFaulted)
+                {
+                    var faultedBlock = _workerBlock;
+                    _workerBlock = new ActionBlock<MockMessageWrapper>(d => { _senderFunc(d); }, _executionOptions);
+                    faultedBlock.Completion.Wait();
+                }
+
                 _numberRetries++;
 
                 if (_numberRetries > NumberOfRetriesThresholdForErrorReporting)
                 {
-                    Task.WhenAny(_workerBlock.Completion);
+                    _workerBlock.Complete();
+                    _workerBlock.Completion.Wait();
                     _workerBlock = new ActionBlock<MockMessageWrapper>(d => { _senderFunc(d); }, _executionOptions);
                     _numberRetries = 0;
                 }
             }
+
+            _numberRetries = 0;
         }
 
         /// <summary>
