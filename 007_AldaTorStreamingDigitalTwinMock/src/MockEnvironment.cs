@@ -221,10 +221,10 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                 if (dtGrid != null)
                 {
                     DigitalTwinMetadata metadata = dtGrid.MockMessageObserver.DTMetadata;
-                    // Takes the file name after the last backslash, e.g. "C:\\twins\\Model.dll"
-                    // gives "Model.dll"; a path with only forward slashes is returned whole.
+                    // Takes the file name after the last backslash or forward slash, e.g.
+                    // "C:\\twins\\Model.dll" or "/twins/Model.dll" gives "Model.dll".
                     string assemblyName = metadata.DigitalTwinType.Assembly.Location.Substring(
-                                          (metadata.DigitalTwinType.Assembly.Location.LastIndexOf('\\') + 1));
+                                          (metadata.DigitalTwinType.Assembly.Location.LastIndexOfAny(new[] { '\\', '/' }) + 1));
                     DigitalTwinConfiguration configuration = new DigitalTwinConfiguration
                     {
                         AssemblyName = assemblyName,
@@ -277,14 +277,13 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                     // A relative name is written to the process's current directory.
                     File.WriteAllText(jsonFileName, jsonConfiguration);
                     
-                    // The returned path is rebuilt from assembly locations, which may differ from
-                    // the current directory the file was written to.
-                    fileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), jsonFileName);
+                    // The returned path is the full path of the file in the current directory.
+                    fileName = Path.GetFullPath(jsonFileName);
 
                     if (!File.Exists(fileName))
                     {
-                        // Falls back to the entry assembly's folder when the file is not next to
-                        // this assembly; the result is returned whether or not the file exists
+                        // Falls back to the entry assembly's folder when the file is not found at
+                        // that path; the result is returned whether or not the file exists
                         // there.
                         fileName = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), jsonFileName);
                     }
