@@ -21,7 +21,8 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         {
             // Due time 0 fires the first tick at once, then every Interval. TotalMilliseconds is
             // truncated, so 1.5 ms becomes 1.
-            _timer = new Timer(Callback, timerMetadata, 0L, (long)timerMetadata.Interval.TotalMilliseconds);
+            _timer = new Timer(Callback, timerMetadata, Timeout.Infinite, Timeout.Infinite);
+            _timer.Change(0L, (long)timerMetadata.Interval.TotalMilliseconds);
         }
 
         public void Stop()
