@@ -86,6 +86,7 @@ namespace Aldator.Streaming.Tests
 
         [Theory]
         [InlineData("Count = 10 - 4 - 3", "Count", "3")]
+        [InlineData("Count = 10 - ABS(-3)", "Count", "7")]
         [InlineData("LastSeen = GET_CURRENT_TIME()", "LastSeen", "2024-01-01 12:00:00Z")]
         public void ActionsAssignTheValueOfTheirExpressions(string action, string property, string expected)
         {

@@ -337,6 +337,10 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                 // is forced to true whenever Execute returns without throwing.
                 resolution = Function.Execute(listOfFunctionParameters, contextDescriptor);
                 resolution.ResolutionCompletedSuccessfully = true;
+                if (NegativeModifier)
+                {
+                    ApplyNegativeModifier(resolution);
+                }
             }
             catch (Exception e)
             {
@@ -445,18 +449,19 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                     }
                 } else if(resLeft.Type == ResolutionType.DateTimeString)
                 {
-                    // Unlike the other branches, a parse failure here throws instead of returning
-                    // a failed resolution, and nothing in ResolveComparison catches it.
+                    // A parse failure here returns a failed resolution with an error message.
                     if(!DateTimeOffset.TryParse(resLeft.DateTimeResolution, out DateTimeOffset leftDateTime))
                     {
-                        throw new Exception("Could not parse the left date/time for comparison");
+                        resolution.ErrorMessages.Add("Could not parse the left date/time for comparison");
+                        return resolution;
                     }
                     // A right side typed as String is accepted when it parses as a date, matching
                     // IsResolutionDateTimeString. For example, "2020-01-01" compared with a date
                     // property.
                     if (!DateTimeOffset.TryParse(resRight.Type == ResolutionType.DateTimeString ? resRight.DateTimeResolution : resRight.StringResolution, out DateTimeOffset rightDateTime))
                     {
-                        throw new Exception("Could not parse the right-side date/time for comparison");
+                        resolution.ErrorMessages.Add("Could not parse the right-side date/time for comparison");
+                        return resolution;
                     }
                     resolution.ResolutionCompletedSuccessfully = true;  //Assume it will be successful
                     switch (comparisonOperator)
