@@ -106,6 +106,8 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                     return thisBool == otherBool;
                 // Compares instants, so 12:00+01:00 equals 11:00+00:00.
                 case ModelPropertyType.DateTimeString:
+                    if (string.IsNullOrEmpty(Value) || string.IsNullOrEmpty(other.Value))
+                        return string.IsNullOrEmpty(Value) && string.IsNullOrEmpty(other.Value);
                     var thisDateTime = DateTimeOffset.Parse(Value);
                     var otherDateTime = DateTimeOffset.Parse(other.Value);
                     return thisDateTime == otherDateTime;
