@@ -4,6 +4,7 @@ using System.Text;
 using Newtonsoft.Json;
 using Aldator.Streaming.RulesEngine.Common;
 using System.Runtime.Serialization;
+using System.Globalization;
 
 namespace Aldator.Streaming.RulesEngine.Common.DataModel
 {
@@ -79,8 +80,11 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
             Properties = new Dictionary<string, ModelPropertyObject>();
             // A timestamp that does not parse leaves EventTimeStamp at default(DateTime). This
             // constructor does not run the parameterless one.
-            if (DateTime.TryParse(info.GetString("EventTimeStamp"), out var timestampDatetime))
+            var timestampValue = info.GetValue("EventTimeStamp", typeof(object));
+            if (timestampValue is DateTime timestampDatetime)
                 EventTimeStamp = timestampDatetime;
+            else if (DateTime.TryParse(Convert.ToString(timestampValue, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var timestampParsed))
+                EventTimeStamp = timestampParsed;
             SerializationInfoEnumerator sie = info.GetEnumerator();
             while (sie.MoveNext())
             {
