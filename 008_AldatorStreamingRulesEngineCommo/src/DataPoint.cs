@@ -129,7 +129,7 @@ namespace Aldator.Streaming.RulesEngine.Common
         {
             DataPointsCount = 10;
             _slopes = new ManagedList<AnomalyDetectionDataPoint>(DataPointsCount);
-            _movingAverages = new ManagedList<AnomalyDetectionDataPoint>(DataPointsCount);
+            _movingAverages = new ManagedList<AnomalyDetectionDataPoint>(DataPointsCount + 1);
         }
 
         public AnomalyDetector(string propertyName, int dataPointsCount, bool spikeDetection, bool changePointDetection, double trendSensitivity, int trendTimeFrameInSeconds)
@@ -139,7 +139,7 @@ namespace Aldator.Streaming.RulesEngine.Common
             TrendSensitivity = trendSensitivity;
             TrendTimeFrameInSeconds = trendTimeFrameInSeconds;
             _slopes = new ManagedList<AnomalyDetectionDataPoint>(DataPointsCount);
-            _movingAverages = new ManagedList<AnomalyDetectionDataPoint>(DataPointsCount);
+            _movingAverages = new ManagedList<AnomalyDetectionDataPoint>(DataPointsCount + 1);
         }
 
         public void DetectTrendChange(object ruleBasedTwinModelAsObject)
