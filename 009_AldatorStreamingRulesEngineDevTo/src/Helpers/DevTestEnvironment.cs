@@ -248,6 +248,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                     {
                         // info is null if the target instance does not exist in the current mode's
                         // set.
+                        if (info == null)
+                        {
+                            LogMessage(LogSeverity.Error, $"The message was not delivered. No instance with id {twinId} exists for model {modelName}.");
+                            return;
+                        }
                         MessageProcessors[modelName].ProcessMessages(info.ProcessingContext, info.Instance, new List<RuleBasedTwinMessage>() { rbtMessage });
                     }
                     else
