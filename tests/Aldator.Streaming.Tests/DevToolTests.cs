@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 
 using Aldator.Streaming.DigitalTwin.Common;
@@ -165,7 +166,7 @@ namespace Aldator.Streaming.Tests
             string html = File.ReadAllText(path);
             Assert.Contains($"<H2>Model: {model.ModelName}</H2>", html);
             Assert.Contains("<td>Temp</td>\n<td>Number</td>\n<td>20</td>\n<td>Not configured</td>", html.Replace("\r\n", "\n"));
-            Assert.All(model.MessageRules, r => Assert.Contains($"<td>{r.Name}</td>\n<td>{r.Text}</td>", html.Replace("\r\n", "\n")));
+            Assert.All(model.MessageRules, r => Assert.Contains($"<td>{r.Name}</td>\n<td>{WebUtility.HtmlEncode(r.Text)}</td>", html.Replace("\r\n", "\n")));
         }
 
         [Fact]

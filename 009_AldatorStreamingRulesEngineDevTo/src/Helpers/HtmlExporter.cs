@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using Aldator.Streaming.DigitalTwin.Common;
 using Aldator.Streaming.RulesEngine.Common.DataModel;
@@ -70,8 +71,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                 string anomalyDetectionCell = model.DataCollectionAnomalyDetectionDefinitions.Any(d => d.DataCollectionName == dataCollection.Name) ? "Enabled" : "Not configured";
                 // Each tracked property goes on its own line inside the cell; an empty list leaves
                 // the cell empty.
-                string propertiesToTrack = string.Join("<BR>", dataCollection.PropertiesToTrack);
-                AddRow(sb, new[] { dataCollection.Name, propertiesToTrack, anomalyDetectionCell });
+                string propertiesToTrack = string.Join("<BR>", dataCollection.PropertiesToTrack.Select(p => WebUtility.HtmlEncode(p)));
+                AddRow(sb, new[] { WebUtility.HtmlEncode(dataCollection.Name), propertiesToTrack, anomalyDetectionCell });
             }
 
             EndTable(sb);
@@ -94,7 +95,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                 // in list: 500<BR>Event expiration in days: 30".
                 string retentionPolicy = $"Max number of events in list: {eventList.RetentionPolicy.MaxCount}<BR>Event expiration in days: {eventList.RetentionPolicy.ExpirationInDays}";
                 string dataCollection = eventList.DataCollectionName;
-                AddRow(sb, new[] { eventList.Name, retentionPolicy, dataCollection });
+                AddRow(sb, new[] { WebUtility.HtmlEncode(eventList.Name), retentionPolicy, WebUtility.HtmlEncode(dataCollection) });
             }
 
             EndTable(sb);
@@ -112,7 +113,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
 
             foreach (AlertProviderDefinition config in model.AlertProviders)
             {
-                string alertProviderType = config.AlertProviderType.ToString();
+                string alertProviderType = WebUtility.HtmlEncode(config.AlertProviderType.ToString());
                 string configurationParameters = string.Empty;
 
                 // Provider types are matched by exact string; any other type falls through and
@@ -120,20 +121,20 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                 switch (config.AlertProviderType)
                 {
                     case "Slack":
-                        configurationParameters += "<u>URL:</u> " + config.Url;
+                        configurationParameters += "<u>URL:</u> " + WebUtility.HtmlEncode(config.Url);
                         break;
 
                     case "Splunk":
-                        configurationParameters += "<u>URL:</u> " + config.Url;
-                        configurationParameters += "<BR><u>RoutingKey:</u> " + config.RoutingKey;
+                        configurationParameters += "<u>URL:</u> " + WebUtility.HtmlEncode(config.Url);
+                        configurationParameters += "<BR><u>RoutingKey:</u> " + WebUtility.HtmlEncode(config.RoutingKey);
                         break;
 
                     case "PagerDuty":
-                        configurationParameters += "<u>IntegrationKey:</u> " + config.IntegrationKey;
+                        configurationParameters += "<u>IntegrationKey:</u> " + WebUtility.HtmlEncode(config.IntegrationKey);
                         break;
                 }
 
-                AddRow(sb, new[] { config.Name, alertProviderType, configurationParameters });
+                AddRow(sb, new[] { WebUtility.HtmlEncode(config.Name), alertProviderType, configurationParameters });
             }
 
             EndTable(sb);
@@ -172,7 +173,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
                     // A null initial value becomes an empty string, because AddRow calls Replace
                     // on every cell.
                     string initValueCell = property.InitialValue != null ? property.InitialValue.ToString() : string.Empty;
-                    AddRow(sb, new[] { property.Name, property.Type.ToString(), initValueCell, spikeDetecionCell, trendDetectionCell });
+                    AddRow(sb, new[] { WebUtility.HtmlEncode(property.Name), property.Type.ToString(), WebUtility.HtmlEncode(initValueCell), spikeDetecionCell, trendDetectionCell });
                 }
             }
             else
@@ -181,7 +182,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
 
                 foreach (ModelProperty property in properties)
                 {
-                    AddRow(sb, new[] { property.Name, property.Type.ToString() });
+                    AddRow(sb, new[] { WebUtility.HtmlEncode(property.Name), property.Type.ToString() });
                 }
             }
             EndTable(sb);
@@ -200,7 +201,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
 
             foreach (ModelRule rule in model.MessageRules)
             {
-                AddRow(sb, new[] { rule.Name, rule.Text });
+                AddRow(sb, new[] { WebUtility.HtmlEncode(rule.Name), WebUtility.HtmlEncode(rule.Text) });
             }
 
             EndTable(sb);
@@ -225,8 +226,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
 
         private static void AddModelName(StringBuilder sb, string modelName)
         {
-            // The model name goes into the heading as given, with no HTML encoding.
-            sb.AppendLine("<H2>Model: " + modelName + "</H2>");
+            sb.AppendLine("<H2>Model: " + WebUtility.HtmlEncode(modelName) + "</H2>");
         }
 
         private static void AddRow(StringBuilder sb, System.Collections.Generic.IEnumerable<string> values)
