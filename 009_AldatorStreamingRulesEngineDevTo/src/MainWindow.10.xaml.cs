@@ -183,7 +183,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 return;
             }
             // Start debugging from beginning
-            if (instanceInfo.DebugRuleIndex <= 0)
+            if (instanceInfo.DebugRuleIndex <= 0 || instanceInfo.DebugRuleIndex >= timer.Rules.Count)
             {
                 ResetExecutionResults(((DigitalTwinBase)instanceInfo.Instance).Id, timer.Rules.Select(r => r.Name).ToList());
                 instanceInfo.DebugRuleIndex = 0;
