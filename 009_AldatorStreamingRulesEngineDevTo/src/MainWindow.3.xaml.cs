@@ -210,6 +210,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 if (definition == null)
                 {
                     MessageBox.Show("An error occurred while retrieving information about " + context.Id);
+                    return;
                 }
                 else
                 {
@@ -219,8 +220,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 CreateListButton.Content = "Update model";
                 EventListViewTitle.Content = "Update an existing event list";
 
-                // Reached even when the lookup above failed; definition is then null and this line
-                // throws, so the message box above is the only warning shown before that.
+                // Only reached when the lookup above succeeded, so definition is not null here.
                 DataCollection collectionDefinition = _devTestEnvironment.CurrentModel.DataCollectionDefinitions.Where(c => c.Name == definition.DataCollectionName).FirstOrDefault();
 
                 if (collectionDefinition != null)
@@ -588,7 +588,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         NotTimerRulesLabel.Visibility = Visibility.Visible;
                     }
 
-                    TimerRuleSummaryGrid.Visibility = Visibility.Visible;
+                    TimerRuleSummaryGrid.Visibility = timer.Rules.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
                     TimerRuleLabel.Visibility = Visibility.Visible;
                     TimerRuleText.Visibility = Visibility.Visible;
                     RemoveTimerButton.IsEnabled = true;
