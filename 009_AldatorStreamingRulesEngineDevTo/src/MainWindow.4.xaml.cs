@@ -673,7 +673,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     LogStatus($@"Model loaded from {dialog.FileName}", true);
                     // The path is mapped only after the tree and status bar have been updated for
                     // the loaded model.
-                    _mapModelJsonFile.Add(model.ModelName, dialog.FileName);
+                    _mapModelJsonFile[model.ModelName] = dialog.FileName;
                 }
             }
         }
