@@ -580,8 +580,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 }
             }
 
-            // With no stored messages but some log messages, the grid still gets populated. Its
-            // visibility is set only in the branch above, so it is not made visible here.
+            // With no stored messages but some log messages, the grid still gets populated. It
+            // is made visible below, once the merged list is known to be non-empty.
             if ((logMessages != null && logMessages.Count() > 0) && (CurrentDataContext.Type == DataType.Instance))
             {
                 foreach (var logMessage in logMessages)
@@ -604,6 +604,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             if (displayMessages.Count() > 0)
             {
+                RetrievedMessageTableGrid.Visibility = Visibility.Visible;
+                MessageScrollViewer.Visibility = Visibility.Visible;
+                NoMessagesLabel.Visibility = Visibility.Hidden;
+
                 UIHelpers.PopulateGridWithMessagesToDisplay(RetrievedMessageTableGrid, displayMessages.OrderBy(m => m.TimeStamp).ToList());
             }
             else
