@@ -855,6 +855,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                             return;
                         }
 
+                        // Verify that no other provider already uses the new name
+                        if (_devTestEnvironment.CurrentModel.AlertProviders.Any(p => p != existingProviderDefinition && p.Name == providerDefinition.Name))
+                        {
+                            MessageBox.Show("There's already a provider with that name. Please enter a unique name.");
+                            return;
+                        }
+
                         // Copies onto the existing object instead of replacing it, so existing
                         // references to the provider stay valid.
                         existingProviderDefinition.CopyFromOtherProvider(providerDefinition);
