@@ -508,11 +508,16 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 // Every later click advances it by one time step.
                 if (_devTestEnvironment.SingleModelSimulationManager.SimulationStatus == SimulationStatus.NotStarted)
                 {
+                    if (!int.TryParse(SimulationIncrementTB.Text, out int increment))
+                    {
+                        MessageBox.Show("The simulation increment must be an integer number.", "Error");
+                        return;
+                    }
                     RunAllRulesSimulationButton.IsEnabled = true;
                     RunNextRuleSimulationButton.IsEnabled = true;
                     // The increment is read only when the simulation starts, so edits to
                     // SimulationIncrementTB during a run have no effect.
-                    _devTestEnvironment.SingleModelSimulationManager.TimeStepDurationInMilliseconds = int.Parse(SimulationIncrementTB.Text);
+                    _devTestEnvironment.SingleModelSimulationManager.TimeStepDurationInMilliseconds = increment;
                     _devTestEnvironment.SingleModelSimulationManager.StartSimulation(CurrentDataContext);
                 }
                 else
