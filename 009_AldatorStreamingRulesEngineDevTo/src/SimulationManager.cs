@@ -186,6 +186,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                             // so the twin is queued at t+300 ms.
                             long timeStepBasedOnDelay = Convert.ToInt64(Math.Ceiling(difference.TotalMilliseconds / TimeStepDurationInMilliseconds));
                             var futureTime = StartTime.ToUnixTimeMilliseconds() + (timeStepBasedOnDelay * TimeStepDurationInMilliseconds);
+                            if (futureTime <= currentTimeInMilliseconds)
+                            {
+                                futureTime = nextTimeInMilliseconds;
+                            }
                             if (!NextToRun.ContainsKey(futureTime))
                             {
                                 NextToRun.Add(futureTime, new List<InstanceInfo>());
@@ -218,8 +222,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 }
             }
 
-            // The slot just run is removed only after rescheduling. If the requested time rounds
-            // down to the current step, the twin lands in this slot and is dropped with it.
+            // The slot just run is removed only after rescheduling. A requested time at or before
+            // the current step is queued on the next regular step instead.
             if (NextToRun.ContainsKey(currentTimeInMilliseconds))
             {
                 NextToRun[currentTimeInMilliseconds].Clear();

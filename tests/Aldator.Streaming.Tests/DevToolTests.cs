@@ -138,14 +138,7 @@ namespace Aldator.Streaming.Tests
             environment.Mode = DevTestMode.Simulation;
             environment.AddOrUpdateInstance(NewTwin(pump, "pump-1"));
             environment.AddOrUpdateInstance(NewTwin(factory, "factory-1"));
-            var simulation = environment.SimulationManager;
-            simulation.DelayBetweenStepsInSeconds = 0;
-            simulation.StartTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
-            simulation.EndTime = simulation.StartTime.AddSeconds(2);
-
-            await simulation.StartSimulation(false);
-            simulation.RunNextSimulationStep();
-            simulation.RunNextSimulationStep();
+            var simulation = await RunSimulationToItsEnd(environment);
             Assert.Throws<SimulationOverException>(() => simulation.RunNextSimulationStep());
 
             // pump-1 heats up three times (20 -> 95); the factory creates pump-new (Temp 50) in its
@@ -153,6 +146,20 @@ namespace Aldator.Streaming.Tests
             var pumps = environment.SimulationInstances[pump.ModelName].Values;
             Assert.Equal(new[] { ("pump-1", "95"), ("pump-new", "100") }, pumps.Select(i => (i.Instance.Id, i.Instance.InstanceProperties["Temp"].Value)).OrderBy(p => p.Id));
             Assert.Equal("1", environment.GetTwinInstance("factory-1", factory.ModelName).InstanceProperties["Built"].Value);
+        }
+
+        [Fact]
+        public async Task MultiModelSimulation_TwinDelayedToTheCurrentStep_RunsOnTheNextStep()
+        {
+            var environment = new DevTestEnvironment();
+            var pump = Pump();
+            pump.SimulationRules[0].Text = "IF DELAY(0) THEN Temp = Temp + 25";
+            environment.AddModel(pump);
+            environment.Mode = DevTestMode.Simulation;
+            environment.AddOrUpdateInstance(NewTwin(pump, "pump-1"));
+            await RunSimulationToItsEnd(environment);
+
+            Assert.Equal("95", environment.GetTwinInstance("pump-1", pump.ModelName).InstanceProperties["Temp"].Value);
         }
 
         [Fact]
@@ -283,6 +290,22 @@ namespace Aldator.Streaming.Tests
             environment.AlertProviders = model.AlertProviders.ToDictionary(p => p.Name);
             environment.Mode = mode;
             return (environment, model, environment.AddOrUpdateInstance(NewTwin(model, "twin-a")));
+        }
+
+        /// <summary>
+        /// Starts the multi-model simulation at 2024-01-01 with one-second steps, no pause between
+        /// them and the end time two seconds later, and runs the two steps after the first.
+        /// </summary>
+        private static async Task<SimulationManager> RunSimulationToItsEnd(DevTestEnvironment environment)
+        {
+            var simulation = environment.SimulationManager;
+            simulation.DelayBetweenStepsInSeconds = 0;
+            simulation.StartTime = new DateTimeOffset(2024, 1, 1, 0, 0, 0, TimeSpan.Zero);
+            simulation.EndTime = simulation.StartTime.AddSeconds(2);
+            await simulation.StartSimulation(false);
+            simulation.RunNextSimulationStep();
+            simulation.RunNextSimulationStep();
+            return simulation;
         }
 
         private static RuleBasedTwinModel NewTwin(RulesEngineModel model, string id)
