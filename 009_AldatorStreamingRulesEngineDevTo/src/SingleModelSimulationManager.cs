@@ -273,6 +273,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         // request for t+250 ms, the twin is queued at t+300 ms.
                         long timeStepBasedOnDelay = Convert.ToInt64(Math.Ceiling(difference.TotalMilliseconds / TimeStepDurationInMilliseconds));
                         var futureTime = StartTime.ToUnixTimeMilliseconds() + (timeStepBasedOnDelay * TimeStepDurationInMilliseconds);
+                        futureTime = Math.Max(futureTime, nextTimeInMilliseconds);
                         if (!NextToRun.ContainsKey(futureTime))
                         {
                             NextToRun.Add(futureTime, new List<Helpers.InstanceInfo>());
@@ -335,6 +336,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         // automatic scheduling agree.
                         long timeStepBasedOnDelay = Convert.ToInt64(Math.Ceiling(difference.TotalMilliseconds / TimeStepDurationInMilliseconds));
                         var futureTime = StartTime.ToUnixTimeMilliseconds() + (timeStepBasedOnDelay * TimeStepDurationInMilliseconds);
+                        futureTime = Math.Max(futureTime, currentTimeInMilliseconds);
                         if (!NextToRun.ContainsKey(futureTime))
                         {
                             NextToRun.Add(futureTime, new List<Helpers.InstanceInfo>());
