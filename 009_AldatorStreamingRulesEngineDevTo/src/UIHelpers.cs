@@ -420,7 +420,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             }
 
 
-            return mainGrid;
+            scrollViewer.MaxHeight = maxHeightInPixel;
+            var tooltipGrid = new Grid();
+            tooltipGrid.Children.Add(scrollViewer);
+            return tooltipGrid;
 
         }
 
