@@ -271,9 +271,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                 definition.TrendThrottlingFrequency = 30.0;
                 definition.TrendDetectionThreshold = 5.0;
             }
-            // A null return means either a validation message was already shown or no action box
-            // is ticked. OkButton_Click treats both cases alike.
-            if (definition == null || (!definition.TrendDetectionEnabled && !definition.SpikeDetectionEnabled)) return null;
+            // A definition with no action box ticked is returned as is, and OkButton_Click asks
+            // before accepting it.
             return definition;
         }
 
@@ -345,14 +344,15 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             // On success, _result is kept for ShowDialog(out ...) to return after the window
             // closes.
             _result = this.CreateNewAnomalyDetectionCollectionFromUI();
-            if (_result != null)
+            if (_result == null) return;
+            if (_result.SpikeDetectionEnabled || _result.TrendDetectionEnabled)
             {
                 this.DialogResult = true;
                 this.Close();
                 return;
             }
 
-            // With no definition, the user must confirm before the dialog closes with true.
+            // With no action ticked, the user must confirm before the dialog closes with true.
             // Answering No keeps the dialog open for more edits.
             if (MessageBox.Show("You did not pick any action, so it is effectively disabling anomaly detection for this property. \r\nDo you wish to continue?", "Did you mean to disable anomaly detection?", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
