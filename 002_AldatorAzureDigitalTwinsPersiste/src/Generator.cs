@@ -78,9 +78,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 switch (inputFileType)
                 {
                     case InputFileType.ModelJson:
-                        // The working directory is cut at the last backslash, so the JSON path is
-                        // expected in Windows form with a directory part.
-                        idx = pathToRtdtModelInputJsonFile.LastIndexOf("\\");
+                        // The working directory is cut at the last backslash or forward slash, so
+                        // the JSON path is expected with a directory part.
+                        idx = pathToRtdtModelInputJsonFile.LastIndexOfAny(new[] { '\\', '/' });
                         workingDirectory = pathToRtdtModelInputJsonFile.Substring(0, idx);
                         inputJsonRtdtModelString = File.ReadAllText(pathToRtdtModelInputJsonFile);
 
@@ -98,11 +98,11 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     case InputFileType.ModelZip:
                         string rootDir = string.Empty;
                         string fileName = string.Empty;
-                        idx = pathToRtdtModelInputZipFile.LastIndexOf("\\");
-                        // With a directory part, the name is taken between the last backslash and
-                        // the ".zip" extension. For example, "C:\m\pump.zip" gives idx 4 and
-                        // length 13, so it reads 13-4-5 = 4 characters from index 5, which is
-                        // "pump".
+                        idx = pathToRtdtModelInputZipFile.LastIndexOfAny(new[] { '\\', '/' });
+                        // With a directory part, the name is taken between the last backslash or
+                        // forward slash and the ".zip" extension. For example, "C:\m\pump.zip"
+                        // gives idx 4 and length 13, so it reads 13-4-5 = 4 characters from index
+                        // 5, which is "pump".
                         if (idx > 0)
                         {
                             rootDir = pathToRtdtModelInputZipFile.Substring(0, idx);
