@@ -15,7 +15,7 @@ using Xunit;
 namespace Aldator.Streaming.Tests
 {
     /// <summary>
-    /// Binary classification (006): training experiments, export, reload and prediction on a small
+    /// Binary classification (Aldator.Streaming.DigitalTwin.MachineLearning): training experiments, export, reload and prediction on a small
     /// CSV written to a temp folder. Anomalous rows have every feature near 8, normal rows near 2.
     /// </summary>
     public class MachineLearningTests : IDisposable

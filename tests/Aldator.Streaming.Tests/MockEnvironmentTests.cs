@@ -14,8 +14,8 @@ using Xunit;
 namespace Aldator.Streaming.Tests
 {
     /// <summary>
-    /// The in-process mock hosting environment (007) run with a twin and a processor handed in by the test,
-    /// and the log message batch format (005). Each test uses its own model and provider names, since the
+    /// The in-process mock hosting environment run with a twin and a processor handed in by the test,
+    /// and the log message batch format. Each test uses its own model and provider names, since the
     /// mock keeps its grids, providers and logs in static collections.
     /// </summary>
     public class MockEnvironmentTests

@@ -23,8 +23,8 @@ using Xunit;
 namespace Aldator.Streaming.Tests
 {
     /// <summary>
-    /// The Azure Digital Twins persistence provider (002): DTDL generation, the mapping of twins to the
-    /// service's record, and the persistence rule functions (003) that reach the provider. The service
+    /// The Azure Digital Twins persistence provider: DTDL generation, the mapping of twins to the
+    /// service's record, and the persistence rule functions that reach the provider. The service
     /// itself is replaced by a client that records the patches sent and serves the twins handed to it.
     /// </summary>
     /// <remarks>Not run beside other tests: one test sets the process's time zone.</remarks>
