@@ -161,16 +161,16 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             if (!string.IsNullOrEmpty(_aldatorConnectionString))
             {
                 GridConnection gc = GridConnection.Connect(_aldatorConnectionString);
-                var task = new CacheBuilder<string, ADTConnectorMetadata>(Constants.SharedConnectorMetadataNamespace, gc)
+                var response = new CacheBuilder<string, ADTConnectorMetadata>(Constants.SharedConnectorMetadataNamespace, gc)
                     .SetSerialization(PersistenceConnectorMetadata.SCSerialize, PersistenceConnectorMetadata.SCDeserialize<ADTConnectorMetadata>)
                     .SetKeyEncoder(new LegacyStringKeyEncoder())
                     .Build().Read("__ADTConnector", new ReadOptions());
 
                 // Metadata is replaced only when the cache read returns Retrieved. Otherwise any
                 // value from an earlier Initialize call stays in use.
-                if (task.Result == ServerResult.Retrieved)
+                if (response.Result == ServerResult.Retrieved)
                 {
-                    ADTConnectorMetadata = task.Value;
+                    ADTConnectorMetadata = response.Value;
                 }
             }
             else
@@ -274,9 +274,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 }
                 catch (Exception e)
                 {
-                    var astr = new StringBuilder();
-                    e.WriteTo(astr);
-                    _logger.LogError("LoadAsync error: {error}", astr.ToString());
+                    var errorBuilder = new StringBuilder();
+                    e.WriteTo(errorBuilder);
+                    _logger.LogError("LoadAsync error: {error}", errorBuilder.ToString());
                 }
             }
 
@@ -939,7 +939,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         private IList<(string Name, string Type)> GetModelProperties(string jsonModel)
         {
             string modelDisplayName = string.Empty;
-            var componentList = new List<(string Name, string Type)>();
+            var propertyList = new List<(string Name, string Type)>();
 
             using JsonDocument document = JsonDocument.Parse(jsonModel);
 
@@ -961,25 +961,25 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     // inline object its "@id" is reported as the type.
                     if (schema.ValueKind == JsonValueKind.String)
                     {
-                        componentList.Add(new(propName, schema.GetString()));
+                        propertyList.Add(new(propName, schema.GetString()));
                     }
                     else
                     {
                         //Refrain from using anonymous types!
                         var schemaObj = JsonSerializer.Deserialize<JsonElement>(schema.ToString());
                         var schemaAt = schemaObj.GetProperty("@id").GetString();
-                        componentList.Add(new(propName, schemaAt));
+                        propertyList.Add(new(propName, schemaAt));
                     }
                 }
             }
 
-            return componentList;
+            return propertyList;
         }
 
-        private (string ModelName, List<(string Name, string Type)> OuterProperties) GetAldaTorComponentSchemaAndOuterModelProperties(string jsonModel)
+        private (string ComponentSchemaId, List<(string Name, string Type)> OuterProperties) GetAldaTorComponentSchemaAndOuterModelProperties(string jsonModel)
         {
             string schemaId = string.Empty;
-            var modelList = new List<(string Name, string Type)>();
+            var outerProperties = new List<(string Name, string Type)>();
 
             using var document = JsonDocument.Parse(jsonModel);
 
@@ -1012,7 +1012,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     JsonElement schema = contentElements.GetProperty("schema");
                     if (schema.ValueKind == JsonValueKind.String)
                     {
-                        modelList.Add(new(contentElements.GetProperty("name").GetString(), contentElements.GetProperty("schema").GetString()));
+                        outerProperties.Add(new(contentElements.GetProperty("name").GetString(), contentElements.GetProperty("schema").GetString()));
                     }
                     else
                     {
@@ -1022,7 +1022,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 }
             }
 
-            return (schemaId, modelList);
+            return (schemaId, outerProperties);
         }
         #endregion
 
@@ -1379,9 +1379,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             // Azure Digital Twins serializes JObject types to JsonElement, when reading an entire model into BasicDigitalTwin
             if (twinInstance.Value.Contents.Keys.Contains(componentName)) // ADT instance contains the named component
             {
-                JsonElement sProp = (JsonElement)twinInstance.Value.Contents[componentName];
+                JsonElement componentElement = (JsonElement)twinInstance.Value.Contents[componentName];
 
-                var ValueAsComponentData = JsonSerializer.Deserialize<BasicDigitalTwinComponent>(sProp.GetRawText());
+                var ValueAsComponentData = JsonSerializer.Deserialize<BasicDigitalTwinComponent>(componentElement.GetRawText());
                 if (ValueAsComponentData.Contents.Keys.Contains(adtPropName)) //Does the component contains a property we looking for ("/lastEventTime" from "/aldator_rtdt/lastEventTime")
                 {
                     propertyObjValue = ValueAsComponentData.Contents[adtPropName];
@@ -1403,21 +1403,21 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
 
             // The conversion is chosen by the requested type T, not by the JSON shape stored in
             // ADT.
-            var tVal = typeof(T);
-            if (tVal.IsGenericType)
+            var requestedType = typeof(T);
+            if (requestedType.IsGenericType)
             {
                 //iterate over all property values
-                propertyValue = SerializationHandler.DeserializeGenericParametersType(tVal, propertyObjValue);
+                propertyValue = SerializationHandler.DeserializeGenericParametersType(requestedType, propertyObjValue);
             }
-            else if (tVal.IsArray)
+            else if (requestedType.IsArray)
             {
-                propertyValue = SerializationHandler.DeserializeArrayType(tVal, propertyObjValue);
+                propertyValue = SerializationHandler.DeserializeArrayType(requestedType, propertyObjValue);
             }
             else
             {
                 // For non-generic, non-array types the raw value goes through its string form
                 // before being converted.
-                propertyValue = SerializationHandler.DeserializeFromPrimitiveType(tVal, propertyObjValue.ToString());
+                propertyValue = SerializationHandler.DeserializeFromPrimitiveType(requestedType, propertyObjValue.ToString());
             }
 
             return (T)propertyValue;
