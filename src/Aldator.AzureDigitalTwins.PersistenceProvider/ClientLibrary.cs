@@ -1145,7 +1145,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             Type pType = propertyValue.GetType();
             if (pType.IsGenericType)
             {
-                var prop = SerializationHandler.SerializeGenericParametersType((object)propertyValue, pType);
+                var prop = SerializationHandler.SerializeGenericParametersType(propertyValue, pType);
                 // Values are written with "add", which also creates the member if it is missing.
                 updateTwinData.AppendAdd(propertyName, prop);
             }
