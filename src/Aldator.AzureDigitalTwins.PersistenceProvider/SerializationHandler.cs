@@ -210,7 +210,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 // serialize this into a dictionary\
                 IDictionary result = (IDictionary)Activator.CreateInstance(rType);
 
-                Type resultDic = result.GetType();
+                Type resultType = result.GetType();
 
                 // A null source gives an empty dictionary rather than null.
                 if (dataSource is IEnumerable collection)
@@ -221,7 +221,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         // ChangeType needs elements that implement IConvertible unless they
                         // already are elementType, and it throws otherwise.
                         object castedItem = Convert.ChangeType(item, elementType);
-                        resultDic.GetMethod("Add", new Type[] { types[0], types[1] }).Invoke(result, new object[] { count++.ToString(), castedItem });
+                        resultType.GetMethod("Add", new Type[] { types[0], types[1] }).Invoke(result, new object[] { count++.ToString(), castedItem });
                     }
                 }
 
@@ -262,7 +262,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             // serialize this into a dictionary\
             IDictionary result = (IDictionary)Activator.CreateInstance(rType);
 
-            Type resultDic = result.GetType();
+            Type resultType = result.GetType();
 
             // A null or non-collection source yields an empty dictionary.
             if (dataSource is ICollection collection)
@@ -272,7 +272,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 {
                     // Items are added without conversion, so each must already be assignable to
                     // the array element type.
-                    resultDic.GetMethod("Add", new Type[] { types[0], elementType }).Invoke(result, new object[] { count++.ToString(), item });
+                    resultType.GetMethod("Add", new Type[] { types[0], elementType }).Invoke(result, new object[] { count++.ToString(), item });
                 }
             }
 
@@ -659,9 +659,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         // value of type event list; eg property name = "eventList__label_evt_list", value = {"0":"label1","1":"label2"}
 
                         // replace Illegal character set: =[^A-Za-z0-9_] with '_', because property name must be ascii
-                        var tradePropName = $"eventList__{_regex.Replace(sc.Key, "_")}";
+                        var adtPropName = $"eventList__{_regex.Replace(sc.Key, "_")}";
 
-                        dto.PropertyValues.Add(tradePropName, SerializeGenericParametersType(evList, typeof(List<RulesEngineEvent>)));
+                        dto.PropertyValues.Add(adtPropName, SerializeGenericParametersType(evList, typeof(List<RulesEngineEvent>)));
                     }
                 }
             }
@@ -678,11 +678,11 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         // value of key-value collection; eg property name = "datapoints__my_anom_fault_detector", value = {"0":{"x":1.0,"y":null},"1":{"x":2.0,"y":null}}
 
                         // replace Illegal character set: =[^A-Za-z0-9_] with '_'
-                        var tradePropName = $"datapoints__{_regex.Replace(sc.Key, "_")}";
+                        var adtPropName = $"datapoints__{_regex.Replace(sc.Key, "_")}";
 
                         // Only the Items of the managed list are stored; the size limit is rebuilt
                         // from the definition when reading back.
-                        dto.PropertyValues.Add(tradePropName, SerializeGenericParametersType(dataPointCollection.Items, typeof(List<AnomalyDetectionDataPoint>)));
+                        dto.PropertyValues.Add(adtPropName, SerializeGenericParametersType(dataPointCollection.Items, typeof(List<AnomalyDetectionDataPoint>)));
                     }
                 }
             }
