@@ -551,23 +551,23 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 // The name must be built exactly as SerializeRuleBasedToPersistenceDTO builds it.
                 // Here the regex runs on the whole name, and there it runs on the key only; both
                 // give the same result because the prefix contains only legal characters.
-                string eventlistNameAdx = $"eventList__{sc.Key}";
+                string eventlistNameAdt = $"eventList__{sc.Key}";
                 // convert to legal adt property name
-                eventlistNameAdx = _regex.Replace(eventlistNameAdx, "_");
+                eventlistNameAdt = _regex.Replace(eventlistNameAdt, "_");
 
-                if (dto.PropertyValues.ContainsKey(eventlistNameAdx))
+                if (dto.PropertyValues.ContainsKey(eventlistNameAdt))
                 {
                     rtdt.EventLists[sc.Key] = new List<RulesEngineEvent>(); // reset the list
 
                     // The value is the dictionary itself, or its JSON text when it was read back
                     // from the service (LoadAsync keeps every value as text).
-                    var eventlistAdx = dto.PropertyValues[eventlistNameAdx] as Dictionary<string, RulesEngineEvent>
-                        ?? JsonSerializer.Deserialize<Dictionary<string, RulesEngineEvent>>(dto.PropertyValues[eventlistNameAdx].ToString());
-                    for (int i = 0; i < eventlistAdx.Count; i++)
+                    var eventlistAdt = dto.PropertyValues[eventlistNameAdt] as Dictionary<string, RulesEngineEvent>
+                        ?? JsonSerializer.Deserialize<Dictionary<string, RulesEngineEvent>>(dto.PropertyValues[eventlistNameAdt].ToString());
+                    for (int i = 0; i < eventlistAdt.Count; i++)
                     {
                         // Keys must run from "0" up to Count minus one with no gaps, or the
                         // indexer throws.
-                        rtdt.EventLists[sc.Key].Add(eventlistAdx[i.ToString()]);
+                        rtdt.EventLists[sc.Key].Add(eventlistAdt[i.ToString()]);
                     }
                 }
             }
@@ -576,21 +576,21 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             // key is sorce property name, value is collection of data points for property anomaly detection use
             foreach (KeyValuePair<string, PropertyAnomalyDetectionDefinition> sc in rtdt.PropertyAnomalyDetectionDefinitions) // eg defn is result_fault_detector_1
             {
-                string datapointsNameAdx = $"datapoints__{sc.Key}";
+                string datapointsNameAdt = $"datapoints__{sc.Key}";
                 // convert to legal adt property name
-                datapointsNameAdx = _regex.Replace(datapointsNameAdx, "_");
+                datapointsNameAdt = _regex.Replace(datapointsNameAdt, "_");
 
-                if (dto.PropertyValues.ContainsKey(datapointsNameAdx))
+                if (dto.PropertyValues.ContainsKey(datapointsNameAdt))
                 {
-                    var dataPointsAdx = dto.PropertyValues[datapointsNameAdx] as Dictionary<string, AnomalyDetectionDataPoint>
-                        ?? JsonSerializer.Deserialize<Dictionary<string, AnomalyDetectionDataPoint>>(dto.PropertyValues[datapointsNameAdx].ToString());
+                    var dataPointsAdt = dto.PropertyValues[datapointsNameAdt] as Dictionary<string, AnomalyDetectionDataPoint>
+                        ?? JsonSerializer.Deserialize<Dictionary<string, AnomalyDetectionDataPoint>>(dto.PropertyValues[datapointsNameAdt].ToString());
 
                     // A new list sized by the definition replaces any earlier points before the
                     // stored ones are added.
                     rtdt.AnomalyDetectionDataPoints[sc.Key] = new ManagedList<AnomalyDetectionDataPoint>(sc.Value.Size);
-                    for (int i = 0; i < dataPointsAdx.Count; i++)
+                    for (int i = 0; i < dataPointsAdt.Count; i++)
                     {
-                        rtdt.AnomalyDetectionDataPoints[sc.Key].AddItem(dataPointsAdx[i.ToString()]);
+                        rtdt.AnomalyDetectionDataPoints[sc.Key].AddItem(dataPointsAdt[i.ToString()]);
                     }
                 }
             }
