@@ -126,20 +126,20 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         DirectoryInfo modelWorkDir = new DirectoryInfo(workingDirectory);
                         // Only top-level files are examined, so configuration files in subfolders
                         // of the package are never picked up.
-                        IEnumerable<FileInfo> fileInfos1 = modelWorkDir.EnumerateFiles().Where(f => f.Extension == ".json");
+                        IEnumerable<FileInfo> jsonFileInfos = modelWorkDir.EnumerateFiles().Where(f => f.Extension == ".json");
                         // A single JSON file other than appsettings.json is taken as the
                         // configuration whatever its name. In that case no modelDefinition file
                         // is looked for, because the loop below is skipped.
-                        if (fileInfos1.Count() == 1 && fileInfos1.First().Name != "appsettings.json")
+                        if (jsonFileInfos.Count() == 1 && jsonFileInfos.First().Name != "appsettings.json")
                         {
-                            pathToRtdtModelInputJsonFile = fileInfos1.FirstOrDefault().FullName;
+                            pathToRtdtModelInputJsonFile = jsonFileInfos.FirstOrDefault().FullName;
                         } 
                         else
                         {
                             // With several JSON files, both "model.json" and "<zipname>.json"
                             // qualify, and the one enumerated last wins. Any modelDefinition*.json
                             // is recorded as the rules-engine definition.
-                            foreach (var fi in fileInfos1)
+                            foreach (var fi in jsonFileInfos)
                             {
                                 if (fi.Name == "model.json")
                                 {
@@ -167,22 +167,22 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                             if (string.IsNullOrEmpty(pathToRtdtModelInputJsonFile))
                             {
                                 // may be app setting file
-                                var fileInfos2 = modelWorkDir.EnumerateFiles().Where(f => f.Name == "appsettings.json");
-                                if (fileInfos2.Count() == 1)
+                                var appSettingsFileInfos = modelWorkDir.EnumerateFiles().Where(f => f.Name == "appsettings.json");
+                                if (appSettingsFileInfos.Count() == 1)
                                 {
-                                    pathToRtdtModelInputJsonFile = fileInfos2.FirstOrDefault().FullName;
+                                    pathToRtdtModelInputJsonFile = appSettingsFileInfos.FirstOrDefault().FullName;
                                     isAppSettingFile = true;
 
                                     // System.Text.Json is used here because appsettings is handled
                                     // as free-form JSON rather than as a DigitalTwinConfiguration.
-                                    JsonDocument apsettingJson = JsonDocument.Parse(File.ReadAllText(pathToRtdtModelInputJsonFile));
-                                    if (apsettingJson.RootElement.TryGetProperty("ModelType", out JsonElement jeleMt))
+                                    JsonDocument appSettingsJson = JsonDocument.Parse(File.ReadAllText(pathToRtdtModelInputJsonFile));
+                                    if (appSettingsJson.RootElement.TryGetProperty("ModelType", out JsonElement modelTypeElement))
                                     {
-                                        modelType = jeleMt.ToString();
+                                        modelType = modelTypeElement.ToString();
                                     }
-                                    if (apsettingJson.RootElement.TryGetProperty("MessageType", out JsonElement jeleMsgType))
+                                    if (appSettingsJson.RootElement.TryGetProperty("MessageType", out JsonElement messageTypeElement))
                                     {
-                                        eventType = jeleMsgType.ToString();
+                                        eventType = messageTypeElement.ToString();
                                     }
 
                                     if (string.IsNullOrEmpty(modelType))
@@ -220,7 +220,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 Type requestedModelType = null;
                 Type requestedEventType = null;
                 PropertyInfo[] requestedModelTypeProperties = null;
-                PropertyInfo[] requestedEventTypeyProperties = null;
+                PropertyInfo[] requestedEventTypeProperties = null;
 
                 RulesBasedModelPropertyInfo[] rbModelPropertyInfo = null;
                 RulesBasedModelPropertyInfo[] rbModelTelemetryInfo = null;
@@ -289,7 +289,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         }
                     }
                     requestedModelTypeProperties = requestedModelType.GetProperties();
-                    requestedEventTypeyProperties = requestedEventType.GetProperties();
+                    requestedEventTypeProperties = requestedEventType.GetProperties();
                 }
                 
                 // The top-level interface only references the component. Its properties come from
@@ -298,7 +298,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 var ADTRtdtModel = ProduceAldaTorRTDTModel(ADTModelIdentifier,
                                                             $"AldaTor RTDT component ({requestedModelType.Name})",
                                                             requestedModelTypeProperties,
-                                                            requestedEventTypeyProperties,
+                                                            requestedEventTypeProperties,
                                                             rbModelPropertyInfo,
                                                             rbModelTelemetryInfo,
                                                             inlineScheme);
@@ -345,8 +345,8 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                             {
                                 jsonDict.Add("PersistenceProvider", "AzureDigitalTwinsService");
                             }
-                            var updatejson = new JsonSerializerOptions { WriteIndented = true };
-                            var updatedModelJson = System.Text.Json.JsonSerializer.Serialize(jsonDict, updatejson);
+                            var serializerOptions = new JsonSerializerOptions { WriteIndented = true };
+                            var updatedModelJson = System.Text.Json.JsonSerializer.Serialize(jsonDict, serializerOptions);
                             File.WriteAllText(pathToRtdtModelInputJsonFile, updatedModelJson);
                         }
                         else
