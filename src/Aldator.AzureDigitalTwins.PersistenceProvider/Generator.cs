@@ -486,16 +486,16 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         /// </summary>
         public static string ProduceADTModelImpl(string modelId, string modelDisplayName, bool addTestProperties = false)
         {
-            var lastDot = modelId.LastIndexOf(';');
-            if (lastDot < 0)
+            var lastSemicolon = modelId.LastIndexOf(';');
+            if (lastSemicolon < 0)
             {
                 throw new ArgumentException("Azure digital twins model name must be in the format dtmi:<domain>:<unique-model-identifier>;<model-version-number>.", modelId);
             }
-            if (!int.TryParse(modelId.Substring(lastDot + 1, modelId.Length - lastDot - 1), out int version))
+            if (!int.TryParse(modelId.Substring(lastSemicolon + 1, modelId.Length - lastSemicolon - 1), out int version))
             {
                 version = 1; //default
             }
-            var complexSchemaBaseName = $"{modelId.Substring(0, lastDot)}:rtdt;{version}";
+            var complexSchemaBaseName = $"{modelId.Substring(0, lastSemicolon)}:rtdt;{version}";
             var contents = new List<CommonItem>();
 
             // The optional test properties go before the component, so they appear first in
@@ -525,16 +525,16 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         public static string ProduceAldaTorRTDTModel(string originalModelId, string componentModelDisplayName, PropertyInfo[] propertyInfo, PropertyInfo[] telementryInfo, 
                                                       RulesBasedModelPropertyInfo[] rbModelPropertyInfo, RulesBasedModelPropertyInfo[] rbModelTelemetryInfo, bool inlineScheme)
         {
-            var lastDot = originalModelId.LastIndexOf(';');
+            var lastSemicolon = originalModelId.LastIndexOf(';');
 
-            if (!int.TryParse(originalModelId.Substring(lastDot + 1, originalModelId.Length - lastDot - 1), out int version))
+            if (!int.TryParse(originalModelId.Substring(lastSemicolon + 1, originalModelId.Length - lastSemicolon - 1), out int version))
             {
                 version = 1; //default
             }
-            var modelId = $"{originalModelId.Substring(0, lastDot)}:rtdt;{version}";
+            var modelId = $"{originalModelId.Substring(0, lastSemicolon)}:rtdt;{version}";
             // The base name excludes the version and prefixes every complex schema id. For
             // example, "dtmi:com:x:pump;2" gives "dtmi:com:x:pump".
-            var complexSchemaBaseName = $"{originalModelId.Substring(0, lastDot)}" ?? "";
+            var complexSchemaBaseName = $"{originalModelId.Substring(0, lastSemicolon)}" ?? "";
             var contents = new List<CommonItem>();
             var schemas = new List<ComplexCommonSchema>();
 
