@@ -581,7 +581,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
             (Schema schemaType, object schema, string complexSchemaID) typeInfo = (Schema.Unknown, "unsupported", "unsupported");
             string propName = string.Empty;
             Type propType = null;
-            bool isPublic = true;
+            bool isNotIndexed = true;
             foreach (T pi in propertyList)
             {
                 // Items of any type other than PropertyInfo or RulesBasedModelPropertyInfo keep
@@ -592,7 +592,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     propType = (pi as PropertyInfo).PropertyType;
                     // Indexed properties are skipped because they have no single value to
                     // describe.
-                    isPublic = (pi as PropertyInfo).GetIndexParameters().Length == 0;
+                    isNotIndexed = (pi as PropertyInfo).GetIndexParameters().Length == 0;
                 }
                 else if (pi as RulesBasedModelPropertyInfo != null)
                 {
@@ -602,7 +602,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 }
                 // A name already in contents (an incoming property named as an instance
                 // property) is not added again, so the interface holds each name once.
-                if (isPublic && !contents.Exists(c => c.Name == propName))
+                if (isNotIndexed && !contents.Exists(c => c.Name == propName))
                 {
                     // iteration is passed by ref, so nested types also advance the shared counter.
                     typeInfo = BuildTypeSchema(schemas, complexSchemaBaseName, propName, propType, inlineScheme, version, ref iteration);
