@@ -263,28 +263,26 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                         // type string with no comma leaves its Type unresolved.
                         if (modelType.Contains(','))
                         {
-                            var mType = modelType;
-                            parsedString = mType.Split(',');
+                            parsedString = modelType.Split(',');
                             if (parsedString.Length >= 2)
                             {
                                 requestedModelType = Toolbox.GetRequestedType(parsedString[0], workingDirectory, parsedString[1]);
                             }
                             else
                             {
-                                requestedModelType = Toolbox.GetRequestedType(mType, workingDirectory, modelType);
+                                requestedModelType = Toolbox.GetRequestedType(modelType, workingDirectory, modelType);
                             }
                         }
                         if (eventType.Contains(','))
                         {
-                            var eType = eventType;
-                            parsedString = eType.Split(',');
+                            parsedString = eventType.Split(',');
                             if (parsedString.Length >= 2)
                             {
                                 requestedEventType = Toolbox.GetRequestedType(parsedString[0], workingDirectory, parsedString[1]);
                             }
                             else
                             {
-                                requestedEventType = Toolbox.GetRequestedType(eType, workingDirectory, eventType);
+                                requestedEventType = Toolbox.GetRequestedType(eventType, workingDirectory, eventType);
                             }
                         }
                     }
@@ -384,8 +382,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 // The detailed message carries the full exception dump, while Item2 holds the
                 // shorter text built by MessageBuilder.
                 e.WriteTo(sb);
-                var message = LocalToolbox.MessageBuilder(preMessage, e);
-                result.Item2 = message;
+                result.Item2 = LocalToolbox.MessageBuilder(preMessage, e);
                 result.Item3 = $"{preMessage}: {sb.ToString()}";
                 result.Item1 = -8;
             }
