@@ -19,9 +19,7 @@ namespace Aldator.Streaming.DigitalTwin.Processor
 			Queue<StatisticsIntervalBucket> q = new Queue<StatisticsIntervalBucket>();
 			q.Enqueue(bucket1);
 			q.Enqueue(bucket2);
-			var res= Toolbox.Merge(q);
-
-			return res;
+			return Toolbox.Merge(q);
 		}
 
 	}
