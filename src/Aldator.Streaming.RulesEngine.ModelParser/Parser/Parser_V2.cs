@@ -294,15 +294,15 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             }
 
             // check for assignment
-            int indexOfAssigmentOperator = FindIndexOfFirstOperator(OperatorType.AssignmentOperator, parsingBlocks, 0);
-            if (indexOfAssigmentOperator != -1)
+            int indexOfAssignmentOperator = FindIndexOfFirstOperator(OperatorType.AssignmentOperator, parsingBlocks, 0);
+            if (indexOfAssignmentOperator != -1)
             {
                 newAction.ResolutionType = ResolutionType.Action;
                 newAction.ExpressionType = ExpressionType.Action;
                 newAction.AssignmentOperator = DslComparisonOperator.Assigns;
-                newAction.LeftExpression = BuildSimpleExpression(context, parsingBlocks.GetRange(0, indexOfAssigmentOperator), ruleType);
+                newAction.LeftExpression = BuildSimpleExpression(context, parsingBlocks.GetRange(0, indexOfAssignmentOperator), ruleType);
                 newAction.OperatorType = OperatorType.AssignmentOperator;
-                newAction.RightExpression = BuildSimpleExpression(context, parsingBlocks.GetRange(indexOfAssigmentOperator + 1, parsingBlocks.Count - indexOfAssigmentOperator - 1), ruleType);
+                newAction.RightExpression = BuildSimpleExpression(context, parsingBlocks.GetRange(indexOfAssignmentOperator + 1, parsingBlocks.Count - indexOfAssignmentOperator - 1), ruleType);
                 // The assignment is rejected here, at parse time, when the left and right result
                 // types cannot be combined with the assign operator.
                 if (!newAction.HasCompatibleTypesAndOperators())
@@ -495,8 +495,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // start function has the name of the function
             string functionNameAndSignature = parsingBlocks[0].DslToken.Value;
             // remove the ( and )
-            int indexopenParenthesis = functionNameAndSignature.IndexOf('(');
-            if (indexopenParenthesis == -1)
+            int indexOfOpenParenthesis = functionNameAndSignature.IndexOf('(');
+            if (indexOfOpenParenthesis == -1)
             {
                 throw new ParsingException("Invalid function " + functionNameAndSignature)
                 {
@@ -505,7 +505,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             }
             // The StartFunction token carries the function name followed by '('. The name is the
             // trimmed text before the first '('.
-            string functionName = functionNameAndSignature.Substring(0, indexopenParenthesis).Trim();
+            string functionName = functionNameAndSignature.Substring(0, indexOfOpenParenthesis).Trim();
 
             List<Expression> parameters = new List<Expression>();
             if (parsingBlocks.Count != 0)
@@ -986,7 +986,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             {
                 return -1;
             }
-            Stack<DslToken> parentesisStack = new Stack<DslToken>();
+            Stack<DslToken> parenthesesStack = new Stack<DslToken>();
             if ((parsingBlocks[indexStart].DslToken == null) || (parsingBlocks[indexStart].DslToken.TokenType != TokenType.LeftParenthesis && parsingBlocks[indexStart].DslToken.TokenType != TokenType.Function))
             {
                 // The caller must pass the index of a '(' or StartFunction block. Any other block
@@ -1002,11 +1002,11 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 {
                     if (parsingBlocks[i].DslToken.TokenType == TokenType.LeftParenthesis || parsingBlocks[i].DslToken.TokenType == TokenType.Function)
                     {
-                        parentesisStack.Push(parsingBlocks[i].DslToken);
+                        parenthesesStack.Push(parsingBlocks[i].DslToken);
                     }
                     else if (parsingBlocks[i].DslToken.TokenType == TokenType.RightParenthesis)
                     {
-                        if (parentesisStack.Count == 0)
+                        if (parenthesesStack.Count == 0)
                         {
                             throw new ParsingException(string.Format("The closing parenthesis at position {0} does not match any opening parenthesis. The rule syntax is invalid.", parsingBlocks[i].DslToken.Position))
                             {
@@ -1015,7 +1015,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                                 TokenValue = ")"
                             };
                         }
-                        else if (parentesisStack.Count == 1)
+                        else if (parenthesesStack.Count == 1)
                         {
                             // The stack is not popped on a match, because the loop stops as soon
                             // as indexEnd is set.
@@ -1023,7 +1023,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                         }
                         else
                         {
-                            parentesisStack.Pop();
+                            parenthesesStack.Pop();
                         }
                     }
                 }
