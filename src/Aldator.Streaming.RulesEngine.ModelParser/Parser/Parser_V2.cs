@@ -588,22 +588,22 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             };
 
             // see if we have a boolean
-            int indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.LogicalOperator, blocks, 0);
-            if (indexOfLogicOperator != -1)
+            int indexOfOperator = FindIndexOfFirstOperator(OperatorType.LogicalOperator, blocks, 0);
+            if (indexOfOperator != -1)
             {
-                return BuildLogicalExpression(context, blocks, ref rootExpression, indexOfLogicOperator, ruleType);
+                return BuildLogicalExpression(context, blocks, ref rootExpression, indexOfOperator, ruleType);
             }
 
             // Check for comparison
-            indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.ComparisonOperator, blocks, 0);
-            if (indexOfLogicOperator != -1)
+            indexOfOperator = FindIndexOfFirstOperator(OperatorType.ComparisonOperator, blocks, 0);
+            if (indexOfOperator != -1)
             {
-                return BuildComparisonExpression(context, blocks, ref rootExpression, indexOfLogicOperator, ruleType);
+                return BuildComparisonExpression(context, blocks, ref rootExpression, indexOfOperator, ruleType);
             }
 
             // Check for arithmetic operations
-            indexOfLogicOperator = FindIndexOfFirstOperator(OperatorType.ArithmeticOperator, blocks, 0);
-            if (indexOfLogicOperator != -1)
+            indexOfOperator = FindIndexOfFirstOperator(OperatorType.ArithmeticOperator, blocks, 0);
+            if (indexOfOperator != -1)
             {
                 return BuildArithmeticExpression(context, blocks, rootExpression, ruleType);
             }
