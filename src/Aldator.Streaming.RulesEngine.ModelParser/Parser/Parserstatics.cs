@@ -116,7 +116,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             // Any integer up to CurrentLanguageVersion, including zero and negative numbers,
             // selects Parser_V2. For example, "1" and "2" both work, while "3" or "2.0" throws
             // ArgumentException.
-            if (int.TryParse(languageVersion, out int currentValue) && currentValue <= CurrentLanguageVersion)
+            if (int.TryParse(languageVersion, out int requestedVersion) && requestedVersion <= CurrentLanguageVersion)
             {
                 parser = new Parser_V2();
             }
