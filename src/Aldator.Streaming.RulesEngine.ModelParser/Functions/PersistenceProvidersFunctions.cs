@@ -798,10 +798,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             {
                 // Parsing uses the current culture, so the decimal separator depends on the host
                 // settings.
-                if (double.TryParse(newValue.ToString(), out double cnt))
+                if (double.TryParse(newValue.ToString(), out double doubleValue))
                 {
                     // On failure the original object is forwarded unchanged.
-                    valToUpdate = cnt;
+                    valToUpdate = doubleValue;
                 }
             }
             else
@@ -984,10 +984,10 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             else if (propertyType == typeof(double))
             {
                 // Parsing uses the current culture's number format.
-                if (double.TryParse(newValue.ToString(), out double cnt))
+                if (double.TryParse(newValue.ToString(), out double doubleValue))
                 {
                     // Otherwise the original object is forwarded.
-                    valToUpdate = cnt;
+                    valToUpdate = doubleValue;
                 }
             }
             else
