@@ -671,10 +671,6 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
-            // This is the concrete provider class whose generic methods are looked up by name
-            // below.
-            Type t = providerClass;
-            IPersistenceProvider persistenceProvider = provider;
             // This is the type argument used for the provider's generic GetProperty.
             Type genericType = returnType;
 
@@ -695,7 +691,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
                 // Reflection resolves "GetProperty" on the provider class and closes it over
                 // genericType. Errors thrown inside the provider arrive wrapped in
                 // TargetInvocationException, so the message below also includes the inner message.
-                object retVal = t.GetMethod("GetProperty").MakeGenericMethod(genericType).Invoke(persistenceProvider, new object[] { modelID, instanceID, propertyName });
+                object retVal = providerClass.GetMethod("GetProperty").MakeGenericMethod(genericType).Invoke(provider, new object[] { modelID, instanceID, propertyName });
 
                 // A DateTime result is reparsed into a DateTimeOffset. If parsing fails, the raw
                 // value is returned unchanged.
@@ -762,9 +758,6 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
-            // This is the provider class whose generic UpdateProperty is invoked by name.
-            Type t = providerClass;
-            IPersistenceProvider persistenceProvider = provider;
             // This defaults to the raw value. Each branch replaces it only when parsing succeeds.
             object valToUpdate = newValue;
             Type genericType = expectedPropertyType;
@@ -815,7 +808,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             try
             {
                 // Any return value from the provider is ignored.
-                t.GetMethod("UpdateProperty").MakeGenericMethod(genericType).Invoke(persistenceProvider, new object[] { modelID, instanceID, propertyName, valToUpdate });
+                providerClass.GetMethod("UpdateProperty").MakeGenericMethod(genericType).Invoke(provider, new object[] { modelID, instanceID, propertyName, valToUpdate });
             }
             catch (Exception ex)
             {
@@ -868,9 +861,6 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
-            // This is the provider class whose generic GetRTDTProperty is called by name.
-            Type t = providerClass;
-            IPersistenceProvider persistenceProvider = provider;
             Type genericType = returnType;
 
             // As with GetProperty, dates are requested as UTC DateTime and rebuilt afterward.
@@ -888,7 +878,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             try
             {
                 // Only the instance id and property name are passed, with no model id.
-                object retVal = t.GetMethod("GetRTDTProperty").MakeGenericMethod(genericType).Invoke(persistenceProvider, new object[] { instanceID, propertyName });
+                object retVal = providerClass.GetMethod("GetRTDTProperty").MakeGenericMethod(genericType).Invoke(provider, new object[] { instanceID, propertyName });
 
                 // The DateTime is rebuilt as a DateTimeOffset. Unparseable text falls through to
                 // the raw value.
@@ -951,9 +941,6 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             }
 
             (PersistenceProviderType providerType, Type providerClass, IPersistenceProvider provider) = GetProviderInfoFromContext(processingContext, persistenceProviderTypeString);
-            // This is the provider class whose generic UpdateRTDTProperty is called by name.
-            Type t = providerClass;
-            IPersistenceProvider persistenceProvider = provider;
             // The raw value stays in place unless one of the parses below succeeds.
             object valToUpdate = newValue;
             Type genericType = propertyType;
@@ -1000,7 +987,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Functions
             try
             {
                 // The provider's return value is ignored.
-                t.GetMethod("UpdateRTDTProperty").MakeGenericMethod(genericType).Invoke(persistenceProvider, new object[] { instanceID, propertyName, valToUpdate });
+                providerClass.GetMethod("UpdateRTDTProperty").MakeGenericMethod(genericType).Invoke(provider, new object[] { instanceID, propertyName, valToUpdate });
             }
             catch (Exception ex)
             {
