@@ -259,8 +259,8 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
         {
             // Literal tokens map to the *Literal types, which keeps them distinct from the types
             // of property operands.
-            var subTokenType = token.TokenType;
-            switch (subTokenType)
+            var tokenType = token.TokenType;
+            switch (tokenType)
             {
                 case TokenType.BooleanValueTrue:
                 case TokenType.BooleanValueFalse:
@@ -271,7 +271,7 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
                 case TokenType.IntegerValue:
                     return DslSupportedType.NumberLiteral;
                 default:
-                    throw new ParsingException("Unexpected type") { Position = token.Position, RuleName = CurrentRuleName, TokenValue = subTokenType.ToString() };
+                    throw new ParsingException("Unexpected type") { Position = token.Position, RuleName = CurrentRuleName, TokenValue = tokenType.ToString() };
             }
         }
     }
