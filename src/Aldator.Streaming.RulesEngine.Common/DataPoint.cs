@@ -186,7 +186,7 @@ namespace Aldator.Streaming.RulesEngine.Common
                         else
                         {
                             // Calculate time difference between current data and previuos data in milliseconds
-                            newMovingAverage.AdjustedTimeStamp = lastMovingAverage.AdjustedTimeStamp + ((TimeSpan)(newMovingAverage.TimeStamp - lastMovingAverage.TimeStamp)).TotalMilliseconds;
+                            newMovingAverage.AdjustedTimeStamp = lastMovingAverage.AdjustedTimeStamp + (newMovingAverage.TimeStamp - lastMovingAverage.TimeStamp).TotalMilliseconds;
 
                         }
 

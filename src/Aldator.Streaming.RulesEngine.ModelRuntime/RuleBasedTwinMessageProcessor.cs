@@ -110,7 +110,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
 
             // Get the current simulated time taking into account the subscription start time
-            var currentTime = (DateTimeOffset)context.GetCurrentTime();
+            var currentTime = context.GetCurrentTime();
 
             // Always remember to return a processing result value indicating success or error or failure
             ProcessingResult returnValue = ProcessingResult.DoUpdate;
@@ -209,7 +209,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                         // collection simply gets no model here.
                         if (response.Result == ServerResult.Retrieved)
                         {
-                            model = new BinaryClassificationPredictionModel(new MemoryStream((byte[])response.Value));
+                            model = new BinaryClassificationPredictionModel(new MemoryStream(response.Value));
                             model.ColumnMappings = detectionSetting.ColumnMappings;
 
                             // The names list is kept free of duplicates by hand, because this

@@ -23,7 +23,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             RuleBasedTwinModel digitalTwin,
             DateTimeOffset currentTime)
         {
-            var model = digitalTwin as RuleBasedTwinModel;
+            var model = digitalTwin;
 
             if (model != null)
             {
