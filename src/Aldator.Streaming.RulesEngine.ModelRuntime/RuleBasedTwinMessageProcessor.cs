@@ -447,19 +447,19 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                                 propertyInMessage.Value.Value = message.Properties[propertyInMessage.Key].Value;
                                 break;
                             case ModelPropertyType.Number:
-                                if (!Double.TryParse(propertyValueFromMessage, out double temp))
+                                if (!Double.TryParse(propertyValueFromMessage, out double _))
                                 {
                                     throw new Exception($"Could not parse the value for {propertyInMessage.Key}. Expected a {propertyInMessage.Value.Type} value and received '{propertyValueFromMessage}'");
                                 }
                                 break;
                             case ModelPropertyType.Boolean:
-                                if (!Boolean.TryParse(propertyValueFromMessage, out bool temp2))
+                                if (!Boolean.TryParse(propertyValueFromMessage, out bool _))
                                 {
                                     throw new Exception($"Could not parse the value for {propertyInMessage.Key}. Expected a {propertyInMessage.Value.Type} value and received '{propertyValueFromMessage}'");
                                 }
                                 break;
                             case ModelPropertyType.DateTimeString:
-                                if (!DateTimeOffset.TryParse(propertyValueFromMessage, out DateTimeOffset temp3))
+                                if (!DateTimeOffset.TryParse(propertyValueFromMessage, out DateTimeOffset _))
                                 {
                                     throw new Exception($"Could not parse the value for {propertyInMessage.Key}. Expected a {propertyInMessage.Value.Type} value and received '{propertyValueFromMessage}'");
                                 }
