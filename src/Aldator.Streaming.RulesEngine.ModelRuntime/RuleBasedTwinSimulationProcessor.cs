@@ -93,12 +93,12 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 _ruleTracker.CurrentIndex = 0;
             }
 
-            RuleExecutionResult timerResult = null;
+            RuleExecutionResult ruleResult = null;
             // When no current rule remains, the result is null and the index is not advanced.
             var currentRule = _ruleTracker.CurrentRule;
             if ( currentRule != null)
             {
-                timerResult = RuleExecution.ExecuteRule(
+                ruleResult = RuleExecution.ExecuteRule(
                     currentRule,
                     model,
                     context);
@@ -106,7 +106,7 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 ++_ruleTracker.CurrentIndex;
             }
 
-            return (_ruleTracker.IsDoneWithRules, _ruleTracker.CurrentIndex, timerResult);
+            return (_ruleTracker.IsDoneWithRules, _ruleTracker.CurrentIndex, ruleResult);
         }
     }
 }
