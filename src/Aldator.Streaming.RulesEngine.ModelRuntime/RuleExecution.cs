@@ -386,17 +386,17 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
                 case DslAction.StartTimer:
                     {
-                        if (actionResolution is string getTimerName)
+                        if (actionResolution is string timerName)
                         {
                             // A timer name not defined in the model is ignored, and the action
                             // still reports success.
-                            RulesEngineTimer timer = digitalTwin.ModelDefinition.Timers.FirstOrDefault(t => t.Name == getTimerName);
+                            RulesEngineTimer timer = digitalTwin.ModelDefinition.Timers.FirstOrDefault(t => t.Name == timerName);
                             if (timer != null)
                             {
                                 // The interval is given in whole seconds; for example,
                                 // IntervalInSeconds 30 gives a 30-second TimeSpan. Each firing
                                 // calls back into ExecuteAllTimerRulesAtOnce with the timer name.
-                                context.StartTimer(getTimerName, TimeSpan.FromSeconds(timer.IntervalInSeconds), timer.TimerType, ExecuteAllTimerRulesAtOnce);
+                                context.StartTimer(timerName, TimeSpan.FromSeconds(timer.IntervalInSeconds), timer.TimerType, ExecuteAllTimerRulesAtOnce);
                             }
                         }
 
@@ -405,13 +405,13 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
                 case DslAction.StopTimer:
                     {
-                        if (actionResolution is string getTimerName)
+                        if (actionResolution is string timerName)
                         {
                             // As with EnableTimer, an unknown timer name does nothing and is not
                             // reported as a failure.
-                            if (digitalTwin.ModelDefinition.Timers.FirstOrDefault(t => t.Name == getTimerName) != null)
+                            if (digitalTwin.ModelDefinition.Timers.FirstOrDefault(t => t.Name == timerName) != null)
                             {
-                                context.StopTimer(getTimerName);
+                                context.StopTimer(timerName);
                             }
                         }
 
