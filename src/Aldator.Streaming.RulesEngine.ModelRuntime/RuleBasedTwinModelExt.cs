@@ -223,11 +223,11 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 // the data collection lookup above.
                 if (incomingMessageProperties != null && incomingMessageProperties.Count() > 0)
                 {
-                    foreach (var kvp in incomingMessageProperties) // for each property in the definition
+                    foreach (var incomingProperty in incomingMessageProperties) // for each property in the definition
                     {
-                        if (kvp.Type == ModelPropertyType.Number) // for spike detection now, only support floats
+                        if (incomingProperty.Type == ModelPropertyType.Number) // for spike detection now, only support floats
                         {
-                            var propertyName = $"Incoming.{kvp.Name}";
+                            var propertyName = $"Incoming.{incomingProperty.Name}";
                             var incomingPropertyAnomalyDefinition =
                                 model.ModelDefinition.PropertyAnomalyDetectionDefinitions.FirstOrDefault( (d) =>
                                 {
@@ -238,14 +238,14 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
 
                             if ( incomingPropertyAnomalyDefinition != null)
                             {
-                                ModelPropertyObject instanceProperty =
-                                    message.Properties.ContainsKey(kvp.Name) ? message.Properties[kvp.Name] : null;
+                                ModelPropertyObject messageProperty =
+                                    message.Properties.ContainsKey(incomingProperty.Name) ? message.Properties[incomingProperty.Name] : null;
 
                                 // A message that lacks the property simply adds no point for it
                                 // this time.
-                                if ( instanceProperty != null)
+                                if ( messageProperty != null)
                                 {
-                                    var dataPointValue = Convert.ToSingle( instanceProperty.Value);
+                                    var dataPointValue = Convert.ToSingle( messageProperty.Value);
 
                                     if ( !model.AnomalyDetectionDataPoints.ContainsKey(propertyName))
                                     {
