@@ -56,9 +56,9 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
                 }
 
                 // Prediction[0] is the alert flag; a value of 1 marks the newest point as a spike.
-                var lastTuple = predictions.ElementAt(predictionCount - 1);
+                var lastPrediction = predictions.ElementAt(predictionCount - 1);
 
-                if(lastTuple.Prediction[0] == 1)
+                if(lastPrediction.Prediction[0] == 1)
                 {
                     return new AnomalyDetails()
                     {
