@@ -103,16 +103,13 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
         IDataView CreateEmptyDataView()
         {
             IEnumerable<AnomalyDetectionDataPoint> data = new List<AnomalyDetectionDataPoint>();
-            IDataView content = this._mlContext.Data.LoadFromEnumerable(data);
-
-            return content;
+            return this._mlContext.Data.LoadFromEnumerable(data);
         }
 
         IDataView CreateDataView(List<AnomalyDetectionDataPoint> datapoints)
         {
             IEnumerable<AnomalyDetectionDataPoint> data = datapoints;
-            IDataView content = this._mlContext.Data.LoadFromEnumerable(data);
-            return content;
+            return this._mlContext.Data.LoadFromEnumerable(data);
         }
 
     }

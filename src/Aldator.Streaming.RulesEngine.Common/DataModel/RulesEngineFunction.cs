@@ -109,8 +109,7 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                 list.Add(GetObjectFromResolution(p));
             }
 
-            var result = Function(list.ToArray());
-            return result;
+            return Function(list.ToArray());
         }
 
         /// <summary>
