@@ -91,7 +91,7 @@ namespace Aldator.Streaming.RulesEngine.Common
         public int TrendThrottlingInSeconds { get; set; }
 
         Dictionary<double, AnomalyDetectionDataPoint> _changePoints = new Dictionary<double, AnomalyDetectionDataPoint>();
-        DateTimeOffset _lastChangePointIndex = DateTimeOffset.MinValue;
+        DateTimeOffset _lastChangePointDate = DateTimeOffset.MinValue;
         HashSet<DateTimeOffset> _existingChangePoints = new HashSet<DateTimeOffset>();
         int _iteration;
         bool _testmode;
@@ -268,7 +268,7 @@ namespace Aldator.Streaming.RulesEngine.Common
                                     if ((dateOfChangePoint != DateTimeOffset.MinValue) && (!_existingChangePoints.Contains(dateOfChangePoint)) && (!_existingChangePoints.Any(p => { return (dateOfChangePoint.Subtract(p).TotalSeconds) < TrendThrottlingInSeconds; })))
                                     {
                                         _existingChangePoints.Add(dateOfChangePoint);
-                                        _lastChangePointIndex = dateOfChangePoint;
+                                        _lastChangePointDate = dateOfChangePoint;
 
                                         ruleBasedTwinModel.ReportAnomaly(new AnomalyDetails()
                                         {
@@ -294,9 +294,9 @@ namespace Aldator.Streaming.RulesEngine.Common
                                     if (_previousTrend - _currentTrend == 0)
                                     {
 
-                                        if(dataPoints.Items.Count > 1 && _lastChangePointIndex > (DateTimeOffset)_slopes.Items[0].TimeStamp)
+                                        if(dataPoints.Items.Count > 1 && _lastChangePointDate > (DateTimeOffset)_slopes.Items[0].TimeStamp)
                                         {
-                                            dateOfChangePoint = _lastChangePointIndex;
+                                            dateOfChangePoint = _lastChangePointDate;
                                         }
                                     }
                                     // Trend was going up and it is going down, caputre max slope
@@ -341,7 +341,7 @@ namespace Aldator.Streaming.RulesEngine.Common
                                     if ((dateOfChangePoint != DateTimeOffset.MinValue) && (!_existingChangePoints.Contains(dateOfChangePoint)) && (!_existingChangePoints.Any(p => { return (dateOfChangePoint.Subtract(p).TotalSeconds) < TrendThrottlingInSeconds; })))
                                     {
                                         _existingChangePoints.Add(dateOfChangePoint);
-                                        _lastChangePointIndex = dateOfChangePoint;
+                                        _lastChangePointDate = dateOfChangePoint;
 
                                         ruleBasedTwinModel.ReportAnomaly(new AnomalyDetails()
                                         {
