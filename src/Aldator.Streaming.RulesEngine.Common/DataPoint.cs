@@ -190,19 +190,19 @@ namespace Aldator.Streaming.RulesEngine.Common
 
                         }
 
-                        double adjustedTSOnFirstItternation = 0; // Adjusted TimeStamp for the first itteraton
+                        double adjustedTSOnFirstIteration = 0; // Adjusted TimeStamp for the first itteraton
 
                         // Store the AdjustedTimeStamp of the first itteration, it needs to be subracted from all the other AdjustedTimeStamp
                         if (_movingAverages.Items.Count == _movingAverages.MaxSize)
                         {
-                            adjustedTSOnFirstItternation = _movingAverages.Items[0].AdjustedTimeStamp;
+                            adjustedTSOnFirstIteration = _movingAverages.Items[0].AdjustedTimeStamp;
                         }
 
                         _movingAverages.AddItem(newMovingAverage);
 
                         foreach (var uItem in _movingAverages.Items)
                         {
-                            uItem.AdjustedTimeStamp = uItem.AdjustedTimeStamp - adjustedTSOnFirstItternation; // update AdjustedTimeStamp across the buffer.
+                            uItem.AdjustedTimeStamp = uItem.AdjustedTimeStamp - adjustedTSOnFirstIteration; // update AdjustedTimeStamp across the buffer.
                         }
 
                         // It was desided to using 40  data points  for the slope calculation in order to reduce the variability of 
