@@ -200,9 +200,9 @@ namespace Aldator.Streaming.RulesEngine.Common
 
                         _movingAverages.AddItem(newMovingAverage);
 
-                        foreach (var uItem in _movingAverages.Items)
+                        foreach (var movingAverage in _movingAverages.Items)
                         {
-                            uItem.AdjustedTimeStamp = uItem.AdjustedTimeStamp - adjustedTSOnFirstIteration; // update AdjustedTimeStamp across the buffer.
+                            movingAverage.AdjustedTimeStamp = movingAverage.AdjustedTimeStamp - adjustedTSOnFirstIteration; // update AdjustedTimeStamp across the buffer.
                         }
 
                         // It was desided to using 40  data points  for the slope calculation in order to reduce the variability of 
@@ -216,8 +216,8 @@ namespace Aldator.Streaming.RulesEngine.Common
 
                             // This takes the minNumberOfItemsToProcess averages that end just
                             // before the newest one, so the newest average is not part of the fit.
-                            var uMovingAverages = (_movingAverages.Items.GetRange(_movingAverages.Items.Count - 1 - minNumberOfItemsToProcess, minNumberOfItemsToProcess));
-                            var computedSlope = GetSlope(uMovingAverages);
+                            var movingAveragesToFit = (_movingAverages.Items.GetRange(_movingAverages.Items.Count - 1 - minNumberOfItemsToProcess, minNumberOfItemsToProcess));
+                            var computedSlope = GetSlope(movingAveragesToFit);
 
                             // Store new computed slope
                             _slopes.AddItem(new AnomalyDetectionDataPoint(lastDataPoint.TimeStamp, Convert.ToSingle(computedSlope)));
