@@ -909,10 +909,10 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
         /// so a non-date message value becomes a DateTimeString. The failure only surfaces later,
         /// when it is compared.
         /// </summary>
-        private Resolution ResolveMessageProperty(DslOperand leftOperand, ResolutionType resolutionType, ModelPropertyCollection incoming, Resolution resolution)
+        private Resolution ResolveMessageProperty(DslOperand operand, ResolutionType resolutionType, ModelPropertyCollection incoming, Resolution resolution)
         {
             resolution.ResolutionCompletedSuccessfully = false;
-            string value = GetObjectForMessageProperty(leftOperand, incoming);
+            string value = GetObjectForMessageProperty(operand, incoming);
 
             switch (resolutionType)
             {
@@ -945,7 +945,7 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                     resolution.DateTimeResolution = value;
                     return resolution;
             }
-            resolution.ErrorMessages.Add("Operand '" + leftOperand.PropertyName + "' could not be resolved.");
+            resolution.ErrorMessages.Add("Operand '" + operand.PropertyName + "' could not be resolved.");
             return resolution;
         }
 
@@ -954,15 +954,15 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
         /// MessageTypes.Incoming ignoring case. For example, "incoming.Price" reads the "Price"
         /// property, while "Incoming.A.B" throws.
         /// </summary>
-        private string GetObjectForMessageProperty(DslOperand leftOperand, 
+        private string GetObjectForMessageProperty(DslOperand operand, 
             ModelPropertyCollection incoming)
         {
             //break expression into MessageType and Property name
-            var splitOperand = leftOperand.PropertyName.Split(new char[] { '.' });
+            var splitOperand = operand.PropertyName.Split(new char[] { '.' });
             /*Only two parts should be there: MsgType.PropertyName*/
             if (splitOperand.Length != 2)
             {
-                throw new Exception("Cannot resolve operand " + leftOperand.PropertyName + ". The operand is expected to be a message property.");
+                throw new Exception("Cannot resolve operand " + operand.PropertyName + ". The operand is expected to be a message property.");
             }
             if (String.Compare(splitOperand[0], MessageTypes.Incoming, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
@@ -972,10 +972,10 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                 {
                     return incoming.Properties[splitOperand[1]].Value;
                 }
-                throw new Exception("Could not find property named " + leftOperand.PropertyName + ".");
+                throw new Exception("Could not find property named " + operand.PropertyName + ".");
             }            
 
-            throw new Exception("Property '" + leftOperand.PropertyName + "' is supposed to be a message property but it's not a supported types (expecting Incoming only).");
+            throw new Exception("Property '" + operand.PropertyName + "' is supposed to be a message property but it's not a supported types (expecting Incoming only).");
         } 
         #endregion
     }
