@@ -150,24 +150,24 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
             {
                 if (!AreTypesCompatible(ParameterTypes[i], parameters[i]))
                 {
-                    var pString = string.Empty;
+                    var ordinal = string.Empty;
                     // Index 0 gives "1st". From index 3 on the suffix is always "th".
                     switch (i)
                     {
                         case 0:
-                            pString = "1st";
+                            ordinal = "1st";
                             break;
                         case 1:
-                            pString = "2nd";
+                            ordinal = "2nd";
                             break;
                         case 2:
-                            pString = "3rd";
+                            ordinal = "3rd";
                             break;
                         default:
-                            pString = $"{i + 1}th";
+                            ordinal = $"{i + 1}th";
                             break;
                     }
-                    throw new Exception($"The {pString} parameter is the wrong type. {functionUsage}");
+                    throw new Exception($"The {ordinal} parameter is the wrong type. {functionUsage}");
                 }
             }
 
