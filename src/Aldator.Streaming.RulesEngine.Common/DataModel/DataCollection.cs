@@ -34,8 +34,8 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
         {
             // A plain name has one segment; a dotted name such as "Incoming.Temp" has two, and
             // three or more segments fall through to the final throw.
-            var arr = propertyName.Split('.');
-            if (arr.Length == 1)
+            var nameSegments = propertyName.Split('.');
+            if (nameSegments.Length == 1)
             {
                 // Overrides are checked before the instance, so an override always wins over the
                 // instance value of the same name.
@@ -52,18 +52,18 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
                     return ModelPropertyObject.CreateNewPropertyObject(m.Type, m.Value);
                 }
             }
-            else if (arr.Length == 2)
+            else if (nameSegments.Length == 2)
             {
                 ModelPropertyCollection collection = null;
-                var suffix = arr[1];
+                var suffix = nameSegments[1];
                 // incoming
-                if (arr[0] == "Incoming")
+                if (nameSegments[0] == "Incoming")
                 {
                     collection = incoming;
                 }
                 else
                 {
-                    throw new Exception($"Invalid property namespace: {arr[0]}");
+                    throw new Exception($"Invalid property namespace: {nameSegments[0]}");
                 }
                 // Always true here, since the other branch throws; a missing suffix throws with
                 // the full dotted name.
