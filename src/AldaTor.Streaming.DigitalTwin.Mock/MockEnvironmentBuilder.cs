@@ -228,41 +228,41 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
             // FlattenHierarchy has no effect on instance members; inherited public instance
             // members are returned anyway.
-            MemberInfo[] miembros = digitalTwinClassType.GetMembers(BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance);
-            foreach (MemberInfo miembro in miembros)
+            MemberInfo[] members = digitalTwinClassType.GetMembers(BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Instance);
+            foreach (MemberInfo member in members)
             {
-                Type tiposubyacente = null;
-                if (miembro.MemberType == MemberTypes.Field)
+                Type memberTypeInfo = null;
+                if (member.MemberType == MemberTypes.Field)
                 {
-                    tiposubyacente = ((FieldInfo)miembro).FieldType;
+                    memberTypeInfo = ((FieldInfo)member).FieldType;
                 }
-                else if (miembro.MemberType == MemberTypes.Property)
+                else if (member.MemberType == MemberTypes.Property)
                 {
-                    PropertyInfo prop = (PropertyInfo)miembro;
+                    PropertyInfo prop = (PropertyInfo)member;
                     // Indexers are skipped because they have no single value to describe.
                     if (prop.GetIndexParameters().Length != 0)
                     {
                         continue;
                     }
-                    tiposubyacente = prop.PropertyType;
+                    memberTypeInfo = prop.PropertyType;
                 }
                 else
                 {
                     continue; // Skip methods and events etc
                 }
                 // Nullable numeric types and enums fall through both checks and are left out.
-                if (tiposubyacente == typeof(string))
+                if (memberTypeInfo == typeof(string))
                 {
                     // Add throws if two members share a name, such as a field and a property
                     // hidden in a derived class.
-                    retVal.Add(miembro.Name, "string");
+                    retVal.Add(member.Name, "string");
                     continue;
                 }
-                if (tiposubyacente == typeof(byte) || tiposubyacente == typeof(sbyte) || tiposubyacente == typeof(Int16) || tiposubyacente == typeof(UInt16) ||
-                    tiposubyacente == typeof(Int32) || tiposubyacente == typeof(UInt32) || tiposubyacente == typeof(Int64) || tiposubyacente == typeof(UInt64) ||
-                    tiposubyacente == typeof(float) || tiposubyacente == typeof(double) || tiposubyacente == typeof(decimal))
+                if (memberTypeInfo == typeof(byte) || memberTypeInfo == typeof(sbyte) || memberTypeInfo == typeof(Int16) || memberTypeInfo == typeof(UInt16) ||
+                    memberTypeInfo == typeof(Int32) || memberTypeInfo == typeof(UInt32) || memberTypeInfo == typeof(Int64) || memberTypeInfo == typeof(UInt64) ||
+                    memberTypeInfo == typeof(float) || memberTypeInfo == typeof(double) || memberTypeInfo == typeof(decimal))
                 {
-                    retVal.Add(miembro.Name, "number");
+                    retVal.Add(member.Name, "number");
                     continue;
                 }
             }
