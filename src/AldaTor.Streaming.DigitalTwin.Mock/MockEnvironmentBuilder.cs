@@ -466,9 +466,9 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         internal static MockInvocationGrid GetMockIG(string digitalTwinModel)
         {
-            if (MockGridCollection.TryGetValue(digitalTwinModel, out var gridCollection))
+            if (MockGridCollection.TryGetValue(digitalTwinModel, out var mockGrid))
             {
-                return gridCollection;
+                return mockGrid;
             }
             else
             {
@@ -478,7 +478,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         internal static bool RemoveMockIG(string digitalTwinModel)
         {
-            if (MockGridCollection.TryRemove(digitalTwinModel, out var gridCollection))
+            if (MockGridCollection.TryRemove(digitalTwinModel, out var mockGrid))
             {
                 return true;
             }
