@@ -611,10 +611,10 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
                 _logger.LogInformation("Digital Twin Observer is configured for model: {0}", _digitalTwinNamespace);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                var errorMsg = $"Unexpected error while configuring a digital twin message processor for model '{_digitalTwinNamespace}' ({ex1.Message}).";
-                _logger.LogError(ex1, errorMsg);
+                var errorMsg = $"Unexpected error while configuring a digital twin message processor for model '{_digitalTwinNamespace}' ({ex.Message}).";
+                _logger.LogError(ex, errorMsg);
             }
         }
 
@@ -737,12 +737,12 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
 
         internal void DeleteAllObjects()
         {
-            var tmpContainer = new List<string>();
+            var keysToRemove = new List<string>();
             foreach (var i in _modelInstances)
             {
-                tmpContainer.Add(i.Key);
+                keysToRemove.Add(i.Key);
             }
-            foreach (var key in tmpContainer)
+            foreach (var key in keysToRemove)
             {
                 _modelInstances.Remove(key);
             }
