@@ -29,7 +29,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         {
             // The sender is bound to the model and a fixed mock grid name, so every send from this
             // helper goes through the same in-process grid rather than a real messaging system.
-            MockMessageSender sender = new MockMessageSender(digitalTwinModel, "__aldator_MockEnvironment_IG");
+            MockMessageSender sender = new MockMessageSender(digitalTwinModel, MockEnvironmentBuilder.MockEnvironmentIGName);
             // The payload carries the target id, the model and the mock grid id; the grid id must
             // match MockEnvironmentBuilder.MockEnvironmentIGId so the mock grid accepts the call.
             string payload = MessageSenderService.JsonifyParameters(digitalTwinId, digitalTwinModel, 
