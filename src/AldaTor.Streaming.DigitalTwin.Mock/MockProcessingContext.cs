@@ -334,7 +334,6 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         {
             TimerActionResult retValue = TimerActionResult.TimerNotFound;
             string loweredCaseTimerName = _dataSourceId + "\0" + timerName.ToLower();
-            var twinInstanceId = this._dataSourceId;
 
             // Delete the timer if exists
             if (_mockMO.ModelTimers.ContainsKey(loweredCaseTimerName))
