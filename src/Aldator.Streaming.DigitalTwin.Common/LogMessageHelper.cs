@@ -113,11 +113,11 @@ namespace Aldator.Streaming.DigitalTwin.Common
 
                     pos += 2;
 
-                    uint fileTime = rdr.ReadUInt32();
+                    uint seconds = rdr.ReadUInt32();
                     pos += 4;
 
                     // Example: a stored value of 60 gives 1970-01-01 00:01:00 UTC.
-                    logMessage.Timestamp = Epoch.AddSeconds(fileTime);
+                    logMessage.Timestamp = Epoch.AddSeconds(seconds);
 
                     // This 4-byte field gives the text length in bytes. Zero leaves Text null.
                     uint textSpaceNeeded = rdr.ReadUInt32();
