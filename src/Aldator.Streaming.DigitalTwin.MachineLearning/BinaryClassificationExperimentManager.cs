@@ -86,12 +86,12 @@ namespace Aldator.Streaming.DigitalTwin.MachineLearning
                 var experiment = new BinaryClassificationExperiment();
                 BinaryClassificationPredictionModel predictionModel = null;
                 
-                Task suggestedTask = Task.Run(() => predictionModel = experiment.BuildAndTrain(pathToTrainingCsv, numberOfColumns, columnMappings, BinaryClassificationAlgorithms.GetTrainer(trainer)));
+                Task trainingTask = Task.Run(() => predictionModel = experiment.BuildAndTrain(pathToTrainingCsv, numberOfColumns, columnMappings, BinaryClassificationAlgorithms.GetTrainer(trainer)));
                 // On timeout the training task keeps running in the background; only the wait for
                 // it ends.
-                if (await Task.WhenAny(suggestedTask, Task.Delay(1000 * maxDurationInSeconds)) == suggestedTask)
+                if (await Task.WhenAny(trainingTask, Task.Delay(1000 * maxDurationInSeconds)) == trainingTask)
                 {
-                    await suggestedTask;
+                    await trainingTask;
                 }
                 else
                 {
