@@ -79,7 +79,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
             // Dictionary.Add throws when the model name is already registered, so each model can
             // be added only once per builder.
             _digitalTwins.Add(digitalTwinModel, typeof(TDigitalTwin));
-            var messageProcessor = ((IMessageProcessorFactory<TMessageProcessor>)new MessageProcessorFactory<TMessageProcessor>()).CreateMessageProcessor();
+            var messageProcessor = new MessageProcessorFactory<TMessageProcessor>().CreateMessageProcessor();
             // The processor type is kept only for the first registration of a model name, though
             // the Add calls around it already throw on a duplicate.
             if (!_messageProcessors.ContainsKey(digitalTwinModel))
@@ -104,7 +104,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         public MockEnvironmentBuilder AddDigitalTwin<TDigitalTwin, TMessageProcessor, TMessage>(string digitalTwinModel, string pathToConfigFile) where TMessageProcessor : MessageProcessor
         {
             _digitalTwins.Add(digitalTwinModel, typeof(TDigitalTwin));
-            var messageProcessor = ((IMessageProcessorFactory<TMessageProcessor>)new MessageProcessorFactory<TMessageProcessor>()).CreateMessageProcessor();
+            var messageProcessor = new MessageProcessorFactory<TMessageProcessor>().CreateMessageProcessor();
             if (!_messageProcessors.ContainsKey(digitalTwinModel))
                 _messageProcessors.Add(digitalTwinModel, messageProcessor.GetType());
             _messageTypes.Add(digitalTwinModel, typeof(TMessage));
