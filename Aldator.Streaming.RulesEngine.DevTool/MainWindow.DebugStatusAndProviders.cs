@@ -680,9 +680,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     {
                         fieldValue = providerDefinition.LookupPropertyByName(fieldName);
                     }
-                    catch (Exception which)
+                    catch (Exception ex)
                     {
-                        MessageBox.Show("Error retrieving value for property " + fieldName + ". " + which.Message);
+                        MessageBox.Show("Error retrieving value for property " + fieldName + ". " + ex.Message);
                         // On a lookup failure the remaining fields are not added, so the grid ends
                         // up partly filled.
                         break;
@@ -821,9 +821,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 {
                     providerDefinition.AlertProviderType = GetSelectedProvider();
                 }
-                catch(Exception which)
+                catch(Exception ex)
                 {
-                    MessageBox.Show(which.Message, "Error");
+                    MessageBox.Show(ex.Message, "Error");
                     return;
                 }
 
