@@ -47,7 +47,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             {
                 // Clears earlier results for the listed rules and restarts stepping at the first
                 // rule (index 0).
-                ResetExecutionResults(((DigitalTwinBase)instanceInfo.Instance).Id, ruleNames);
+                ResetExecutionResults(instanceInfo.Instance.Id, ruleNames);
                 instanceInfo.DebugRuleIndex = 0;
             }
 

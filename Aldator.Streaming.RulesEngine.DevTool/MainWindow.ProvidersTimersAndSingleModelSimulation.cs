@@ -592,7 +592,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     {
                         // The same step as RunNextRuleSimulationButton_Click: the first rule starts
                         // a new pass over the simulation rules, each later call runs the next one.
-                        return _simulationProcessor.ExecuteNextRule((DigitalTwinBase)instance, debuggingContext, i == 0);
+                        return _simulationProcessor.ExecuteNextRule(instance, debuggingContext, i == 0);
                     }
                     catch (Exception ex)
                     {
@@ -607,7 +607,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 // A rule may delete the instance it runs on. If the instance can no longer be
                 // found afterwards, both instanceInfo and debuggingContext are stale, so the tree
                 // is rebuilt from the root and the loop stops.
-                if(_devTestEnvironment.GetInstanceInfo(((DigitalTwinBase)instance).Id, _devTestEnvironment.CurrentModel.ModelName) == null)
+                if(_devTestEnvironment.GetInstanceInfo(instance.Id, _devTestEnvironment.CurrentModel.ModelName) == null)
                 {
                     // The rule evaluated returned null and the instance as well as this execution context
                     // are no longer valid.

@@ -48,7 +48,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             if (instanceInfo.DebugRuleIndex <= 0 ||
                 instanceInfo.DebugRuleIndex >= _devTestEnvironment.CurrentModel.SimulationRules.Count)
             {
-                ResetExecutionResults(((DigitalTwinBase)instanceInfo.Instance).Id,
+                ResetExecutionResults(instanceInfo.Instance.Id,
                     _devTestEnvironment.CurrentModel.SimulationRules.Select(r => r.Name).ToList());
 
                 instanceInfo.DebugRuleIndex = 0;
@@ -97,7 +97,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // last argument tells the processor this is the first rule of a pass (index 0 or
             // below), so it can start the pass fresh.
             var (finishedExecuting, nextRuleIndex, ruleResult) =
-                await Task.Run(() => _simulationProcessor.ExecuteNextRule((DigitalTwinBase)instanceInfo.Instance, instanceInfo.ProcessingContext, instanceInfo.DebugRuleIndex <= 0));
+                await Task.Run(() => _simulationProcessor.ExecuteNextRule(instanceInfo.Instance, instanceInfo.ProcessingContext, instanceInfo.DebugRuleIndex <= 0));
 
             // The instance is looked up again because the rule may have removed it while running.
             // If it is gone, the tree falls back to its root instead of touching the stale
@@ -185,7 +185,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // Start debugging from beginning
             if (instanceInfo.DebugRuleIndex <= 0 || instanceInfo.DebugRuleIndex >= timer.Rules.Count)
             {
-                ResetExecutionResults(((DigitalTwinBase)instanceInfo.Instance).Id, timer.Rules.Select(r => r.Name).ToList());
+                ResetExecutionResults(instanceInfo.Instance.Id, timer.Rules.Select(r => r.Name).ToList());
                 instanceInfo.DebugRuleIndex = 0;
             }
 
@@ -208,7 +208,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             var processor = _devTestEnvironment.MessageProcessors[_devTestEnvironment.CurrentModel.ModelName];
 
             var (finishedExecuting, nextRuleIndex, ruleResult) =
-                await Task.Run(() => processor.ExecuteNextTimerRule(timer.Name, (DigitalTwinBase)instanceInfo.Instance, instanceInfo.ProcessingContext, instanceInfo.DebugRuleIndex <= 0));
+                await Task.Run(() => processor.ExecuteNextTimerRule(timer.Name, instanceInfo.Instance, instanceInfo.ProcessingContext, instanceInfo.DebugRuleIndex <= 0));
 
             instanceInfo.UpdatePropertyInfo();
 
