@@ -176,7 +176,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             foreach (var item in items)
             {
-                _map_dataType_comboBoxItemId.Add(item, index);
+                _map_propertyType_comboBoxItemId.Add(item, index);
                 index++;
             }
         }

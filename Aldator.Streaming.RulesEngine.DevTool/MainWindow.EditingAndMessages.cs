@@ -244,7 +244,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             // Maps the combo box index back to a property type by searching the map's values. If
             // no entry matches, the type is the enum's default value.
-            ModelPropertyType type = _map_dataType_comboBoxItemId.FirstOrDefault(p => p.Value == this.PropertyTypeCombo.SelectedIndex).Key;
+            ModelPropertyType type = _map_propertyType_comboBoxItemId.FirstOrDefault(p => p.Value == this.PropertyTypeCombo.SelectedIndex).Key;
             // An empty text box means no initial value, so the type check below is skipped.
             Object value = String.IsNullOrEmpty(this.InitialValueTextBox.Text) ? null : this.InitialValueTextBox.Text;
 

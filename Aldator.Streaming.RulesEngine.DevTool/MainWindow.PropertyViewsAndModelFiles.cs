@@ -85,7 +85,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 PropertyNameTextBox.Text = property.Name;
                 // The indexer throws KeyNotFoundException if the property's type has no entry in
                 // the map.
-                PropertyTypeCombo.SelectedIndex = _map_dataType_comboBoxItemId[property.Type];
+                PropertyTypeCombo.SelectedIndex = _map_propertyType_comboBoxItemId[property.Type];
                 ShowInitialValueField(isInstanceProperty, property.InitialValue);
 
             }

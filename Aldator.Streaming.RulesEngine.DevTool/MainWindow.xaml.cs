@@ -67,7 +67,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         private const string SimulationRootNodeHeader = "Simulation rules";
         private readonly Dictionary<DataType, string> _map_dataType_parentNodeId = new Dictionary<DataType, string>();
         private readonly Dictionary<DataType, FrameworkElement> _map_dataType_stackPanel = new Dictionary<DataType, FrameworkElement>();
-        private readonly Dictionary<ModelPropertyType,int> _map_dataType_comboBoxItemId = new Dictionary<ModelPropertyType,int>();
+        private readonly Dictionary<ModelPropertyType,int> _map_propertyType_comboBoxItemId = new Dictionary<ModelPropertyType,int>();
         private readonly Dictionary<string, RuleBasedTwinMessage> _debugMessageToSend =
             new Dictionary<string, RuleBasedTwinMessage>();
 
