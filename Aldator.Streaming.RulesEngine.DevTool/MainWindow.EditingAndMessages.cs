@@ -310,7 +310,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             // A non-null definition means anomaly detection is on for this property. On update,
             // its PropertyName is set to the new property name.
-            PropertyAnomalyDetectionDefinition newDefinition = this._currentAnomalyDetectionCollectionDefinition;
+            PropertyAnomalyDetectionDefinition newDefinition = this._currentAnomalyDetectionDefinition;
 
             if (this.CurrentDataContext.Id == "__AddNewItemToTree__")
             {

@@ -25,7 +25,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             bool isInstanceProperty = false;
             // Cleared up front so a definition from the previous property does not linger. It
             // stays null when the selected property is not a number.
-            _currentAnomalyDetectionCollectionDefinition = null;
+            _currentAnomalyDetectionDefinition = null;
 
             if (context.Type == DataType.InstanceProperty)
             {
@@ -106,15 +106,15 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 // up as "Incoming.Temp".
                 var fullPropertyName = isInstanceProperty ? propertyName : "Incoming." + propertyName;
                 AnomalyDetectionPanel.Visibility = Visibility.Visible;
-                PropertyAnomalyDetectionDefinition propertyAnomalyDetectionDefinitions =
+                PropertyAnomalyDetectionDefinition propertyAnomalyDetectionDefinition =
                         _devTestEnvironment.CurrentModel.PropertyAnomalyDetectionDefinitions.FirstOrDefault(d =>
                             d.PropertyName == fullPropertyName);
 
                 // This is null when no definition exists for the property, and the grid then shows
                 // both rows as disabled.
-                _currentAnomalyDetectionCollectionDefinition = propertyAnomalyDetectionDefinitions;
+                _currentAnomalyDetectionDefinition = propertyAnomalyDetectionDefinition;
 
-                PopulateAnomalyDetectionGrid(propertyAnomalyDetectionDefinitions);
+                PopulateAnomalyDetectionGrid(propertyAnomalyDetectionDefinition);
             }
             else
             {
@@ -127,7 +127,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         /// type that is disabled always shows "N/A" for its alerts and event list, even if names
         /// are stored.
         /// </summary>
-        private void PopulateAnomalyDetectionGrid(PropertyAnomalyDetectionDefinition anomalyDetectionCollectionDefinition)
+        private void PopulateAnomalyDetectionGrid(PropertyAnomalyDetectionDefinition anomalyDetectionDefinition)
         {
             var spikeDetectionStatus = "Disabled";
             var trendDetectionStatus = "Disabled";
@@ -136,37 +136,37 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             var trendEventList = "N/A";
             var trendAlertProvider = "N/A";
 
-            if (anomalyDetectionCollectionDefinition != null)
+            if (anomalyDetectionDefinition != null)
             {
-                if (anomalyDetectionCollectionDefinition.SpikeDetectionEnabled)
+                if (anomalyDetectionDefinition.SpikeDetectionEnabled)
                 {
                     spikeDetectionStatus = "Enabled";
 
                     // An empty provider or list name on an enabled detection is shown as "N/A"
                     // rather than blank.
-                    if (!string.IsNullOrEmpty(anomalyDetectionCollectionDefinition.SpikeAlertProviderName))
+                    if (!string.IsNullOrEmpty(anomalyDetectionDefinition.SpikeAlertProviderName))
                     {
-                        spikeAlertProvider = anomalyDetectionCollectionDefinition.SpikeAlertProviderName;
+                        spikeAlertProvider = anomalyDetectionDefinition.SpikeAlertProviderName;
                     }
 
-                    if (!string.IsNullOrEmpty(anomalyDetectionCollectionDefinition.SpikeEventListName))
+                    if (!string.IsNullOrEmpty(anomalyDetectionDefinition.SpikeEventListName))
                     {
-                        spikeEventList = anomalyDetectionCollectionDefinition.SpikeEventListName;
+                        spikeEventList = anomalyDetectionDefinition.SpikeEventListName;
                     }
                 }
 
-                if (anomalyDetectionCollectionDefinition.TrendDetectionEnabled)
+                if (anomalyDetectionDefinition.TrendDetectionEnabled)
                 {
                     trendDetectionStatus = "Enabled";
 
-                    if (!string.IsNullOrEmpty(anomalyDetectionCollectionDefinition.TrendAlertProviderName))
+                    if (!string.IsNullOrEmpty(anomalyDetectionDefinition.TrendAlertProviderName))
                     {
-                        trendAlertProvider = anomalyDetectionCollectionDefinition.TrendAlertProviderName;
+                        trendAlertProvider = anomalyDetectionDefinition.TrendAlertProviderName;
                     }
 
-                    if (!string.IsNullOrEmpty(anomalyDetectionCollectionDefinition.TrendEventListName))
+                    if (!string.IsNullOrEmpty(anomalyDetectionDefinition.TrendEventListName))
                     {
-                        trendEventList = anomalyDetectionCollectionDefinition.TrendEventListName;
+                        trendEventList = anomalyDetectionDefinition.TrendEventListName;
                     }
                 }
             }

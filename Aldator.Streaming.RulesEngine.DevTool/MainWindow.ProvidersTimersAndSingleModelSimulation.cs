@@ -184,16 +184,16 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // get the "Incoming." prefix, for example "Temp" becomes "Incoming.Temp".
             string fullPropertyName = (CurrentDataContext.Type == DataType.InstanceProperty) ? propertyName : "Incoming." + propertyName;
 
-            AnomalyDetectionWindow changeStatusDlg = new AnomalyDetectionWindow(_currentAnomalyDetectionCollectionDefinition, fullPropertyName, _devTestEnvironment.CurrentModel);
+            AnomalyDetectionWindow changeStatusDlg = new AnomalyDetectionWindow(_currentAnomalyDetectionDefinition, fullPropertyName, _devTestEnvironment.CurrentModel);
             
             bool? newSetting = changeStatusDlg.ShowDialog(out definition);
 
             if (newSetting == true)
             {
-                _currentAnomalyDetectionCollectionDefinition = definition;
-                PopulateAnomalyDetectionGrid(_currentAnomalyDetectionCollectionDefinition);
+                _currentAnomalyDetectionDefinition = definition;
+                PopulateAnomalyDetectionGrid(_currentAnomalyDetectionDefinition);
                 // For a property that is not saved yet, the definition is only kept in
-                // _currentAnomalyDetectionCollectionDefinition and is not added to the model here.
+                // _currentAnomalyDetectionDefinition and is not added to the model here.
                 if (CurrentDataContext.Id != "__AddNewItemToTree__" && definition != null)
                 {
                     // This keeps at most one definition per full property name by replacing any

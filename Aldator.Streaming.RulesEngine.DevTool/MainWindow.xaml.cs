@@ -81,7 +81,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         private EventListDefinition _currentEventListDefinition;
 
         private FunctionManager _functionManager;
-        private PropertyAnomalyDetectionDefinition _currentAnomalyDetectionCollectionDefinition;
+        private PropertyAnomalyDetectionDefinition _currentAnomalyDetectionDefinition;
 
         private Dictionary<string, string> _map_alertProviderDisplayName_type = new Dictionary<string, string>()
         {
