@@ -487,8 +487,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
         private void DisplayCaretPosition()
         {
-            var lineNumber = GetCaretIndex();
-            CurrentPosition.Content = String.Format("Current Position: {0}", lineNumber);
+            var caretIndex = GetCaretIndex();
+            CurrentPosition.Content = String.Format("Current Position: {0}", caretIndex);
         }
 
         private void RuleTextTextBox_SelectionChanged(object sender, RoutedEventArgs e)

@@ -385,8 +385,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         /// </summary>
         private void RuleTextTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            var tb = RuleTextTextBox.Text;
-            if (tb.Length > 0 && tb[tb.Length - 1] == ' ')
+            var ruleText = RuleTextTextBox.Text;
+            if (ruleText.Length > 0 && ruleText[ruleText.Length - 1] == ' ')
             {
                 ValidateRule();
             }
