@@ -434,10 +434,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         {
             // It's not a good idea to get the eventList in terms of name because maybe there multiple event lists with same name and are in different data collection.
             // But if we only delete by names here, some of them would also be deleted. So it's better to first get event lists out so that we know what's the data collection they belong to.
-            var spikeEventLists = this._devTestEnvironment.CurrentModel.EventListDefinitions.Where(d => eventListNames.Contains(d.Name));
+            var eventLists = this._devTestEnvironment.CurrentModel.EventListDefinitions.Where(d => eventListNames.Contains(d.Name));
             // This is deferred over EventListDefinitions. The data collections must therefore be
             // removed while those event lists still exist, or the names would no longer resolve.
-            var dataCollectionNames = spikeEventLists.Select(d => d.DataCollectionName);
+            var dataCollectionNames = eventLists.Select(d => d.DataCollectionName);
 
             // Then we should delete the data collections according to their name.
             this._devTestEnvironment.CurrentModel.DataCollectionDefinitions.RemoveAll(d => dataCollectionNames.Contains(d.Name));
@@ -531,7 +531,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         /// </summary>
         private String GetMessageFromGridProperties(Grid grid, RuleBasedTwinMessage message)
         {
-            string messageType = null;
+            string instanceId = null;
             Dictionary<string, ModelPropertyObject> properties = UIHelpers.GetPropertiesFromGrid(grid);
             foreach (var k in properties)
             {
@@ -544,10 +544,10 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             if (properties.ContainsKey("Instance ID"))
             {
-                messageType = properties["Instance ID"].Value;
+                instanceId = properties["Instance ID"].Value;
             }
 
-            return messageType;
+            return instanceId;
         }
 
         /// <summary>
