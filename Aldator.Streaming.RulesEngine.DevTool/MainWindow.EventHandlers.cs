@@ -612,12 +612,12 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         {
             var eventListName = this.EventListNameTextBox.Text.Trim();
 
-            var parsedMaxCount = this.MaxCountTextBox.Text.Trim();
-            var parsedExpiration = this.ExpirationTextBox.Text.Trim();
+            var maxCountText = this.MaxCountTextBox.Text.Trim();
+            var expirationText = this.ExpirationTextBox.Text.Trim();
 
             // Both fields must parse as whole numbers before anything is changed; negative values
             // and zero are accepted.
-            if (!int.TryParse(parsedMaxCount, out var maxCount) || !int.TryParse(parsedExpiration, out var expirationValue))
+            if (!int.TryParse(maxCountText, out var maxCount) || !int.TryParse(expirationText, out var expirationValue))
             {
                 MessageBox.Show("Both values in the retention policies need to be valid whole numbers.");
                 return;
