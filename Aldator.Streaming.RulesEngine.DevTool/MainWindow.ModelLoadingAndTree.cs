@@ -46,13 +46,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                             _devTestEnvironment.AddModel(model);
                             _devTestEnvironment.CurrentModel = model;
                             // hard code model name to be consistent with the content of the textfield
-                            var instanceNameProperty = _devTestEnvironment.CurrentModel.InstanceProperties.FirstOrDefault(
+                            var modelNameProperty = _devTestEnvironment.CurrentModel.InstanceProperties.FirstOrDefault(
                                 p => p.Name == BuiltInPropertyNames.ModelName);
                             // The built-in model name instance property is overwritten with the
                             // model's own name so the two never disagree; a model without that
                             // property is left unchanged.
-                            if (instanceNameProperty != null)
-                                instanceNameProperty.InitialValue = _devTestEnvironment.CurrentModel.ModelName;
+                            if (modelNameProperty != null)
+                                modelNameProperty.InitialValue = _devTestEnvironment.CurrentModel.ModelName;
                             return _devTestEnvironment.CurrentModel;
                         }
                     }
@@ -180,14 +180,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             //  code taken from GetTreeViewItemForPropertyList
             foreach (var simRule in _devTestEnvironment.CurrentModel.SimulationRules)
             {
-                var property = new TreeViewItem();
+                var ruleNode = new TreeViewItem();
                 // need to add a run directly, can't add a string.
-                property.Header = new System.Windows.Documents.Run(simRule.Name); ;
-                property.ToolTip = simRule.Name + ":\n " + simRule.Text;
-                topNode.Items.Add(property);
+                ruleNode.Header = new System.Windows.Documents.Run(simRule.Name); ;
+                ruleNode.ToolTip = simRule.Name + ":\n " + simRule.Text;
+                topNode.Items.Add(ruleNode);
                 // Simulation rule ids carry the "__simulation__" prefix so they cannot collide
                 // with message rules of the same name, which use the bare rule name as id.
-                property.DataContext = new TreeDataContext { Type = DataType.Rule, Id = "__simulation__" + simRule.Name };
+                ruleNode.DataContext = new TreeDataContext { Type = DataType.Rule, Id = "__simulation__" + simRule.Name };
             }
             // The prefix is passed so the add entry's id becomes "__simulation__" +
             // "__AddNewItemToTree__", telling it apart from the message rule add entry of the same
@@ -215,15 +215,15 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 };
                 foreach (var r in timer.Rules)
                 {
-                    var property = new TreeViewItem();
+                    var ruleNode = new TreeViewItem();
                     // need to add a run directly, can't add a string.
-                    property.Header = new System.Windows.Documents.Run(r.Name); ;
-                    property.ToolTip = r.Name + ":\n " + r.Text;
-                    timerNode.Items.Add(property);
+                    ruleNode.Header = new System.Windows.Documents.Run(r.Name); ;
+                    ruleNode.ToolTip = r.Name + ":\n " + r.Text;
+                    timerNode.Items.Add(ruleNode);
                     // Timer rule ids have the form "__timer__" + timer name + "///" + rule name,
                     // for example "__timer__Hourly///Reset"; the "///" separator means a timer
                     // name containing "///" would make the id ambiguous.
-                    property.DataContext = new TreeDataContext { Type = DataType.Rule, Id = "__timer__" + timer.Name + "///" + r.Name };
+                    ruleNode.DataContext = new TreeDataContext { Type = DataType.Rule, Id = "__timer__" + timer.Name + "///" + r.Name };
                 }
                 // The add entry uses the same "__timer__<name>///" prefix so the new rule can be
                 // attached to this timer.
@@ -276,13 +276,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 //  code taken from GetTreeViewItemForPropertyList
                 foreach (var rule in _devTestEnvironment.CurrentModel.MessageRules)
                 {
-                    var property = new TreeViewItem();
+                    var ruleNode = new TreeViewItem();
                     // need to add a run directly, can't add a string.
-                    property.Header = new System.Windows.Documents.Run(rule.Name); ;
-                    property.ToolTip = rule.Name + ":\n " + rule.Text;
-                    topNode.Items.Add(property);
+                    ruleNode.Header = new System.Windows.Documents.Run(rule.Name); ;
+                    ruleNode.ToolTip = rule.Name + ":\n " + rule.Text;
+                    topNode.Items.Add(ruleNode);
                     // Message rule ids are the plain rule name, with no prefix.
-                    property.DataContext = new TreeDataContext { Type = DataType.Rule, Id = rule.Name };
+                    ruleNode.DataContext = new TreeDataContext { Type = DataType.Rule, Id = rule.Name };
                 }
             }
             AddNewItemOptionToTreeView(topNode, DataType.Rule, "message rule");
@@ -630,8 +630,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             var treeDataContext = new TreeDataContext { Type = dataType, Id = optionalPrefix + "__AddNewItemToTree__" };
             // Metadata.Add throws if a key is repeated; here every key comes from a dictionary, so
             // keys are unique.
-            foreach (var item2 in metadata)
-                treeDataContext.Metadata.Add(item2.Key, item2.Value);
+            foreach (var metadataEntry in metadata)
+                treeDataContext.Metadata.Add(metadataEntry.Key, metadataEntry.Value);
 
             newItem.DataContext = treeDataContext;
             item.Items.Add(newItem);
@@ -648,7 +648,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         {
             // create and add the new item
 
-            var collectionsNode = new TreeViewItem
+            var eventListsNode = new TreeViewItem
             {
                 Header = EventListNodeHeader,
                 IsExpanded = true,
@@ -656,11 +656,11 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             };
             foreach (var c in _devTestEnvironment.CurrentModel.EventListDefinitions.OrderBy(c => c.Name))
             {
-                collectionsNode.Items.Add(GetTreeViewItemForEventListDefinition(c));
+                eventListsNode.Items.Add(GetTreeViewItemForEventListDefinition(c));
             }
 
-            AddNewItemOptionToTreeView(collectionsNode, DataType.EventListDefinition, "event list");
-            return collectionsNode;
+            AddNewItemOptionToTreeView(eventListsNode, DataType.EventListDefinition, "event list");
+            return eventListsNode;
         }
 
         TreeViewItem GetAlertProviderTreeViewItem()
