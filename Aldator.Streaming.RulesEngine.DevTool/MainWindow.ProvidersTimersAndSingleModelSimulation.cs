@@ -586,7 +586,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 }));
 
                 // Since the rule may alter the instance, do this on another thread so the UI can be updated.
-                (bool executed, int index, RuleExecutionResult ruleIndexInfo) = await Task.Run(() => 
+                (bool executed, int index, RuleExecutionResult executionResult) = await Task.Run(() => 
                 {
                     try
                     {
@@ -624,7 +624,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     instanceInfo.UpdatePropertyInfo();
                     // The result from ExecuteNextRule replaces the WaitingForResult placeholder set
                     // at the top of the loop.
-                    instanceInfo.RuleExecutionResults[currentRule.Name] = ruleIndexInfo;
+                    instanceInfo.RuleExecutionResults[currentRule.Name] = executionResult;
                     // DebugRuleIndex points at the rule after the one just run. After the last
                     // rule it equals SimulationRules.Count.
                     instanceInfo.DebugRuleIndex = i + 1;

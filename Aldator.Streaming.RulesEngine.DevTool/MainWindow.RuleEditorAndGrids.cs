@@ -444,14 +444,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // The header array length decides how many columns get headers.
             UIHelpers.PopulateGridHeaders(grid, colNames); // it's handling the extra column on its own
 
-            var debugResult = _devTestEnvironment.GetInstanceInfo(CurrentDataContext?.Id, _devTestEnvironment.CurrentModel?.ModelName);
+            var instanceInfo = _devTestEnvironment.GetInstanceInfo(CurrentDataContext?.Id, _devTestEnvironment.CurrentModel?.ModelName);
 
             var rowIdx = 0;
             foreach (var rule in rules)
             {
                 // DebugRuleIndex is compared with the zero-based position in the list. With no
                 // debug info, no row is highlighted.
-                var isCurrent = debugResult?.DebugRuleIndex == rowIdx;   // highlight the row as the current rule
+                var isCurrent = instanceInfo?.DebugRuleIndex == rowIdx;   // highlight the row as the current rule
                 PopulateGridRowForRule(grid, rule, rowIdx, isCurrent, includeResult);
                 rowIdx++;
             }
