@@ -395,9 +395,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 // The picker returns a map from model name to CSV path. Each file is loaded in
                 // turn, and its path is remembered only after it loads, so a failed file is not
                 // offered again next time.
-                if (filePicker.ShowDialog(out var csvFileNameFull) == true)
+                if (filePicker.ShowDialog(out var csvFilePathsByModel) == true)
                 {
-                    foreach (var kvp in csvFileNameFull)
+                    foreach (var kvp in csvFilePathsByModel)
                     {
                         await _devTestEnvironment.LoadInstancesFromCsv(kvp.Key, kvp.Value);
 

@@ -636,9 +636,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
             foreach (RulesEngineTimer t in timers)
             {
-                object[] metadata = new object[] { t.Name, t.TimerType, t.IntervalInSeconds, t.AutoStart };
+                object[] dataRow = new object[] { t.Name, t.TimerType, t.IntervalInSeconds, t.AutoStart };
                 // Rows are passed zero-based; the header offset is left to the helper.
-                UIHelpers.PopulateGridRowForObjectArray(timerSummaryGrid, metadata, null, rowCount, rowCount, false, false);
+                UIHelpers.PopulateGridRowForObjectArray(timerSummaryGrid, dataRow, null, rowCount, rowCount, false, false);
 
                 rowCount++;
             }
