@@ -36,29 +36,29 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                                 // InstanceProperties, and each value must convert to double;
                                 // otherwise the lookup or conversion throws and the metric pass
                                 // stops.
-                                double value1 = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Average();
+                                double average = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Average();
                                 // Only the average is fixed to three decimals with group
                                 // separators, so 1234.5 shows as "1,234.500"; the other
                                 // aggregators print the default double text.
-                                metric.Value = $"{value1:N3}";
+                                metric.Value = $"{average:N3}";
                                 break;
                             case MetricAggregator.Sum:
-                                double value2 = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Sum();
-                                metric.Value = $"{value2}";
+                                double sum = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Sum();
+                                metric.Value = $"{sum}";
                                 break;
                             case MetricAggregator.Min:
-                                double value3 = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Min();
-                                metric.Value = $"{value3}";
+                                double minimum = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Min();
+                                metric.Value = $"{minimum}";
                                 break;
                             case MetricAggregator.Max:
-                                double value4 = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Max();
-                                metric.Value = $"{value4}";
+                                double maximum = instances.Select(i => Convert.ToDouble(i.Instance.InstanceProperties[metric.PropertyName].Value)).Max();
+                                metric.Value = $"{maximum}";
                                 break;
                             case MetricAggregator.Count:
                                 // Count uses the number of instances and never reads PropertyName,
                                 // so it works even when the property is missing.
-                                double value5 = instances.Count;
-                                metric.Value = $"{value5}";
+                                double instanceCount = instances.Count;
+                                metric.Value = $"{instanceCount}";
                                 break;
                             default:
                                 // A new MetricAggregator value needs its own case here, or
