@@ -238,26 +238,24 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
         object GetTreeViewItemForModelName()
         {
-            var item = new TreeViewItem
+            return new TreeViewItem
             {
                 IsExpanded = true,
                 Header = "Model name",
                 ToolTip = "Model name: " + _devTestEnvironment.CurrentModel.ModelName,
                 DataContext = new TreeDataContext { Type = DataType.ModelName, Id = "__ModelNode__" }
             };
-            return item;
         }
 
         object GetTreeViewItemForPersistenceSetting()
         {
-            var item = new TreeViewItem
+            return new TreeViewItem
             {
                 IsExpanded = true,
                 Header = "Persistence",
                 ToolTip = "Configure your persistence options",
                 DataContext = new TreeDataContext { Type = DataType.PersistenceRoot, Id = "__PersistenceNode__" }
             };
-            return item;
         }
 
         TreeViewItem GetTreeViewItemForRules()

@@ -303,9 +303,8 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         private void MainTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             RuleSummaryViewLabel.Visibility = Visibility.Hidden;
-            var value = MainTabControl.SelectedIndex;
 
-            switch (value)
+            switch (MainTabControl.SelectedIndex)
             {
                 case 0:
                     _devTestEnvironment.Mode = DevTestMode.Dev;
