@@ -433,8 +433,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // same as no selection.
             if (this.TimerComboBox.SelectedItem != null)
             {
-                var cbItem = this.TimerComboBox.SelectedItem as string;
-                return cbItem;
+                return this.TimerComboBox.SelectedItem as string;
             }
 
             return null;
