@@ -366,7 +366,6 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 // The timestamp comes from the instance's processing context so it follows that
                 // context's clock rather than wall time.
                 message.OriginationTimestamp = instanceInfo.ProcessingContext.GetCurrentTime();
-                var instance = instanceInfo.Instance;
 
                 // The message is stored by instance id for RunNextRuleButton_Click to reuse on
                 // each step.
