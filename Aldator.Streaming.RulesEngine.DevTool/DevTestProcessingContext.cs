@@ -23,12 +23,12 @@ namespace Aldator.Streaming.RulesEngine.DevTool
         /// The twinId argument becomes DataSourceId, and sourceModelName is the model used when
         /// sending to the data source.
         /// </summary>
-        public DevTestProcessingContext(string modelName, string sourceModelName, string twinId, DevTestEnvironment devTestEnvironmnent) 
+        public DevTestProcessingContext(string modelName, string sourceModelName, string twinId, DevTestEnvironment devTestEnvironment) 
         {
             _digitalTwinModel = modelName;
             _dataSourceId = twinId;
             _dataSourceModel = sourceModelName;
-            _devTestEnvironment = devTestEnvironmnent;
+            _devTestEnvironment = devTestEnvironment;
         }
 
         public override string DataSourceId

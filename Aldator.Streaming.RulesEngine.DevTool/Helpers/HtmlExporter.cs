@@ -161,19 +161,19 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Helpers
 
                 foreach (ModelProperty property in properties)
                 {
-                    string spikeDetecionCell = "N/A";
+                    string spikeDetectionCell = "N/A";
                     string trendDetectionCell = "N/A";
                     // Spike and trend detection apply only to Double properties, so every other
                     // type shows "N/A" instead of "Not configured".
                     if (property.Type == ModelPropertyType.Number)
                     {
-                        spikeDetecionCell = model.PropertyAnomalyDetectionDefinitions.Any(d => d.PropertyName == property.Name && d.SpikeDetectionEnabled) ? "Enabled" : "Not configured";
+                        spikeDetectionCell = model.PropertyAnomalyDetectionDefinitions.Any(d => d.PropertyName == property.Name && d.SpikeDetectionEnabled) ? "Enabled" : "Not configured";
                         trendDetectionCell = model.PropertyAnomalyDetectionDefinitions.Any(d => d.PropertyName == property.Name && d.TrendDetectionEnabled) ? "Enabled" : "Not configured";
                     }
                     // A null initial value becomes an empty string, because AddRow calls Replace
                     // on every cell.
                     string initValueCell = property.InitialValue != null ? property.InitialValue.ToString() : string.Empty;
-                    AddRow(sb, new[] { WebUtility.HtmlEncode(property.Name), property.Type.ToString(), WebUtility.HtmlEncode(initValueCell), spikeDetecionCell, trendDetectionCell });
+                    AddRow(sb, new[] { WebUtility.HtmlEncode(property.Name), property.Type.ToString(), WebUtility.HtmlEncode(initValueCell), spikeDetectionCell, trendDetectionCell });
                 }
             }
             else
