@@ -46,14 +46,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool
 
                 // add row
                 int height = 25;
-                RulesEngineEvent event1 = events.ElementAt(i);
+                RulesEngineEvent rulesEngineEvent = events.ElementAt(i);
                 // Row height is 25 per property, e.g. 3 properties give a 75-unit row; an event
                 // with no properties gets a zero-height row, so its number and timestamp are not
                 // visible.
-                int rows = event1.Properties.Count * height;
+                int rowHeight = rulesEngineEvent.Properties.Count * height;
                 // The row definition is added here, after the rectangle and number already point
                 // at row i, which WPF allows because attached row indexes are resolved at layout.
-                EventGrid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(rows) });
+                EventGrid.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(rowHeight) });
                 var tsBlock = new TextBlock();
                 tsBlock.Padding = new Thickness(5);
                 tsBlock.Text = events.ElementAt(i).EventTimeStamp.ToString("u");
@@ -71,7 +71,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                 EventGrid.Children.Add(editBlock);
 
                 int row = 0;
-                foreach (var property in event1.Properties.Keys)
+                foreach (var property in rulesEngineEvent.Properties.Keys)
                 {
                     // Each property gets its own 25-high inner row, matching the outer row height
                     // computed above.
@@ -82,7 +82,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                     Grid.SetColumn(key, 0);
                     Grid.SetRow(key, row);
                     var display = new TextBlock();
-                    display.Text = event1.Properties[property].Value;
+                    display.Text = rulesEngineEvent.Properties[property].Value;
                     display.Padding = new Thickness(5);
                     Grid.SetColumn(display, 1);
                     Grid.SetRow(display, row);
