@@ -173,17 +173,17 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // Falls back to the pending step, so the label still moves forward while the head slot
             // is still StartTime.
             TimeSpan nextTimeSpan = NextTimeStep.Subtract(StartTime);
-            string strTime2 = nextTimeSpan.ToString(@"hh\:mm\:ss\:fff");
+            string strNextTime = nextTimeSpan.ToString(@"hh\:mm\:ss\:fff");
             if (nextTimeSpan.Days == 1)
             {
-                strTime2 += " (+1 day)";
+                strNextTime += " (+1 day)";
             }
             else if (nextTimeSpan.Days > 1)
             {
-                strTime2 += String.Format(" (+ {0} days)", nextTimeSpan.Days);
+                strNextTime += String.Format(" (+ {0} days)", nextTimeSpan.Days);
             }
 
-            return strTime2;
+            return strNextTime;
         }
 
         internal void ResetSimulation()
