@@ -179,30 +179,30 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                     SolidColorBrush evenBrush = i % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
 
                     // add an example
-                    TextBlock t1 = new TextBlock();
-                    t1.Padding = new Thickness(5, 2, 0, 0);
-                    t1.TextWrapping = System.Windows.TextWrapping.Wrap;
-                    t1.FontSize = 14;
-                    t1.Background = evenBrush;
-                    t1.Text = pair.Item1;
-                    t1.ToolTip = pair.Item1;
+                    TextBlock exampleTextBlock = new TextBlock();
+                    exampleTextBlock.Padding = new Thickness(5, 2, 0, 0);
+                    exampleTextBlock.TextWrapping = System.Windows.TextWrapping.Wrap;
+                    exampleTextBlock.FontSize = 14;
+                    exampleTextBlock.Background = evenBrush;
+                    exampleTextBlock.Text = pair.Item1;
+                    exampleTextBlock.ToolTip = pair.Item1;
 
-                    Grid.SetRow(t1, i+1);
-                    Grid.SetColumn(t1, 0);
-                    grid.Children.Add(t1);
+                    Grid.SetRow(exampleTextBlock, i+1);
+                    Grid.SetColumn(exampleTextBlock, 0);
+                    grid.Children.Add(exampleTextBlock);
 
                     // add a corresponding return value or description of what happens
-                    TextBlock t2 = new TextBlock();
-                    t2.Padding = new Thickness(5, 2, 0, 0);
-                    t2.Margin = new Thickness(2, 0, 0, 0);
-                    t2.FontSize = 14;
-                    t2.Text = pair.Item2;
-                    t2.ToolTip = pair.Item2;
-                    t2.Background = evenBrush;
+                    TextBlock valueTextBlock = new TextBlock();
+                    valueTextBlock.Padding = new Thickness(5, 2, 0, 0);
+                    valueTextBlock.Margin = new Thickness(2, 0, 0, 0);
+                    valueTextBlock.FontSize = 14;
+                    valueTextBlock.Text = pair.Item2;
+                    valueTextBlock.ToolTip = pair.Item2;
+                    valueTextBlock.Background = evenBrush;
 
-                    Grid.SetRow(t2, i+1);
-                    Grid.SetColumn(t2, 1);
-                    grid.Children.Add(t2);
+                    Grid.SetRow(valueTextBlock, i+1);
+                    Grid.SetColumn(valueTextBlock, 1);
+                    grid.Children.Add(valueTextBlock);
                 }
             }
             else
