@@ -81,9 +81,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
 
         public bool? ShowDialog(out DataCollectionAnomalyDetectionDefinition result)
         {
-            bool? presult = base.ShowDialog();
+            bool? dialogResult = base.ShowDialog();
             result = null;
-            if (presult == true)
+            if (dialogResult == true)
             {
                 // SelectedItem is read only when alerts are on. The finalize step has already
                 // checked that it is not null in that case.
@@ -102,7 +102,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                     FileName = _selectedResult.SavedFileName
                 };
             }
-            return presult;
+            return dialogResult;
         }
 
         /// <summary>
@@ -789,16 +789,16 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             // The button's DataContext starts as "True" in XAML and holds the value to apply next.
             // Each click sets every box to it and then flips it, so the button alternates between
             // selecting and clearing all boxes.
-            var data = Convert.ToBoolean(SelectAllButton.DataContext);
+            var selectAll = Convert.ToBoolean(SelectAllButton.DataContext);
             if (_checkBoxes != null && _checkBoxes.Length > 0)
             {
                 foreach (var box in _checkBoxes)
                 {
-                    box.IsChecked = data;
+                    box.IsChecked = selectAll;
                 }
             }
-            SelectAllButton.DataContext = !data;
-            SelectAllButton.Content = data ? "Deselect all" : "Select all";
+            SelectAllButton.DataContext = !selectAll;
+            SelectAllButton.Content = selectAll ? "Deselect all" : "Select all";
         }
 
         private void PreviewData()
