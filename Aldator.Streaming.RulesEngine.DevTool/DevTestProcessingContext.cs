@@ -203,7 +203,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool
                         ruleMessage = message as RuleBasedTwinMessage;
                         if (ruleMessage != null)
                         {
-                            list.Add(message as RuleBasedTwinMessage);
+                            list.Add(ruleMessage);
                         }
                     }
 
