@@ -64,7 +64,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
         {
             // Rows alternate brushes by their zero-based model index, ignoring the header row,
             // matching the striping in the other tables of the tool.
-            SolidColorBrush evenBrush = logicalCounter % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
+            SolidColorBrush rowBrush = logicalCounter % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
 
             // Background cells are drawn for every column but the last, which holds only the
             // Browse button.
@@ -72,7 +72,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             {
                 // cells
                 Rectangle cell = new Rectangle();
-                cell.Fill = evenBrush;
+                cell.Fill = rowBrush;
                 cell.Margin = new Thickness(0.5);
                 Grid.SetColumn(cell, i);
                 // the +1 is because of the header row

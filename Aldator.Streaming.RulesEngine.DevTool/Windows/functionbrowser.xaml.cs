@@ -176,14 +176,14 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                     Tuple<string, string> pair = function.Examples[i];
 
                     // alternate row highlight
-                    SolidColorBrush evenBrush = i % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
+                    SolidColorBrush rowBrush = i % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
 
                     // add an example
                     TextBlock exampleTextBlock = new TextBlock();
                     exampleTextBlock.Padding = new Thickness(5, 2, 0, 0);
                     exampleTextBlock.TextWrapping = System.Windows.TextWrapping.Wrap;
                     exampleTextBlock.FontSize = 14;
-                    exampleTextBlock.Background = evenBrush;
+                    exampleTextBlock.Background = rowBrush;
                     exampleTextBlock.Text = pair.Item1;
                     exampleTextBlock.ToolTip = pair.Item1;
 
@@ -198,7 +198,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                     valueTextBlock.FontSize = 14;
                     valueTextBlock.Text = pair.Item2;
                     valueTextBlock.ToolTip = pair.Item2;
-                    valueTextBlock.Background = evenBrush;
+                    valueTextBlock.Background = rowBrush;
 
                     Grid.SetRow(valueTextBlock, i+1);
                     Grid.SetColumn(valueTextBlock, 1);
@@ -290,13 +290,13 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             for (int i = 0; i < function.Parameters.Count; i++)
             {
                 // alternate row highlight
-                SolidColorBrush evenBrush = i % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
+                SolidColorBrush rowBrush = i % 2 == 0 ? UIHelpers.AlternatingBrush : Brushes.Lavender;
 
                 TextBlock nameTextBlock = new TextBlock();
                 nameTextBlock.Padding = new Thickness(5, 2, 0, 0);
                 nameTextBlock.TextWrapping = System.Windows.TextWrapping.WrapWithOverflow;
                 nameTextBlock.FontSize = 14;
-                nameTextBlock.Background = evenBrush;
+                nameTextBlock.Background = rowBrush;
                 nameTextBlock.Text = function.Parameters[i].Name;
 
                 Grid.SetRow(nameTextBlock, i);
@@ -308,7 +308,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                 typeTextBlock.Padding = new Thickness(0, 2, 0, 0);
                 typeTextBlock.FontSize = 14;
                 typeTextBlock.Text = function.ParameterTypes[i].ToString() ?? "";
-                typeTextBlock.Background = evenBrush;
+                typeTextBlock.Background = rowBrush;
 
                 Grid.SetRow(typeTextBlock, i);
                 Grid.SetColumn(typeTextBlock, 1);
@@ -317,7 +317,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
                 TextBlock descriptionBlock = new TextBlock();
                 descriptionBlock.Text = function.Parameters[i].Description;
                 descriptionBlock.Padding = new Thickness(0, 2, 0, 0);
-                descriptionBlock.Background = evenBrush;
+                descriptionBlock.Background = rowBrush;
                 descriptionBlock.FontSize = 14;
 
                 Grid.SetRow(descriptionBlock, i);
