@@ -23,16 +23,14 @@ namespace Aldator.Streaming.RulesEngine.ModelRuntime
             RuleBasedTwinModel digitalTwin,
             DateTimeOffset currentTime)
         {
-            var model = digitalTwin;
-
-            if (model != null)
+            if (digitalTwin != null)
             {
-                if (model.ModelDefinition.SimulationRules != null &&
-                    model.ModelDefinition.SimulationRules.Count > 0)
+                if (digitalTwin.ModelDefinition.SimulationRules != null &&
+                    digitalTwin.ModelDefinition.SimulationRules.Count > 0)
                 {
-                    foreach (var rule in model.ModelDefinition.SimulationRules)
+                    foreach (var rule in digitalTwin.ModelDefinition.SimulationRules)
                     {
-                        var parsedRule = ParserStatics.Parse(rule, model.ModelDefinition, Common.DataModel.RuleType.SimulationRule);
+                        var parsedRule = ParserStatics.Parse(rule, digitalTwin.ModelDefinition, Common.DataModel.RuleType.SimulationRule);
 
                         var ruleResult = RuleExecution.ExecuteRule(parsedRule, digitalTwin, context);
 
