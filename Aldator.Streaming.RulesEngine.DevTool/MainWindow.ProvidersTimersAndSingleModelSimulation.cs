@@ -184,9 +184,9 @@ namespace Aldator.Streaming.RulesEngine.DevTool
             // get the "Incoming." prefix, for example "Temp" becomes "Incoming.Temp".
             string fullPropertyName = (CurrentDataContext.Type == DataType.InstanceProperty) ? propertyName : "Incoming." + propertyName;
 
-            AnomalyDetectionWindow changeStatusDlg = new AnomalyDetectionWindow(_currentAnomalyDetectionDefinition, fullPropertyName, _devTestEnvironment.CurrentModel);
+            AnomalyDetectionWindow anomalyDetectionDialog = new AnomalyDetectionWindow(_currentAnomalyDetectionDefinition, fullPropertyName, _devTestEnvironment.CurrentModel);
             
-            bool? newSetting = changeStatusDlg.ShowDialog(out definition);
+            bool? newSetting = anomalyDetectionDialog.ShowDialog(out definition);
 
             if (newSetting == true)
             {

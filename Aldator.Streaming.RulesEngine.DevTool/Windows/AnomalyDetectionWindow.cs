@@ -203,7 +203,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
         {
             PropertyAnomalyDetectionDefinition definition = new PropertyAnomalyDetectionDefinition();
 
-            // Check this before line 182 reads SelectedItem.ToString(), which needs a selection
+            // Check this before SelectedItem.ToString() is read below, which needs a selection
             // when the alert box is ticked.
             if ((bool)SpikeAlertCheckBox.IsChecked && SpikeAlertersComboBox.SelectedItem == null)
             {
