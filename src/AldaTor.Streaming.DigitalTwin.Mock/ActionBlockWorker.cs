@@ -26,7 +26,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
             // At most 10000 messages wait. When the block is full, Post returns false, which the
             // loop below keeps retrying.
             _executionOptions.BoundedCapacity = 10000;
-            _workerBlock = new ActionBlock<MockMessageWrapper>(data => { _senderFunc(data); }, _executionOptions);
+            _workerBlock = NewWorkerBlock();
         }
 
         public void Post(MockMessageWrapper data)
@@ -40,7 +40,7 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                 if (_workerBlock.Completion.IsFaulted)
                 {
                     var faultedBlock = _workerBlock;
-                    _workerBlock = new ActionBlock<MockMessageWrapper>(d => { _senderFunc(d); }, _executionOptions);
+                    _workerBlock = NewWorkerBlock();
                     faultedBlock.Completion.Wait();
                 }
 
@@ -50,12 +50,17 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
                 {
                     _workerBlock.Complete();
                     _workerBlock.Completion.Wait();
-                    _workerBlock = new ActionBlock<MockMessageWrapper>(d => { _senderFunc(d); }, _executionOptions);
+                    _workerBlock = NewWorkerBlock();
                     _numberRetries = 0;
                 }
             }
 
             _numberRetries = 0;
+        }
+
+        private ActionBlock<MockMessageWrapper> NewWorkerBlock()
+        {
+            return new ActionBlock<MockMessageWrapper>(data => { _senderFunc(data); }, _executionOptions);
         }
 
         /// <summary>
