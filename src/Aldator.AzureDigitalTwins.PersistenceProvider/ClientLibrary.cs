@@ -51,7 +51,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         private bool _isEnabledAndInitialized;
 
         // contains the last ADT service update time for a given digital twin Id
-        private ConcurrentDictionary<string, DateTime> _lastUpdated;
+        private ConcurrentDictionary<string, DateTime> _lastUpdated = new();
 
         //Error logging throttling statistics to limit the number of 'too many retries' errors logged
         private static ErrorLogThrottlingStats TooManyRetriesStats = new ErrorLogThrottlingStats(429)
@@ -155,7 +155,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
         /// <exception cref="DigitalTwinHandlingException">Thrown when something goes wrong with initialization.</exception>
         void IPersistenceStorage.Initialize<T>(T aldatorConnectionString)
         {
-            _logger.LogInformation("IPersistenceStorage: Initialize method is called ({aldatorConnectionString})", aldatorConnectionString);
+            _logger.LogInformation("IPersistenceStorage: Initialize method is called");
             _aldatorConnectionString = aldatorConnectionString as string;
 
             if (!string.IsNullOrEmpty(_aldatorConnectionString))
@@ -411,9 +411,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 }
                 catch (RequestFailedException rfe)
                 {
-                    // Any failure other than 413 and 429 is treated as "the twin may not exist".
-                    // This is what triggers the write-through create below.
-                    twinExists = false;
+                    // Only 404 means the twin does not exist. This is what triggers the
+                    // write-through create below.
+                    twinExists = rfe.Status != (int)System.Net.HttpStatusCode.NotFound;
                     string extraDetails = $"Error {rfe.Status} ({rfe.ErrorCode}) {LocalToolbox.WriteExMsgsTo(rfe)}";
                     _logger.LogWarning(
                         "SaveAsync: UpdateDigitalTwinAsync failed during the AldaTor component patching operation {patch}.\n\nExtra details: {formattedMessage}",
@@ -1579,8 +1579,9 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
 
         /// <summary>
         /// This is the timer callback, fired every _intervalInMilliseconds (5000 ms) after the
-        /// first 5000 ms. As async void, an exception here is not observed by any caller. Keys
-        /// gives a snapshot, so twins queued during the loop wait for the next tick.
+        /// first 5000 ms. As async void, an exception escaping here would end the process, so a
+        /// failed flush is logged and the twin stays queued. Keys gives a snapshot, so twins
+        /// queued during the loop wait for the next tick.
         /// </summary>
         private async void ProcessUpdates(object state)
         {
@@ -1599,6 +1600,10 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     {
                         await SaveToADTService(rtdtComponent);
                     }
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError("ProcessUpdates: the queued update of twin {twinId} failed: {error}", twinId, e.Message);
                 }
                 finally
                 {

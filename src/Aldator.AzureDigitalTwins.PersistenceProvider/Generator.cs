@@ -629,6 +629,8 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 // "data" becomes their id segment.
                 propertyName = "data";
             }
+            // A nullable value type is described by its underlying type.
+            propertyType = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
             // Matching is on the CLR short name, so a type from any namespace named like a
             // primitive, such as "String", maps to the primitive schema.
             switch (propertyType.Name)

@@ -43,8 +43,8 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                 // them.
                 if (prop.GetIndexParameters().Length == 0)
                 {
-                    // if the property is a dictionary
-                    if (prop.PropertyType.IsGenericType)
+                    // if the property is a dictionary; a nullable value type goes to the plain-value branch
+                    if (prop.PropertyType.IsGenericType && Nullable.GetUnderlyingType(prop.PropertyType) == null)
                     {
                         // Generic properties are checked before arrays; a generic type that is not
                         // a known collection or dictionary yields null and is still added under
@@ -87,9 +87,15 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                     {
                         continue; // we will skip if the property is not present
                     }
-                    // Matching is on the short type name, so a nullable property has the name
-                    // Nullable`1 and falls to the generic branch, not to its primitive case.
-                    switch (prop.PropertyType.Name)
+                    // Matching is on the short type name. A nullable property is read as its
+                    // underlying type, and a stored null stays null.
+                    Type propertyType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
+                    if (propertyType != prop.PropertyType && dto.PropertyValues[prop.Name] == null)
+                    {
+                        prop.SetValue(rtdt, null);
+                        continue;
+                    }
+                    switch (propertyType.Name)
                     {
                         case "Boolean":
                             prop.SetValue(rtdt, Convert.ToBoolean(dto.PropertyValues[prop.Name]));
@@ -147,11 +153,11 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                             prop.SetValue(rtdt, dateTimeOffset);
                             break;
                         default:
-                            if (prop.PropertyType.IsEnum)
+                            if (propertyType.IsEnum)
                             {
                                 // Enum.Parse takes either the member name or its number as text,
                                 // and throws on a value that matches neither.
-                                prop.SetValue(rtdt, Enum.Parse(prop.PropertyType, dto.PropertyValues[prop.Name].ToString()));
+                                prop.SetValue(rtdt, Enum.Parse(propertyType, dto.PropertyValues[prop.Name].ToString()));
                             }
                             else if (prop.PropertyType.IsArray)
                             {

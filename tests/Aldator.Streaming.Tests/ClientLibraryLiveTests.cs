@@ -133,6 +133,8 @@ namespace Aldator.Streaming.Tests
             AzureDigitalTwinDTO meter = new AzureDigitalTwinDTO() { TwinId = twin.Id, ModelId = AdtStandInFixture.ModelId, ComponentName = "meter" };
             meter.PropertyValues["temperature"] = 7.5;
             await ((IPersistenceStorage)library).SaveAsync(meter);
+            AzureDigitalTwinDTO rejected = new AzureDigitalTwinDTO() { TwinId = twin.Id, ModelId = AdtStandInFixture.ModelId, ComponentName = "gauge/level" };
+            await ((IPersistenceStorage)library).SaveAsync(rejected);
 
             Assert.Equal(7.5, library.GetProperty<double>(AdtStandInFixture.ModelId, twin.Id, "/meter/temperature"));
         }

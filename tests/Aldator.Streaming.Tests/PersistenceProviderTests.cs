@@ -16,6 +16,7 @@ using Aldator.Streaming.RulesEngine.ModelParser.Parser;
 using Aldator.Streaming.RulesEngine.ModelRuntime;
 using Azure;
 using Azure.DigitalTwins.Core;
+using Microsoft.Extensions.Logging.Testing;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -47,6 +48,9 @@ namespace Aldator.Streaming.Tests
 
             /// <summary>Limits in order.</summary>
             public List<double> Limits { get; set; } = new List<double>();
+
+            /// <summary>The most readings kept, if set.</summary>
+            public int? Capacity { get; set; }
         }
 
         /// <summary>Stands in for the service: records the patches and serves the twins it holds.</summary>
@@ -249,6 +253,7 @@ namespace Aldator.Streaming.Tests
             original.Pending.Push("first");
             original.Pending.Push("second");
             original.Limits.AddRange(new[] { 1.5, 2.5 });
+            original.Capacity = 4;
             IPersistenceSerializer serializer = new ClientLibrary(AdtModelId);
             PropertyInfo[] properties = typeof(QueueTwin).GetProperties().Where(p => p.DeclaringType == typeof(QueueTwin)).ToArray();
 
@@ -259,6 +264,32 @@ namespace Aldator.Streaming.Tests
             Assert.Equal(new[] { 1, 2, 3 }, copy.Recent);
             Assert.Equal(new[] { "second", "first" }, copy.Pending);
             Assert.Equal(new[] { 1.5, 2.5 }, copy.Limits);
+            Assert.Equal(4, copy.Capacity);
+        }
+
+        [Fact]
+        public void ProduceAldaTorRTDTModel_OfTwinType_DescribesANullableByItsValueType()
+        {
+            PropertyInfo[] properties = typeof(QueueTwin).GetProperties().Where(p => p.DeclaringType == typeof(QueueTwin)).ToArray();
+
+            JObject component = JObject.Parse(Generator.ProduceAldaTorRTDTModel(AdtModelId, "Queue", properties, new PropertyInfo[0], null, null, false));
+
+            Assert.Equal("integer", (string)component["contents"].Single(c => (string)c["name"] == "Capacity")["schema"]);
+        }
+
+        [Fact]
+        public async Task Initialize_WithoutAnEnabledConnector_LogsNoConnectionString_AndSkipsSaves()
+        {
+            FakeLogger logger = new FakeLogger();
+            ClientLibrary library = new ClientLibrary(AdtModelId, logger);
+            IPersistenceStorage storage = library;
+            string connectionString = "grid-" + Guid.NewGuid().ToString("N") + ";password=secret";
+
+            storage.Initialize(connectionString);
+            await storage.SaveAsync(((IPersistenceSerializer)library).SerializeToPersistenceDTO<AzureDigitalTwinDTO>(NewPumpTwin(), AdtModelId, "pump-1", null));
+
+            Assert.False(storage.IsActive);
+            Assert.DoesNotContain(logger.Collector.GetSnapshot(), r => r.Message.Contains("secret"));
         }
 
         [Fact]
