@@ -177,16 +177,16 @@ namespace Aldator.Streaming.Tests
         }
 
         [Fact]
-        public void ValidateModel_ReportsTheBadRuleOnly()
+        public void ValidateModel_ReportsTheBadRulesOnly()
         {
             var model = Pump();
             model.MessageRules.Insert(1, new ModelRule { Name = "Broken", Text = "WHEN Incoming.Temp > 1 THEN Status = \"x\"" });
+            model.MessageRules.Add(new ModelRule { Name = "OnlyDone", Text = "DONE" });
 
             var errors = ExecutionHelper.ValidateModel(model);
 
-            var error = Assert.Single(errors);
-            Assert.Equal("Broken", error.RuleName);
-            Assert.Equal("Rules start with either IF or DO", error.ErrorMessage);
+            Assert.Equal(new[] { ("Broken", "Rules start with either IF or DO"), ("OnlyDone", "Rule could not be parsed correctly.") },
+                errors.Select(e => (e.RuleName, e.ErrorMessage)));
         }
 
         [Fact]

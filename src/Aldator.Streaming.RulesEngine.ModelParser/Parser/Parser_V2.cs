@@ -82,10 +82,11 @@ namespace Aldator.Streaming.RulesEngine.ModelParser.Parser
             {
                 // No done found, take the enter set
                 filteredTokens = tokens;
-                if (filteredTokens.Count == 0)
-                {
-                    return null;
-                }
+            }
+            // A rule that starts with DONE leaves no tokens, and gives a null rule like an empty one.
+            if (filteredTokens.Count == 0)
+            {
+                return null;
             }
             // Remove final EOL
             if (filteredTokens[filteredTokens.Count - 1].TokenType == TokenType.SequenceTerminator)
