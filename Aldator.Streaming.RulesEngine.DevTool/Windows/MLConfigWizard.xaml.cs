@@ -549,6 +549,7 @@ namespace Aldator.Streaming.RulesEngine.DevTool.Windows
             }
 
             _metricsResultsTable.Reset();
+            _experimentResults.Clear();
             MetricsProgressBar.Visibility = Visibility.Visible;
             // The progress bar maximum is the number of algorithms that will run, so each result
             // moves the bar forward by one.

@@ -39,6 +39,9 @@ namespace AldaTor.Streaming.DigitalTwin.Mock
         public MockMessageSender(uint targetGridId, string sourceNamespace)
         {
             _targetGridId = targetGridId;
+            // Without a target namespace, the messages go to the source's own grid, as device
+            // messages do.
+            _targetNamespace = sourceNamespace;
             _sourceNamespace = sourceNamespace;
             SourceAppId = HashImpl.GetHash(Encoding.UTF8.GetBytes(sourceNamespace));
         }

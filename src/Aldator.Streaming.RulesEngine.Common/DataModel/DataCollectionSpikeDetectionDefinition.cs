@@ -9,7 +9,7 @@ namespace Aldator.Streaming.RulesEngine.Common.DataModel
     /// property definitions.
     /// </summary>
     [Serializable]
-    public class DataCollectionAnomalyDetectionDefinition
+    public class DataCollectionSpikeDetectionDefinition
     {
         public string Name { get; set; }
         public string SpikeAlertProviderName { get; set; }
