@@ -164,7 +164,7 @@ namespace Aldator.AzureDigitalTwins.PersistenceProvider
                                 Array arrayPropValue = DeserializeArrayType(prop.PropertyType, dto.PropertyValues[prop.Name]);
                                 prop.SetValue(rtdt, arrayPropValue);
                             }
-                            else if (prop.PropertyType.IsGenericType)
+                            else if (propertyType.IsGenericType)
                             {
                                 object genericPropValue = DeserializeGenericParametersType(prop.PropertyType, dto.PropertyValues[prop.Name]);
                                 prop.SetValue(rtdt, genericPropValue);
